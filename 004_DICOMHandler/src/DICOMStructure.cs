@@ -51,7 +51,7 @@ namespace DICOMHandler
             LoadFromIterator(elIt, root, DICOM, StructureOnly, MainLevelOnly);
             // Releases the COM iterator at once instead of waiting for the finalizer; the DCXOBJ
             // itself isn't released here.
-            if(elIt != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+            if(elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
             return root;            
         }
         /// <summary>
@@ -106,10 +106,10 @@ namespace DICOMHandler
                     if (!MainLevelOnly)
                     {
                         Alias.AppendChild(node);
-                        LoadSequence(el, doc, node, StructureOnly);
                         // Only the first sequence sets the index; later sequences are appended
                         // after it and stay inside the bottom block.
                         if (BulkGroupIndex == -1) BulkGroupIndex = Alias.ChildNodes.Count - 1;
+                        LoadSequence(el, doc, node, StructureOnly);
                     }
                 }
                 else
@@ -159,7 +159,7 @@ namespace DICOMHandler
                 obj = seqIt.Get();
                 DCXELMIterator elIt = obj.iterator();
                 LoadFromIterator(elIt, doc, node, StructureOnly, false);
-                if (elIt != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+                if (elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
                 //if it is the first item do not check if it already exists because it was added when created
                 if (!first)
                 {
