@@ -6,14 +6,17 @@ namespace CommonControls
   public enum StructureSource
   {
     HL7 = 0,
-    DICOM = 1
+    DICOM = 1,
+    EventsStructure = HL7
   }// enum...
 
   //------------------------------------------------
   public enum StructureViewType
   {
     MessageAndStructureView = 0,
-    StructureOnlyView = 1
+    StructureOnlyView = 1,
+    Mapping = MessageAndStructureView,
+    DICOM = StructureOnlyView
   }// enum...
 
   //--------------------------------------------
@@ -22,7 +25,14 @@ namespace CommonControls
     Structure = 1,
     DB = 2,
     Rules = 3,
-    DBRight = 4
+    DBRight = 4,
+    FromHL7TreeView = Structure,
+    Message = Structure,
+    FromDBTreeView = DB,
+    Table = DB,
+    FromCombobox = Rules,
+    SourceList = Rules,
+    FromStartTableField = DBRight
   }// enum...
 
   //------------------------------------------------

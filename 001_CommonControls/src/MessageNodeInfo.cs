@@ -156,7 +156,7 @@ using HL7MAPPING;
       bool IsACKMapping, RulesDirection CurrentDirection)
     {
       // ACK mappings always read as inbound, whatever the current direction.
-      if (IsACKMapping || CurrentDirection == RulesDirection.InputMessage)
+      if (IsACKMapping || CurrentDirection == RulesDirection.Inbound)
         return BuildInputToolTip();
       else
         return BuildOutputToolTip();

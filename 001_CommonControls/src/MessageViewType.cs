@@ -7,6 +7,8 @@ namespace CommonControls
   public enum MessageViewType
   {
     Sender = 0,
-    Mapper = 1  
+    Mapper = 1,
+    mapping = Mapper,
+    EventTypeView = 2
   }// enum...
 }

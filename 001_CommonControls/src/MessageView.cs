@@ -1,0 +1,540 @@
+namespace CommonControls
+{
+  using System;
+  using System.Collections;
+  using System.Collections.Generic;
+  using System.Drawing;
+  using System.IO;
+  using System.Windows.Forms;
+  using HL7MAPPING;
+
+  /// <summary>
+  /// Inbound mapping pane: a sample message (text and tree), the structure of its event type with
+  /// the rules marked on it, the event types and the message files opened for the event.
+  /// </summary>
+  public class MessageView : UserControl, IStructureView
+  {
+    #region Controls
+
+    private Panel pnlCaption;
+    private Label lblMsgStruct;
+    private Label lblDescription;
+    private HL7ComboBox cbMsgList;
+    private HL7IconButton btnOpen;
+    private ComboBox cbFiles;
+    private HL7IconButton btnTest;
+    private Label lblValidity;
+    private Panel pnlResp;
+    private Label lblResp;
+    private Button btnGoto;
+    private SplitContainer spMain;
+    private SplitContainer spMessage;
+    private MessageStructureView messageStructureView;
+    private TreeView tvEvent;
+    private MessageTextView messageTextView;
+    private OpenFileDialog ofd;
+
+    #endregion
+
+    #region Fields
+
+    private vmMediator _mediator;
+    private vmEventTypeStructure _EvTypeView;
+    private string _PathToFlavor = "", _MsgVersion = "", _SegmentSeparator = "\r";
+    private List<EventEntry> _events = new List<EventEntry>();
+    private bool _Loading;
+    private List<MsgRule> _PendingRules;
+    private bool _PendingSourceSwitch;
+
+    private SelectRulesInTheListHandler _SelectRulesInTheList;
+    private BeforeSelectEventTypeHandler _BeforeSelectEventType;
+    private SetEditedSavedValuesHandler _SetEditedSavedValues;
+    private SwitchToOutboundResponseHandler _SwitchToOutboundResponse;
+    private SelectEventTypeHandler _SelectEventType;
+    private OnOpenMessageFileHandler _OnOpenMessageFile;
+    private ExecuteInboundTestHandler _ExecuteInboundTest;
+
+    #endregion
+
+    #region Properties
+
+    public bool Edited { get; set; }
+    public LoadRulesForEventTypeHandler LoadRulesForEventTypeParent { get; set; }
+    public ClearRulesHandler ClearRulesParent { get; set; }
+
+    private string ShownEventType
+    {
+      get { return tvEvent.Nodes.Count > 0 ? tvEvent.Nodes[0].Text : ""; }
+    }
+
+    #endregion
+
+    #region Construction
+
+    public MessageView()
+    {
+      pnlCaption = new Panel { Dock = DockStyle.Top, Height = 82, BackColor = Color.White };
+      lblMsgStruct = new Label { Text = "  Inbound message structure", Location = new Point(0, 0), Size = new Size(300, 30),
+        Font = new Font("Arial", 11.25F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
+      lblDescription = new Label { Text = "Event type", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+      cbMsgList = new HL7ComboBox { DrawMode = DrawMode.OwnerDrawFixed, DropDownStyle = ComboBoxStyle.DropDownList,
+        Size = new Size(100, 22), MaxDropDownItems = 25, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+      btnOpen = new HL7IconButton { Text = "Open message", Location = new Point(5, 34), Size = new Size(100, 24) };
+      cbFiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 35), Size = new Size(200, 22),
+        DisplayMember = "PathToFile", Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+      btnTest = new HL7IconButton { Text = "Test", Size = new Size(60, 24), Anchor = AnchorStyles.Top | AnchorStyles.Right, Enabled = false };
+      lblValidity = new Label { Location = new Point(5, 60), Size = new Size(300, 20), TextAlign = ContentAlignment.MiddleLeft };
+      pnlResp = new Panel { Size = new Size(220, 20), Visible = false, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+      lblResp = new Label { AutoSize = true, Location = new Point(0, 3) };
+      btnGoto = new Button { Text = "Go to source", Location = new Point(140, 0), Size = new Size(80, 20) };
+      pnlResp.Controls.AddRange(new Control[] { lblResp, btnGoto });
+      pnlCaption.Controls.AddRange(new Control[] { lblMsgStruct, lblDescription, cbMsgList, btnOpen, cbFiles, btnTest, lblValidity, pnlResp });
+
+      messageStructureView = new MessageStructureView { Dock = DockStyle.Fill };
+      tvEvent = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, HideSelection = false, ShowNodeToolTips = true };
+      messageTextView = new MessageTextView { Dock = DockStyle.Fill };
+      spMessage = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = 3 };
+      spMessage.Panel1.Controls.Add(messageStructureView);
+      spMessage.Panel1.Controls.Add(NewPaneCaption("Message structure"));
+      spMessage.Panel2.Controls.Add(tvEvent);
+      spMessage.Panel2.Controls.Add(NewPaneCaption("Event type structure"));
+      spMain = new SplitContainer { Dock = DockStyle.Fill, SplitterWidth = 3 };
+      spMain.Panel1.Controls.Add(spMessage);
+      spMain.Panel2.Controls.Add(messageTextView);
+      spMain.Panel2.Controls.Add(NewPaneCaption("Message text"));
+      Controls.Add(spMain);
+      Controls.Add(pnlCaption);
+      ofd = new OpenFileDialog { Filter = "HL7 files (*.hl7)|*.hl7|Text files (*.txt)|*.txt|All files (*.*)|*.*", Title = "Select HL7 message file" };
+
+      BackColor = Color.White;
+      Size = new Size(455, 376);
+      Resize += delegate { LayoutCaption(); };
+      cbMsgList.SelectedIndexChanged += cbMsgList_SelectedIndexChanged;
+      cbMsgList.GetItemValuesHandler = cbMsgListGetItemValues;
+      cbFiles.SelectedIndexChanged += cbFiles_SelectedIndexChanged;
+      btnOpen.Click += btnOpen_Click;
+      btnTest.Click += delegate { if (_ExecuteInboundTest != null) _ExecuteInboundTest(_mediator.TextView.CurrentText); };
+      btnGoto.Click += delegate { if (_SwitchToOutboundResponse != null && lblResp.Tag != null) _SwitchToOutboundResponse(lblResp.Tag.ToString()); };
+      tvEvent.AfterSelect += tvEvent_AfterSelect;
+      tvEvent.ItemDrag += ItemDrag;
+      messageStructureView.Tree.ItemDrag += ItemDrag;
+      LayoutCaption();
+    }
+
+    private static Label NewPaneCaption(string Text)
+    {
+      return new Label { Text = Text, Dock = DockStyle.Top, Height = 30, BackColor = HL7UIDefinitions.CaptionBackground, ForeColor = Color.White,
+        Font = new Font("Arial", 9F, FontStyle.Bold), Padding = new Padding(10, 0, 0, 2), TextAlign = ContentAlignment.MiddleLeft };
+    }
+
+    private void LayoutCaption()
+    {
+      cbMsgList.Location = new Point(pnlCaption.Width - cbMsgList.Width - 5, 5);
+      lblDescription.Location = new Point(cbMsgList.Left - lblDescription.Width - 5, 9);
+      btnTest.Location = new Point(pnlCaption.Width - btnTest.Width - 5, 34);
+      cbFiles.Width = Math.Max(50, btnTest.Left - cbFiles.Left - 5);
+      pnlResp.Location = new Point(pnlCaption.Width - pnlResp.Width - 5, 60);
+    }
+
+    #endregion
+
+    #region Initialisation
+
+    /// <summary>
+    /// Creates the views of this pane for the given mode, joined by one mediator.
+    /// </summary>
+    public void SetViewMode(MessageViewType viewType)
+    {
+      _mediator = new vmMediator(this);
+      messageTextView.RegisterMe(_mediator, viewType);
+      messageStructureView.RegisterMe(_mediator, viewType);
+      _EvTypeView = new vmEventTypeStructure(_mediator, viewType, tvEvent);
+      _mediator.EventTypeStructureView = _EvTypeView;
+    }
+
+    public void MessageViewInit(string PathToFlavor, string MsgVersion, string SegmentSeparator)
+    {
+      _PathToFlavor = PathToFlavor;
+      _MsgVersion = MsgVersion;
+      _SegmentSeparator = SegmentSeparator;
+      if (_mediator != null)
+        _mediator.InitDefinitions(PathToFlavor, MsgVersion, SegmentSeparator);
+    }
+
+    public void InitForMapping(LoadRulesForEventTypeHandler pLoadRules, ClearRulesHandler pClearRules,
+      SelectRulesInTheListHandler pSelectRules, BeforeSelectEventTypeHandler pBeforeSelectEventType,
+      SetEditedSavedValuesHandler pSetEditedSaved, SwitchToOutboundResponseHandler pSwitchToOutboundResponse,
+      SelectEventTypeHandler pSelectEventType, OnOpenMessageFileHandler pOnOpenMessageFile,
+      ExecuteInboundTestHandler pExecuteInboundTest, ArrayList msgNames)
+    {
+      LoadRulesForEventTypeParent = pLoadRules;
+      ClearRulesParent = pClearRules;
+      _SelectRulesInTheList = pSelectRules;
+      _BeforeSelectEventType = pBeforeSelectEventType;
+      _SetEditedSavedValues = pSetEditedSaved;
+      _SwitchToOutboundResponse = pSwitchToOutboundResponse;
+      _SelectEventType = pSelectEventType;
+      _OnOpenMessageFile = pOnOpenMessageFile;
+      _ExecuteInboundTest = pExecuteInboundTest;
+
+      _Loading = true;
+      // A copy: the outbound pane binds the same list, and one binding would select in both.
+      cbMsgList.DataSource = new ArrayList(msgNames);
+      cbMsgList.SelectedIndex = -1;
+      _Loading = false;
+      _mediator.MessageStructureView.MsgNames = msgNames;
+    }
+
+    #endregion
+
+    #region Event types and rules
+
+    public void UpdateEventTypesList(List<EventEntry> events)
+    {
+      _events = events;
+      cbMsgList.Refresh();
+    }
+
+    public void RedrawEventList()
+    {
+      cbMsgList.Refresh();
+    }
+
+    private string cbMsgListGetItemValues(int Idx, out bool IsInUse, out bool IsEnabled)
+    {
+      string Result = cbMsgList.Items[Idx].ToString();
+      IsInUse = false;
+      IsEnabled = true;
+      foreach (EventEntry currEvent in _events)
+      {
+        if (currEvent.Direction == RulesDirection.Inbound && currEvent.EventType == Result)
+        {
+          IsInUse = true;
+          IsEnabled = currEvent.Enabled;
+          break;
+        }
+      }
+      return Result;
+    }
+
+    private void SelectInList(string EvType)
+    {
+      _Loading = true;
+      if (EvType == "")
+        cbMsgList.SelectedIndex = -1;
+      else
+        cbMsgList.SelectedItem = EvType;
+      _Loading = false;
+    }
+
+    private void cbMsgList_SelectedIndexChanged(object sender, EventArgs e)
+    {
+      if (!_Loading && cbMsgList.SelectedItem != null && cbMsgList.SelectedItem.ToString() != ShownEventType)
+        ChangeEventType(cbMsgList.SelectedItem.ToString());
+    }
+
+    /// <summary>
+    /// The main form keeps the rules of the event type shown so far before the new one loads.
+    /// </summary>
+    private void ChangeEventType(string EvType)
+    {
+      if (_BeforeSelectEventType != null)
+        _BeforeSelectEventType(EvType);
+      LoadStructure(EvType, null, false, false);
+    }
+
+    public string LoadFirstRuleFromFile(HL7Rules rules, string CurrentEventType, RulesDirection CurrentDirection,
+      StructureSource CurrentSource, out bool RulesFound)
+    {
+      string newEventType = rules.FindFirstEventTypeInLoadedXML(CurrentDirection);
+      RulesFound = newEventType != string.Empty;
+      if (!RulesFound)
+        return CurrentEventType;
+      LoadStructure(newEventType, null, true, false);
+      SetResponseInfo(rules.Response);
+      return newEventType;
+    }
+
+    public void LoadSelectedType(bool FromSourceSwitch, bool ReloadStructure = true, bool FromSelection = false)
+    {
+      if (Visible && cbMsgList.SelectedItem != null)
+        LoadStructure(cbMsgList.SelectedItem.ToString(), null, true, FromSourceSwitch, ReloadStructure, FromSelection);
+    }
+
+    /// <summary>
+    /// Clears the rules, shows the structure of EvType and has the main form read its rules, which
+    /// then come back through LoadCurrentRules.
+    /// </summary>
+    public void LoadStructure(string EvType, List<MsgRule> rules, bool SetToSaved, bool FromSourceSwitch,
+      bool ReloadStructure = true, bool FromSelection = false)
+    {
+      if (ClearRulesParent != null)
+        ClearRulesParent();
+      SelectInList(EvType);
+      if (EvType != "" && _MsgVersion != "")
+      {
+        _EvTypeView.CurrentEventType = "";
+        _mediator.LoadEventType(EvType);
+        if (tvEvent.Nodes.Count > 0)
+          tvEvent.Nodes[0].Expand();
+        _PendingRules = rules;
+        _PendingSourceSwitch = FromSourceSwitch;
+        if (_SelectEventType != null)
+          _SelectEventType(EvType);
+      }
+      if (SetToSaved && _SetEditedSavedValues != null)
+        _SetEditedSavedValues(false);
+    }
+
+    /// <summary>
+    /// Shows the rules just read for the event type (or those handed to LoadStructure), the
+    /// message files opened for it, and the active one's message.
+    /// </summary>
+    public void LoadCurrentRules(HL7Rules rules)
+    {
+      List<MsgRule> pending = _PendingRules;
+      _PendingRules = null;
+      if (pending != null)
+        rules.Rules.Clear();
+      List<OpenedMessageFile> files = LoadRulesForEventTypeParent != null ? LoadRulesForEventTypeParent(pending, _PendingSourceSwitch) : null;
+
+      _Loading = true;
+      cbFiles.Items.Clear();
+      OpenedMessageFile active = null;
+      if (files != null)
+      {
+        foreach (OpenedMessageFile file in files)
+        {
+          cbFiles.Items.Add(file);
+          if (file.IsActive)
+          {
+            active = file;
+            cbFiles.SelectedItem = file;
+          }
+        }
+      }
+      _Loading = false;
+      if (active != null && _mediator.TextView.CurrentText == "" && File.Exists(active.PathToFile))
+        LoadMessage(File.ReadAllText(active.PathToFile), _PathToFlavor, _MsgVersion, _SegmentSeparator, false, true);
+    }
+
+    private void cbFiles_SelectedIndexChanged(object sender, EventArgs e)
+    {
+      OpenedMessageFile file = cbFiles.SelectedItem as OpenedMessageFile;
+      if (!_Loading && file != null && _OnOpenMessageFile != null)
+        _OnOpenMessageFile(file.PathToFile);
+    }
+
+    private void btnOpen_Click(object sender, EventArgs e)
+    {
+      if (ofd.ShowDialog() == DialogResult.OK && _OnOpenMessageFile != null)
+        _OnOpenMessageFile(ofd.FileName);
+    }
+
+    public void ResetRules()
+    {
+      if (ClearRulesParent != null)
+        ClearRulesParent();
+    }
+
+    #endregion
+
+    #region Message
+
+    public void LoadMessage(string MessageText, string PathToFlavor, string MsgVersion, string SegmentSeparator,
+      bool ReloadStructure = true, bool FromSelection = false)
+    {
+      _mediator.LoadMessage(MessageText.Replace("\r\n", "\r").Replace("\n", "\r"), PathToFlavor, MsgVersion, SegmentSeparator,
+        ReloadStructure, FromSelection);
+      btnTest.Enabled = _mediator.TextView.CurrentText != "";
+    }
+
+    /// <summary>
+    /// A message of another event type than the one shown switches to that type, keeping the
+    /// message on screen.
+    /// </summary>
+    public void ShowMessageValidity(string MessageValidity, string EventType, bool FromSelection)
+    {
+      lblValidity.Text = MessageValidity;
+      lblValidity.ForeColor = MessageValidity == "Message is valid" ? HL7UIDefinitions.MessageValid : HL7UIDefinitions.MessageInvalid;
+      if (FromSelection || EventType == "" || EventType == ShownEventType)
+        return;
+      string text = _mediator.TextView.CurrentText;
+      ChangeEventType(EventType);
+      if (_mediator.TextView.CurrentText != text)
+        LoadMessage(text, _PathToFlavor, _MsgVersion, _SegmentSeparator, false, true);
+      lblValidity.Text = MessageValidity;
+      lblValidity.ForeColor = MessageValidity == "Message is valid" ? HL7UIDefinitions.MessageValid : HL7UIDefinitions.MessageInvalid;
+    }
+
+    public void Reset()
+    {
+      messageTextView.Reset();
+      messageStructureView.Reset(false);
+      if (_EvTypeView != null)
+      {
+        _EvTypeView.Reset(false);
+        _EvTypeView.CurrentEventType = "";
+      }
+      _Loading = true;
+      cbFiles.Items.Clear();
+      _Loading = false;
+      lblValidity.Text = "";
+      btnTest.Enabled = false;
+    }
+
+    #endregion
+
+    #region Rules on the event structure
+
+    private TreeNode FindFieldNode(TreeNodeCollection nodes, MsgRule rule)
+    {
+      foreach (TreeNode node in nodes)
+      {
+        MessageNodeInfo info = node.Tag as MessageNodeInfo;
+        if (info != null && info.FieldType != null && node.Parent != null && info.RuleInfo.Alias == rule.Alias &&
+          info.RuleInfo.Segment == rule.Segment && info.RuleInfo.SequenceNum == rule.SequenceNum)
+          return node;
+        TreeNode found = FindFieldNode(node.Nodes, rule);
+        if (found != null)
+          return found;
+      }
+      return null;
+    }
+
+    private TreeNode FindNodeForRule(MsgRule rule)
+    {
+      if (rule.IsEntireMessageRule())
+        return tvEvent.Nodes.Count > 0 ? tvEvent.Nodes[0] : null;
+      return FindFieldNode(tvEvent.Nodes, rule);
+    }
+
+    /// <summary>
+    /// Marks the rule on its node of the event structure (text suffix and one tooltip line a
+    /// rule) and gives the node's data with the rule; null when no node matches.
+    /// </summary>
+    public MessageNodeInfo AddRule(MsgRule rule, bool RebuildOutputMessage = false)
+    {
+      TreeNode node = FindNodeForRule(rule);
+      if (node == null)
+        return null;
+      MessageNodeInfo info = node.Tag as MessageNodeInfo;
+      MessageNodeInfo Result = new MessageNodeInfo(info.TotalFielldIndex, info.FielldIndex, info.SegmentIndex, info.IndexPathInEventStructure,
+        info.FieldType, rule.MessageField, rule.Alias, rule.Segment, rule.TableName, rule.TableField, info.RuleInfo.Comment,
+        rule.SequenceNum, rule.Component, rule.Repetition, rule.SubComponent, rule.EventType, info.FieldValue);
+      string line = Result.BuildToolTipText(false, RulesDirection.Inbound);
+      if (node.ToolTipText == "")
+        node.Text += " -> Inbound rule... ";
+      else if (!node.ToolTipText.Contains(line))
+        node.Text = node.Text.Replace("rule...", "rules...");
+      if (!node.ToolTipText.Contains(line))
+        node.ToolTipText += (node.ToolTipText != "" ? "\r\n" : "") + line;
+      node.Tag = Result;
+      return Result;
+    }
+
+    public void DeleteRule(MsgRule rule, bool RebuildOutputMessage = false)
+    {
+      TreeNode node = FindNodeForRule(rule);
+      if (node == null)
+        return;
+      MessageNodeInfo info = new MessageNodeInfo(0, 0, 0, "", "", rule.MessageField, rule.Alias, rule.Segment, rule.TableName,
+        rule.TableField, rule.Comment, rule.SequenceNum, rule.Component, rule.Repetition, rule.SubComponent, rule.EventType, "");
+      List<string> lines = new List<string>(node.ToolTipText.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));
+      lines.Remove(info.BuildToolTipText(false, RulesDirection.Inbound));
+      node.ToolTipText = string.Join("\r\n", lines.ToArray());
+      if (lines.Count == 0)
+        node.Text = node.Text.Replace(" -> Inbound rule... ", "").Replace(" -> Inbound rules... ", "");
+      else if (lines.Count == 1)
+        node.Text = node.Text.Replace("rules...", "rule...");
+    }
+
+    public void DeleteAllRulesByTable(MsgRule rule, List<MsgRule> AllRules)
+    {
+      foreach (MsgRule currRule in AllRules)
+      {
+        if (rule.TableName == currRule.TableName && rule.TableField == currRule.TableField)
+          DeleteRule(currRule);
+      }
+    }
+
+    public void SelectRulesInTheList(MsgRule rule)
+    {
+      TreeNode node = FindNodeForRule(rule);
+      if (node != null)
+      {
+        tvEvent.SelectedNode = node;
+        _EvTypeView.selectInEventTree();
+      }
+    }
+
+    private void tvEvent_AfterSelect(object sender, TreeViewEventArgs e)
+    {
+      if (e.Action == TreeViewAction.Unknown)
+        return;
+      _EvTypeView.selectInEventTree();
+      MessageNodeInfo info = e.Node.Tag as MessageNodeInfo;
+      if (info != null && info.RuleInfo != null && _SelectRulesInTheList != null)
+        _SelectRulesInTheList(info.RuleInfo, SelectionSource.FromHL7TreeView);
+    }
+
+    /// <summary>
+    /// Fields are dragged onto a database column to make a rule.
+    /// </summary>
+    private void ItemDrag(object sender, ItemDragEventArgs e)
+    {
+      DoDragDrop(e.Item, DragDropEffects.Move);
+    }
+
+    #endregion
+
+    #region Response and layout
+
+    public void SetResponseInfo(string RespForEvent)
+    {
+      lblResp.Text = "Response for " + RespForEvent;
+      lblResp.Tag = RespForEvent;
+      pnlResp.Visible = RespForEvent != "";
+    }
+
+    public string UpdateResponseInfo(string CurrResponse)
+    {
+      return pnlResp.Visible && lblResp.Tag != null ? lblResp.Tag.ToString() : CurrResponse;
+    }
+
+    public void SetCaptionLayout()
+    {
+      LayoutCaption();
+    }
+
+    /// <summary>
+    /// The start point and its preview belong to outbound mapping.
+    /// </summary>
+    public void SynchronizeOutputStartData(string OldStart, string NewStart)
+    {
+    }
+
+    public void LoadData(long StartValue)
+    {
+    }
+
+    public int GetSpitterPosition()
+    {
+      return spMain.SplitterDistance;
+    }
+    public int GetSecondSpitterPosition()
+    {
+      return spMessage.SplitterDistance;
+    }
+    public void SetSpitterPosition(int NewValue)
+    {
+      spMain.SplitterDistance = NewValue;
+    }
+    public void SetSecondSpitterPosition(int NewValue)
+    {
+      spMessage.SplitterDistance = NewValue;
+    }
+
+    #endregion
+  }// class definition...
+}// namespace...
