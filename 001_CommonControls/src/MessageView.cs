@@ -74,9 +74,9 @@ namespace CommonControls
     public MessageView()
     {
       pnlCaption = new Panel { Dock = DockStyle.Top, Height = 82, BackColor = Color.White };
-      lblMsgStruct = new Label { Text = "  Inbound message structure", Location = new Point(0, 0), Size = new Size(300, 30),
+      lblMsgStruct = new Label { Text = "  Inbound message structure", Location = new Point(0, 0), Size = new Size(240, 30),
         Font = new Font("Arial", 11.25F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-      lblDescription = new Label { Text = "Event type", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+      lblDescription = new Label { Text = "Event type", Size = new Size(90, 20), TextAlign = ContentAlignment.MiddleRight };
       cbMsgList = new HL7ComboBox { DrawMode = DrawMode.OwnerDrawFixed, DropDownStyle = ComboBoxStyle.DropDownList,
         Size = new Size(100, 22), MaxDropDownItems = 25, Anchor = AnchorStyles.Top | AnchorStyles.Right };
       btnOpen = new HL7IconButton { Text = "Open message", Location = new Point(5, 34), Size = new Size(100, 24) };
@@ -93,12 +93,12 @@ namespace CommonControls
       messageStructureView = new MessageStructureView { Dock = DockStyle.Fill };
       tvEvent = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, HideSelection = false, ShowNodeToolTips = true };
       messageTextView = new MessageTextView { Dock = DockStyle.Fill };
-      spMessage = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = 3 };
+      spMessage = new SplitContainer { Size = new Size(260, 294), SplitterDistance = 140, Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = 3 };
       spMessage.Panel1.Controls.Add(messageStructureView);
       spMessage.Panel1.Controls.Add(NewPaneCaption("Message structure"));
       spMessage.Panel2.Controls.Add(tvEvent);
       spMessage.Panel2.Controls.Add(NewPaneCaption("Event type structure"));
-      spMain = new SplitContainer { Dock = DockStyle.Fill, SplitterWidth = 3 };
+      spMain = new SplitContainer { Size = new Size(455, 294), SplitterDistance = 260, Dock = DockStyle.Fill, SplitterWidth = 3 };
       spMain.Panel1.Controls.Add(spMessage);
       spMain.Panel2.Controls.Add(messageTextView);
       spMain.Panel2.Controls.Add(NewPaneCaption("Message text"));
@@ -130,7 +130,7 @@ namespace CommonControls
     private void LayoutCaption()
     {
       cbMsgList.Location = new Point(pnlCaption.Width - cbMsgList.Width - 5, 5);
-      lblDescription.Location = new Point(cbMsgList.Left - lblDescription.Width - 5, 9);
+      lblDescription.Location = new Point(cbMsgList.Left - lblDescription.Width - 5, 6);
       btnTest.Location = new Point(pnlCaption.Width - btnTest.Width - 5, 34);
       cbFiles.Width = Math.Max(50, btnTest.Left - cbFiles.Left - 5);
       pnlResp.Location = new Point(pnlCaption.Width - pnlResp.Width - 5, 60);
@@ -271,9 +271,13 @@ namespace CommonControls
       if (ClearRulesParent != null)
         ClearRulesParent();
       SelectInList(EvType);
+      _EvTypeView.Reset(false);
+      _EvTypeView.CurrentEventType = "";
+      _Loading = true;
+      cbFiles.Items.Clear();
+      _Loading = false;
       if (EvType != "" && _MsgVersion != "")
       {
-        _EvTypeView.CurrentEventType = "";
         _mediator.LoadEventType(EvType);
         if (tvEvent.Nodes.Count > 0)
           tvEvent.Nodes[0].Expand();
@@ -367,18 +371,13 @@ namespace CommonControls
       lblValidity.ForeColor = MessageValidity == "Message is valid" ? HL7UIDefinitions.MessageValid : HL7UIDefinitions.MessageInvalid;
     }
 
+    /// <summary>
+    /// Clears the message; the event structure with its rules stays until another loads.
+    /// </summary>
     public void Reset()
     {
       messageTextView.Reset();
       messageStructureView.Reset(false);
-      if (_EvTypeView != null)
-      {
-        _EvTypeView.Reset(false);
-        _EvTypeView.CurrentEventType = "";
-      }
-      _Loading = true;
-      cbFiles.Items.Clear();
-      _Loading = false;
       lblValidity.Text = "";
       btnTest.Enabled = false;
     }
