@@ -93,7 +93,7 @@ namespace HL7MAPPING
 
 
         //-------
-        public void SetFieldValue(string FieldName, string FieldValue, RulesDirection dir, bool MonthBeforeDay, bool ConvertXML)
+        public void SetFieldValue(string FieldName, string FieldValue, RulesDirection dir, bool MonthBeforeDay, bool ConvertXML = true)
         {
             foreach (ProceedTableColumn p in _proceededClmns)
                 if (p.ColumnInfo.ColumnName.ToUpper() == FieldName.ToUpper())
