@@ -198,7 +198,6 @@ namespace DAL
             {
                 _connection.Close();
                 SQLiteConnection.ClearPool(_connection);
-                _connection.Dispose();
             }
         }
 

@@ -1,0 +1,194 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Threading;
+using DAL;
+using IHL7;
+using Xunit;
+
+namespace HL7Engine.Tests
+{
+    [Collection("DB")]
+    public class DalTests
+    {
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void LoadCurrentDBServiceListsTablesColumnsIdentitiesAndForeignKeys(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+
+                Assert.Equal(new[] { "CONFIGURATION", "PATIENT", "VISIT" }, DBService.AllTablesList.OrderBy(t => t).ToArray());
+                TableEntry visit = DBService.FindTable("visit");
+                Assert.Equal(new[] { "id", "patient_id", "visit_number" }, visit.ColumnsList.Select(c => c.ColumnName).OrderBy(c => c).ToArray());
+                Assert.True(visit.FindColumnByName("id").IsIdentity);
+                Assert.False(visit.FindColumnByName("patient_id").IsIdentity);
+                Assert.Equal(20, visit.FindColumnByName("visit_number").ColumnLength);
+                ForeignKey fk = Assert.Single(visit.FKList);
+                Assert.Equal("patient_id>PATIENT.id", fk.FK_field + ">" + fk.ParentTableName + "." + fk.PK_field);
+                Assert.Empty(DBService.FindTable("PATIENT").FKList);
+                Assert.True(DBService.IsStartPointValid("PATIENT", "last_name"));
+                Assert.False(DBService.IsStartPointValid("PATIENT", "nothing"));
+            }
+        }
+
+        [Fact]
+        public void AnUnknownProviderOrServerFailsToConnect()
+        {
+            Assert.Throws<ApplicationException>(() => DBService.LoadCurrentDBService("Data Source=x", "oracle"));
+            Assert.Throws<ApplicationException>(() => DBService.LoadCurrentDBService("Server=127.0.0.1;Port=1;Uid=x;Pwd=x;Database=x;", "mysql"));
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void CreatedTriggerQueuesEachNewStartRowUntilDropped(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                DBService.RepairQueueTable(db.ConnectionString, provider, "HL7_QUEUE");
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                DBService.CreateTrigger("PATIENT", "trg_ADTA01", DBService.GetCreateTriggerText("trg_ADTA01", "ADTA01", "PATIENT", "id", ""));
+                db.Execute("INSERT INTO PATIENT (last_name) VALUES ('Doe')");
+
+                DataRow row = Assert.Single(DBService.GetAllDataFromTable("HL7_QUEUE").Rows.Cast<DataRow>());
+                Assert.Equal("2|ADTA01|PATIENT|id|" + db.Scalar("SELECT MAX(id) FROM PATIENT"),
+                    string.Join("|", row["que_status"], row["que_event_type"].ToString().Trim(), row["que_start_table"], row["que_start_field"], row["que_start_value"]));
+
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                Assert.Equal("trg_ADTA01", Assert.Single(DBService.FindTriggersByTable("PATIENT")).TriggerName);
+                Assert.Contains("HL7_QUEUE", DBService.FindTriggersByTable("PATIENT")[0].CreateText);
+
+                DBService.DropTrigger("PATIENT", "trg_ADTA01");
+                Assert.Empty(DBService.FindTriggersByTable("PATIENT"));
+                db.Execute("INSERT INTO PATIENT (last_name) VALUES ('Roe')");
+                Assert.Equal(1L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM HL7_QUEUE")));
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                Assert.Empty(DBService.FindTriggersByTable("PATIENT"));
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void QueueTableIsRepairedAndItsRowsInsertedReadUpdatedAndDeleted(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                Assert.Null(DBService.IfQueueTableExists(db.ConnectionString, provider, "HL7_QUEUE"));
+                db.Execute("CREATE TABLE HL7_QUEUE (que_id int)");
+                Assert.False(DBService.IsQueueTableValid(DBService.IfQueueTableExists(db.ConnectionString, provider, "HL7_QUEUE")));
+                DBService.RepairQueueTable(db.ConnectionString, provider, "HL7_QUEUE");
+                Assert.True(DBService.IsQueueTableValid(DBService.IfQueueTableExists(db.ConnectionString, provider, "HL7_QUEUE")));
+
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                var row = new QueueRow { Status = MessageStatus.Waiting, Event_type = "ADTA01", Start_table = "PATIENT", Start_field = "id",
+                    Start_value = 7, Data_type = "0", Last_error_message = "" };
+                DBService.InsertQueueRow("HL7_QUEUE", row, "RIS", "Ward's");
+                Thread.Sleep(1100); // the age test compares whole seconds
+
+                DataTable waiting = DBService.GetMessagesQueue("HL7_QUEUE", 3, 0);
+                DataRow r = Assert.Single(waiting.Rows.Cast<DataRow>());
+                Assert.Equal("ADTA01|PATIENT|id|7|RIS|Ward's", string.Join("|", r["que_event_type"].ToString().Trim(), r["que_start_table"],
+                    r["que_start_field"], r["que_start_value"], r["que_app_name"], r["que_app_facility"]));
+
+                row.Id = Convert.ToInt64(r["que_id"]);
+                row.Status = MessageStatus.SendingFailed;
+                row.Retry_count = 3;
+                row.Last_error_code = 5;
+                row.Last_error_message = "no 'ACK'";
+                DBService.UpdateQueueRow("HL7_QUEUE", row);
+                Assert.Equal("6|3|5|no ACK", string.Join("|", db.Scalar("SELECT que_status FROM HL7_QUEUE"), db.Scalar("SELECT que_retry_count FROM HL7_QUEUE"),
+                    db.Scalar("SELECT que_last_error_code FROM HL7_QUEUE"), db.Scalar("SELECT que_last_error_message FROM HL7_QUEUE")));
+                Assert.Empty(DBService.GetMessagesQueue("HL7_QUEUE", 3, 0).Rows); // retries used up
+
+                DBService.DeleteQueueRow("HL7_QUEUE", row.Id);
+                Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM HL7_QUEUE")));
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void ConfigurationValuesAreInsertedReadUpdatedAndDeleted(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                DBService.LoadCurrentDBService(db.ConnectionString, provider, false);
+                DBService.InsertFIGURATIONValue("root_dir", "/srv/O'Brien", "Root folder");
+                Assert.Equal("/srv/O'Brien", DBService.GetCONFIGURATIONValue("root_dir"));
+
+                DBService.UpdateCONFIGURATIONValue("root_dir", "/srv/b", "Images");
+                Assert.Equal("/srv/b|Images", db.Scalar("SELECT Value FROM CONFIGURATION") + "|" + db.Scalar("SELECT Description FROM CONFIGURATION"));
+                object conn = DBService.CreateGenericConnection();
+                DBService.UpdateCONFIGURATIONValue(conn, "root_dir", "/srv/c");
+                DBService.CloseGenericConnection(conn);
+                Assert.Equal("/srv/c", DBService.GetCONFIGURATIONValue("root_dir"));
+
+                Assert.Equal(0, DBService.GetLastProccessedByMapperID("dicom_last_id"));
+                Assert.Equal(new[] { "root_dir" }, DBService.GetConfigurationValues().Rows.Cast<DataRow>().Select(r => r["Key"].ToString()).ToArray());
+
+                DBService.DeleteConfigurationKey("root_dir");
+                Assert.Equal("", DBService.GetCONFIGURATIONValue("root_dir"));
+                Assert.Equal("***NotExists***", DBService.GetCONFIGURATIONValue("root_dir", true));
+            }
+        }
+
+        static T Unopened<T>() { return (T)FormatterServices.GetUninitializedObject(typeof(T)); }
+
+        [Fact]
+        public void TriggerTextOfEachDialectQueuesStatusTwoFilteredByMessageType()
+        {
+            string ms = Unopened<MSSQLDBService>().GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
+            Assert.Contains("ON  [dbo].[ORDERS]\r\nAFTER INSERT", ms.Replace(Environment.NewLine, "\r\n"));
+            Assert.Contains("SELECT\r\n2\r\n,GETDATE()\r\n,'ADTA01'\r\n,'ORDERS'\r\n,'id'\r\n,[id]", ms.Replace(Environment.NewLine, "\r\n"));
+            Assert.Contains("FROM INSERTED WHERE [msg_type] = 'ADT^A01'", ms);
+            Assert.Equal("", Unopened<MSSQLDBService>().GetDropTriggerText("trg"));
+
+            string my = Unopened<MySQLDBService>().GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
+            Assert.Contains("FOR EACH ROW", my);
+            Assert.Contains("IF NEW.msg_type = 'ADT^A01' THEN", my);
+            Assert.Matches(@"END IF;\s*END;", my);
+
+            string lite = new SQLiteDBService("Data Source=/nonexistent/x.db; Version=3;").GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
+            Assert.Contains("WHEN NEW.msg_type = 'ADT^A01'", lite);
+            Assert.Contains(",NEW.id", lite);
+            Assert.Equal("DROP TRIGGER IF EXISTS trg;\r\n", new SQLiteDBService("Data Source=/nonexistent/x.db; Version=3;").GetDropTriggerText("trg"));
+        }
+
+        [Fact]
+        public void QueueRepairTextOfEachDialectDropsAndCreatesTheQueueTable()
+        {
+            string ms = DBService.GetRepairQueueTableText("System.Data.SqlClient", "MY_QUEUE", true);
+            Assert.Contains("OBJECT_ID(N'[dbo].[MY_QUEUE]')", ms);
+            Assert.Contains("DROP TABLE [dbo].[MY_QUEUE]", ms);
+            Assert.Contains("[que_id] [int] IDENTITY(1,1) NOT NULL", ms);
+            Assert.Contains("CONSTRAINT [PK_HL7_QUEUE] PRIMARY KEY CLUSTERED", ms);
+            Assert.DoesNotContain("DROP", DBService.GetRepairQueueTableText("System.Data.SqlClient", "MY_QUEUE", false));
+
+            string my = DBService.GetRepairQueueTableText("mysql", "MY_QUEUE", true);
+            Assert.StartsWith("DROP TABLE IF EXISTS MY_QUEUE;", my);
+            Assert.Contains("que_id   int    NOT NULL AUTO_INCREMENT", my);
+            Assert.Contains("PRIMARY KEY (que_id));", my);
+
+            string lite = DBService.GetRepairQueueTableText("SQLite", "MY_QUEUE", false);
+            Assert.StartsWith("CREATE TABLE MY_QUEUE(", lite);
+            Assert.Contains("que_id INTEGER PRIMARY KEY AUTOINCREMENT", lite);
+            Assert.Equal("", DBService.GetRepairQueueTableText("oracle", "MY_QUEUE", true));
+        }
+
+        [Fact]
+        public void QueueRowsSortByApplicationThenCreationDate()
+        {
+            var rows = new[] {
+                new QueueRow { Id = 1, Application_name = "RIS", Creation_date = new DateTime(2024, 1, 2) },
+                new QueueRow { Id = 2, Application_name = "LAB", Creation_date = new DateTime(2024, 1, 3) },
+                new QueueRow { Id = 3, Application_name = "RIS", Creation_date = new DateTime(2024, 1, 1) } }.ToList();
+            rows.Sort();
+            Assert.Equal(new long[] { 2, 3, 1 }, rows.Select(r => r.Id).ToArray());
+        }
+    }
+}
