@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using HL7Library;
+using HL7MSG;
 using IHL7;
 using Xunit;
 
@@ -143,6 +145,29 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void ConvertsBetweenHl7AndXmlV2()
+        {
+            XMessage xm = new XMessage(Programs.Bin, ".v25", Path.Combine(Programs.Bin, "hl7types.xml"), "\r");
+            XmlDocument v2 = xm.HL7XMLV2(Parse(Adt));
+            Assert.Equal("ADT_A01", v2.DocumentElement.Name);
+            Assert.Equal("DOE", v2.SelectSingleNode("/ADT_A01/PID/PID.5/XPN.1/FN.1").InnerText);
+            Assert.Equal("JOHN", v2.SelectSingleNode("/ADT_A01/PID/PID.5/XPN.2").InnerText);
+            Assert.Equal(2, v2.SelectNodes("/ADT_A01/PID/PID.11").Count);
+            Assert.Equal("P1", v2.SelectSingleNode("/ADT_A01/ADT_A01.PROCEDURE/PR1/PR1.3/CE.1").InnerText);
+
+            IMessage back = xm.XMLV2HL7(v2.OuterXml, false);
+            Assert.Equal("ADT^A01", back.GetMessageType());
+            back.ReadFirstSegm();
+            Assert.Equal("SENDER", back.ReadFieldValue(3));
+            Assert.Equal("EVN", back.ReadNextSegment());
+            Assert.Equal("PID", back.ReadNextSegment());
+            Assert.Equal(new[] { "12345^^^HOSP^MR", "DOE^JOHN^A", "MAIN ST 1^^TOWN^^1000~PO BOX 2^^TOWN" }, new[] { 3, 5, 11 }.Select(back.ReadFieldValue));
+
+            Exception refused = Assert.Throws<Exception>(() => xm.XMLV2HL7("<XYZ_A99><MSH><MSH.1>|</MSH.1></MSH></XYZ_A99>", false));
+            Assert.Contains("Invalid message type", refused.Message);
+        }
+
+        [Fact]
         public void AcknowledgesWithAaAeAndAr()
         {
             IMessage incoming = Parse(Adt);
@@ -183,6 +208,58 @@ namespace HL7Engine.Tests
             Assert.Equal("ENGINE", ae.ReadFieldValue(3));
             ae.ReadNextSegment();
             Assert.Equal(new[] { "AE", "" }, new[] { 1, 2 }.Select(ae.ReadFieldValue));
+        }
+    }
+}
+
+namespace HL7Engine.Tests
+{
+    /// <summary>The flavor's XML through the mapping engine, as the service joins them.</summary>
+    [Collection("DB")]
+    public class HL7CoreMappingTests
+    {
+        static string Rule(string alias, string segment, int field, int component, string table, string column)
+        {
+            return "<Rule MsgAlias=\"" + alias + "\" MsgSegment=\"" + segment + "\" MsgField=\"" + segment + "." + field + "\" SeqNum=\"" + field +
+                "\" Component=\"" + component + "\" TblName=\"" + table + "\" TblField=\"" + column + "\" />";
+        }
+
+        [Fact]
+        public void TheMappingEngineReadsTheMessageXmlAndBuildsOnTheStructureXml()
+        {
+            using (var db = new TestDb("SQLite"))
+            {
+                db.Execute("CREATE TABLE PROCS (id INTEGER PRIMARY KEY AUTOINCREMENT, patient_id int, code varchar(20), FOREIGN KEY (patient_id) REFERENCES PATIENT(id))");
+                string rules = Rule("", "PID", 5, 1, "PATIENT", "last_name") + Rule("", "PID", 5, 2, "PATIENT", "first_name") +
+                    Rule("", "PV1", 19, -1, "VISIT", "visit_number") + Rule("PROCEDURE", "PR1", 3, 1, "PROCS", "code");
+                string path = Path.Combine(Programs.NewFolder("rules"), "rules.xml");
+                File.WriteAllText(path, "<RULES><Inbound><ADTA01 Enabled=\"true\">" + rules + "</ADTA01></Inbound><Outbound>" +
+                    "<ADTA01 Enabled=\"true\" StartTable=\"PATIENT\" StartField=\"id\">" + rules + "</ADTA01></Outbound></RULES>");
+                DAL.DBService.LoadCurrentDBService(db.ConnectionString, db.Provider);
+                var mapping = new HL7MAPPING.HL7Rules(db.ConnectionString);
+                string err = "";
+                mapping.ReloadRulesFromXML(path, ref err);
+
+                IMessage incoming = HL7CoreTests.Parse(HL7CoreTests.Adt.Replace("PV1|1|I|WARD^12^1", "PV1|1|I|WARD^12^1" + new string('|', 16) + "V42"));
+                mapping.ReadRulesFromLoadedXML(HL7MAPPING.RulesDirection.Inbound, "ADTA01");
+                Assert.True(mapping.ProceedMessage(incoming.WriteXML(), false, incoming.ToString(), "ADTA01", "\r", false, ref err), err);
+                long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
+                Assert.Equal("DOE JOHN V42 P1", db.Scalar("SELECT last_name || ' ' || first_name FROM PATIENT") + " " +
+                    db.Scalar("SELECT visit_number FROM VISIT WHERE patient_id=" + id) + " " + db.Scalar("SELECT code FROM PROCS WHERE patient_id=" + id));
+
+                mapping.ReadRulesFromLoadedXML(HL7MAPPING.RulesDirection.Outbound, "ADTA01");
+                IMessage outgoing = FlavorFactory.CreateFlavor(Programs.Bin, ".v25", "\r").CreateMessage();
+                var conf = new HL7MAPPING.ExecuteConfiguration("^~\\&", "APP", "FAC", "RAPP", "RFAC", "", "ADTA01", "42", "P", "2.5", "", "");
+                string text = "";
+                Assert.True(mapping.BuildMessage(id, outgoing.WriteMessageStructureToXML("ADTA01"), "\r", ref text, conf, ref err), err);
+                outgoing.Read(text);
+                Assert.Equal("ADT^A01", outgoing.GetMessageType());
+                Assert.Equal(new[] { "MSH", "PID", "PV1", "PR1" }, new[] { outgoing.ReadFirstSegm(), outgoing.ReadNextSegment(), outgoing.ReadNextSegment(), outgoing.ReadNextSegment() });
+                XmlDocument xml = new XmlDocument();
+                xml.LoadXml(outgoing.WriteXML());
+                Assert.Equal("DOE^JOHN|V42|P1", xml.SelectSingleNode("/HL7/PID/Patient_Name").InnerText + "|" +
+                    xml.SelectSingleNode("/HL7/PV1/Visit_Number").InnerText + "|" + xml.SelectSingleNode("/HL7/PROCEDURE/PR1/Procedure_Code").InnerText);
+            }
         }
     }
 }

@@ -7,7 +7,7 @@ namespace HL7MSG
     /// <summary>
     /// Client side of the framed TCP exchange used by the outbound thread.
     /// </summary>
-    public class MLPClientConnecion : IClientConnection
+    public class MLPClientConnecion : IClientConnection, INetStream, IDisposable
     {
         public MLPClientConnecion(TcpClient inTcpClient)
         {

@@ -91,8 +91,7 @@ namespace HL7MSG
             }
             else
             {
-                // The message must fit in MaxMessageLength with the envelope bytes included, or
-                // copying the end marker fails.
+                // The message must fit in MaxMessageLength with the envelope bytes included.
                 byte[] seqBuffer = new byte[MaxMessageLength];
                 _envelopStart.CopyTo(seqBuffer, 0);
                 int numBytesWritten = 0;
@@ -104,7 +103,7 @@ namespace HL7MSG
                         {
                             // If writing throws, numBytesWritten stays 0 and only the two envelope
                             // markers are sent.
-                            numBytesWritten = msg.WriteHL7Message(byte_seq + _envelopStart.Length, MaxMessageLength);
+                            numBytesWritten = msg.WriteHL7Message(byte_seq + _envelopStart.Length, MaxMessageLength - _envelopStart.Length - _envelopEnd.Length);
                         }
                     }
                 }

@@ -7,7 +7,7 @@ namespace HL7MSG
     /// <summary>
     /// Wraps a socket accepted by the listener and reads requests and sends responses over it.
     /// </summary>
-    public class MLPServerConnection : IServerConnection//for ReceivingThreadImpl
+    public class MLPServerConnection : IServerConnection, INetStream//for ReceivingThreadImpl
     {
         public MLPServerConnection(Socket inSocket)
         {
