@@ -9,9 +9,9 @@ namespace HL7MappingApplication
 		public static License _license;
 
 		/// <remarks>
-		/// As in the service configuration program: without a valid licence the user registers
-		/// first, and the editor opens only with an activated licence. A licence that expires soon
-		/// opens it with the warning and the Register menu. The argument is a mapping file to open.
+		/// As in the service configuration program, the licence gives the evaluation message that
+		/// MainFrm shows. The editor's own check is in MainFrm: without a valid licence the
+		/// message says so and the Register menu is shown. The argument is a mapping file to open.
 		/// </remarks>
 		[STAThread]
 		static void Main(string[] args)
@@ -22,18 +22,9 @@ namespace HL7MappingApplication
 			_license = new License();
 			string EvalMessage = "";
 			HL7MSG.EvaluationFunctions.IsLicenseExpired(_license.ExpirationDate, ref EvalMessage);
-			if (!_license.Check())
+			if (!_license.Check() && EvalMessage == "")
 			{
-				Register reg = new Register(_license, EvalMessage);
-				reg.ShowDialog();
-				_license = new License();
-				if (!_license.Check())
-				{
-					MessageBox.Show("Your application hasn't been activated!", "HL7 Mapper error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-					return;
-				}
-				EvalMessage = "";
-				HL7MSG.EvaluationFunctions.IsLicenseExpired(_license.ExpirationDate, ref EvalMessage);
+				EvalMessage = "License doesn't exists or not valid";
 			}
 			Application.Run(args.Length > 0 ? new MainFrm(args[0], EvalMessage) : new MainFrm(EvalMessage));
 		}
