@@ -66,6 +66,7 @@ namespace HL7MAPPING
 						_ClmnValue = value; 
 						break;
 					case "int":
+					case "integer":
 					case "bigint":
 					case "binary":
 					case "bit":

@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using CommonControls;
+using HL7MAPPING;
+using HL7MappingApplication;
+using HL7MappingApplication.BL;
+using HL7MappingApplication.Components;
+using SOLVINIX.LicenseLib;
+using Xunit;
+
+namespace HL7Engine.Tests
+{
+    /// <summary>
+    /// The inbound jobs of the mapping editor, done in its window as a user does them: menus,
+    /// buttons, text boxes and drops, each dialog answered as it opens.
+    /// </summary>
+    [Collection("DB")]
+    public class EditorJobsInboundTests
+    {
+        const string Message = "MSH|^~\\&|RIS|FAC|HL7MAPPER|FAC|20240101120000||ADT^A01|MSG0001|P|2.5\r" +
+            "EVN|A01|20240101120000\rPID|1||12345^^^HOSP||Doe^John||19800102|M\rPV1|1|I|||||||||||||||||V42\r";
+
+        /// <summary>A test database with the tables of the shipped sample database.</summary>
+        static TestDb NewDb(string provider)
+        {
+            var db = new TestDb(provider);
+            string id = provider == "SQLite" ? "id INTEGER PRIMARY KEY AUTOINCREMENT" : "id int NOT NULL AUTO_INCREMENT PRIMARY KEY";
+            db.Execute("CREATE TABLE PATIENTS(" + id + ", patient_id varchar(20), last_name varchar(50), first_name varchar(50), birth_date varchar(14), sex varchar(1));" +
+                "CREATE TABLE VISITS(" + id + ", patient INTEGER, visit_number varchar(20), patient_class varchar(1), FOREIGN KEY (patient) REFERENCES PATIENTS(id));");
+            return db;
+        }
+
+        /// <summary>A folder with the editor's files from bin/ and a sample message; the configuration
+        /// points at db (null: the shipped database).</summary>
+        static string Folder(TestDb db)
+        {
+            string dir = Programs.NewFolder("editorjobs");
+            foreach (string file in new[] { "HL7Mapper.exe", "HL7Mapper.exe.config", "HL7Mapper.db", "sample.hl7kit", "msgRules.v25", "segDefs.v25", "SQLite.Interop.dll" })
+                File.Copy(Path.Combine(Programs.Bin, file), Path.Combine(dir, file));
+            File.WriteAllText(Path.Combine(dir, "a01.hl7"), Message);
+            if (db != null)
+            {
+                string config = Path.Combine(dir, "HL7Mapper.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("Data Source=HL7Mapper.db; Version=3;", db.ConnectionString)
+                    .Replace("providerName=\"SQLite\"", "providerName=\"" + db.Provider + "\""));
+            }
+            return dir;
+        }
+
+        /// <summary>
+        /// Opens the main window in folder and, once it is shown, runs job on it, then closes it.
+        /// Each other form that opens is given the next answer: a path for a file dialog, a
+        /// DialogResult for a message, an Action for any form; with no answer left it is closed.
+        /// Returns the texts of the messages and the titles of the other forms.
+        /// </summary>
+        static List<string> Run(string folder, Action<MainFrm> job, params object[] answers)
+        {
+            var shown = new List<string>();
+            var queue = new Queue<object>(answers);
+            var seen = new HashSet<Form>();
+            Exception failure = null;
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                Program._license = new License();
+                var form = new MainFrm("");
+                bool loaded = false, started = false;
+                int ticks = 0;
+                form.Shown += (s, e) => loaded = true;
+                var timer = new Timer { Interval = 200 };
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form && seen.Add(f)).ToList())
+                    {
+                        shown.Add(f is MessageForm ? ((MessageForm)f).MessageText : f.Text);
+                        object answer = queue.Count > 0 ? queue.Dequeue() : null;
+                        try
+                        {
+                            if (answer is string)
+                                ChooseFile(f, (string)answer);
+                            else if (answer is DialogResult)
+                                f.DialogResult = (DialogResult)answer;
+                            else if (answer is Action<Form>)
+                                ((Action<Form>)answer)(f);
+                            else
+                                f.Close();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = failure ?? ex;
+                            f.Close();
+                        }
+                    }
+                    if ((loaded || ++ticks == 150) && !started)
+                    {
+                        started = true;
+                        // The job runs outside this tick, so that the tick can answer its dialogs.
+                        form.BeginInvoke((Action)(() =>
+                        {
+                            try
+                            {
+                                if (loaded)
+                                    job(form);
+                            }
+                            catch (Exception ex)
+                            {
+                                failure = failure ?? ex;
+                            }
+                            if (!form.IsDisposed)
+                                form.Close();
+                        }));
+                    }
+                };
+                timer.Start();
+                Application.Run(form);
+                timer.Stop();
+                Assert.True(loaded);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            if (failure != null)
+                throw new Exception("In the window: " + failure.Message + "\r\nShown: " + string.Join(" | ", shown), failure);
+            return shown;
+        }
+
+        /// <summary>Types the path into a file dialog and presses its Open or Save button.</summary>
+        static void ChooseFile(Form dialog, string path)
+        {
+            Descendants(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            ((Button)dialog.AcceptButton).PerformClick();
+        }
+
+        static IEnumerable<Control> Descendants(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in Descendants(child))
+                    yield return grandChild;
+            }
+        }
+
+        /// <summary>Clicks a menu item by its path of texts, such as "File", "Save As".</summary>
+        static void Menu(Form form, params string[] path)
+        {
+            ToolStripItemCollection items = Descendants(form).OfType<MenuStrip>().First().Items;
+            ToolStripMenuItem item = null;
+            foreach (string text in path)
+            {
+                item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Trim() == text);
+                items = item.DropDownItems;
+            }
+            item.PerformClick();
+        }
+
+        static T Find<T>(Control parent, string text) where T : Control
+        {
+            return Descendants(parent).OfType<T>().First(c => c.Text == text);
+        }
+
+        static List<string> Rules(MainFrm form)
+        {
+            return Descendants(form).OfType<OneRulePresentation>().Where(r => r.Rule != null).OrderBy(r => r.Top)
+                .Select(r => r.Rule.Segment + "-" + r.Rule.SequenceNum + "." + r.Rule.Component + " " + r.Rule.TableName + "." + r.Rule.TableField).ToList();
+        }
+
+        /// <summary>The event type structure of the inbound pane.</summary>
+        static TreeView EventTree(MainFrm form)
+        {
+            return Descendants(form).OfType<TreeView>().First(t => t.Nodes.Count > 0 && t.Nodes[0].Text == AppInfo.CurrentEventType);
+        }
+
+        [Fact]
+        public void AnOpenedMessageShowsItsTextTreeEventStructureAndValidity()
+        {
+            string folder = Folder(null);
+            string text = null, validity = null;
+            List<string> tree = null, events = null;
+            List<string> shown = Run(folder, form =>
+            {
+                Find<HL7IconButton>(form, "Open message").PerformClick();
+                MessageView view = Descendants(form).OfType<MessageView>().First();
+                text = Descendants(view).OfType<RichTextBox>().First().Text;
+                TreeView messageTree = Descendants(view).OfType<MessageStructureView>().First().Tree;
+                tree = messageTree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
+                events = EventTree(form).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
+                validity = Descendants(view).OfType<Label>().First(l => l.Text.Contains("valid")).Text;
+            }, Path.Combine(folder, "a01.hl7"));
+            Assert.Equal(new[] { "Select HL7 message file" }, shown);
+            Assert.StartsWith("MSH|^~\\&|RIS|FAC", text);
+            Assert.Contains("PV1|1|I", text);
+            Assert.Equal(new[] { "MSH", "EVN", "PID", "PV1" }, tree);
+            Assert.Contains("PID", events);
+            Assert.Equal("Message is valid", validity);
+        }
+
+        /// <summary>Drops data on a control as a drag and drop ending there does.</summary>
+        static void Drop(Control target, object data)
+        {
+            typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target,
+                new object[] { new DragEventArgs(new DataObject(data), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move) });
+        }
+
+        static TreeNode Node(TreeNodeCollection nodes, params string[] path)
+        {
+            TreeNode node = null;
+            foreach (string text in path)
+            {
+                node = nodes.Cast<TreeNode>().First(n => n.Text.StartsWith(text));
+                nodes = node.Nodes;
+            }
+            return node;
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void TheInboundTestOfAFileRollsBackAndOfTheOpenedMessageWritesWithoutRollback(string provider)
+        {
+            using (TestDb db = NewDb(provider))
+            {
+                string folder = Folder(db), file = Path.Combine(folder, "a01.hl7");
+                object patientsAfterTest = null;
+                List<string> shown = Run(folder, form =>
+                {
+                    Menu(form, "Mapping", "Inbound test");
+                    patientsAfterTest = db.Scalar("SELECT COUNT(*) FROM PATIENTS");
+                    // as the configuration form's check box sets it
+                    AppInfo.ResetOneSettingValue("RollbackInboundTest", "false");
+                    Find<HL7IconButton>(form, "Open message").PerformClick();
+                    Find<HL7IconButton>(form, "Test").PerformClick();
+                }, file, DialogResult.OK, file, DialogResult.OK);
+                Assert.Equal(new[] { "Select HL7 message file to test", "The test was successful.", "Select HL7 message file", "The test was successful." }, shown);
+                Assert.Equal(0L, Convert.ToInt64(patientsAfterTest));
+                Assert.Equal("12345 Doe John M", string.Join(" ", new[] { "patient_id", "last_name", "first_name", "sex" }.Select(c => db.Scalar("SELECT " + c + " FROM PATIENTS"))));
+                Assert.Equal("V42 I", db.Scalar("SELECT visit_number FROM VISITS") + " " + db.Scalar("SELECT patient_class FROM VISITS"));
+                Assert.Equal(db.Scalar("SELECT id FROM PATIENTS").ToString(), db.Scalar("SELECT patient FROM VISITS").ToString());
+            }
+        }
+
+        [Fact]
+        public void AFieldDroppedOnAColumnOfAnAddedTableMakesARule()
+        {
+            List<string> rules = null;
+            string node = null, column = null;
+            Run(Folder(null), form =>
+            {
+                Menu(form, "File", "New");
+                DBStructure pane = Descendants(form).OfType<DBStructure>().First();
+                Descendants(pane).OfType<ComboBox>().First().SelectedItem = "PATIENTS";
+                TreeNode field = Node(EventTree(form).Nodes, "ADTA01", "PID", "3. ");
+                Label target = Descendants(pane).OfType<Label>().First(l => l.Name == "patient_id");
+                Drop(target, field);
+                rules = Rules(form);
+                node = field.Text;
+                column = new ToolTip().GetToolTip(target);
+            });
+            Assert.Equal(new[] { "PID-3.-1 PATIENTS.patient_id" }, rules);
+            Assert.Equal(1, AppInfo.CurrentRules.Rules.Count);
+            Assert.EndsWith("-> Inbound rule... ", node);
+        }
+
+        [Fact]
+        public void ARuleIsSelectedEditedAndDeletedInTheList()
+        {
+            MsgRule edited = null;
+            string column = null, title = null;
+            bool selected = false;
+            List<string> before = null, after = null;
+            List<string> shown = Run(Folder(null), form =>
+            {
+                before = Rules(form);
+                OneRulePresentation row = Descendants(form).OfType<OneRulePresentation>().First(r => r.Rule != null && r.Rule.TableField == "first_name");
+                List<TextBox> boxes = Descendants(row).OfType<TextBox>().ToList();
+                boxes[4].Focus();
+                selected = row.BackColor == HL7UIDefinitions.SelectedColor;
+                column = Descendants(form).OfType<DBTablePresentation>().SelectMany(t => Descendants(t).OfType<Label>())
+                    .Single(l => l.BorderStyle == BorderStyle.FixedSingle).Name;
+                boxes[4].Text = "1";
+                boxes[5].Text = "2";
+                boxes[6].Text = "3";
+                boxes[0].Focus();
+                edited = row.Rule;
+                title = form.Text;
+                Descendants(row).OfType<CheckBox>().First().Checked = true;
+                Find<HL7IconButton>(form, "  Delete").PerformClick();
+                after = Rules(form);
+            }, DialogResult.Yes);
+            Assert.True(selected);
+            Assert.Equal("first_name", column);
+            Assert.Equal("1 2 3", edited.Component + " " + edited.Repetition + " " + edited.SubComponent);
+            Assert.EndsWith("*", title);
+            Assert.Equal("Do you want to delete the selected rules?", shown[0]);
+            Assert.Equal(before.Where(r => !r.EndsWith("first_name")), after);
+            Assert.DoesNotContain(edited, AppInfo.CurrentRules.Rules);
+        }
+    }
+}
