@@ -54,7 +54,8 @@ namespace HL7Engine.Tests
         /// <summary>
         /// Opens the main window in folder and, once it is shown, runs job on it, then closes it.
         /// Each other form that opens is given the next answer: a path for a file dialog, a
-        /// DialogResult for a message, an Action for any form; with no answer left it is closed.
+        /// DialogResult for a message, an Action for any form (the form closes after it); with no
+        /// answer left it is closed.
         /// Returns the texts of the messages and the titles of the other forms.
         /// </summary>
         static List<string> Run(string folder, Action<MainFrm> job, params object[] answers)
@@ -73,9 +74,25 @@ namespace HL7Engine.Tests
                 int ticks = 0;
                 form.Shown += (s, e) => loaded = true;
                 var timer = new Timer { Interval = 200 };
+                // runs an action, keeps its failure and closes the form
+                Action<Action, Form> Try = (action, f) =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = failure ?? ex;
+                    }
+                    if (!f.IsDisposed)
+                        f.Close();
+                };
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form && seen.Add(f)).ToList())
+                    // a file dialog shows the same form each time
+                    seen.RemoveWhere(f => !f.Visible);
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible && seen.Add(f)).ToList())
                     {
                         shown.Add(f is MessageForm ? ((MessageForm)f).MessageText : f.Text);
                         object answer = queue.Count > 0 ? queue.Dequeue() : null;
@@ -86,7 +103,7 @@ namespace HL7Engine.Tests
                             else if (answer is DialogResult)
                                 f.DialogResult = (DialogResult)answer;
                             else if (answer is Action<Form>)
-                                ((Action<Form>)answer)(f);
+                                f.BeginInvoke((Action)(() => Try(() => ((Action<Form>)answer)(f), f)));
                             else
                                 f.Close();
                         }
@@ -96,24 +113,17 @@ namespace HL7Engine.Tests
                             f.Close();
                         }
                     }
-                    if ((loaded || ++ticks == 150) && !started)
+                    // a dialog that stays open a minute fails the test and is closed
+                    if (++ticks % 300 == 0)
+                    {
+                        failure = failure ?? new TimeoutException("a dialog stayed open");
+                        seen.ToList().ForEach(f => f.Close());
+                    }
+                    if ((loaded || ticks == 150) && !started)
                     {
                         started = true;
                         // The job runs outside this tick, so that the tick can answer its dialogs.
-                        form.BeginInvoke((Action)(() =>
-                        {
-                            try
-                            {
-                                if (loaded)
-                                    job(form);
-                            }
-                            catch (Exception ex)
-                            {
-                                failure = failure ?? ex;
-                            }
-                            if (!form.IsDisposed)
-                                form.Close();
-                        }));
+                        form.BeginInvoke((Action)(() => Try(() => { if (loaded) job(form); }, form)));
                     }
                 };
                 timer.Start();
@@ -300,6 +310,105 @@ namespace HL7Engine.Tests
             Assert.Equal("Do you want to delete the selected rules?", shown[0]);
             Assert.Equal(before.Where(r => !r.EndsWith("first_name")), after);
             Assert.DoesNotContain(edited, AppInfo.CurrentRules.Rules);
+        }
+
+        [Fact]
+        public void AMappingFileIsSavedAsOpenedNewAndSavedAndExitAsksToSaveAndKeepsItAsTheLast()
+        {
+            string folder = Folder(null), copy = Path.Combine(folder, "copy.hl7kit");
+            var titles = new List<string>();
+            List<string> afterNew = null, afterOpen = null;
+            bool enabledAfterOpen = true;
+            List<string> shown = Run(folder, form =>
+            {
+                CheckBox enabled = Find<CheckBox>(Descendants(form).OfType<DBStructure>().First(), "Enabled");
+                enabled.Checked = false;
+                titles.Add(form.Text);
+                Menu(form, "File", "Save As");
+                titles.Add(form.Text);
+                Menu(form, "File", "New");
+                afterNew = Rules(form);
+                titles.Add(form.Text);
+                Menu(form, "File", "Open");
+                afterOpen = Rules(form);
+                enabledAfterOpen = enabled.Checked;
+                enabled.Checked = true;
+                Menu(form, "File", "New");
+                Menu(form, "File", "Open");
+                enabled.Checked = true;
+                Menu(form, "File", "Save");
+                titles.Add(form.Text);
+                File.Delete(copy);
+                enabled.Checked = false;
+                Menu(form, "File", "Exit");
+            }, copy, copy, DialogResult.No, copy, DialogResult.Yes);
+            Assert.Equal(new[] { "HL7 Mapping  - sample.hl7kit*", "HL7 Mapping  - " + copy, "HL7 Mapping", "HL7 Mapping  - " + copy }, titles);
+            Assert.Equal(new[] { "Select / create XML file to save mapping", "Select mapping XML file", "The mapping has changed. Do you want to save it?",
+                "Select mapping XML file", "The mapping has changed. Do you want to save it?" }, shown);
+            Assert.Empty(afterNew);
+            Assert.Equal(7, afterOpen.Count);
+            Assert.False(enabledAfterOpen);
+            string config = File.ReadAllText(Path.Combine(folder, "HL7Mapper.exe.config"));
+            Assert.Contains("<add key=\"LastXMLPath\" value=\"" + copy + "\" />", config);
+            Assert.Contains("<add key=\"LastDirection\" value=\"0\" />", config);
+            Assert.Contains("<ADTA01 Enabled=\"false\"", File.ReadAllText(copy));
+        }
+
+        [Fact]
+        public void SwitchingTheDirectionShowsTheRulesAndPaneOfTheOtherDirection()
+        {
+            var seen = new List<string>();
+            List<string> shown = Run(Folder(null), form =>
+            {
+                Func<string> state = () => AppInfo.CurrentDirection + " " + Descendants(form).OfType<MessageView>().First().Visible + " " +
+                    Descendants(form).OfType<MessageStructure>().First().Visible + " " + Rules(form).Count;
+                seen.Add(state());
+                Menu(form, "Mapping", "Switch to Outbound mapping");
+                seen.Add(state());
+                Menu(form, "Mapping", "Outbound test");
+                Menu(form, "Mapping", "Switch to Inbound mapping");
+                seen.Add(state());
+            });
+            Assert.Equal(new[] { "Inbound True False 7", "Outbound False True 3", "Inbound True False 7" }, seen);
+            Assert.Equal(new[] { "Outbound test of ADTA01" }, shown);
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void ATriggerCreatedOnTheStartTableQueuesItsRowsAndIsEditedAndDeleted(string provider)
+        {
+            using (TestDb db = NewDb(provider))
+            {
+                string folder = Folder(db), script = null, edited = null;
+                DAL.DBService.RepairQueueTable(db.ConnectionString, db.Provider, "HL7_QUEUE");
+                object queued = null, left = null;
+                List<string> shown = Run(folder, form =>
+                {
+                    Menu(form, "Mapping", "Switch to Outbound mapping");
+                    // the start point as a column dragged from the database pane brings it
+                    Drop(Descendants(form).OfType<TextBox>().First(t => t.Name == "txtStartTable"),
+                        new MessageNodeInfo(0, 0, 0, "", "", "", "", "", "PATIENTS", "id", "", 0, -1, -1, -1, "", ""));
+                    Menu(form, "Mapping", "Create Trigger");
+                    db.Execute("INSERT INTO PATIENTS (last_name) VALUES ('Doe')");
+                    queued = string.Join(" ", new[] { "que_event_type", "que_start_table", "que_start_field", "que_start_value", "que_status" }
+                        .Select(c => db.Scalar("SELECT " + c + " FROM HL7_QUEUE")));
+                    Menu(form, "Mapping", "Create Trigger");
+                    Menu(form, "Mapping", "Delete Trigger");
+                    db.Execute("INSERT INTO PATIENTS (last_name) VALUES ('Roe')");
+                    left = db.Scalar("SELECT COUNT(*) FROM HL7_QUEUE");
+                }, (Action<Form>)(f => { script = f.Controls.Find("txtScript", true)[0].Text; Find<HL7IconButton>(f, "Create").PerformClick(); }),
+                    DialogResult.OK, DialogResult.Yes,
+                    (Action<Form>)(f => { edited = Descendants(f).OfType<TextBox>().First().Text; Find<HL7IconButton>(f, "Save").PerformClick(); }),
+                    DialogResult.OK, (Action<Form>)(f => Find<HL7IconButton>(f, "Delete").PerformClick()));
+                Assert.Equal("ADTA01 PATIENTS id " + db.Scalar("SELECT MIN(id) FROM PATIENTS") + " 2", queued);
+                Assert.Equal(1L, Convert.ToInt64(left));
+                Assert.Contains("INSERT INTO HL7_QUEUE", script);
+                Assert.Contains("INSERT INTO HL7_QUEUE", edited);
+                Assert.Equal(new[] { "Create trigger for outbound message", "Created succesfully!",
+                    "One or more triggers are already defined for the table PATIENTS.\r\nDo you want to edit existing trigger?",
+                    "Edit queue triggers of PATIENTS", "Saved successfully!", "Delete queue triggers of PATIENTS" }, shown.Take(6));
+            }
         }
     }
 }
