@@ -69,7 +69,8 @@ namespace HL7Engine.Tests
             try
             {
                 Program._license = new License();
-                var form = new MainFrm("");
+                // the message Program gives without a licence
+                var form = new MainFrm("License doesn't exists or not valid");
                 bool loaded = false, started = false;
                 int ticks = 0;
                 form.Shown += (s, e) => loaded = true;
@@ -211,11 +212,16 @@ namespace HL7Engine.Tests
             Assert.Equal("Message is valid", validity);
         }
 
+        /// <summary>Raises an event of a control (such as OnClick) as the user's action does.</summary>
+        static void Raise(Control target, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { e });
+        }
+
         /// <summary>Drops data on a control as a drag and drop ending there does.</summary>
         static void Drop(Control target, object data)
         {
-            typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target,
-                new object[] { new DragEventArgs(new DataObject(data), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move) });
+            Raise(target, "OnDragDrop", new DragEventArgs(new DataObject(data), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move));
         }
 
         static TreeNode Node(TreeNodeCollection nodes, params string[] path)
@@ -351,6 +357,7 @@ namespace HL7Engine.Tests
             string config = File.ReadAllText(Path.Combine(folder, "HL7Mapper.exe.config"));
             Assert.Contains("<add key=\"LastXMLPath\" value=\"" + copy + "\" />", config);
             Assert.Contains("<add key=\"LastDirection\" value=\"0\" />", config);
+            Assert.Contains("connectionString=\"Data Source=HL7Mapper.db; Version=3;\"", config);
             Assert.Contains("<ADTA01 Enabled=\"false\"", File.ReadAllText(copy));
         }
 
@@ -409,6 +416,66 @@ namespace HL7Engine.Tests
                     "One or more triggers are already defined for the table PATIENTS.\r\nDo you want to edit existing trigger?",
                     "Edit queue triggers of PATIENTS", "Saved successfully!", "Delete queue triggers of PATIENTS" }, shown.Take(6));
             }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void TheConfigurationChecksANewConnectionCreatesItsQueueTableAndSavesIt(string provider)
+        {
+            using (TestDb db = NewDb(provider))
+            {
+                string folder = Folder(null), before = null, queue = null;
+                bool queueAfterRepair = true;
+                List<string> rules = null;
+                List<string> shown = Run(folder, form =>
+                {
+                    Menu(form, "Configuration");
+                    rules = Rules(form);
+                }, (Action<Form>)(f =>
+                {
+                    Func<string, Control> control = name => f.Controls.Find(name, true)[0];
+                    var versions = (ComboBox)control("cbMessageConfiguratuionVersions");
+                    before = ((RadioButton)control("rbSQLite")).Checked + " " + control("txtConnectionString").Text + " " +
+                        string.Join(",", versions.Items.Cast<string>()) + " " + versions.Text + " " + control("lblQueue").Visible;
+                    ((RadioButton)control(provider == "SQLite" ? "rbSQLite" : "rbMySQL")).PerformClick();
+                    control("txtConnectionString").Text = db.ConnectionString;
+                    ((Button)control("btnCheckConnection")).PerformClick();
+                    queue = control("lblQueue").Text;
+                    Raise(control("lblQueue"), "OnClick", EventArgs.Empty);
+                    queueAfterRepair = control("lblQueue").Visible;
+                    ((Button)control("btnSave")).PerformClick();
+                }), DialogResult.OK, (Action<Form>)(f => Find<HL7IconButton>(f, "Run").PerformClick()), DialogResult.OK);
+                Assert.Equal("True Data Source=HL7Mapper.db; Version=3; .v25 .v25 False", before);
+                Assert.Equal(new[] { "HL7 Mapping configuration", "The connection to the database works.", "Create or repair the queue table HL7_QUEUE",
+                    "The queue table HL7_QUEUE was created." }, shown.Take(4));
+                Assert.Equal("The queue table HL7_QUEUE does not exist. Click here to create it.", queue);
+                Assert.False(queueAfterRepair);
+                Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM HL7_QUEUE")));
+                string config = File.ReadAllText(Path.Combine(folder, "HL7Mapper.exe.config"));
+                Assert.Contains("providerName=\"" + provider + "\" connectionString=\"" + db.ConnectionString + "\"", config);
+                Assert.Equal(7, rules.Count);
+            }
+        }
+
+        [Fact]
+        public void HelpShowsAboutAndRegisterWithTheLicenceMessage()
+        {
+            string message = null;
+            bool registerLeft = false;
+            List<string> shown = Run(Folder(null), form =>
+            {
+                Menu(form, "Help", "About HL7 Mapping application");
+                Menu(form, "Help", "Register");
+                registerLeft = Descendants(form).OfType<MenuStrip>().First().Items.OfType<ToolStripMenuItem>().Last().DropDownItems[1].Available;
+            }, null, (Action<Form>)(f =>
+            {
+                message = f.Controls.Find("lblEvalMessage", true)[0].Text;
+                ((Button)f.Controls.Find("btnEvaluate", true)[0]).PerformClick();
+            }));
+            Assert.Equal(new[] { "About HL7 Mapping application", "Register" }, shown);
+            Assert.Equal("License doesn't exists or not valid", message);
+            Assert.True(registerLeft);
         }
     }
 }

@@ -1680,6 +1680,9 @@ namespace HL7MappingApplication
 			{
 				AppInfo.ResetOneSettingValue("LastXMLPath",AppInfo.CurrentRules.PathToXMLs);
 				AppInfo.ResetOneSettingValue("LastDirection",((int)AppInfo.CurrentDirection).ToString());
+				// Mono's Save(Modified) drops the connection strings when they were read but not set.
+				ConnectionStringSettings conn = AppInfo.config.ConnectionStrings.ConnectionStrings["HL7ConnectionString"];
+				conn.ConnectionString = conn.ConnectionString;
 
 				AppInfo.config.Save(ConfigurationSaveMode.Modified);
 			}
