@@ -1,0 +1,108 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using DICOMMapperLib;
+using Xunit;
+
+namespace HL7Engine.Tests
+{
+    /// <summary>The DICOM mapper on the shipped DICOMMapper.exe.config, files made with dcmtk's dump2dcm.</summary>
+    [Collection("DB")]
+    public class DicomMapperTests
+    {
+        const string Definitions = @"<r><Definition><ID>DICOMDefinition_1</ID><Name>CT</Name><PathToSource/>
+ <Fields><Field><Tag>Modality</Tag><Value>CT</Value></Field></Fields></Definition></r>";
+
+        const string Rules = @"<RULES><Inbound><DICOMDefinition_1 Enabled=""true"">
+  <Rule MsgAlias="""" MsgSegment="""" MsgField=""AccessionNumber"" SeqNum=""524368"" TblName=""VISIT"" TblField=""visit_number"" />
+  <Rule MsgAlias="""" MsgSegment="""" MsgField=""PatientName"" SeqNum=""1048592"" Component=""1"" TblName=""PATIENT"" TblField=""last_name"" />
+  <Rule MsgAlias="""" MsgSegment="""" MsgField=""PatientName"" SeqNum=""1048592"" Component=""2"" TblName=""PATIENT"" TblField=""first_name"" />
+ </DICOMDefinition_1></Inbound><Outbound /></RULES>";
+
+        static void MakeDicomFile(string dir, string name, string modality)
+        {
+            File.WriteAllText(Path.Combine(dir, name + ".dump"),
+                "(0008,0050) SH [A" + modality + "]\n(0008,0060) CS [" + modality + "]\n(0010,0010) PN [DOE^JOHN]\n");
+            using (var p = Process.Start(new ProcessStartInfo("dump2dcm", name + ".dump " + name + ".dcm") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        /// <summary>
+        /// Sets up the mapper's folder (definitions, rules, DICOM files) and the files table:
+        /// 1 new but not after the last id (1), 2 a CT file, 3 an MR file that no definition fits,
+        /// 4 a missing file, 5 a CT file already mapped.
+        /// </summary>
+        internal static string Prepare(TestDb db, out string filesRoot)
+        {
+            string dir = Programs.NewFolder("dicommapper");
+            filesRoot = Path.Combine(dir, "DICOMFiles");
+            Directory.CreateDirectory(filesRoot);
+            MakeDicomFile(filesRoot, "ct", "CT");
+            MakeDicomFile(filesRoot, "mr", "MR");
+            File.WriteAllText(Path.Combine(dir, "DICOMDefinitions.xml"), Definitions);
+            File.WriteAllText(Path.Combine(dir, "built_in_mapping.HL7KIT"), Rules);
+
+            db.Execute(File.ReadAllText(Path.Combine(Programs.Bin, "sql", db.Provider == "SQLite" ? "DICOM_FILES.sqlite.sql" : "DICOM_FILES.mariadb.sql")));
+            db.Execute("INSERT INTO DICOM_FILES (file_id, rel_path, state) VALUES (1, 'ct.dcm', 0), (2, 'ct.dcm', 0), (3, 'mr.dcm', 0), (4, 'gone.dcm', 0), (5, 'ct.dcm', 1);"
+                + "INSERT INTO CONFIGURATION (`Key`, `Value`, Description) VALUES ('dicom_mapper_last_id', '1', '')");
+            return dir;
+        }
+
+        internal static void AssertMapped(TestDb db)
+        {
+            Assert.Equal("0 1 2 2 1", string.Join(" ", Enumerable.Range(1, 5).Select(id => db.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = " + id))));
+            Assert.Equal("4", db.Scalar("SELECT `Value` FROM CONFIGURATION WHERE `Key` = 'dicom_mapper_last_id'"));
+            Assert.Equal(1L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM PATIENT")));
+            Assert.Equal("DOE JOHN ACT", db.Scalar("SELECT CONCAT_WS(' ', last_name, first_name, visit_number) FROM PATIENT JOIN VISIT ON VISIT.patient_id = PATIENT.id"));
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void NewFilesAfterTheLastIdAreMappedByTheirDefinitionInPacketsAndMarked(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                string filesRoot;
+                string dir = Prepare(db, out filesRoot);
+                Configuration cfg = ConfigurationManager.OpenExeConfiguration(Path.Combine(Programs.Bin, "DICOMMapper.exe"));
+                cfg.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ConnectionString = db.ConnectionString;
+                cfg.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ProviderName = provider;
+                cfg.AppSettings.Settings["DICOMFilesRoot"].Value = filesRoot;
+                cfg.AppSettings.Settings["PacketSize"].Value = "2";
+
+                var mapper = new DICOMMapping(cfg, dir);
+                Assert.True(mapper.ProccessPortions());  // files 2 and 3
+                Assert.Equal("1 2", string.Join(" ", new[] { 2, 3 }.Select(id => db.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = " + id))));
+                Assert.True(mapper.ProccessPortions());  // file 4
+                Assert.False(mapper.ProccessPortions());
+                AssertMapped(db);
+                mapper.OnMapperStop();
+            }
+        }
+
+        [Fact]
+        public void AMissingDefinitionsFileStopsTheMapperFromStartingAndADatabaseErrorEndsAPass()
+        {
+            using (var db = new TestDb("SQLite"))
+            {
+                string filesRoot;
+                string dir = Prepare(db, out filesRoot);
+                Configuration cfg = ConfigurationManager.OpenExeConfiguration(Path.Combine(Programs.Bin, "DICOMMapper.exe"));
+                cfg.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ConnectionString = db.ConnectionString;
+                cfg.AppSettings.Settings["DICOMDefinitionsFolder"].Value = "nowhere";
+                Assert.Throws<DirectoryNotFoundException>(() => new DICOMMapping(cfg, dir));
+
+                cfg.AppSettings.Settings["DICOMDefinitionsFolder"].Value = "";
+                cfg.AppSettings.Settings["DICOMFilesTable"].Value = "NO_SUCH_TABLE";
+                Assert.False(new DICOMMapping(cfg, dir).ProccessPortions());
+                Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM PATIENT")));
+            }
+        }
+    }
+}
