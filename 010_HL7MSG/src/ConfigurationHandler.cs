@@ -8,7 +8,8 @@ namespace HL7MSG
 {
     /// <summary>
     /// The service's settings, read from the appSettings of its configuration (key = property
-    /// name), and the flavor shared by the hot-folder connections.
+    /// name), its connection string HL7ConnectionString and its RemoteApplications section, and
+    /// the flavor shared by the hot-folder connections.
     /// </summary>
     public class ConfigurationHandler
     {
@@ -17,7 +18,18 @@ namespace HL7MSG
         public ConfigurationHandler(Configuration config)
         {
             _config = config;
+            RemoteApplicationsSection section = config.GetSection("RemoteApplications") as RemoteApplicationsSection;
+            if (section != null)
+            {
+                foreach (RemoteApplicationElement app in section.RemoteApplications)
+                    _remoteApplications.Add(app);
+            }
         }
+
+        /// <summary>
+        /// The configuration this handler reads.
+        /// </summary>
+        public Configuration InitialConfig { get { return _config; } }
 
         #region Static
 
@@ -56,6 +68,30 @@ namespace HL7MSG
             }
         }
 
+        /// <summary>
+        /// Steps that bring a configuration file of an older version up to date; true when the
+        /// file was changed and saved. No older layout is known, so a file is left as it is.
+        /// </summary>
+        public static bool UpgradeConfigFileToVersion1_3(ref Configuration config, bool save)
+        {
+            return false;
+        }
+
+        public static bool UpgradeConfigFileToVersion1_4(ref Configuration config, bool save)
+        {
+            return false;
+        }
+
+        public static bool UpgradeConfigFileToVersion2_2(ref Configuration config, bool save)
+        {
+            return false;
+        }
+
+        public static bool UpgradeConfigFileToVersion2_3(ref Configuration config, bool save)
+        {
+            return false;
+        }
+
         #endregion
 
         #region Settings
@@ -78,6 +114,25 @@ namespace HL7MSG
             return Setting(key).ToLower() == "true";
         }
 
+        public string ConnectionString { get { return _config.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ConnectionString; } }
+        /// <summary>
+        /// The rules file; a path that doesn't exist is looked up in the executable's folder.
+        /// </summary>
+        public string MappingXMLName { get { return Setting("MappingXMLName"); } }
+        public string QueueTableName { get { return Setting("QueueTableName"); } }
+        /// <summary>
+        /// A queue row is sent at most this many times, and tried again RetryFrequency seconds
+        /// after a failure.
+        /// </summary>
+        public int MaximumRetries { get { return IntSetting("MaximumRetries"); } }
+        public int RetryFrequency { get { return IntSetting("RetryFrequency"); } }
+        public bool InboundEnabled { get { return BoolSetting("InboundEnabled"); } }
+        public bool OutboundEnabled { get { return BoolSetting("OutboundEnabled"); } }
+        public bool RunDICOMMApping { get { return BoolSetting("RunDICOMMApping"); } }
+        /// <summary>
+        /// A message whose event has no rules is acknowledged (AA) instead of refused (AE).
+        /// </summary>
+        public bool UnmappedMessagesACK { get { return BoolSetting("UnmappedMessagesACK"); } }
         public string ApplicationName { get { return Setting("ApplicationName"); } }
         public string Facility { get { return Setting("Facility"); } }
         /// <summary>
@@ -153,11 +208,14 @@ namespace HL7MSG
         }
 
         /// <summary>
-        /// The definition version to read a message of this application with.
+        /// The definition version to read a message of this application with: its own
+        /// MessagesVersion, else the general one.
         /// </summary>
         public string GetFlavourForMessageProcessing(string appName, string facility)
         {
-            return MessagesVersion;
+            int index;
+            RemoteApplicationElement app = FindRemoteApplicationByNameAndFacility(appName, facility, out index);
+            return app != null && app.MessagesVersion != "" ? app.MessagesVersion : MessagesVersion;
         }
 
         /// <summary>

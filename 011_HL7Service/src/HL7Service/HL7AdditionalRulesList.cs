@@ -84,7 +84,7 @@ namespace HL7Service
 			{
 				UseDefault = false;
 				int idx = -1;
-				RemoteApplicationElement rae = _config.FindRemoteApplicationByNameAndFacility(AppName.Trim(), AppFacility.Trim(), ref idx);
+				RemoteApplicationElement rae = _config.FindRemoteApplicationByNameAndFacility(AppName.Trim(), AppFacility.Trim(), out idx);
 				if (rae == null || !rae.UseSpecificXML)
 				{
 					UseDefault = true;

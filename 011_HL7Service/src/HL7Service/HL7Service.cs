@@ -28,6 +28,24 @@ namespace HL7Service
 		public long dwWaitHint;
 	};
 
+	public enum ServiceState
+	{
+		SERVICE_STOPPED = 0x00000001,
+		SERVICE_START_PENDING = 0x00000002,
+		SERVICE_STOP_PENDING = 0x00000003,
+		SERVICE_RUNNING = 0x00000004,
+		SERVICE_CONTINUE_PENDING = 0x00000005,
+		SERVICE_PAUSE_PENDING = 0x00000006,
+		SERVICE_PAUSED = 0x00000007,
+	}
+
+	public enum SimpleServiceCustomCommands
+	{
+		StopWorker = 128,
+		RestartWorker = 129,
+		CheckWorker = 130
+	}
+
 	/// <summary>
 	/// Windows service that hosts the inbound, outbound and DICOM mapper threads. Each thread is
 	/// created only when configuration enables it.
@@ -157,6 +175,7 @@ namespace HL7Service
 					inBoundThread.Start();
 				}
 
+#if DICOM_MAPPER // DICOMMapperThread.cs needs DICOMMapperLib, which is not in the build yet (README)
 				if (confH.RunDICOMMApping)
 				{
 					// The DICOM mapper reads its own DICOMMapper.exe configuration from the same
@@ -168,6 +187,7 @@ namespace HL7Service
 					dICOMMapperThread = new DICOMMapperThread(configDM, currentAppNameWithPath);
 					dICOMMapperThread.Start();
 				}
+#endif
 
 			}
 			catch (Exception ex)
