@@ -152,11 +152,24 @@ namespace HL7Engine.Tests
                 return Convert.ToInt64(Scalar("SELECT MAX(id) FROM RESULT"));
             }
 
+            /// <summary>Waits for the threads that Stop aborted, so that none reaches the next start's database.</summary>
+            public void JoinThreads()
+            {
+                foreach (string name in new[] { "inBoundThread", "outBoundThread" })
+                {
+                    object thread = typeof(HL7Service.HL7Service).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Instance);
+                    if (thread != null)
+                        ((Thread)typeof(ThreadBase).GetField("_WorkerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(thread)).Join(10000);
+                }
+            }
+
             public void Dispose()
             {
                 if (Instance != null)
+                {
                     Call("OnStop");
-                Thread.Sleep(300);
+                    JoinThreads();
+                }
                 Environment.CurrentDirectory = _oldDirectory;
                 SQLiteConnection.ClearAllPools();
             }
@@ -370,8 +383,8 @@ namespace HL7Engine.Tests
                     service.Call("OnContinue");
                     service.Call("OnCustomCommand", 128); // stop
                     Assert.False(HL7Service.HL7Service.IsRunning);
+                    service.JoinThreads();
                     Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", service.Port));
-                    Thread.Sleep(1000); // Stop aborts the threads and doesn't wait for them to end
                     service.Call("OnCustomCommand", 129); // start again
                     Assert.Equal("AA", Send(service.Port, Adt("HIS")));
                     lock (log)
