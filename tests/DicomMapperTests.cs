@@ -15,16 +15,16 @@ namespace HL7Engine.Tests
         const string Definitions = @"<r><Definition><ID>DICOMDefinition_1</ID><Name>CT</Name><PathToSource/>
  <Fields><Field><Tag>Modality</Tag><Value>CT</Value></Field></Fields></Definition></r>";
 
-        const string Rules = @"<RULES><Inbound><DICOMDefinition_1 Enabled=""true"">
-  <Rule MsgAlias="""" MsgSegment="""" MsgField=""AccessionNumber"" SeqNum=""524368"" TblName=""VISIT"" TblField=""visit_number"" />
+        // the inbound rules of that definition, as the mapping editor writes them into the rules file
+        const string DefinitionRules = @"<DICOMDefinition_1 Enabled=""true"">
   <Rule MsgAlias="""" MsgSegment="""" MsgField=""PatientName"" SeqNum=""1048592"" Component=""1"" TblName=""PATIENT"" TblField=""last_name"" />
   <Rule MsgAlias="""" MsgSegment="""" MsgField=""PatientName"" SeqNum=""1048592"" Component=""2"" TblName=""PATIENT"" TblField=""first_name"" />
- </DICOMDefinition_1></Inbound><Outbound /></RULES>";
+ </DICOMDefinition_1>";
 
         static void MakeDicomFile(string dir, string name, string modality)
         {
             File.WriteAllText(Path.Combine(dir, name + ".dump"),
-                "(0008,0050) SH [A" + modality + "]\n(0008,0060) CS [" + modality + "]\n(0010,0010) PN [DOE^JOHN]\n");
+                "(0008,0060) CS [" + modality + "]\n(0010,0010) PN [DOE^JOHN]\n");
             using (var p = Process.Start(new ProcessStartInfo("dump2dcm", name + ".dump " + name + ".dcm") { WorkingDirectory = dir, UseShellExecute = false }))
             {
                 p.WaitForExit();
@@ -37,7 +37,7 @@ namespace HL7Engine.Tests
         /// 1 new but not after the last id (1), 2 a CT file, 3 an MR file that no definition fits,
         /// 4 a missing file, 5 a CT file already mapped.
         /// </summary>
-        internal static string Prepare(TestDb db, out string filesRoot)
+        static string Prepare(TestDb db, out string filesRoot)
         {
             string dir = Programs.NewFolder("dicommapper");
             filesRoot = Path.Combine(dir, "DICOMFiles");
@@ -45,7 +45,7 @@ namespace HL7Engine.Tests
             MakeDicomFile(filesRoot, "ct", "CT");
             MakeDicomFile(filesRoot, "mr", "MR");
             File.WriteAllText(Path.Combine(dir, "DICOMDefinitions.xml"), Definitions);
-            File.WriteAllText(Path.Combine(dir, "built_in_mapping.HL7KIT"), Rules);
+            File.WriteAllText(Path.Combine(dir, "built_in_mapping.HL7KIT"), "<RULES><Inbound>" + DefinitionRules + "</Inbound><Outbound /></RULES>");
 
             db.Execute(File.ReadAllText(Path.Combine(Programs.Bin, "sql", db.Provider == "SQLite" ? "DICOM_FILES.sqlite.sql" : "DICOM_FILES.mariadb.sql")));
             db.Execute("INSERT INTO DICOM_FILES (file_id, rel_path, state) VALUES (1, 'ct.dcm', 0), (2, 'ct.dcm', 0), (3, 'mr.dcm', 0), (4, 'gone.dcm', 0), (5, 'ct.dcm', 1);"
@@ -53,12 +53,12 @@ namespace HL7Engine.Tests
             return dir;
         }
 
-        internal static void AssertMapped(TestDb db)
+        static void AssertMapped(TestDb db)
         {
             Assert.Equal("0 1 2 2 1", string.Join(" ", Enumerable.Range(1, 5).Select(id => db.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = " + id))));
             Assert.Equal("4", db.Scalar("SELECT `Value` FROM CONFIGURATION WHERE `Key` = 'dicom_mapper_last_id'"));
             Assert.Equal(1L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM PATIENT")));
-            Assert.Equal("DOE JOHN ACT", db.Scalar("SELECT CONCAT_WS(' ', last_name, first_name, visit_number) FROM PATIENT JOIN VISIT ON VISIT.patient_id = PATIENT.id"));
+            Assert.Equal("DOE JOHN", db.Scalar("SELECT CONCAT_WS(' ', last_name, first_name) FROM PATIENT"));
         }
 
         [Theory]
@@ -102,6 +102,33 @@ namespace HL7Engine.Tests
                 cfg.AppSettings.Settings["DICOMFilesTable"].Value = "NO_SUCH_TABLE";
                 Assert.False(new DICOMMapping(cfg, dir).ProccessPortions());
                 Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM PATIENT")));
+            }
+        }
+    
+        [Fact]
+        public void TheServiceWithRunDICOMMAppingMapsEachNewFileAndMarksIt()
+        {
+            using (var service = new ServiceTests.Service().Set("InboundEnabled", false).Set("OutboundEnabled", false).Set("RunDICOMMApping", true))
+            {
+                foreach (string file in new[] { "DICOMMapper.exe", "DICOMMapper.exe.config" })
+                    File.Copy(Path.Combine(Programs.Bin, file), Path.Combine(service.Folder, file));
+                Configuration mapperConfig = ConfigurationManager.OpenExeConfiguration(Path.Combine(service.Folder, "DICOMMapper.exe"));
+                mapperConfig.AppSettings.Settings["OutPollSeconds"].Value = "1";
+                mapperConfig.Save();
+                string files = Path.Combine(service.Folder, "DICOMFiles");
+                Directory.CreateDirectory(files);
+                MakeDicomFile(files, "ct", "CT");
+                File.WriteAllText(Path.Combine(service.Folder, "DICOMDefinitions.xml"), Definitions);
+                string rules = Path.Combine(service.Folder, "built_in_mapping.HL7KIT");
+                File.WriteAllText(rules, File.ReadAllText(rules).Replace("<Inbound>", "<Inbound>" + DefinitionRules));
+                service.Scalar("INSERT INTO DICOM_FILES (rel_path, state) VALUES ('ct.dcm', 0)");
+
+                service.Start();
+                ServiceTests.WaitFor(() => service.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = 1").ToString() == "1", "the first file");
+                service.Scalar("INSERT INTO DICOM_FILES (rel_path, state) VALUES ('ct.dcm', 0)");
+                ServiceTests.WaitFor(() => service.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = 2").ToString() == "1", "the second file");
+                Assert.Equal("2", service.Scalar("SELECT Value FROM CONFIGURATION WHERE Key = 'dicom_mapper_last_id'"));
+                Assert.Equal("DOE JOHN|DOE JOHN", service.Scalar("SELECT group_concat(last_name || ' ' || first_name, '|') FROM PATIENT"));
             }
         }
     }

@@ -65,7 +65,7 @@ namespace HL7Engine.Tests
             return port;
         }
 
-        static void WaitFor(Func<bool> condition, string what)
+        internal static void WaitFor(Func<bool> condition, string what)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
@@ -80,7 +80,7 @@ namespace HL7Engine.Tests
         /// holding the shipped files; settings changed through the Configuration, as the configuration
         /// program saves them.
         /// </summary>
-        sealed class Service : IDisposable
+        internal sealed class Service : IDisposable
         {
             public readonly string Folder = Programs.NewFolder("service");
             public readonly int Port = FreePort();

@@ -175,7 +175,6 @@ namespace HL7Service
 					inBoundThread.Start();
 				}
 
-#if DICOM_MAPPER // DICOMMapperThread.cs needs DICOMMapperLib, which is not in the build yet (README)
 				if (confH.RunDICOMMApping)
 				{
 					// The DICOM mapper reads its own DICOMMapper.exe configuration from the same
@@ -187,7 +186,6 @@ namespace HL7Service
 					dICOMMapperThread = new DICOMMapperThread(configDM, currentAppNameWithPath);
 					dICOMMapperThread.Start();
 				}
-#endif
 
 			}
 			catch (Exception ex)
