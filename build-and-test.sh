@@ -4,7 +4,7 @@ set -e
 cd "$(dirname "$0")"
 SUDO=; [ "$(id -u)" = 0 ] || SUDO=sudo
 need=
-for p in mono-complete xvfb dcmtk mariadb-server; do dpkg -s $p >/dev/null 2>&1 || need="$need $p"; done
+for p in mono-complete xvfb dcmtk mariadb-server libxres1 xdotool; do dpkg -s $p >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then $SUDO apt-get update && DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y $need; fi
 dotnet build HL7Engine.sln
 # tests that open WinForms windows draw on this display

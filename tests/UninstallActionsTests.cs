@@ -13,7 +13,8 @@ namespace HL7Engine.Tests
             string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DALVONEX", "HL7Backup");
             if (Directory.Exists(backup)) Directory.Delete(backup, true);
             string dir = Programs.NewFolder("uninstall");
-            File.Copy(Path.Combine(Programs.Bin, "UninstallActions.exe"), Path.Combine(dir, "UninstallActions.exe"));
+            foreach (string f in new[] { "UninstallActions.exe", "ServiceControlStandIn.dll" })
+                File.Copy(Path.Combine(Programs.Bin, f), Path.Combine(dir, f));
             foreach (string f in new[] { "hl7types.xml", "HL7Service.exe.config", "msgRules.v25", "segDefs.v25", "notes.txt" })
                 File.WriteAllText(Path.Combine(dir, f), f);
             Directory.CreateDirectory(Path.Combine(dir, "DICOMTemplates"));

@@ -1,0 +1,94 @@
+// Stand-in for the service control manager (System.ServiceProcess.ServiceController), which Mono does
+// not implement: only the members that 012 and 007 call, answered from the services that mono-service
+// runs on this machine. mono-service runs the service of N.exe with the lock file /tmp/N.exe.lock that
+// holds its process id, so the service named N is running while that process lives, stopped when
+// N.exe is in the working directory (the programs run from their folder) and not there otherwise.
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace System.ServiceProcess
+{
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StartPending = 2,
+        StopPending = 3,
+        Running = 4,
+        ContinuePending = 5,
+        PausePending = 6,
+        Paused = 7
+    }
+
+    public class ServiceController : IDisposable
+    {
+        private readonly string _name;
+
+        public ServiceController(string name)
+        {
+            _name = name;
+        }
+
+        public string ServiceName
+        {
+            get { return _name; }
+        }
+
+        /// <summary>Throws InvalidOperationException for a service that is not there.</summary>
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                if (RunningProcessId() > 0)
+                    return ServiceControllerStatus.Running;
+                if (File.Exists(_name + ".exe"))
+                    return ServiceControllerStatus.Stopped;
+                throw new InvalidOperationException("Service " + _name + " was not found on computer '.'.");
+            }
+        }
+
+        /// <summary>Runs N.exe of the working directory with mono-service.</summary>
+        public void Start()
+        {
+            if (Status != ServiceControllerStatus.Stopped)
+                throw new InvalidOperationException("An instance of the service " + _name + " is already running.");
+            File.Delete(LockFile);
+            Process.Start("mono-service", "\"" + _name + ".exe\"").WaitForExit();
+        }
+
+        /// <summary>Sends TERM to the mono-service process, which stops the service and ends.</summary>
+        public void Stop()
+        {
+            int pid = RunningProcessId();
+            if (pid <= 0)
+                throw new InvalidOperationException("Cannot stop " + _name + " service on computer '.'.");
+            kill(pid, 15);
+        }
+
+        public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private string LockFile
+        {
+            get { return "/tmp/" + _name + ".exe.lock"; }
+        }
+
+        /// <summary>The process id in the lock file when that process lives, else 0.</summary>
+        private int RunningProcessId()
+        {
+            int pid;
+            if (!File.Exists(LockFile) || !int.TryParse(File.ReadAllText(LockFile).Trim(), out pid))
+                return 0;
+            return Directory.Exists("/proc/" + pid) ? pid : 0;
+        }
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
+    }
+}
