@@ -1,8 +1,9 @@
 // Stand-in for the service control manager (System.ServiceProcess.ServiceController), which Mono does
 // not implement: only the members that 012 and 007 call, answered from the services that mono-service
-// runs on this machine. mono-service runs the service of N.exe with the lock file /tmp/N.exe.lock that
-// holds its process id, so the service named N is running while that process lives, stopped when
-// N.exe is in the working directory (the programs run from their folder) and not there otherwise.
+// runs on this machine. mono-service runs the service of N.exe with a lock file that holds its process
+// id, /tmp/N.exe.lock by default (or /tmp/N.lock, as the README starts the service), so the service
+// named N is running while that process lives, stopped when N.exe is in the working directory (the
+// programs run from their folder) and not there otherwise.
 using System;
 using System.IO;
 using System.Diagnostics;
@@ -53,7 +54,7 @@ namespace System.ServiceProcess
         {
             if (Status != ServiceControllerStatus.Stopped)
                 throw new InvalidOperationException("An instance of the service " + _name + " is already running.");
-            File.Delete(LockFile);
+            File.Delete(LockFiles[0]);
             Process.Start("mono-service", "\"" + _name + ".exe\"").WaitForExit();
         }
 
@@ -74,18 +75,21 @@ namespace System.ServiceProcess
         {
         }
 
-        private string LockFile
+        private string[] LockFiles
         {
-            get { return "/tmp/" + _name + ".exe.lock"; }
+            get { return new string[] { "/tmp/" + _name + ".exe.lock", "/tmp/" + _name + ".lock" }; }
         }
 
-        /// <summary>The process id in the lock file when that process lives, else 0.</summary>
+        /// <summary>The process id in a lock file when that process lives, else 0.</summary>
         private int RunningProcessId()
         {
-            int pid;
-            if (!File.Exists(LockFile) || !int.TryParse(File.ReadAllText(LockFile).Trim(), out pid))
-                return 0;
-            return Directory.Exists("/proc/" + pid) ? pid : 0;
+            foreach (string lockFile in LockFiles)
+            {
+                int pid;
+                if (File.Exists(lockFile) && int.TryParse(File.ReadAllText(lockFile).Trim(), out pid) && Directory.Exists("/proc/" + pid))
+                    return pid;
+            }
+            return 0;
         }
 
         [DllImport("libc")]
