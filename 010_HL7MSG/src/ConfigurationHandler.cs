@@ -194,6 +194,19 @@ namespace HL7MSG
         public List<RemoteApplicationElement> Remote_Applications_List { get { return _remoteApplications; } }
 
         /// <summary>
+        /// Writes Remote_Applications_List into the RemoteApplications section and saves the
+        /// configuration with its other changes.
+        /// </summary>
+        public void Save()
+        {
+            RemoteApplicationsSection section = (RemoteApplicationsSection)_config.GetSection("RemoteApplications");
+            section.RemoteApplications.Clear();
+            foreach (RemoteApplicationElement app in _remoteApplications)
+                section.RemoteApplications.Add(app);
+            _config.Save(ConfigurationSaveMode.Modified);
+        }
+
+        /// <summary>
         /// null and -1 when no application has this name and facility.
         /// </summary>
         public RemoteApplicationElement FindRemoteApplicationByNameAndFacility(string name, string facility, out int index)

@@ -80,6 +80,16 @@ namespace HL7MSG
             RemoteApplicationElement app = (RemoteApplicationElement)element;
             return app.RemoteApplicationName + "^" + app.RemoteApplicationFacility;
         }
+
+        public void Add(RemoteApplicationElement app)
+        {
+            BaseAdd(app);
+        }
+
+        public void Clear()
+        {
+            BaseClear();
+        }
     }
 
     /// <summary>
