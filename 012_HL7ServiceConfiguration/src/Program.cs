@@ -31,7 +31,7 @@ namespace HL7ServiceConfiguration
             // installing mode.
             if (opt.Length > 0 && opt[0] == "Install")
             {
-                System.Diagnostics.Process.Start(Application.StartupPath + "\\HL7ServiceConfiguration.exe", "-f");
+                System.Diagnostics.Process.Start(Path.Combine(Application.StartupPath, "HL7ServiceConfiguration.exe"), "-f");
                 return;
             }
 			Application.EnableVisualStyles();
