@@ -8,7 +8,7 @@ for p in mono-complete xvfb dcmtk mariadb-server sqlite3 libxres1 xdotool; do dp
 if [ -n "$need" ]; then $SUDO apt-get update && DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y $need; fi
 dotnet build HL7Engine.sln
 # tests that open WinForms windows draw on this display
-pgrep -x Xvfb >/dev/null || { Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 1; }
+[ -S /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 1; }
 export DISPLAY=:99
 # MariaDB on 127.0.0.1:3306 for the data-layer tests, with their user (each test makes its own database)
 $SUDO mysqladmin ping --silent 2>/dev/null || { $SUDO service mariadb start || { $SUDO mysqld_safe >/dev/null 2>&1 & }; }
