@@ -21,6 +21,7 @@ namespace HL7MappingApplication
 		private TextBox txtName;
 		private TreeView tvElements;
 		private ListBox lbFields;
+		private bool _Loading;
 		private OpenFileDialog ofd = new OpenFileDialog { Filter = "DICOM files (*.dcm)|*.dcm|All files (*.*)|*.*", Title = "Select a sample DICOM file" };
 
 		public EditDICOMDefinitionsForm()
@@ -53,7 +54,7 @@ namespace HL7MappingApplication
 			lbDefinitions.SelectedIndexChanged += delegate { ShowDefinition(); };
 			txtName.TextChanged += delegate
 			{
-				if (_Handler.CurrentDICOMDefinition != null && txtName.Focused)
+				if (_Handler.CurrentDICOMDefinition != null && !_Loading)
 					_Handler.SetDefinitionName(txtName.Text);
 			};
 			tvElements.NodeMouseDoubleClick += delegate(object sender, TreeNodeMouseClickEventArgs e)
@@ -120,7 +121,9 @@ namespace HL7MappingApplication
 		{
 			DICOMDefinition def = lbDefinitions.SelectedItem as DICOMDefinition;
 			tvElements.Nodes.Clear();
+			_Loading = true;
 			txtName.Text = def != null ? def.Name : "";
+			_Loading = false;
 			if (def == null)
 			{
 				_Handler.CurrentDICOMDefinition = null;
@@ -130,7 +133,7 @@ namespace HL7MappingApplication
 			_Handler.StartEdit(def.ID);
 			try
 			{
-				foreach (XmlNode node in DICOMStructure.LoadStructure(def.PathToSource, false, false, "").DocumentElement.ChildNodes)
+				foreach (XmlNode node in DICOMStructure.LoadStructure(def.PathToSource, false, true, "").DocumentElement.ChildNodes)
 				{
 					if (node.Attributes["type"] != null && !node.InnerXml.Contains("<"))
 					{

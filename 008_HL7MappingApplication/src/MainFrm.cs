@@ -82,7 +82,7 @@ namespace HL7MappingApplication
 		private int fromMessageStructureSpitterPosition = -1;
 		private int fromMessageStructureSecondSpitterPosition = -1;
 		private int messageStructureSpitterPosition = -1;
-		private int messageStructureSecondSpitterPosition = 1;
+		private int messageStructureSecondSpitterPosition = -1;
 		/// <summary>
 		/// Path of a message file opened in the inbound view; consumed and cleared by
 		/// BeforeLoadEventType.
@@ -2167,7 +2167,11 @@ namespace HL7MappingApplication
             {
 				switchSourceStripMenuItem.Text = "HL7 Mapping";
 				if (AppInfo.CurrentDirection == RulesDirection.Outbound)
+				{
 					SwitchDirection();
+					// the switch loads the first inbound HL7 event's rules, which are not DICOM rules
+					ClearRules();
+				}
 				changeDirectionToolStripMenuItem.Enabled = false;
                 SetStructureViewType(StructureViewType.DICOM);
 				MessageHandling.CurrentSource = StructureSource.DICOM;				

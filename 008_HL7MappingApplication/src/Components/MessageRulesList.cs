@@ -16,7 +16,7 @@ using HL7MappingApplication.Properties;
 namespace HL7MappingApplication.Components
 {
 	/// <summary>
-	/// Lists the mapping rules under a caption row and, for the inbound direction, shows the DB
+	/// Lists the mapping rules under a caption row and, for the outbound direction, shows the DB
 	/// table and field that start an outbound message build, plus the response and ACK options.
 	/// </summary>
 	public class MessageRulesList : UserControl
@@ -260,7 +260,7 @@ namespace HL7MappingApplication.Components
 			{
 				_rules = new List<OneRulePresentation>();
 			}
-			if (AppInfo.CurrentDirection == RulesDirection.Inbound)
+			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 			{
 				ShowUpperControls();
 			}
@@ -281,7 +281,7 @@ namespace HL7MappingApplication.Components
 
 		public void LoadStartPoint()
 		{
-			if (AppInfo.CurrentDirection == RulesDirection.Inbound)
+			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 			{
 				txtStartTable.Text = AppInfo.CurrentRules.StartTable;
 				txtStartField.Text = AppInfo.CurrentRules.StartField;
@@ -313,7 +313,7 @@ namespace HL7MappingApplication.Components
 		/// </summary>
 		public void UpdateResponseInfoFromControl()
 		{
-			if (AppInfo.CurrentDirection == RulesDirection.Inbound)
+			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 			{
 				if (chbResp.Checked)
 				{
@@ -520,7 +520,7 @@ namespace HL7MappingApplication.Components
 			{
 				RemoveRulePresentation(_rules[i]);
 			}
-			if (AppInfo.CurrentDirection == RulesDirection.Inbound)
+			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 			{
 				ShowUpperControls();
 			}
@@ -595,7 +595,7 @@ namespace HL7MappingApplication.Components
 		}
 
 		/// <summary>
-		/// Fails on the first row that is invalid for the database or the message. For inbound, the
+		/// Fails on the first row that is invalid for the database or the message. For outbound, the
 		/// start point is checked against the database only when both table and field are set.
 		/// </summary>
 		public bool AllIsValid()
@@ -607,7 +607,7 @@ namespace HL7MappingApplication.Components
 					return false;
 				}
 			}
-			if (AppInfo.CurrentDirection == RulesDirection.Inbound)
+			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 			{
 				if (txtStartField.Text != "" && txtStartTable.Text != "")
 				{
