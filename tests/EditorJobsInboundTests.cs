@@ -21,9 +21,6 @@ namespace HL7Engine.Tests
     [Collection("DB")]
     public class EditorJobsInboundTests
     {
-        const string Message = "MSH|^~\\&|RIS|FAC|HL7MAPPER|FAC|20240101120000||ADT^A01|MSG0001|P|2.5\r" +
-            "EVN|A01|20240101120000\rPID|1||12345^^^HOSP||Doe^John||19800102|M\rPV1|1|I|||||||||||||||||V42\r";
-
         /// <summary>A test database with the tables of the shipped sample database.</summary>
         static TestDb NewDb(string provider)
         {
@@ -34,14 +31,13 @@ namespace HL7Engine.Tests
             return db;
         }
 
-        /// <summary>A folder with the editor's files from bin/ and a sample message; the configuration
+        /// <summary>A folder with the editor's files from bin/; the configuration
         /// points at db (null: the shipped database).</summary>
         static string Folder(TestDb db)
         {
             string dir = Programs.NewFolder("editorjobs");
-            foreach (string file in new[] { "HL7Mapper.exe", "HL7Mapper.exe.config", "HL7Mapper.db", "sample.hl7kit", "msgRules.v25", "segDefs.v25", "SQLite.Interop.dll" })
+            foreach (string file in new[] { "HL7Mapper.exe", "HL7Mapper.exe.config", "HL7Mapper.db", "sample.hl7kit", "msgRules.v25", "segDefs.v25", "SQLite.Interop.dll", "sample.hl7" })
                 File.Copy(Path.Combine(Programs.Bin, file), Path.Combine(dir, file));
-            File.WriteAllText(Path.Combine(dir, "a01.hl7"), Message);
             if (db != null)
             {
                 string config = Path.Combine(dir, "HL7Mapper.exe.config");
@@ -203,7 +199,7 @@ namespace HL7Engine.Tests
                 tree = messageTree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
                 events = EventTree(form).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();
                 validity = Descendants(view).OfType<Label>().First(l => l.Text.Contains("valid")).Text;
-            }, Path.Combine(folder, "a01.hl7"));
+            }, Path.Combine(folder, "sample.hl7"));
             Assert.Equal(new[] { "Select HL7 message file" }, shown);
             Assert.StartsWith("MSH|^~\\&|RIS|FAC", text);
             Assert.Contains("PV1|1|I", text);
@@ -242,7 +238,7 @@ namespace HL7Engine.Tests
         {
             using (TestDb db = NewDb(provider))
             {
-                string folder = Folder(db), file = Path.Combine(folder, "a01.hl7");
+                string folder = Folder(db), file = Path.Combine(folder, "sample.hl7");
                 object patientsAfterTest = null;
                 List<string> shown = Run(folder, form =>
                 {
@@ -476,6 +472,36 @@ namespace HL7Engine.Tests
             Assert.Equal(new[] { "About HL7 Mapping application", "Register" }, shown);
             Assert.Equal("License doesn't exists or not valid", message);
             Assert.True(registerLeft);
+        }
+
+        [Fact]
+        public void TheServiceMapsAMessageByAMappingFileMadeAndSavedInTheEditor()
+        {
+            using (var service = new ServiceTests.Service().Set("OutboundEnabled", false))
+            {
+                string rules = Path.Combine(service.Folder, "editor.hl7kit");
+                string folder = Folder(null);
+                string config = Path.Combine(folder, "HL7Mapper.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("sample.hl7kit", "")
+                    .Replace("Data Source=HL7Mapper.db;", "Data Source=" + Path.Combine(service.Folder, "DicomServer.db") + ";"));
+                Run(folder, form =>
+                {
+                    Descendants(Descendants(form).OfType<MessageView>().First()).OfType<HL7ComboBox>().First().SelectedItem = "ADTA01";
+                    Descendants(form).OfType<DBStructure>().SelectMany(p => Descendants(p).OfType<ComboBox>()).First().SelectedItem = "PATIENT";
+                    Func<string, Label> column = name => Descendants(form).OfType<DBTablePresentation>().SelectMany(t => Descendants(t).OfType<Label>()).First(l => l.Name == name);
+                    Drop(column("patient_id"), Node(EventTree(form).Nodes, "ADTA01", "PID", "3. "));
+                    Drop(column("last_name"), Node(EventTree(form).Nodes, "ADTA01", "PID", "5. "));
+                    TextBox component = Descendants(form).OfType<OneRulePresentation>().First(r => r.Rule != null && r.Rule.TableField == "last_name").Controls.OfType<TextBox>().ElementAt(4);
+                    component.Focus();
+                    component.Text = "1";
+                    Menu(form, "File", "Save As");
+                }, rules);
+                string hotFolder = Directory.CreateDirectory(Path.Combine(service.Folder, "in")).FullName;
+                service.Set("MappingXMLName", rules).Set("IsIncomingHotFolder", true).Set("IncomingHotFolderPath", hotFolder).Start();
+                File.WriteAllText(Path.Combine(hotFolder, "a.hl7"), ServiceTests.Adt("HIS"));
+                ServiceTests.WaitFor(() => Convert.ToInt64(service.Scalar("SELECT COUNT(*) FROM PATIENT")) == 1, "the patient");
+                Assert.Equal("P1|DOE", service.Scalar("SELECT patient_id || '|' || last_name FROM PATIENT"));
+            }
         }
     }
 }
