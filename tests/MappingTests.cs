@@ -175,7 +175,7 @@ namespace HL7Engine.Tests
             var date = new ProceedTableColumn(Column("a", "datetime"));
             date.ColumnValueForInboundMessage = "'1980-01-02 00:00:00'";
             Assert.Equal("'1980-01-02 00:00:00'", date.ColumnValueForInboundMessage);
-            var other = new ProceedTableColumn(Column("a", "integer"));
+            var other = new ProceedTableColumn(Column("a", "enum"));
             other.ColumnValueForInboundMessage = "it's";
             Assert.Equal("'it\"s'", other.ColumnValueForInboundMessage);
         }
