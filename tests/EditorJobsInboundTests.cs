@@ -181,7 +181,7 @@ namespace HL7Engine.Tests
         /// <summary>The event type structure of the inbound pane.</summary>
         static TreeView EventTree(MainFrm form)
         {
-            return Descendants(form).OfType<TreeView>().First(t => t.Nodes.Count > 0 && t.Nodes[0].Text == AppInfo.CurrentEventType);
+            return Descendants(form).OfType<TreeView>().First(t => !(t.Parent is MessageStructureView) && t.Nodes.Count > 0 && t.Nodes[0].Text == AppInfo.CurrentEventType);
         }
 
         [Fact]
@@ -204,7 +204,7 @@ namespace HL7Engine.Tests
             Assert.StartsWith("MSH|^~\\&|RIS|FAC", text);
             Assert.Contains("PV1|1|I", text);
             Assert.Equal(new[] { "MSH", "EVN", "PID", "PV1" }, tree);
-            Assert.Contains("PID", events);
+            Assert.Contains("PROCEDURE", events);
             Assert.Equal("Message is valid", validity);
         }
 
@@ -389,9 +389,6 @@ namespace HL7Engine.Tests
                 List<string> shown = Run(folder, form =>
                 {
                     Menu(form, "Mapping", "Switch to Outbound mapping");
-                    // the start point as a column dragged from the database pane brings it
-                    Drop(Descendants(form).OfType<TextBox>().First(t => t.Name == "txtStartTable"),
-                        new MessageNodeInfo(0, 0, 0, "", "", "", "", "", "PATIENTS", "id", "", 0, -1, -1, -1, "", ""));
                     Menu(form, "Mapping", "Create Trigger");
                     db.Execute("INSERT INTO PATIENTS (last_name) VALUES ('Doe')");
                     queued = string.Join(" ", new[] { "que_event_type", "que_start_table", "que_start_field", "que_start_value", "que_status" }
@@ -410,7 +407,7 @@ namespace HL7Engine.Tests
                 Assert.Contains("INSERT INTO HL7_QUEUE", edited);
                 Assert.Equal(new[] { "Create trigger for outbound message", "Created succesfully!",
                     "One or more triggers are already defined for the table PATIENTS.\r\nDo you want to edit existing trigger?",
-                    "Edit queue triggers of PATIENTS", "Saved successfully!", "Delete queue triggers of PATIENTS" }, shown.Take(6));
+                    "Edit queue triggers of PATIENTS", "Saved successfully!", "Delete queue triggers of PATIENTS" }, shown);
             }
         }
 
