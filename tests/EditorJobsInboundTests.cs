@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using CommonControls;
 using HL7MAPPING;
 using HL7MappingApplication;
 using HL7MappingApplication.BL;
 using HL7MappingApplication.Components;
-using SOLVINIX.LicenseLib;
 using Xunit;
+using static HL7Engine.Tests.EditorTests;
 
 namespace HL7Engine.Tests
 {
@@ -21,163 +20,6 @@ namespace HL7Engine.Tests
     [Collection("DB")]
     public class EditorJobsInboundTests
     {
-        /// <summary>A test database with the tables of the shipped sample database.</summary>
-        static TestDb NewDb(string provider)
-        {
-            var db = new TestDb(provider);
-            string id = provider == "SQLite" ? "id INTEGER PRIMARY KEY AUTOINCREMENT" : "id int NOT NULL AUTO_INCREMENT PRIMARY KEY";
-            db.Execute("CREATE TABLE PATIENTS(" + id + ", patient_id varchar(20), last_name varchar(50), first_name varchar(50), birth_date varchar(14), sex varchar(1));" +
-                "CREATE TABLE VISITS(" + id + ", patient INTEGER, visit_number varchar(20), patient_class varchar(1), FOREIGN KEY (patient) REFERENCES PATIENTS(id));");
-            return db;
-        }
-
-        /// <summary>A folder with the editor's files from bin/; the configuration
-        /// points at db (null: the shipped database).</summary>
-        static string Folder(TestDb db)
-        {
-            string dir = Programs.NewFolder("editorjobs");
-            foreach (string file in new[] { "HL7Mapper.exe", "HL7Mapper.exe.config", "HL7Mapper.db", "sample.hl7kit", "msgRules.v25", "segDefs.v25", "SQLite.Interop.dll", "sample.hl7" })
-                File.Copy(Path.Combine(Programs.Bin, file), Path.Combine(dir, file));
-            if (db != null)
-            {
-                string config = Path.Combine(dir, "HL7Mapper.exe.config");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("Data Source=HL7Mapper.db; Version=3;", db.ConnectionString)
-                    .Replace("providerName=\"SQLite\"", "providerName=\"" + db.Provider + "\""));
-            }
-            return dir;
-        }
-
-        /// <summary>
-        /// Opens the main window in folder and, once it is shown, runs job on it, then closes it.
-        /// Each other form that opens is given the next answer: a path for a file dialog, a
-        /// DialogResult for a message, an Action for any form (the form closes after it); with no
-        /// answer left it is closed.
-        /// Returns the texts of the messages and the titles of the other forms.
-        /// </summary>
-        static List<string> Run(string folder, Action<MainFrm> job, params object[] answers)
-        {
-            var shown = new List<string>();
-            var queue = new Queue<object>(answers);
-            var seen = new HashSet<Form>();
-            Exception failure = null;
-            string cwd = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
-            {
-                Program._license = new License();
-                // the message Program gives without a licence
-                var form = new MainFrm("License doesn't exists or not valid");
-                bool loaded = false, started = false;
-                int ticks = 0;
-                form.Shown += (s, e) => loaded = true;
-                var timer = new Timer { Interval = 200 };
-                // runs an action, keeps its failure and closes the form
-                Action<Action, Form> Try = (action, f) =>
-                {
-                    try
-                    {
-                        action();
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = failure ?? ex;
-                    }
-                    if (!f.IsDisposed)
-                        f.Close();
-                };
-                timer.Tick += (s, e) =>
-                {
-                    // a file dialog shows the same form each time
-                    seen.RemoveWhere(f => !f.Visible);
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible && seen.Add(f)).ToList())
-                    {
-                        shown.Add(f is MessageForm ? ((MessageForm)f).MessageText : f.Text);
-                        object answer = queue.Count > 0 ? queue.Dequeue() : null;
-                        try
-                        {
-                            if (answer is string)
-                                ChooseFile(f, (string)answer);
-                            else if (answer is DialogResult)
-                                f.DialogResult = (DialogResult)answer;
-                            else if (answer is Action<Form>)
-                                f.BeginInvoke((Action)(() => Try(() => ((Action<Form>)answer)(f), f)));
-                            else
-                                f.Close();
-                        }
-                        catch (Exception ex)
-                        {
-                            failure = failure ?? ex;
-                            f.Close();
-                        }
-                    }
-                    // a dialog that stays open a minute fails the test and is closed
-                    if (++ticks % 300 == 0)
-                    {
-                        failure = failure ?? new TimeoutException("a dialog stayed open");
-                        seen.ToList().ForEach(f => f.Close());
-                    }
-                    if ((loaded || ticks == 150) && !started)
-                    {
-                        started = true;
-                        // The job runs outside this tick, so that the tick can answer its dialogs.
-                        form.BeginInvoke((Action)(() => Try(() => { if (loaded) job(form); }, form)));
-                    }
-                };
-                timer.Start();
-                Application.Run(form);
-                timer.Stop();
-                Assert.True(loaded);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = cwd;
-            }
-            if (failure != null)
-                throw new Exception("In the window: " + failure.Message + "\r\nShown: " + string.Join(" | ", shown), failure);
-            return shown;
-        }
-
-        /// <summary>Types the path into a file dialog and presses its Open or Save button.</summary>
-        static void ChooseFile(Form dialog, string path)
-        {
-            Descendants(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            ((Button)dialog.AcceptButton).PerformClick();
-        }
-
-        static IEnumerable<Control> Descendants(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (Control grandChild in Descendants(child))
-                    yield return grandChild;
-            }
-        }
-
-        /// <summary>Clicks a menu item by its path of texts, such as "File", "Save As".</summary>
-        static void Menu(Form form, params string[] path)
-        {
-            ToolStripItemCollection items = Descendants(form).OfType<MenuStrip>().First().Items;
-            ToolStripMenuItem item = null;
-            foreach (string text in path)
-            {
-                item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Trim() == text);
-                items = item.DropDownItems;
-            }
-            item.PerformClick();
-        }
-
-        static T Find<T>(Control parent, string text) where T : Control
-        {
-            return Descendants(parent).OfType<T>().First(c => c.Text == text);
-        }
-
-        static List<string> Rules(MainFrm form)
-        {
-            return Descendants(form).OfType<OneRulePresentation>().Where(r => r.Rule != null).OrderBy(r => r.Top)
-                .Select(r => r.Rule.Segment + "-" + r.Rule.SequenceNum + "." + r.Rule.Component + " " + r.Rule.TableName + "." + r.Rule.TableField).ToList();
-        }
-
         /// <summary>The event type structure of the inbound pane.</summary>
         static TreeView EventTree(MainFrm form)
         {
@@ -187,7 +29,7 @@ namespace HL7Engine.Tests
         [Fact]
         public void AnOpenedMessageShowsItsTextTreeEventStructureAndValidity()
         {
-            string folder = Folder(null);
+            string folder = Folder();
             string text = null, validity = null;
             List<string> tree = null, events = null;
             List<string> shown = Run(folder, form =>
@@ -206,29 +48,6 @@ namespace HL7Engine.Tests
             Assert.Equal(new[] { "MSH", "EVN", "PID", "PV1" }, tree);
             Assert.Contains("PROCEDURE", events);
             Assert.Equal("Message is valid", validity);
-        }
-
-        /// <summary>Raises an event of a control (such as OnClick) as the user's action does.</summary>
-        static void Raise(Control target, string method, EventArgs e)
-        {
-            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { e });
-        }
-
-        /// <summary>Drops data on a control as a drag and drop ending there does.</summary>
-        static void Drop(Control target, object data)
-        {
-            Raise(target, "OnDragDrop", new DragEventArgs(new DataObject(data), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move));
-        }
-
-        static TreeNode Node(TreeNodeCollection nodes, params string[] path)
-        {
-            TreeNode node = null;
-            foreach (string text in path)
-            {
-                node = nodes.Cast<TreeNode>().First(n => n.Text.StartsWith(text));
-                nodes = node.Nodes;
-            }
-            return node;
         }
 
         [Theory]
@@ -261,21 +80,19 @@ namespace HL7Engine.Tests
         public void AFieldDroppedOnAColumnOfAnAddedTableMakesARule()
         {
             List<string> rules = null;
-            string node = null, column = null;
-            Run(Folder(null), form =>
+            string node = null;
+            Run(Folder(), form =>
             {
                 Menu(form, "File", "New");
                 DBStructure pane = Descendants(form).OfType<DBStructure>().First();
                 Descendants(pane).OfType<ComboBox>().First().SelectedItem = "PATIENTS";
-                TreeNode field = Node(EventTree(form).Nodes, "ADTA01", "PID", "3. ");
-                Label target = Descendants(pane).OfType<Label>().First(l => l.Name == "patient_id");
-                Drop(target, field);
+                TreeNode field = Node(EventTree(form), "3. Patient_Identifier");
+                Drop(Column(pane, "PATIENTS", "patient_id"), field);
                 rules = Rules(form);
                 node = field.Text;
-                column = new ToolTip().GetToolTip(target);
             });
             Assert.Equal(new[] { "PID-3.-1 PATIENTS.patient_id" }, rules);
-            Assert.Equal(1, AppInfo.CurrentRules.Rules.Count);
+            Assert.Single(AppInfo.CurrentRules.Rules);
             Assert.EndsWith("-> Inbound rule... ", node);
         }
 
@@ -286,7 +103,7 @@ namespace HL7Engine.Tests
             string column = null, title = null;
             bool selected = false;
             List<string> before = null, after = null;
-            List<string> shown = Run(Folder(null), form =>
+            List<string> shown = Run(Folder(), form =>
             {
                 before = Rules(form);
                 OneRulePresentation row = Descendants(form).OfType<OneRulePresentation>().First(r => r.Rule != null && r.Rule.TableField == "first_name");
@@ -317,7 +134,7 @@ namespace HL7Engine.Tests
         [Fact]
         public void AMappingFileIsSavedAsOpenedNewAndSavedAndExitAsksToSaveAndKeepsItAsTheLast()
         {
-            string folder = Folder(null), copy = Path.Combine(folder, "copy.hl7kit");
+            string folder = Folder(), copy = Path.Combine(folder, "copy.hl7kit");
             var titles = new List<string>();
             List<string> afterNew = null, afterOpen = null;
             bool enabledAfterOpen = true;
@@ -361,7 +178,7 @@ namespace HL7Engine.Tests
         public void SwitchingTheDirectionShowsTheRulesAndPaneOfTheOtherDirection()
         {
             var seen = new List<string>();
-            List<string> shown = Run(Folder(null), form =>
+            List<string> shown = Run(Folder(), form =>
             {
                 Func<string> state = () => AppInfo.CurrentDirection + " " + Descendants(form).OfType<MessageView>().First().Visible + " " +
                     Descendants(form).OfType<MessageStructure>().First().Visible + " " + Rules(form).Count;
@@ -397,7 +214,7 @@ namespace HL7Engine.Tests
                     Menu(form, "Mapping", "Delete Trigger");
                     db.Execute("INSERT INTO PATIENTS (last_name) VALUES ('Roe')");
                     left = db.Scalar("SELECT COUNT(*) FROM HL7_QUEUE");
-                }, (Action<Form>)(f => { script = f.Controls.Find("txtScript", true)[0].Text; Find<HL7IconButton>(f, "Create").PerformClick(); }),
+                }, (Action<Form>)(f => { script = Named<TextBox>(f, "txtScript").Text; Find<HL7IconButton>(f, "Create").PerformClick(); }),
                     DialogResult.OK, DialogResult.Yes,
                     (Action<Form>)(f => { edited = Descendants(f).OfType<TextBox>().First().Text; Find<HL7IconButton>(f, "Save").PerformClick(); }),
                     DialogResult.OK, (Action<Form>)(f => Find<HL7IconButton>(f, "Delete").PerformClick()));
@@ -418,7 +235,7 @@ namespace HL7Engine.Tests
         {
             using (TestDb db = NewDb(provider))
             {
-                string folder = Folder(null), before = null, queue = null;
+                string folder = Folder(), before = null, queue = null;
                 bool queueAfterRepair = true;
                 List<string> rules = null;
                 List<string> shown = Run(folder, form =>
@@ -427,7 +244,7 @@ namespace HL7Engine.Tests
                     rules = Rules(form);
                 }, (Action<Form>)(f =>
                 {
-                    Func<string, Control> control = name => f.Controls.Find(name, true)[0];
+                    Func<string, Control> control = name => Named<Control>(f, name);
                     var versions = (ComboBox)control("cbMessageConfiguratuionVersions");
                     before = ((RadioButton)control("rbSQLite")).Checked + " " + control("txtConnectionString").Text + " " +
                         string.Join(",", versions.Items.Cast<string>()) + " " + versions.Text + " " + control("lblQueue").Visible;
@@ -456,15 +273,15 @@ namespace HL7Engine.Tests
         {
             string message = null;
             bool registerLeft = false;
-            List<string> shown = Run(Folder(null), form =>
+            List<string> shown = Run(Folder(), form =>
             {
                 Menu(form, "Help", "About HL7 Mapping application");
                 Menu(form, "Help", "Register");
                 registerLeft = Descendants(form).OfType<MenuStrip>().First().Items.OfType<ToolStripMenuItem>().Last().DropDownItems[1].Available;
             }, null, (Action<Form>)(f =>
             {
-                message = f.Controls.Find("lblEvalMessage", true)[0].Text;
-                ((Button)f.Controls.Find("btnEvaluate", true)[0]).PerformClick();
+                message = Named<Label>(f, "lblEvalMessage").Text;
+                Named<Button>(f, "btnEvaluate").PerformClick();
             }));
             Assert.Equal(new[] { "About HL7 Mapping application", "Register" }, shown);
             Assert.Equal("License doesn't exists or not valid", message);
@@ -477,7 +294,7 @@ namespace HL7Engine.Tests
             using (var service = new ServiceTests.Service().Set("OutboundEnabled", false))
             {
                 string rules = Path.Combine(service.Folder, "editor.hl7kit");
-                string folder = Folder(null);
+                string folder = Folder();
                 string config = Path.Combine(folder, "HL7Mapper.exe.config");
                 File.WriteAllText(config, File.ReadAllText(config).Replace("sample.hl7kit", "")
                     .Replace("Data Source=HL7Mapper.db;", "Data Source=" + Path.Combine(service.Folder, "DicomServer.db") + ";"));
@@ -485,9 +302,8 @@ namespace HL7Engine.Tests
                 {
                     Descendants(Descendants(form).OfType<MessageView>().First()).OfType<HL7ComboBox>().First().SelectedItem = "ADTA01";
                     Descendants(form).OfType<DBStructure>().SelectMany(p => Descendants(p).OfType<ComboBox>()).First().SelectedItem = "PATIENT";
-                    Func<string, Label> column = name => Descendants(form).OfType<DBTablePresentation>().SelectMany(t => Descendants(t).OfType<Label>()).First(l => l.Name == name);
-                    Drop(column("patient_id"), Node(EventTree(form).Nodes, "ADTA01", "PID", "3. "));
-                    Drop(column("last_name"), Node(EventTree(form).Nodes, "ADTA01", "PID", "5. "));
+                    Drop(Column(form, "PATIENT", "patient_id"), Node(EventTree(form), "3. Patient_Identifier"));
+                    Drop(Column(form, "PATIENT", "last_name"), Node(EventTree(form), "5. Patient_Name"));
                     TextBox component = Descendants(form).OfType<OneRulePresentation>().First(r => r.Rule != null && r.Rule.TableField == "last_name").Controls.OfType<TextBox>().ElementAt(4);
                     component.Focus();
                     component.Text = "1";

@@ -19,11 +19,6 @@ namespace HL7MappingApplication
 	{
 		private Label lblText;
 
-		public string MessageText
-		{
-			get { return lblText.Text; }
-		}
-
 		public MessageForm(string Caption, string Text, MessageMode Mode, bool YesNo, bool Unused)
 		{
 			this.Text = Caption;

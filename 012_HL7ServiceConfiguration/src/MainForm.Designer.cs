@@ -39,7 +39,6 @@ namespace HL7ServiceConfiguration
             this.pnlButtons = new System.Windows.Forms.Panel();
             this.btnViewLog = new System.Windows.Forms.Button();
             this.btnSave = new System.Windows.Forms.Button();
-            this.btnClose = new System.Windows.Forms.Button();
             this.tabMain.SuspendLayout();
             this.tpSettings.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.dgvSettings)).BeginInit();
@@ -109,7 +108,6 @@ namespace HL7ServiceConfiguration
             // 
             this.pnlButtons.Controls.Add(this.btnViewLog);
             this.pnlButtons.Controls.Add(this.btnSave);
-            this.pnlButtons.Controls.Add(this.btnClose);
             this.pnlButtons.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.pnlButtons.Name = "pnlButtons";
             this.pnlButtons.Size = new System.Drawing.Size(760, 40);
@@ -126,22 +124,12 @@ namespace HL7ServiceConfiguration
             // btnSave
             // 
             this.btnSave.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
-            this.btnSave.Location = new System.Drawing.Point(586, 8);
+            this.btnSave.Location = new System.Drawing.Point(672, 8);
             this.btnSave.Name = "btnSave";
             this.btnSave.Size = new System.Drawing.Size(80, 25);
             this.btnSave.TabIndex = 2;
             this.btnSave.Text = "Save";
             this.btnSave.Click += new System.EventHandler(this.btnSave_Click);
-            // 
-            // btnClose
-            // 
-            this.btnClose.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
-            this.btnClose.Location = new System.Drawing.Point(672, 8);
-            this.btnClose.Name = "btnClose";
-            this.btnClose.Size = new System.Drawing.Size(80, 25);
-            this.btnClose.TabIndex = 3;
-            this.btnClose.Text = "Close";
-            this.btnClose.Click += new System.EventHandler(this.btnClose_Click);
             // 
             // MainForm
             // 
@@ -177,6 +165,5 @@ namespace HL7ServiceConfiguration
         private System.Windows.Forms.Panel pnlButtons;
         private System.Windows.Forms.Button btnViewLog;
         private System.Windows.Forms.Button btnSave;
-        private System.Windows.Forms.Button btnClose;
     }
 }

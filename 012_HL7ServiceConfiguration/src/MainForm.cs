@@ -90,10 +90,5 @@ namespace HL7ServiceConfiguration
         {
             new LogEventForm().ShowDialog(this);
         }
-
-        private void btnClose_Click(object sender, EventArgs e)
-        {
-            this.Close();
-        }
     }
 }

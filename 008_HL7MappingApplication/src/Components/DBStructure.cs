@@ -27,7 +27,6 @@ namespace HL7MappingApplication.Components
         private AddRuleHandler _AddRule;
         private SelectRulesInTheListHandler _SelectRules;
         private DeleteAllRulesByTableHandler _DeleteAllRulesByTable;
-        private DeleteRuleHandler _DeleteRule;
         private bool _IsACK;
         private bool _Loading;
         private bool _ShowValues;
@@ -57,7 +56,6 @@ namespace HL7MappingApplication.Components
             _AddRule = pAddRule;
             _SelectRules = pSelectRules;
             _DeleteAllRulesByTable = pDeleteAllRulesByTable;
-            _DeleteRule = pDeleteRule;
             _IsACK = IsACK;
             chbEnabled.Visible = !IsACK;
             _Loading = true;

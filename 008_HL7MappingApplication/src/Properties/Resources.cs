@@ -17,7 +17,7 @@ namespace HL7MappingApplication.Properties
 		internal const string ConnectionStringValidMessage = "The connection to the database works.";
 		internal const string DBStructureNotValid = "Some tables or columns of the rules are not in the database.";
 		internal const string DeleteWarning = "Do you want to delete the selected rules?";
-		internal const string DirectionChangeWarning = "Do you want to stay and correct them? (No switches without saving.)";
+		internal const string DirectionChangeWarning = "Do you want to stay and correct them before the direction changes?";
 		internal const string EmptyInitCatalogError = "The connection names no database.";
 		internal const string FieldInUseError = "This field already has a rule.";
 		internal const string InboundRuleExistenceWarning = "The field * already has a rule. Do you want to replace it?";
