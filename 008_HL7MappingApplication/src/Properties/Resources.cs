@@ -25,7 +25,7 @@ namespace HL7MappingApplication.Properties
 		internal const string InvalidRules = "Some rules are not valid.";
 		internal const string MsgStructureNotValid = "Some fields of the outbound rules are not in the message structure.";
 		internal const string MsgStructureNotValidInbound = "Some fields of the inbound rules are not in the message structure.";
-		internal const string NotValidResponse = "Choose an event type other than ACK as the response.";
+		internal const string NotValidResponse = "The response event type is not valid; choose one other than ACK.";
 		internal const string RulesNotValid = "The invalid rules are marked red.";
 		internal const string StartPointNotDefinedError = "The start point (table and field) of the outbound message is not defined.";
 		internal const string StartPointNotValid = "The start point (table and field) is not in the database.";
