@@ -31,11 +31,6 @@ namespace System.ServiceProcess
             _name = name;
         }
 
-        public string ServiceName
-        {
-            get { return _name; }
-        }
-
         /// <summary>Throws InvalidOperationException for a service that is not there.</summary>
         public ServiceControllerStatus Status
         {

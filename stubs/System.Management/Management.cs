@@ -80,7 +80,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         internal readonly List<ManagementObject> Items = new List<ManagementObject>();
 
@@ -88,8 +88,6 @@ namespace System.Management
         {
             return Items.GetEnumerator();
         }
-
-        public void Dispose() { }
     }
 
     public class ManagementClass
