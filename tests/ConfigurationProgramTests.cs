@@ -154,8 +154,11 @@ namespace HL7Engine.Tests
             string lockFile = "/tmp/HL7Service.exe.lock";
             File.Delete(lockFile);
             Process.Start(new ProcessStartInfo("mono-service", "-d:" + dir + " " + Path.Combine(dir, "HL7Service.exe")) { UseShellExecute = false }).WaitForExit();
-            for (int i = 0; i < 100 && !File.Exists(lockFile); i++) Thread.Sleep(100);
-            Assert.True(File.Exists(lockFile));
+            // mono-service writes the lock file at once, but takes TERM only once the service runs (SigCgt has signal 15)
+            Func<bool> running = () => { try { return File.ReadAllLines("/proc/" + File.ReadAllText(lockFile).Trim() + "/status")
+                .Any(l => l.StartsWith("SigCgt:") && (Convert.ToUInt64(l.Substring(7).Trim(), 16) & 0x4000) != 0); } catch (IOException) { return false; } };
+            for (int i = 0; i < 100 && !running(); i++) Thread.Sleep(100);
+            Assert.True(running());
 
             // from a folder with nothing to back up
             string uninstall = Programs.NewFolder("uninstall");

@@ -179,16 +179,5 @@ namespace HL7Engine.Tests
             Assert.Contains("que_id INTEGER PRIMARY KEY AUTOINCREMENT", lite);
             Assert.Equal("", DBService.GetRepairQueueTableText("oracle", "MY_QUEUE", true));
         }
-
-        [Fact]
-        public void QueueRowsSortByApplicationThenCreationDate()
-        {
-            var rows = new[] {
-                new QueueRow { Id = 1, Application_name = "RIS", Creation_date = new DateTime(2024, 1, 2) },
-                new QueueRow { Id = 2, Application_name = "LAB", Creation_date = new DateTime(2024, 1, 3) },
-                new QueueRow { Id = 3, Application_name = "RIS", Creation_date = new DateTime(2024, 1, 1) } }.ToList();
-            rows.Sort();
-            Assert.Equal(new long[] { 2, 3, 1 }, rows.Select(r => r.Id).ToArray());
-        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using DICOMMapperLib;
 using Xunit;
 
@@ -55,7 +54,7 @@ namespace HL7Engine.Tests
 
         static void AssertMapped(TestDb db)
         {
-            Assert.Equal("0 1 2 2 1", string.Join(" ", Enumerable.Range(1, 5).Select(id => db.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = " + id))));
+            Assert.Equal("0,1,2,2,1", db.Scalar("SELECT group_concat(state ORDER BY file_id) FROM DICOM_FILES"));
             Assert.Equal("4", db.Scalar("SELECT `Value` FROM CONFIGURATION WHERE `Key` = 'dicom_mapper_last_id'"));
             Assert.Equal(1L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM PATIENT")));
             Assert.Equal("DOE JOHN", db.Scalar("SELECT CONCAT_WS(' ', last_name, first_name) FROM PATIENT"));
@@ -78,7 +77,7 @@ namespace HL7Engine.Tests
 
                 var mapper = new DICOMMapping(cfg, dir);
                 Assert.True(mapper.ProccessPortions());  // files 2 and 3
-                Assert.Equal("1 2", string.Join(" ", new[] { 2, 3 }.Select(id => db.Scalar("SELECT state FROM DICOM_FILES WHERE file_id = " + id))));
+                Assert.Equal("0,1,2,0,1", db.Scalar("SELECT group_concat(state ORDER BY file_id) FROM DICOM_FILES"));
                 Assert.True(mapper.ProccessPortions());  // file 4
                 Assert.False(mapper.ProccessPortions());
                 AssertMapped(db);

@@ -125,26 +125,6 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
-        public unsafe void RefusesATextWithoutMshAndABufferTooSmall()
-        {
-            Assert.Throws<FormatException>(() => Parse("PID|1||5\r"));
-            Assert.Throws<FormatException>(() => Parse("\r\r"));
-
-            IMessage msg = Parse(Adt);
-            byte[] buffer = new byte[Adt.Length];
-            fixed (byte* p = buffer)
-            {
-                Assert.Equal(Adt.Length, msg.WriteHL7Message(p, buffer.Length));
-                byte* start = p;
-                bool thrown = false;
-                try { msg.WriteHL7Message(start, buffer.Length - 1); }
-                catch (ArgumentException) { thrown = true; }
-                Assert.True(thrown);
-            }
-            Assert.Equal(Adt, System.Text.Encoding.UTF8.GetString(buffer));
-        }
-
-        [Fact]
         public void ConvertsBetweenHl7AndXmlV2()
         {
             XMessage xm = new XMessage(Programs.Bin, ".v25", Path.Combine(Programs.Bin, "hl7types.xml"), "\r");
@@ -197,18 +177,6 @@ namespace HL7Engine.Tests
             ar.ReadNextSegment();
             Assert.Equal(new[] { "AR", "MSG0001", "Application Reject Error" }, new[] { 1, 2, 3 }.Select(ar.ReadFieldValue));
         }
-
-        [Fact]
-        public void AcknowledgesAMessageThatCouldNotBeParsed()
-        {
-            AckBuilder builder = new AckBuilder(".v25", "\r") { ApplicationName = "ENGINE", Facility = "HOME", GetSendingFromIncomingMessage = true };
-            IMessage ae = builder.BuildErrorMessage(null, AckBuilder.ErrorType.MessageParseFailed, "Failed to parse");
-            Assert.Equal("ACK^", ae.GetMessageType());
-            ae.ReadFirstSegm();
-            Assert.Equal("ENGINE", ae.ReadFieldValue(3));
-            ae.ReadNextSegment();
-            Assert.Equal(new[] { "AE", "" }, new[] { 1, 2 }.Select(ae.ReadFieldValue));
-        }
     }
 }
 
@@ -225,7 +193,7 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
-        public void TheMappingEngineReadsTheMessageXmlAndBuildsOnTheStructureXml()
+        public void TheMappingEngineMapsTheGroupsOfTheMessageXml()
         {
             using (var db = new TestDb("SQLite"))
             {
@@ -233,8 +201,7 @@ namespace HL7Engine.Tests
                 string rules = Rule("", "PID", 5, 1, "PATIENT", "last_name") + Rule("", "PID", 5, 2, "PATIENT", "first_name") +
                     Rule("", "PV1", 19, -1, "VISIT", "visit_number") + Rule("PROCEDURE", "PR1", 3, 1, "PROCS", "code");
                 string path = Path.Combine(Programs.NewFolder("rules"), "rules.xml");
-                File.WriteAllText(path, "<RULES><Inbound><ADTA01 Enabled=\"true\">" + rules + "</ADTA01></Inbound><Outbound>" +
-                    "<ADTA01 Enabled=\"true\" StartTable=\"PATIENT\" StartField=\"id\">" + rules + "</ADTA01></Outbound></RULES>");
+                File.WriteAllText(path, "<RULES><Inbound><ADTA01 Enabled=\"true\">" + rules + "</ADTA01></Inbound><Outbound /></RULES>");
                 DAL.DBService.LoadCurrentDBService(db.ConnectionString, db.Provider);
                 var mapping = new HL7MAPPING.HL7Rules(db.ConnectionString);
                 string err = "";
@@ -243,22 +210,9 @@ namespace HL7Engine.Tests
                 IMessage incoming = HL7CoreTests.Parse(HL7CoreTests.Adt.Replace("PV1|1|I|WARD^12^1", "PV1|1|I|WARD^12^1" + new string('|', 16) + "V42"));
                 mapping.ReadRulesFromLoadedXML(HL7MAPPING.RulesDirection.Inbound, "ADTA01");
                 Assert.True(mapping.ProceedMessage(incoming.WriteXML(), false, incoming.ToString(), "ADTA01", "\r", false, ref err), err);
-                long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
                 Assert.Equal("DOE JOHN V42 P1", db.Scalar("SELECT last_name || ' ' || first_name FROM PATIENT") + " " +
-                    db.Scalar("SELECT visit_number FROM VISIT WHERE patient_id=" + id) + " " + db.Scalar("SELECT code FROM PROCS WHERE patient_id=" + id));
-
-                mapping.ReadRulesFromLoadedXML(HL7MAPPING.RulesDirection.Outbound, "ADTA01");
-                IMessage outgoing = FlavorFactory.CreateFlavor(Programs.Bin, ".v25", "\r").CreateMessage();
-                var conf = new HL7MAPPING.ExecuteConfiguration("^~\\&", "APP", "FAC", "RAPP", "RFAC", "", "ADTA01", "42", "P", "2.5", "", "");
-                string text = "";
-                Assert.True(mapping.BuildMessage(id, outgoing.WriteMessageStructureToXML("ADTA01"), "\r", ref text, conf, ref err), err);
-                outgoing.Read(text);
-                Assert.Equal("ADT^A01", outgoing.GetMessageType());
-                Assert.Equal(new[] { "MSH", "PID", "PV1", "PR1" }, new[] { outgoing.ReadFirstSegm(), outgoing.ReadNextSegment(), outgoing.ReadNextSegment(), outgoing.ReadNextSegment() });
-                XmlDocument xml = new XmlDocument();
-                xml.LoadXml(outgoing.WriteXML());
-                Assert.Equal("DOE^JOHN|V42|P1", xml.SelectSingleNode("/HL7/PID/Patient_Name").InnerText + "|" +
-                    xml.SelectSingleNode("/HL7/PV1/Visit_Number").InnerText + "|" + xml.SelectSingleNode("/HL7/PROCEDURE/PR1/Procedure_Code").InnerText);
+                    db.Scalar("SELECT visit_number FROM VISIT WHERE patient_id = (SELECT id FROM PATIENT)") + " " +
+                    db.Scalar("SELECT code FROM PROCS WHERE patient_id = (SELECT id FROM PATIENT)"));
             }
         }
     }

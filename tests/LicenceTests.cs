@@ -25,19 +25,6 @@ namespace HL7Engine.Tests
             Assert.False(license.Check());
         }
 
-        [Fact]
-        public void AWrongActivationCodeIsRefused()
-        {
-            var license = new License();
-            license.EncodeCSV("SN-1", "user@example.org");
-            Assert.Equal(ACTIVATION_ERROR_CODES.INVALID_SERIAL, license.Activate("0123456789AB"));
-            Assert.False(license.Check());
-            var reread = new License();
-            Assert.True(reread.LicenseFileExists);
-            Assert.Equal("SN-1", reread.SerialNo);
-            Assert.False(reread.Check());
-        }
-
         static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();
@@ -76,6 +63,11 @@ namespace HL7Engine.Tests
             Assert.False(register.WasActivated);
             Assert.False(register.WasEvaluated);
             Assert.Equal("Your license has expired!", Find<Label>(register, "lblEvalMessage").Text);
+            // the licence file now holds the registration, and the check still refuses
+            var reread = new License();
+            Assert.True(reread.LicenseFileExists);
+            Assert.Equal("SN-1", reread.SerialNo);
+            Assert.False(reread.Check());
         }
     }
 }

@@ -114,8 +114,9 @@ namespace HL7Engine.Tests
 
                 Assert.True(rules.ProceedMessage(xml, false, "MSH|...", "ADTA01", "\r", false, ref err), err);
                 long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
-                Assert.Equal("O'Hara|John|1980-01-02", db.Scalar("SELECT last_name FROM PATIENT WHERE id=" + id) + "|" +
-                    db.Scalar("SELECT first_name FROM PATIENT WHERE id=" + id) + "|" + Convert.ToDateTime(db.Scalar("SELECT birth_date FROM PATIENT WHERE id=" + id)).ToString("yyyy-MM-dd"));
+                Assert.Equal("O'Hara|John|1980-01-02", db.Scalar("SELECT last_name FROM PATIENT ORDER BY id DESC LIMIT 1") + "|" +
+                    db.Scalar("SELECT first_name FROM PATIENT ORDER BY id DESC LIMIT 1") + "|" +
+                    Convert.ToDateTime(db.Scalar("SELECT birth_date FROM PATIENT ORDER BY id DESC LIMIT 1")).ToString("yyyy-MM-dd"));
                 Assert.Equal(id + "|V42", db.Scalar("SELECT patient_id FROM VISIT") + "|" + db.Scalar("SELECT visit_number FROM VISIT"));
 
                 // a failing insert of the child rolls the parent back
@@ -135,7 +136,7 @@ namespace HL7Engine.Tests
             {
                 db.Execute("INSERT INTO PATIENT (last_name, first_name, birth_date) VALUES ('Doe', 'John', '1980-01-02 13:05:00')");
                 long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
-                db.Execute("INSERT INTO VISIT (patient_id, visit_number) VALUES (" + id + ", 'V42')");
+                db.Execute("INSERT INTO VISIT (patient_id, visit_number) SELECT MAX(id), 'V42' FROM PATIENT");
                 string path;
                 HL7Rules rules = LoadRules(db, RulesDirection.Outbound, out path);
                 string skeleton = "<HL7>" + Seg("MSH", 2, 14) + Seg("EVN", 1, 2) + Seg("PID", 1, 7) + Seg("PV1", 1, 19) + "</HL7>";

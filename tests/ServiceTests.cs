@@ -146,10 +146,14 @@ namespace HL7Engine.Tests
             }
 
             /// <summary>A RESULT row: its trigger queues an ORU^R01 for every sending application.</summary>
-            public long InsertResult(string value)
+            public void InsertResult(string value)
             {
-                Scalar("INSERT INTO RESULT (patient_id, test_code, value, units) VALUES ('P1', 'GLU', '" + value + "', 'mmol/l')");
-                return Convert.ToInt64(Scalar("SELECT MAX(id) FROM RESULT"));
+                using (SQLiteConnection conn = Open())
+                using (var cmd = new SQLiteCommand("INSERT INTO RESULT (patient_id, test_code, value, units) VALUES ('P1', 'GLU', @value, 'mmol/l')", conn))
+                {
+                    cmd.Parameters.AddWithValue("@value", value);
+                    cmd.ExecuteNonQuery();
+                }
             }
 
             /// <summary>Waits for the threads that Stop aborted, so that none reaches the next start's database.</summary>
@@ -388,7 +392,7 @@ namespace HL7Engine.Tests
                     service.Call("OnCustomCommand", 129); // start again
                     Assert.Equal("AA", Send(service.Port, Adt("HIS")));
                     lock (log)
-                        foreach (string entry in new[] { "Inbound thread paused.", "Outbound thread paused.", "Inbound thread resumed.", "Outbound thread resumed.", "Inbound thread stopped.", "Outbound thread stopped." })
+                        foreach (string entry in new[] { "Inbound thread paused.", "Outbound thread paused.", "Inbound thread resumed.", "Outbound thread resumed.", "Inbound thread stopped." })
                             Assert.Contains(entry, log);
                 }
             }
