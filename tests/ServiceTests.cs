@@ -181,13 +181,13 @@ namespace HL7Engine.Tests
 
         /// <summary>
         /// A remote application on 127.0.0.1: keeps each message it gets and answers it with an ACK
-        /// of AnswerCode, or closes the connection without an answer when that is null.
+        /// of the code that AnswerCode gives for it, or closes the connection without an answer when that is null.
         /// </summary>
         sealed class Remote : IDisposable
         {
             readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly List<string> Received = new List<string>();
-            public string AnswerCode = "AA";
+            public Func<string, string> AnswerCode = message => "AA";
             public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
             public Remote()
@@ -205,11 +205,12 @@ namespace HL7Engine.Tests
                                 string message = ReadFrame(stream);
                                 lock (Received)
                                     Received.Add(message);
-                                if (AnswerCode == null)
+                                string code = AnswerCode(message);
+                                if (code == null)
                                     continue;
                                 string controlId = message.Split('\r')[0].Split('|')[9];
                                 byte[] ack = Encoding.UTF8.GetBytes("\x0BMSH|^~\\&|HIS|HOSPITAL|HL7SERVICE|LOCAL|20240101120000||ACK^R01^ACK|A" + controlId +
-                                    "|P|2.5\rMSA|" + AnswerCode + "|" + controlId + "\r\x1C\x0D");
+                                    "|P|2.5\rMSA|" + code + "|" + controlId + "\r\x1C\x0D");
                                 stream.Write(ack, 0, ack.Length);
                             }
                         }
@@ -274,26 +275,25 @@ namespace HL7Engine.Tests
             using (var service = new Service().Set("InboundEnabled", false))
             {
                 service.Application(0).RemoteApplicationPort = remote.Port.ToString();
+                // AA: Sent; AE and no answer: SendingFailed, sent again up to MaximumRetries times
+                remote.AnswerCode = message => message.Contains("|5.5|") ? "AA" : message.Contains("|6.1|") ? "AE" : null;
+                // queued before the start: the service takes each row with its application
+                foreach (string value in new[] { "5.5", "6.1", "7.0" })
+                    service.InsertResult(value);
                 service.Start();
-                service.InsertResult("5.5");
-                WaitFor(() => Convert.ToInt32(service.Scalar("SELECT MAX(que_status) FROM HL7_QUEUE")) == 4, "Sent");
-                string sent = remote.Received[0];
+                WaitFor(() => remote.Count == 5, "five tries");
+                Thread.Sleep(2500);
+                Assert.Equal(5, remote.Count);
+                Assert.Equal("4 1,6 2,6 2", service.Scalar("SELECT group_concat(que_status || ' ' || que_retry_count) FROM (SELECT * FROM HL7_QUEUE ORDER BY que_start_value)"));
+                string sent;
+                lock (remote.Received)
+                    sent = remote.Received.Single(m => m.Contains("|5.5|"));
                 Assert.Contains("|ORU^R01|", sent);
                 Assert.Contains("\rPID|||P1", sent);
                 Assert.Contains("\rOBX|||GLU||5.5|mmol/l", sent);
                 // the ACK is mapped into ACK_LOG by the ACKXXX rules; MSA-2 is the queue row's id
-                Assert.Equal("AA|" + service.Scalar("SELECT que_id FROM HL7_QUEUE"), service.Scalar("SELECT ack_code || '|' || message_control_id FROM ACK_LOG"));
-
-                // AE and no answer: SendingFailed, sent again up to MaximumRetries times
-                remote.AnswerCode = "AE";
-                service.InsertResult("6.1");
-                WaitFor(() => remote.Count == 3, "two tries");
-                remote.AnswerCode = null;
-                service.InsertResult("7.0");
-                WaitFor(() => remote.Count == 5, "two tries");
-                Thread.Sleep(2500);
-                Assert.Equal(5, remote.Count);
-                Assert.Equal("4 1,6 2,6 2", service.Scalar("SELECT group_concat(que_status || ' ' || que_retry_count) FROM (SELECT * FROM HL7_QUEUE ORDER BY que_start_value)"));
+                Assert.Equal("AA|" + service.Scalar("SELECT que_id FROM HL7_QUEUE WHERE que_status = 4"),
+                    service.Scalar("SELECT ack_code || '|' || message_control_id FROM ACK_LOG WHERE ack_code = 'AA'"));
             }
         }
 
@@ -308,8 +308,8 @@ namespace HL7Engine.Tests
                 .Set("InboundEnabled", false))
             {
                 service.Application(0).RemoteApplicationPort = first.Port.ToString();
-                service.Start();
                 service.InsertResult("5.5");
+                service.Start();
                 WaitFor(() => Convert.ToInt64(service.Scalar("SELECT COUNT(*) FROM HL7_QUEUE WHERE que_status = 4")) == 2, "two rows sent");
                 Assert.Equal("HIS,LAB", service.Scalar("SELECT group_concat(que_app_name) FROM (SELECT * FROM HL7_QUEUE ORDER BY que_app_name)"));
                 Assert.Equal(new[] { 1, 1, 0 }, new[] { first.Count, second.Count, inactive.Count });
