@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Xml;
 using DICOMHandler;
@@ -48,15 +47,6 @@ namespace HL7Engine.Tests
             return Path.Combine(dir, "study.dcm");
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void LoadStructureGivesElementsWithTagAndTypeAndSequenceItems()
         {
@@ -96,7 +86,7 @@ namespace HL7Engine.Tests
         [Fact]
         public void SendEchoToStorescpSucceedsAndLogs()
         {
-            int port = FreePort();
+            int port = Programs.FreePort();
             string log = Path.Combine(Programs.NewFolder("dicom"), "echo.log");
             using (var scp = Start("storescp", port.ToString()))
             {
@@ -118,7 +108,7 @@ namespace HL7Engine.Tests
         public void SendEchoToClosedPortFails()
         {
             string log = Path.Combine(Programs.NewFolder("dicom"), "echo.log");
-            string result = Echo.SendEcho(log, "HL7ENGINE", "STORESCP", "127.0.0.1", (ushort)FreePort(), 5);
+            string result = Echo.SendEcho(log, "HL7ENGINE", "STORESCP", "127.0.0.1", (ushort)Programs.FreePort(), 5);
             Assert.StartsWith("Echo failed: ", result);
             Assert.Contains("Connection refused", result);
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace HL7Engine.Tests
 {
@@ -23,6 +25,16 @@ namespace HL7Engine.Tests
             string dir = Path.Combine(Path.GetTempPath(), "hl7tests", name + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>A TCP port of 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>Starts "mono exe args" in workDir and returns its exit code and output.</summary>

@@ -56,15 +56,6 @@ namespace HL7Engine.Tests
             return text.ToString();
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         internal static void WaitFor(Func<bool> condition, string what)
         {
             var watch = Stopwatch.StartNew();
@@ -83,7 +74,7 @@ namespace HL7Engine.Tests
         internal sealed class Service : IDisposable
         {
             public readonly string Folder = Programs.NewFolder("service");
-            public readonly int Port = FreePort();
+            public readonly int Port = Programs.FreePort();
             public readonly Configuration Config;
             public HL7Service.HL7Service Instance;
             readonly string _oldDirectory = Environment.CurrentDirectory;

@@ -153,7 +153,7 @@ namespace CommonControls
     /// </summary>
     protected string ConvertFromXMLFormat(string Value)
     {
-      return Value.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+      return MessageExecutor.ConvertFromXMLFormat(Value);
     }
 
     /// <summary>
