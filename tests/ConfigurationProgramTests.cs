@@ -26,11 +26,10 @@ namespace HL7Engine.Tests
 
             public Display()
             {
-                int n = 60;
-                while (File.Exists("/tmp/.X11-unix/X" + n)) n++;
-                Name = ":" + n;
-                _xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"exec Xvfb " + Name + " -screen 0 1024x768x24 >/dev/null 2>&1\"") { UseShellExecute = false });
-                for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(100);
+                // Xvfb takes a free display number and writes it once it is ready
+                _xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"exec Xvfb -displayfd 1 -screen 0 1024x768x24 2>/dev/null\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                Name = ":" + _xvfb.StandardOutput.ReadLine();
             }
 
             /// <summary>
