@@ -100,13 +100,13 @@ namespace HL7Engine.Tests
                 return new ConfigurationHandler(Config).Remote_Applications_List[index];
             }
 
-            public HL7Service.HL7Service Create()
+            public HL7Service.HL7Service Create(bool asService = false)
             {
                 Config.Save();
                 Environment.CurrentDirectory = Folder;
                 Type worker = typeof(HL7Service.HL7Service).Assembly.GetType("HL7Service.RZHL7Service");
                 object rz = Activator.CreateInstance(worker, true);
-                worker.GetProperty("StartAsService").SetValue(rz, false);
+                worker.GetProperty("StartAsService").SetValue(rz, asService);
                 return Instance = new HL7Service.HL7Service((IServiceWorker)rz);
             }
 
@@ -390,6 +390,21 @@ namespace HL7Engine.Tests
             finally
             {
                 Logger.LogEvent -= handler;
+            }
+        }
+
+        [Fact]
+        public void InServiceModeOnStopStopsTheThreads()
+        {
+            using (var service = new Service())
+            {
+                service.Create(true); // as Main creates it without -run, for mono-service
+                service.Call("OnStart", new object[] { new string[0] });
+                Send(service.Port, Adt("HIS"));
+                service.Call("OnStop");
+                Assert.False(HL7Service.HL7Service.IsRunning);
+                service.JoinThreads();
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", service.Port));
             }
         }
 

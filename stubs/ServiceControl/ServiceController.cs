@@ -44,13 +44,17 @@ namespace System.ServiceProcess
             }
         }
 
-        /// <summary>Runs N.exe of the working directory with mono-service.</summary>
+        /// <summary>
+        /// Runs N.exe of the working directory with mono-service's host in the background, as the
+        /// mono-service script does; the script itself splits a name with spaces.
+        /// </summary>
         public void Start()
         {
             if (Status != ServiceControllerStatus.Stopped)
                 throw new InvalidOperationException("An instance of the service " + _name + " is already running.");
             File.Delete(LockFiles[0]);
-            Process.Start("mono-service", "\"" + _name + ".exe\"").WaitForExit();
+            string host = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+            Process.Start("sh", "-c 'exec mono \"$0\" \"$1\" </dev/null >/dev/null 2>&1 &' \"" + host + "\" \"" + _name + ".exe\"").WaitForExit();
         }
 
         /// <summary>Sends TERM to the mono-service process, which stops the service and ends.</summary>

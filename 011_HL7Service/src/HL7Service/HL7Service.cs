@@ -210,8 +210,17 @@ namespace HL7Service
 			RZHL7Service rz = worker as RZHL7Service;
 
 			// Extra stop time is requested only when running under the Service Control Manager.
+			// Mono's service host does not implement the request, and the stop goes on without it.
 			if (rz.StartAsService == true)
-				this.RequestAdditionalTime(4000);
+			{
+				try
+				{
+					this.RequestAdditionalTime(4000);
+				}
+				catch (NotImplementedException)
+				{
+				}
+			}
 
 			if (inBoundThread != null) inBoundThread.Stop();
 			if (outBoundThread != null) outBoundThread.Stop();
