@@ -75,7 +75,11 @@ namespace HL7Library
             // without an incoming version, the flavor's: ".v25" gives "2.5"
             string version = msh[12];
             if (string.IsNullOrEmpty(version))
-                version = string.Join(".", Array.ConvertAll(Regex.Replace(_msgVersion, "[^0-9]", "").ToCharArray(), c => c.ToString()));
+            {
+                version = "";
+                foreach (char digit in Regex.Replace(_msgVersion, "[^0-9]", ""))
+                    version += (version == "" ? "" : ".") + digit;
+            }
 
             string sendingApp = ApplicationName, sendingFacility = Facility;
             if (GetSendingFromIncomingMessage && parsed)

@@ -76,7 +76,10 @@ namespace HL7Library
                 else if (fields != null)
                 {
                     string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                    fields.Add(new FieldDefinition { Type = parts.Length > 1 ? parts[1] : "ST", Name = parts.Length > 2 ? parts[2] : segment + "." + parts[0] });
+                    FieldDefinition field = new FieldDefinition();
+                    field.Type = parts.Length > 1 ? parts[1] : "ST";
+                    field.Name = parts.Length > 2 ? parts[2] : segment + "." + parts[0];
+                    fields.Add(field);
                 }
             }
 
@@ -107,7 +110,10 @@ namespace HL7Library
                     repeats = true;
                     continue;
                 }
-                StructureElement el = new StructureElement { Name = token, Repeats = repeats, IndexPath = path + (elements.Count + 1) };
+                StructureElement el = new StructureElement();
+                el.Name = token;
+                el.Repeats = repeats;
+                el.IndexPath = path + (elements.Count + 1);
                 repeats = false;
                 if (pos < tokens.Count && tokens[pos] == "(")
                 {

@@ -62,7 +62,10 @@ namespace HL7Library
                 List<string> fields = new List<string>(segment.Split(_fieldSeparator));
                 if (fields[0] == "MSH")
                     fields.Insert(1, _fieldSeparator.ToString());
-                _segments.Add(new Item { Name = fields[0], Fields = fields });
+                Item item = new Item();
+                item.Name = fields[0];
+                item.Fields = fields;
+                _segments.Add(item);
             }
             if (_segments.Count == 0)
                 throw new FormatException("The message is empty");
@@ -116,7 +119,10 @@ namespace HL7Library
                     }
                     else
                     {
-                        Item group = new Item { Name = el.Name, IndexPath = el.IndexPath, Items = new List<Item>() };
+                        Item group = new Item();
+                        group.Name = el.Name;
+                        group.IndexPath = el.IndexPath;
+                        group.Items = new List<Item>();
                         Place(el.Children, group.Items, ref pos);
                         if (group.Items.Count > 0)
                         {

@@ -179,11 +179,6 @@ namespace HL7Engine.Tests
     [Collection("Service configuration window")]
     public class ConfigurationMainFormTests
     {
-        static T Find<T>(Form form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
-        }
-
         [Fact]
         public void MainFormSavesASettingAndARemoteApplicationThatTheServiceReads()
         {
@@ -197,18 +192,18 @@ namespace HL7Engine.Tests
                 var form = new MainForm(false, "Your license will expire in 5 days");
                 form.Shown += (s, e) =>
                 {
-                    message = Find<Label>(form, "lblEvalMessage").Text;
-                    DataGridViewRow listener = Find<DataGridView>(form, "dgvSettings").Rows.Cast<DataGridViewRow>()
+                    message = EditorTests.Named<Label>(form, "lblEvalMessage").Text;
+                    DataGridViewRow listener = EditorTests.Named<DataGridView>(form, "dgvSettings").Rows.Cast<DataGridViewRow>()
                         .Single(r => (string)r.Cells[0].Value == "ListenerPort");
                     port = (string)listener.Cells[1].Value;
                     listener.Cells[1].Value = "2599";
-                    var apps = (BindingList<RemoteApplicationElement>)Find<DataGridView>(form, "dgvRemoteApplications").DataSource;
+                    var apps = (BindingList<RemoteApplicationElement>)EditorTests.Named<DataGridView>(form, "dgvRemoteApplications").DataSource;
                     RemoteApplicationElement lab = apps.AddNew();
                     lab.RemoteApplicationName = "LAB";
                     lab.RemoteApplicationFacility = "LABFAC";
                     lab.RemoteApplicationPort = "2577";
                     lab.IsActive = true;
-                    Find<Button>(form, "btnSave").PerformClick();
+                    EditorTests.Named<Button>(form, "btnSave").PerformClick();
                     form.Close();
                 };
                 form.ShowDialog();

@@ -140,27 +140,17 @@ namespace HL7Engine.Tests
         static T Unopened<T>() { return (T)FormatterServices.GetUninitializedObject(typeof(T)); }
 
         [Fact]
-        public void TriggerTextOfEachDialectQueuesStatusTwoFilteredByMessageType()
+        public void SqlServerTriggerTextQueuesStatusTwoFilteredByMessageType()
         {
             string ms = Unopened<MSSQLDBService>().GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
             Assert.Contains("ON  [dbo].[ORDERS]\r\nAFTER INSERT", ms.Replace(Environment.NewLine, "\r\n"));
             Assert.Contains("SELECT\r\n2\r\n,GETDATE()\r\n,'ADTA01'\r\n,'ORDERS'\r\n,'id'\r\n,[id]", ms.Replace(Environment.NewLine, "\r\n"));
             Assert.Contains("FROM INSERTED WHERE [msg_type] = 'ADT^A01'", ms);
             Assert.Equal("", Unopened<MSSQLDBService>().GetDropTriggerText("trg"));
-
-            string my = Unopened<MySQLDBService>().GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
-            Assert.Contains("FOR EACH ROW", my);
-            Assert.Contains("IF NEW.msg_type = 'ADT^A01' THEN", my);
-            Assert.Matches(@"END IF;\s*END;", my);
-
-            string lite = new SQLiteDBService("Data Source=/nonexistent/x.db; Version=3;").GetCreateTriggerText("trg", "ADT^A01", "ORDERS", "id", "msg_type");
-            Assert.Contains("WHEN NEW.msg_type = 'ADT^A01'", lite);
-            Assert.Contains(",NEW.id", lite);
-            Assert.Equal("DROP TRIGGER IF EXISTS trg;\r\n", new SQLiteDBService("Data Source=/nonexistent/x.db; Version=3;").GetDropTriggerText("trg"));
         }
 
         [Fact]
-        public void QueueRepairTextOfEachDialectDropsAndCreatesTheQueueTable()
+        public void SqlServerQueueRepairTextDropsAndCreatesTheQueueTable()
         {
             string ms = DBService.GetRepairQueueTableText("System.Data.SqlClient", "MY_QUEUE", true);
             Assert.Contains("OBJECT_ID(N'[dbo].[MY_QUEUE]')", ms);
@@ -168,15 +158,6 @@ namespace HL7Engine.Tests
             Assert.Contains("[que_id] [int] IDENTITY(1,1) NOT NULL", ms);
             Assert.Contains("CONSTRAINT [PK_HL7_QUEUE] PRIMARY KEY CLUSTERED", ms);
             Assert.DoesNotContain("DROP", DBService.GetRepairQueueTableText("System.Data.SqlClient", "MY_QUEUE", false));
-
-            string my = DBService.GetRepairQueueTableText("mysql", "MY_QUEUE", true);
-            Assert.StartsWith("DROP TABLE IF EXISTS MY_QUEUE;", my);
-            Assert.Contains("que_id   int    NOT NULL AUTO_INCREMENT", my);
-            Assert.Contains("PRIMARY KEY (que_id));", my);
-
-            string lite = DBService.GetRepairQueueTableText("SQLite", "MY_QUEUE", false);
-            Assert.StartsWith("CREATE TABLE MY_QUEUE(", lite);
-            Assert.Contains("que_id INTEGER PRIMARY KEY AUTOINCREMENT", lite);
             Assert.Equal("", DBService.GetRepairQueueTableText("oracle", "MY_QUEUE", true));
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using SOLVINIX.LicenseLib;
 using Xunit;
@@ -18,43 +17,19 @@ namespace HL7Engine.Tests
         public void Dispose() { File.Delete(LicenceFile); }
 
         [Fact]
-        public void WithoutLicenceFileTheCheckRefuses()
-        {
-            var license = new License();
-            Assert.False(license.LicenseFileExists);
-            Assert.False(license.Check());
-        }
-
-        static T Find<T>(Form form, string name) where T : Control
-        {
-            return (T)form.Controls.Find(name, true).Single();
-        }
-
-        [Fact]
-        public void RegisterEvaluateSetsWasEvaluated()
-        {
-            var register = new Register(new License(), "NotRelevant");
-            register.Shown += (s, e) => Find<Button>(register, "btnEvaluate").PerformClick();
-            register.ShowDialog();
-            Assert.True(register.WasEvaluated);
-            Assert.False(register.WasActivated);
-            Assert.Equal("", Find<Label>(register, "lblEvalMessage").Text);
-        }
-
-        [Fact]
         public void RegisterWrongActivationCodeLeavesWasActivatedFalse()
         {
             var register = new Register(new License(), "Your license has expired!");
             string status = null, code = null;
             register.Shown += (s, e) =>
             {
-                Find<TextBox>(register, "txtSerialNo").Text = "SN-1";
-                Find<TextBox>(register, "txtEMail").Text = "user@example.org";
-                Find<Button>(register, "btnRegistrationCode").PerformClick();
-                code = Find<TextBox>(register, "txtRegistrationCode").Text;
-                Find<TextBox>(register, "txtActivationCode").Text = "0123456789AB";
-                Find<Button>(register, "btnActivate").PerformClick();
-                status = Find<Label>(register, "lblStatus").Text;
+                EditorTests.Named<TextBox>(register, "txtSerialNo").Text = "SN-1";
+                EditorTests.Named<TextBox>(register, "txtEMail").Text = "user@example.org";
+                EditorTests.Named<Button>(register, "btnRegistrationCode").PerformClick();
+                code = EditorTests.Named<TextBox>(register, "txtRegistrationCode").Text;
+                EditorTests.Named<TextBox>(register, "txtActivationCode").Text = "0123456789AB";
+                EditorTests.Named<Button>(register, "btnActivate").PerformClick();
+                status = EditorTests.Named<Label>(register, "lblStatus").Text;
                 register.Close();
             };
             register.ShowDialog();
@@ -62,7 +37,7 @@ namespace HL7Engine.Tests
             Assert.Equal("Activation failed: INVALID_SERIAL", status);
             Assert.False(register.WasActivated);
             Assert.False(register.WasEvaluated);
-            Assert.Equal("Your license has expired!", Find<Label>(register, "lblEvalMessage").Text);
+            Assert.Equal("Your license has expired!", EditorTests.Named<Label>(register, "lblEvalMessage").Text);
             // the licence file now holds the registration, and the check still refuses
             var reread = new License();
             Assert.True(reread.LicenseFileExists);

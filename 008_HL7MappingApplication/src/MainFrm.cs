@@ -2172,7 +2172,7 @@ namespace HL7MappingApplication
 				if (AppInfo.CurrentDirection == RulesDirection.Outbound)
 				{
 					SwitchDirection();
-					// the switch loads the first inbound HL7 event's rules, which are not DICOM rules
+					// The switch loads the first inbound HL7 event's rules, which are not DICOM rules.
 					ClearRules();
 				}
 				changeDirectionToolStripMenuItem.Enabled = false;

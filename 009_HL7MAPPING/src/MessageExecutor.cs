@@ -1650,7 +1650,7 @@ namespace HL7MAPPING
                                 AddAttribute(root.OwnerDocument, "Child", GUIDStr, fieldToInsert.ParentNode);
                                 if (rule.Alias.Contains("/"))
                                 {
-                                    // an outer group that holds no segment of its own gets its Parent here
+                                    // An outer group that holds no segment of its own gets its Parent here.
                                     XmlNode outerGroup = fieldToInsert.ParentNode.ParentNode.ParentNode;
                                     if (outerGroup.Attributes["Parent"] == null)
                                         AddAttribute(root.OwnerDocument, "Parent", System.Guid.NewGuid().ToString(), outerGroup);

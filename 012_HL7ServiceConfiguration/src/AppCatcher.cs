@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -48,7 +48,10 @@ namespace HL7ServiceConfiguration
                 // inside its frames
                 foreach (IntPtr top in Children(display, XDefaultRootWindow(display)))
                 {
-                    foreach (IntPtr window in new IntPtr[] { top }.Concat(Children(display, top)))
+                    List<IntPtr> windows = new List<IntPtr>();
+                    windows.Add(top);
+                    windows.AddRange(Children(display, top));
+                    foreach (IntPtr window in windows)
                     {
                         IntPtr name;
                         if (OwnerProcess(display, window) != _otherCopy || XFetchName(display, window, out name) == 0)
@@ -108,7 +111,9 @@ namespace HL7ServiceConfiguration
         /// <summary>The process id of the client that created the window, or 0.</summary>
         private static int OwnerProcess(IntPtr display, IntPtr window)
         {
-            ClientIdSpec spec = new ClientIdSpec { Client = window, Mask = ClientIdPidMask };
+            ClientIdSpec spec = new ClientIdSpec();
+            spec.Client = window;
+            spec.Mask = ClientIdPidMask;
             long count;
             IntPtr ids;
             if (XResQueryClientIds(display, 1, ref spec, out count, out ids) != 0 || count == 0)
