@@ -11,28 +11,78 @@ namespace HL7MappingApplication
 	/// </summary>
 	public class ConstantForm : Form
 	{
-		private TextBox txtValue;
+		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.TextBox txtValue;
+		private CommonControls.HL7IconButton btnOK;
+		private CommonControls.HL7IconButton btnCancel;
 		private MsgRule _Rule;
 		private MainFrm _ParForm;
 
 		public ConstantForm(MsgRule Rule, MainFrm ParForm)
 		{
+			InitializeComponent();
 			_Rule = Rule;
 			_ParForm = ParForm;
-			Text = "Constant value of " + Rule.Segment + "/" + Rule.MessageField;
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			StartPosition = FormStartPosition.CenterParent;
-			MinimizeBox = MaximizeBox = ShowInTaskbar = false;
-			ClientSize = new Size(360, 90);
-			Controls.Add(new Label { Text = "Value:", Location = new Point(10, 15), AutoSize = true });
-			txtValue = new TextBox { Location = new Point(60, 12), Width = 290 };
-			HL7IconButton btnOK = new HL7IconButton { Text = "OK", Location = new Point(190, 55) };
-			HL7IconButton btnCancel = new HL7IconButton { Text = "Cancel", Location = new Point(275, 55), DialogResult = DialogResult.Cancel };
-			btnOK.Click += btnOK_Click;
-			Controls.AddRange(new Control[] { txtValue, btnOK, btnCancel });
-			AcceptButton = btnOK;
-			CancelButton = btnCancel;
+			this.Text = "Constant value of " + Rule.Segment + "/" + Rule.MessageField;
 		}
+
+		#region Windows Form Designer generated code
+
+		private void InitializeComponent()
+		{
+			this.label1 = new System.Windows.Forms.Label();
+			this.txtValue = new System.Windows.Forms.TextBox();
+			this.btnOK = new CommonControls.HL7IconButton();
+			this.btnCancel = new CommonControls.HL7IconButton();
+			this.SuspendLayout();
+			// 
+			// label1
+			// 
+			this.label1.AutoSize = true;
+			this.label1.Location = new System.Drawing.Point(10, 15);
+			this.label1.Name = "label1";
+			this.label1.Text = "Value:";
+			// 
+			// txtValue
+			// 
+			this.txtValue.Location = new System.Drawing.Point(60, 12);
+			this.txtValue.Name = "txtValue";
+			this.txtValue.Size = new System.Drawing.Size(290, 20);
+			// 
+			// btnOK
+			// 
+			this.btnOK.Location = new System.Drawing.Point(190, 55);
+			this.btnOK.Name = "btnOK";
+			this.btnOK.Text = "OK";
+			this.btnOK.Click += new System.EventHandler(this.btnOK_Click);
+			// 
+			// btnCancel
+			// 
+			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			this.btnCancel.Location = new System.Drawing.Point(275, 55);
+			this.btnCancel.Name = "btnCancel";
+			this.btnCancel.Text = "Cancel";
+			// 
+			// ConstantForm
+			// 
+			this.AcceptButton = this.btnOK;
+			this.CancelButton = this.btnCancel;
+			this.ClientSize = new System.Drawing.Size(360, 90);
+			this.Controls.Add(this.label1);
+			this.Controls.Add(this.txtValue);
+			this.Controls.Add(this.btnOK);
+			this.Controls.Add(this.btnCancel);
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.Name = "ConstantForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.ResumeLayout(false);
+			this.PerformLayout();
+		}
+
+		#endregion
 
 		/// <summary>
 		/// The constant is a rule whose table is "**CONSTANT**" and whose column holds the value.

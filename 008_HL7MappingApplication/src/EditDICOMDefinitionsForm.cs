@@ -17,72 +17,188 @@ namespace HL7MappingApplication
 	public class EditDICOMDefinitionsForm : Form
 	{
 		private DICOMDefinitionsHandler _Handler = AppInfo.dICOMDefinitionsHandler;
-		private ListBox lbDefinitions;
-		private TextBox txtName;
-		private TreeView tvElements;
-		private ListBox lbFields;
+		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.ListBox lbDefinitions;
+		private CommonControls.HL7IconButton btnNew;
+		private CommonControls.HL7IconButton btnDelete;
+		private System.Windows.Forms.TextBox txtName;
+		private System.Windows.Forms.TreeView tvElements;
+		private System.Windows.Forms.ListBox lbFields;
+		private CommonControls.HL7IconButton btnDeleteField;
+		private CommonControls.HL7IconButton btnSave;
+		private CommonControls.HL7IconButton btnClose;
 		private bool _Loading;
-		private OpenFileDialog ofd = new OpenFileDialog { Filter = "DICOM files (*.dcm)|*.dcm|All files (*.*)|*.*", Title = "Select a sample DICOM file" };
+		private System.Windows.Forms.OpenFileDialog ofd;
 
 		public EditDICOMDefinitionsForm()
 		{
-			Text = "DICOM definitions";
-			StartPosition = FormStartPosition.CenterParent;
-			ShowInTaskbar = false;
-			ClientSize = new Size(760, 430);
-			lbDefinitions = new ListBox { Location = new Point(10, 10), Size = new Size(180, 340), DisplayMember = "Name" };
-			HL7IconButton btnNew = new HL7IconButton { Text = "New", Location = new Point(10, 355) };
-			HL7IconButton btnDelete = new HL7IconButton { Text = "Delete", Location = new Point(95, 355) };
-			Controls.Add(new Label { Text = "Name:", Location = new Point(200, 13), AutoSize = true });
-			txtName = new TextBox { Location = new Point(250, 10), Width = 500 };
-			tvElements = new TreeView { Location = new Point(200, 40), Size = new Size(320, 340), ShowNodeToolTips = true };
-			lbFields = new ListBox { Location = new Point(530, 40), Size = new Size(220, 310) };
-			HL7IconButton btnDeleteField = new HL7IconButton { Text = "Remove field", Location = new Point(530, 355), Width = 100 };
-			HL7IconButton btnSave = new HL7IconButton { Text = "Save", Location = new Point(590, 395) };
-			HL7IconButton btnClose = new HL7IconButton { Text = "Close", Location = new Point(675, 395), DialogResult = DialogResult.Cancel };
-			Controls.AddRange(new Control[] { lbDefinitions, btnNew, btnDelete, txtName, tvElements, lbFields, btnDeleteField, btnSave, btnClose });
-			CancelButton = btnClose;
-
-			btnNew.Click += btnNew_Click;
-			btnDelete.Click += delegate
-			{
-				DICOMDefinition def = lbDefinitions.SelectedItem as DICOMDefinition;
-				if (def != null)
-					_Handler.DeleteDefinition(def.ID);
-				LoadDefinitions(null);
-			};
-			lbDefinitions.SelectedIndexChanged += delegate { ShowDefinition(); };
-			txtName.TextChanged += delegate
-			{
-				if (_Handler.CurrentDICOMDefinition != null && !_Loading)
-					_Handler.SetDefinitionName(txtName.Text);
-			};
-			tvElements.NodeMouseDoubleClick += delegate(object sender, TreeNodeMouseClickEventArgs e)
-			{
-				if (e.Node.Name != "")
-					_Handler.AddDICOMDefinitionField(e.Node.Name, e.Node.ToolTipText);
-				LoadFields();
-			};
-			btnDeleteField.Click += delegate
-			{
-				DICOMDefinitionField field = lbFields.SelectedItem as DICOMDefinitionField;
-				if (field != null)
-					_Handler.DeleteDICOMDefinitionField(field.Tag);
-				LoadFields();
-			};
-			btnSave.Click += delegate
-			{
-				try
-				{
-					_Handler.SaveToXML();
-					LoadDefinitions(_Handler.CurrentDICOMDefinition);
-				}
-				catch (Exception ex)
-				{
-					AppInfo.ShowMessageForm(ex.Message, "DICOM definitions", MessageMode.Error, false, false);
-				}
-			};
+			InitializeComponent();
 			LoadDefinitions(null);
+		}
+
+		#region Windows Form Designer generated code
+
+		private void InitializeComponent()
+		{
+			this.label1 = new System.Windows.Forms.Label();
+			this.lbDefinitions = new System.Windows.Forms.ListBox();
+			this.btnNew = new CommonControls.HL7IconButton();
+			this.btnDelete = new CommonControls.HL7IconButton();
+			this.txtName = new System.Windows.Forms.TextBox();
+			this.tvElements = new System.Windows.Forms.TreeView();
+			this.lbFields = new System.Windows.Forms.ListBox();
+			this.btnDeleteField = new CommonControls.HL7IconButton();
+			this.btnSave = new CommonControls.HL7IconButton();
+			this.btnClose = new CommonControls.HL7IconButton();
+			this.ofd = new System.Windows.Forms.OpenFileDialog();
+			this.SuspendLayout();
+			// 
+			// label1
+			// 
+			this.label1.AutoSize = true;
+			this.label1.Location = new System.Drawing.Point(200, 13);
+			this.label1.Name = "label1";
+			this.label1.Text = "Name:";
+			// 
+			// lbDefinitions
+			// 
+			this.lbDefinitions.DisplayMember = "Name";
+			this.lbDefinitions.Location = new System.Drawing.Point(10, 10);
+			this.lbDefinitions.Name = "lbDefinitions";
+			this.lbDefinitions.Size = new System.Drawing.Size(180, 340);
+			this.lbDefinitions.SelectedIndexChanged += new System.EventHandler(this.lbDefinitions_SelectedIndexChanged);
+			// 
+			// btnNew
+			// 
+			this.btnNew.Location = new System.Drawing.Point(10, 355);
+			this.btnNew.Name = "btnNew";
+			this.btnNew.Text = "New";
+			this.btnNew.Click += new System.EventHandler(this.btnNew_Click);
+			// 
+			// btnDelete
+			// 
+			this.btnDelete.Location = new System.Drawing.Point(95, 355);
+			this.btnDelete.Name = "btnDelete";
+			this.btnDelete.Text = "Delete";
+			this.btnDelete.Click += new System.EventHandler(this.btnDelete_Click);
+			// 
+			// txtName
+			// 
+			this.txtName.Location = new System.Drawing.Point(250, 10);
+			this.txtName.Name = "txtName";
+			this.txtName.Size = new System.Drawing.Size(500, 20);
+			this.txtName.TextChanged += new System.EventHandler(this.txtName_TextChanged);
+			// 
+			// tvElements
+			// 
+			this.tvElements.Location = new System.Drawing.Point(200, 40);
+			this.tvElements.Name = "tvElements";
+			this.tvElements.ShowNodeToolTips = true;
+			this.tvElements.Size = new System.Drawing.Size(320, 340);
+			this.tvElements.NodeMouseDoubleClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.tvElements_NodeMouseDoubleClick);
+			// 
+			// lbFields
+			// 
+			this.lbFields.Location = new System.Drawing.Point(530, 40);
+			this.lbFields.Name = "lbFields";
+			this.lbFields.Size = new System.Drawing.Size(220, 310);
+			// 
+			// btnDeleteField
+			// 
+			this.btnDeleteField.Location = new System.Drawing.Point(530, 355);
+			this.btnDeleteField.Name = "btnDeleteField";
+			this.btnDeleteField.Size = new System.Drawing.Size(100, 24);
+			this.btnDeleteField.Text = "Remove field";
+			this.btnDeleteField.Click += new System.EventHandler(this.btnDeleteField_Click);
+			// 
+			// btnSave
+			// 
+			this.btnSave.Location = new System.Drawing.Point(590, 395);
+			this.btnSave.Name = "btnSave";
+			this.btnSave.Text = "Save";
+			this.btnSave.Click += new System.EventHandler(this.btnSave_Click);
+			// 
+			// btnClose
+			// 
+			this.btnClose.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			this.btnClose.Location = new System.Drawing.Point(675, 395);
+			this.btnClose.Name = "btnClose";
+			this.btnClose.Text = "Close";
+			// 
+			// ofd
+			// 
+			this.ofd.Filter = "DICOM files (*.dcm)|*.dcm|All files (*.*)|*.*";
+			this.ofd.Title = "Select a sample DICOM file";
+			// 
+			// EditDICOMDefinitionsForm
+			// 
+			this.CancelButton = this.btnClose;
+			this.ClientSize = new System.Drawing.Size(760, 430);
+			this.Controls.Add(this.label1);
+			this.Controls.Add(this.lbDefinitions);
+			this.Controls.Add(this.btnNew);
+			this.Controls.Add(this.btnDelete);
+			this.Controls.Add(this.txtName);
+			this.Controls.Add(this.tvElements);
+			this.Controls.Add(this.lbFields);
+			this.Controls.Add(this.btnDeleteField);
+			this.Controls.Add(this.btnSave);
+			this.Controls.Add(this.btnClose);
+			this.Name = "EditDICOMDefinitionsForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.Text = "DICOM definitions";
+			this.ResumeLayout(false);
+			this.PerformLayout();
+		}
+
+		#endregion
+
+		private void btnDelete_Click(object sender, EventArgs e)
+		{
+			DICOMDefinition def = lbDefinitions.SelectedItem as DICOMDefinition;
+			if (def != null)
+				_Handler.DeleteDefinition(def.ID);
+			LoadDefinitions(null);
+		}
+
+		private void lbDefinitions_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			ShowDefinition();
+		}
+
+		private void txtName_TextChanged(object sender, EventArgs e)
+		{
+			if (_Handler.CurrentDICOMDefinition != null && !_Loading)
+				_Handler.SetDefinitionName(txtName.Text);
+		}
+
+		private void tvElements_NodeMouseDoubleClick(object sender, TreeNodeMouseClickEventArgs e)
+		{
+			if (e.Node.Name != "")
+				_Handler.AddDICOMDefinitionField(e.Node.Name, e.Node.ToolTipText);
+			LoadFields();
+		}
+
+		private void btnDeleteField_Click(object sender, EventArgs e)
+		{
+			DICOMDefinitionField field = lbFields.SelectedItem as DICOMDefinitionField;
+			if (field != null)
+				_Handler.DeleteDICOMDefinitionField(field.Tag);
+			LoadFields();
+		}
+
+		private void btnSave_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				_Handler.SaveToXML();
+				LoadDefinitions(_Handler.CurrentDICOMDefinition);
+			}
+			catch (Exception ex)
+			{
+				AppInfo.ShowMessageForm(ex.Message, "DICOM definitions", MessageMode.Error, false, false);
+			}
 		}
 
 		private void LoadDefinitions(DICOMDefinition Selected)

@@ -16,34 +16,87 @@ namespace HL7MappingApplication
 	{
 		private string _TblName;
 		private bool _EditMode;
-		private ListBox lbTriggers;
-		private TextBox txtScript;
+		private System.Windows.Forms.ListBox lbTriggers;
+		private System.Windows.Forms.TextBox txtScript;
+		private CommonControls.HL7IconButton btnAction;
+		private CommonControls.HL7IconButton btnClose;
 
 		public EditTriggerForm(string TblName, List<Trigger> Triggers, bool EditMode)
 		{
+			InitializeComponent();
 			_TblName = TblName;
 			_EditMode = EditMode;
-			Text = (EditMode ? "Edit" : "Delete") + " queue triggers of " + TblName;
-			StartPosition = FormStartPosition.CenterParent;
-			ShowInTaskbar = false;
-			ClientSize = new Size(640, 360);
-			lbTriggers = new ListBox { Location = new Point(10, 10), Size = new Size(180, 300), DisplayMember = "TriggerName" };
-			txtScript = new TextBox { Location = new Point(200, 10), Size = new Size(430, 300), Multiline = true, ScrollBars = ScrollBars.Both,
-				WordWrap = false, ReadOnly = !EditMode, Font = new Font(FontFamily.GenericMonospace, 9F) };
-			HL7IconButton btnAction = new HL7IconButton { Text = EditMode ? "Save" : "Delete", Location = new Point(470, 325) };
-			HL7IconButton btnClose = new HL7IconButton { Text = "Close", Location = new Point(555, 325), DialogResult = DialogResult.Cancel };
+			this.Text = (EditMode ? "Edit" : "Delete") + " queue triggers of " + TblName;
+			this.txtScript.ReadOnly = !EditMode;
+			this.btnAction.Text = EditMode ? "Save" : "Delete";
 			foreach (Trigger tr in Triggers)
 				lbTriggers.Items.Add(tr);
-			lbTriggers.SelectedIndexChanged += delegate
-			{
-				Trigger tr = lbTriggers.SelectedItem as Trigger;
-				txtScript.Text = tr != null ? tr.CreateText : "";
-			};
-			btnAction.Click += btnAction_Click;
-			Controls.AddRange(new Control[] { lbTriggers, txtScript, btnAction, btnClose });
-			CancelButton = btnClose;
 			if (lbTriggers.Items.Count > 0)
 				lbTriggers.SelectedIndex = 0;
+		}
+
+		#region Windows Form Designer generated code
+
+		private void InitializeComponent()
+		{
+			this.lbTriggers = new System.Windows.Forms.ListBox();
+			this.txtScript = new System.Windows.Forms.TextBox();
+			this.btnAction = new CommonControls.HL7IconButton();
+			this.btnClose = new CommonControls.HL7IconButton();
+			this.SuspendLayout();
+			// 
+			// lbTriggers
+			// 
+			this.lbTriggers.DisplayMember = "TriggerName";
+			this.lbTriggers.Location = new System.Drawing.Point(10, 10);
+			this.lbTriggers.Name = "lbTriggers";
+			this.lbTriggers.Size = new System.Drawing.Size(180, 300);
+			this.lbTriggers.SelectedIndexChanged += new System.EventHandler(this.lbTriggers_SelectedIndexChanged);
+			// 
+			// txtScript
+			// 
+			this.txtScript.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9F);
+			this.txtScript.Location = new System.Drawing.Point(200, 10);
+			this.txtScript.Multiline = true;
+			this.txtScript.Name = "txtScript";
+			this.txtScript.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+			this.txtScript.Size = new System.Drawing.Size(430, 300);
+			this.txtScript.WordWrap = false;
+			// 
+			// btnAction
+			// 
+			this.btnAction.Location = new System.Drawing.Point(470, 325);
+			this.btnAction.Name = "btnAction";
+			this.btnAction.Click += new System.EventHandler(this.btnAction_Click);
+			// 
+			// btnClose
+			// 
+			this.btnClose.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			this.btnClose.Location = new System.Drawing.Point(555, 325);
+			this.btnClose.Name = "btnClose";
+			this.btnClose.Text = "Close";
+			// 
+			// EditTriggerForm
+			// 
+			this.CancelButton = this.btnClose;
+			this.ClientSize = new System.Drawing.Size(640, 360);
+			this.Controls.Add(this.lbTriggers);
+			this.Controls.Add(this.txtScript);
+			this.Controls.Add(this.btnAction);
+			this.Controls.Add(this.btnClose);
+			this.Name = "EditTriggerForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.ResumeLayout(false);
+			this.PerformLayout();
+		}
+
+		#endregion
+
+		private void lbTriggers_SelectedIndexChanged(object sender, EventArgs e)
+		{
+			Trigger tr = lbTriggers.SelectedItem as Trigger;
+			txtScript.Text = tr != null ? tr.CreateText : "";
 		}
 
 		private void btnAction_Click(object sender, EventArgs e)

@@ -17,34 +17,72 @@ namespace HL7MappingApplication
 	/// </summary>
 	public class MessageForm : Form
 	{
-		private Label lblText;
+		private System.Windows.Forms.Label lblText;
+		private System.Windows.Forms.Panel pnlMode;
 
 		public MessageForm(string Caption, string Text, MessageMode Mode, bool YesNo, bool Unused)
 		{
+			InitializeComponent();
 			this.Text = Caption;
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			StartPosition = FormStartPosition.CenterParent;
-			MinimizeBox = MaximizeBox = ShowInTaskbar = false;
-			BackColor = HL7UIDefinitions.FormBackColor;
-			ClientSize = new Size(420, 160);
-			Panel pnlMode = new Panel { Dock = DockStyle.Left, Width = 8 };
-			pnlMode.BackColor = Mode == MessageMode.Error ? HL7UIDefinitions.MessageInvalid :
+			this.lblText.Text = Text;
+			this.pnlMode.BackColor = Mode == MessageMode.Error ? HL7UIDefinitions.MessageInvalid :
 				Mode == MessageMode.OK ? HL7UIDefinitions.MessageValid : HL7UIDefinitions.CaptionBackground;
-			lblText = new Label { Text = Text, Location = new Point(20, 12), Size = new Size(390, 100), Font = new Font("Arial", 9F) };
-			Controls.Add(lblText);
-			Controls.Add(pnlMode);
 			if (YesNo)
 			{
 				AcceptButton = AddButton("Yes", DialogResult.Yes, 250);
 				CancelButton = AddButton("No", DialogResult.No, 335);
 			}
 			else
-				AcceptButton = CancelButton = AddButton("OK", DialogResult.OK, 335);
+			{
+				AcceptButton = AddButton("OK", DialogResult.OK, 335);
+				CancelButton = AcceptButton;
+			}
 		}
+
+		#region Windows Form Designer generated code
+
+		private void InitializeComponent()
+		{
+			this.lblText = new System.Windows.Forms.Label();
+			this.pnlMode = new System.Windows.Forms.Panel();
+			this.SuspendLayout();
+			// 
+			// lblText
+			// 
+			this.lblText.Font = new System.Drawing.Font("Arial", 9F);
+			this.lblText.Location = new System.Drawing.Point(20, 12);
+			this.lblText.Name = "lblText";
+			this.lblText.Size = new System.Drawing.Size(390, 100);
+			// 
+			// pnlMode
+			// 
+			this.pnlMode.Dock = System.Windows.Forms.DockStyle.Left;
+			this.pnlMode.Name = "pnlMode";
+			this.pnlMode.Size = new System.Drawing.Size(8, 160);
+			// 
+			// MessageForm
+			// 
+			this.BackColor = CommonControls.HL7UIDefinitions.FormBackColor;
+			this.ClientSize = new System.Drawing.Size(420, 160);
+			this.Controls.Add(this.lblText);
+			this.Controls.Add(this.pnlMode);
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.Name = "MessageForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.ResumeLayout(false);
+		}
+
+		#endregion
 
 		private HL7IconButton AddButton(string Text, DialogResult Result, int Left)
 		{
-			HL7IconButton btn = new HL7IconButton { Text = Text, DialogResult = Result, Location = new Point(Left, 122) };
+			HL7IconButton btn = new HL7IconButton();
+			btn.Text = Text;
+			btn.DialogResult = Result;
+			btn.Location = new Point(Left, 122);
 			Controls.Add(btn);
 			return btn;
 		}
