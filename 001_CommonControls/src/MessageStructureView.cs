@@ -1,7 +1,6 @@
 namespace CommonControls
 {
   using System.Collections;
-  using System.Drawing;
   using System.Windows.Forms;
 
   /// <summary>
@@ -14,19 +13,42 @@ namespace CommonControls
 
     public MessageStructureView()
     {
-      tvMessage = new TreeView();
-      tvMessage.Dock = DockStyle.Fill;
-      tvMessage.BorderStyle = BorderStyle.None;
-      tvMessage.HideSelection = false;
-      tvMessage.ShowNodeToolTips = true;
-      tvMessage.BackColor = Color.White;
-      // Only the user's selections are passed on; the views select programmatically in return.
-      tvMessage.AfterSelect += delegate(object sender, TreeViewEventArgs e)
-      {
-        if (_View != null && e.Action != TreeViewAction.Unknown)
-          _View.selectInMessageTree(true);
-      };
-      Controls.Add(tvMessage);
+      InitializeComponent();
+    }
+
+    #region Component Designer generated code
+
+    private void InitializeComponent()
+    {
+      this.tvMessage = new System.Windows.Forms.TreeView();
+      this.SuspendLayout();
+      // 
+      // tvMessage
+      // 
+      this.tvMessage.BackColor = System.Drawing.Color.White;
+      this.tvMessage.BorderStyle = System.Windows.Forms.BorderStyle.None;
+      this.tvMessage.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.tvMessage.HideSelection = false;
+      this.tvMessage.Name = "tvMessage";
+      this.tvMessage.ShowNodeToolTips = true;
+      this.tvMessage.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.tvMessage_AfterSelect);
+      // 
+      // MessageStructureView
+      // 
+      this.Controls.Add(this.tvMessage);
+      this.Name = "MessageStructureView";
+      this.ResumeLayout(false);
+      this.PerformLayout();
+
+    }
+
+    #endregion
+
+    // Only the user's selections are passed on; the views select programmatically in return.
+    private void tvMessage_AfterSelect(object sender, TreeViewEventArgs e)
+    {
+      if (_View != null && e.Action != TreeViewAction.Unknown)
+        _View.selectInMessageTree(true);
     }
 
     /// <summary>

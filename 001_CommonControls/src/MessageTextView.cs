@@ -1,6 +1,5 @@
 namespace CommonControls
 {
-  using System.Drawing;
   using System.Windows.Forms;
 
   /// <summary>
@@ -13,16 +12,37 @@ namespace CommonControls
 
     public MessageTextView()
     {
-      txtMessage = new RichTextBox();
-      txtMessage.Dock = DockStyle.Fill;
-      txtMessage.BorderStyle = BorderStyle.None;
-      txtMessage.WordWrap = false;
-      txtMessage.HideSelection = false;
-      txtMessage.ReadOnly = true;
-      txtMessage.BackColor = Color.White;
-      txtMessage.Font = new Font(FontFamily.GenericMonospace, 9F);
-      Controls.Add(txtMessage);
+      InitializeComponent();
     }
+
+    #region Component Designer generated code
+
+    private void InitializeComponent()
+    {
+      this.txtMessage = new System.Windows.Forms.RichTextBox();
+      this.SuspendLayout();
+      // 
+      // txtMessage
+      // 
+      this.txtMessage.BackColor = System.Drawing.Color.White;
+      this.txtMessage.BorderStyle = System.Windows.Forms.BorderStyle.None;
+      this.txtMessage.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.txtMessage.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9F);
+      this.txtMessage.HideSelection = false;
+      this.txtMessage.Name = "txtMessage";
+      this.txtMessage.ReadOnly = true;
+      this.txtMessage.WordWrap = false;
+      // 
+      // MessageTextView
+      // 
+      this.Controls.Add(this.txtMessage);
+      this.Name = "MessageTextView";
+      this.ResumeLayout(false);
+      this.PerformLayout();
+
+    }
+
+    #endregion
 
     public void RegisterMe(vmMediator mediator, MessageViewType viewType)
     {

@@ -32,6 +32,9 @@ namespace CommonControls
     private MessageStructureView messageStructureView;
     private TreeView tvEvent;
     private MessageTextView messageTextView;
+    private Label lblMessageStructure;
+    private Label lblEventStructure;
+    private Label lblMessageText;
     private OpenFileDialog ofd;
 
     #endregion
@@ -73,58 +76,278 @@ namespace CommonControls
 
     public MessageView()
     {
-      pnlCaption = new Panel { Dock = DockStyle.Top, Height = 82, BackColor = Color.White };
-      lblMsgStruct = new Label { Text = "  Inbound message structure", Location = new Point(0, 0), Size = new Size(240, 30),
-        Font = new Font("Arial", 11.25F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-      lblDescription = new Label { Text = "Event type", Size = new Size(90, 20), TextAlign = ContentAlignment.MiddleRight };
-      cbMsgList = new HL7ComboBox { DrawMode = DrawMode.OwnerDrawFixed, DropDownStyle = ComboBoxStyle.DropDownList,
-        Size = new Size(100, 22), MaxDropDownItems = 25, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-      btnOpen = new HL7IconButton { Text = "Open message", Location = new Point(5, 34), Size = new Size(100, 24) };
-      cbFiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 35), Size = new Size(200, 22),
-        DisplayMember = "PathToFile", Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-      btnTest = new HL7IconButton { Text = "Test", Size = new Size(60, 24), Anchor = AnchorStyles.Top | AnchorStyles.Right, Enabled = false };
-      lblValidity = new Label { Location = new Point(5, 60), Size = new Size(300, 20), TextAlign = ContentAlignment.MiddleLeft };
-      pnlResp = new Panel { Size = new Size(220, 20), Visible = false, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-      lblResp = new Label { AutoSize = true, Location = new Point(0, 3) };
-      btnGoto = new Button { Text = "Go to source", Location = new Point(140, 0), Size = new Size(80, 20) };
-      pnlResp.Controls.AddRange(new Control[] { lblResp, btnGoto });
-      pnlCaption.Controls.AddRange(new Control[] { lblMsgStruct, lblDescription, cbMsgList, btnOpen, cbFiles, btnTest, lblValidity, pnlResp });
-
-      messageStructureView = new MessageStructureView { Dock = DockStyle.Fill };
-      tvEvent = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, HideSelection = false, ShowNodeToolTips = true };
-      messageTextView = new MessageTextView { Dock = DockStyle.Fill };
-      spMessage = new SplitContainer { Size = new Size(260, 294), SplitterDistance = 140, Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = 3 };
-      spMessage.Panel1.Controls.Add(messageStructureView);
-      spMessage.Panel1.Controls.Add(NewPaneCaption("Message structure"));
-      spMessage.Panel2.Controls.Add(tvEvent);
-      spMessage.Panel2.Controls.Add(NewPaneCaption("Event type structure"));
-      spMain = new SplitContainer { Size = new Size(455, 294), SplitterDistance = 260, Dock = DockStyle.Fill, SplitterWidth = 3 };
-      spMain.Panel1.Controls.Add(spMessage);
-      spMain.Panel2.Controls.Add(messageTextView);
-      spMain.Panel2.Controls.Add(NewPaneCaption("Message text"));
-      Controls.Add(spMain);
-      Controls.Add(pnlCaption);
-      ofd = new OpenFileDialog { Filter = "HL7 files (*.hl7)|*.hl7|Text files (*.txt)|*.txt|All files (*.*)|*.*", Title = "Select HL7 message file" };
-
-      BackColor = Color.White;
-      Size = new Size(455, 376);
-      Resize += delegate { LayoutCaption(); };
-      cbMsgList.SelectedIndexChanged += cbMsgList_SelectedIndexChanged;
-      cbMsgList.GetItemValuesHandler = cbMsgListGetItemValues;
-      cbFiles.SelectedIndexChanged += cbFiles_SelectedIndexChanged;
-      btnOpen.Click += btnOpen_Click;
-      btnTest.Click += delegate { if (_ExecuteInboundTest != null) _ExecuteInboundTest(_mediator.TextView.CurrentText); };
-      btnGoto.Click += delegate { if (_SwitchToOutboundResponse != null && lblResp.Tag != null) _SwitchToOutboundResponse(lblResp.Tag.ToString()); };
-      tvEvent.AfterSelect += tvEvent_AfterSelect;
-      tvEvent.ItemDrag += ItemDrag;
-      messageStructureView.Tree.ItemDrag += ItemDrag;
+      InitializeComponent();
+      this.messageStructureView.Tree.ItemDrag += new System.Windows.Forms.ItemDragEventHandler(this.ItemDrag);
       LayoutCaption();
     }
 
-    private static Label NewPaneCaption(string Text)
+    #region Component Designer generated code
+
+    private void InitializeComponent()
     {
-      return new Label { Text = Text, Dock = DockStyle.Top, Height = 30, BackColor = HL7UIDefinitions.CaptionBackground, ForeColor = Color.White,
-        Font = new Font("Arial", 9F, FontStyle.Bold), Padding = new Padding(10, 0, 0, 2), TextAlign = ContentAlignment.MiddleLeft };
+      this.pnlCaption = new System.Windows.Forms.Panel();
+      this.lblMsgStruct = new System.Windows.Forms.Label();
+      this.lblDescription = new System.Windows.Forms.Label();
+      this.cbMsgList = new CommonControls.HL7ComboBox();
+      this.btnOpen = new CommonControls.HL7IconButton();
+      this.cbFiles = new System.Windows.Forms.ComboBox();
+      this.btnTest = new CommonControls.HL7IconButton();
+      this.lblValidity = new System.Windows.Forms.Label();
+      this.pnlResp = new System.Windows.Forms.Panel();
+      this.lblResp = new System.Windows.Forms.Label();
+      this.btnGoto = new System.Windows.Forms.Button();
+      this.spMain = new System.Windows.Forms.SplitContainer();
+      this.spMessage = new System.Windows.Forms.SplitContainer();
+      this.messageStructureView = new CommonControls.MessageStructureView();
+      this.lblMessageStructure = new System.Windows.Forms.Label();
+      this.tvEvent = new System.Windows.Forms.TreeView();
+      this.lblEventStructure = new System.Windows.Forms.Label();
+      this.messageTextView = new CommonControls.MessageTextView();
+      this.lblMessageText = new System.Windows.Forms.Label();
+      this.ofd = new System.Windows.Forms.OpenFileDialog();
+      this.pnlCaption.SuspendLayout();
+      this.pnlResp.SuspendLayout();
+      ((System.ComponentModel.ISupportInitialize)(this.spMain)).BeginInit();
+      this.spMain.Panel1.SuspendLayout();
+      this.spMain.Panel2.SuspendLayout();
+      this.spMain.SuspendLayout();
+      ((System.ComponentModel.ISupportInitialize)(this.spMessage)).BeginInit();
+      this.spMessage.Panel1.SuspendLayout();
+      this.spMessage.Panel2.SuspendLayout();
+      this.spMessage.SuspendLayout();
+      this.SuspendLayout();
+      // 
+      // pnlCaption
+      // 
+      this.pnlCaption.BackColor = System.Drawing.Color.White;
+      this.pnlCaption.Controls.Add(this.lblMsgStruct);
+      this.pnlCaption.Controls.Add(this.lblDescription);
+      this.pnlCaption.Controls.Add(this.cbMsgList);
+      this.pnlCaption.Controls.Add(this.btnOpen);
+      this.pnlCaption.Controls.Add(this.cbFiles);
+      this.pnlCaption.Controls.Add(this.btnTest);
+      this.pnlCaption.Controls.Add(this.lblValidity);
+      this.pnlCaption.Controls.Add(this.pnlResp);
+      this.pnlCaption.Dock = System.Windows.Forms.DockStyle.Top;
+      this.pnlCaption.Height = 82;
+      this.pnlCaption.Name = "pnlCaption";
+      // 
+      // lblMsgStruct
+      // 
+      this.lblMsgStruct.Font = new System.Drawing.Font("Arial", 11.25F, System.Drawing.FontStyle.Bold);
+      this.lblMsgStruct.Location = new System.Drawing.Point(0, 0);
+      this.lblMsgStruct.Name = "lblMsgStruct";
+      this.lblMsgStruct.Size = new System.Drawing.Size(240, 30);
+      this.lblMsgStruct.Text = "  Inbound message structure";
+      this.lblMsgStruct.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // lblDescription
+      // 
+      this.lblDescription.Name = "lblDescription";
+      this.lblDescription.Size = new System.Drawing.Size(90, 20);
+      this.lblDescription.Text = "Event type";
+      this.lblDescription.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+      // 
+      // cbMsgList
+      // 
+      this.cbMsgList.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
+      this.cbMsgList.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
+      this.cbMsgList.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+      this.cbMsgList.GetItemValuesHandler = new CommonControls.GetItemValues(this.cbMsgListGetItemValues);
+      this.cbMsgList.MaxDropDownItems = 25;
+      this.cbMsgList.Name = "cbMsgList";
+      this.cbMsgList.Size = new System.Drawing.Size(100, 22);
+      this.cbMsgList.SelectedIndexChanged += new System.EventHandler(this.cbMsgList_SelectedIndexChanged);
+      // 
+      // btnOpen
+      // 
+      this.btnOpen.Location = new System.Drawing.Point(5, 34);
+      this.btnOpen.Name = "btnOpen";
+      this.btnOpen.Size = new System.Drawing.Size(100, 24);
+      this.btnOpen.Text = "Open message";
+      this.btnOpen.Click += new System.EventHandler(this.btnOpen_Click);
+      // 
+      // cbFiles
+      // 
+      this.cbFiles.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+      this.cbFiles.DisplayMember = "PathToFile";
+      this.cbFiles.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+      this.cbFiles.Location = new System.Drawing.Point(110, 35);
+      this.cbFiles.Name = "cbFiles";
+      this.cbFiles.Size = new System.Drawing.Size(200, 22);
+      this.cbFiles.SelectedIndexChanged += new System.EventHandler(this.cbFiles_SelectedIndexChanged);
+      // 
+      // btnTest
+      // 
+      this.btnTest.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
+      this.btnTest.Enabled = false;
+      this.btnTest.Name = "btnTest";
+      this.btnTest.Size = new System.Drawing.Size(60, 24);
+      this.btnTest.Text = "Test";
+      this.btnTest.Click += new System.EventHandler(this.btnTest_Click);
+      // 
+      // lblValidity
+      // 
+      this.lblValidity.Location = new System.Drawing.Point(5, 60);
+      this.lblValidity.Name = "lblValidity";
+      this.lblValidity.Size = new System.Drawing.Size(300, 20);
+      this.lblValidity.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // pnlResp
+      // 
+      this.pnlResp.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
+      this.pnlResp.Controls.Add(this.lblResp);
+      this.pnlResp.Controls.Add(this.btnGoto);
+      this.pnlResp.Name = "pnlResp";
+      this.pnlResp.Size = new System.Drawing.Size(220, 20);
+      this.pnlResp.Visible = false;
+      // 
+      // lblResp
+      // 
+      this.lblResp.AutoSize = true;
+      this.lblResp.Location = new System.Drawing.Point(0, 3);
+      this.lblResp.Name = "lblResp";
+      // 
+      // btnGoto
+      // 
+      this.btnGoto.Location = new System.Drawing.Point(140, 0);
+      this.btnGoto.Name = "btnGoto";
+      this.btnGoto.Size = new System.Drawing.Size(80, 20);
+      this.btnGoto.Text = "Go to source";
+      this.btnGoto.Click += new System.EventHandler(this.btnGoto_Click);
+      // 
+      // spMain
+      // 
+      this.spMain.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.spMain.Name = "spMain";
+      // 
+      // spMain.Panel1
+      // 
+      this.spMain.Panel1.Controls.Add(this.spMessage);
+      // 
+      // spMain.Panel2
+      // 
+      this.spMain.Panel2.Controls.Add(this.messageTextView);
+      this.spMain.Panel2.Controls.Add(this.lblMessageText);
+      this.spMain.Size = new System.Drawing.Size(455, 294);
+      this.spMain.SplitterDistance = 260;
+      this.spMain.SplitterWidth = 3;
+      // 
+      // spMessage
+      // 
+      this.spMessage.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.spMessage.Name = "spMessage";
+      this.spMessage.Orientation = System.Windows.Forms.Orientation.Horizontal;
+      // 
+      // spMessage.Panel1
+      // 
+      this.spMessage.Panel1.Controls.Add(this.messageStructureView);
+      this.spMessage.Panel1.Controls.Add(this.lblMessageStructure);
+      // 
+      // spMessage.Panel2
+      // 
+      this.spMessage.Panel2.Controls.Add(this.tvEvent);
+      this.spMessage.Panel2.Controls.Add(this.lblEventStructure);
+      this.spMessage.Size = new System.Drawing.Size(260, 294);
+      this.spMessage.SplitterDistance = 140;
+      this.spMessage.SplitterWidth = 3;
+      // 
+      // messageStructureView
+      // 
+      this.messageStructureView.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.messageStructureView.Name = "messageStructureView";
+      // 
+      // lblMessageStructure
+      // 
+      this.lblMessageStructure.BackColor = CommonControls.HL7UIDefinitions.CaptionBackground;
+      this.lblMessageStructure.Dock = System.Windows.Forms.DockStyle.Top;
+      this.lblMessageStructure.Font = new System.Drawing.Font("Arial", 9F, System.Drawing.FontStyle.Bold);
+      this.lblMessageStructure.ForeColor = System.Drawing.Color.White;
+      this.lblMessageStructure.Height = 30;
+      this.lblMessageStructure.Name = "lblMessageStructure";
+      this.lblMessageStructure.Padding = new System.Windows.Forms.Padding(10, 0, 0, 2);
+      this.lblMessageStructure.Text = "Message structure";
+      this.lblMessageStructure.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // tvEvent
+      // 
+      this.tvEvent.BorderStyle = System.Windows.Forms.BorderStyle.None;
+      this.tvEvent.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.tvEvent.HideSelection = false;
+      this.tvEvent.Name = "tvEvent";
+      this.tvEvent.ShowNodeToolTips = true;
+      this.tvEvent.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.tvEvent_AfterSelect);
+      this.tvEvent.ItemDrag += new System.Windows.Forms.ItemDragEventHandler(this.ItemDrag);
+      // 
+      // lblEventStructure
+      // 
+      this.lblEventStructure.BackColor = CommonControls.HL7UIDefinitions.CaptionBackground;
+      this.lblEventStructure.Dock = System.Windows.Forms.DockStyle.Top;
+      this.lblEventStructure.Font = new System.Drawing.Font("Arial", 9F, System.Drawing.FontStyle.Bold);
+      this.lblEventStructure.ForeColor = System.Drawing.Color.White;
+      this.lblEventStructure.Height = 30;
+      this.lblEventStructure.Name = "lblEventStructure";
+      this.lblEventStructure.Padding = new System.Windows.Forms.Padding(10, 0, 0, 2);
+      this.lblEventStructure.Text = "Event type structure";
+      this.lblEventStructure.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // messageTextView
+      // 
+      this.messageTextView.Dock = System.Windows.Forms.DockStyle.Fill;
+      this.messageTextView.Name = "messageTextView";
+      // 
+      // lblMessageText
+      // 
+      this.lblMessageText.BackColor = CommonControls.HL7UIDefinitions.CaptionBackground;
+      this.lblMessageText.Dock = System.Windows.Forms.DockStyle.Top;
+      this.lblMessageText.Font = new System.Drawing.Font("Arial", 9F, System.Drawing.FontStyle.Bold);
+      this.lblMessageText.ForeColor = System.Drawing.Color.White;
+      this.lblMessageText.Height = 30;
+      this.lblMessageText.Name = "lblMessageText";
+      this.lblMessageText.Padding = new System.Windows.Forms.Padding(10, 0, 0, 2);
+      this.lblMessageText.Text = "Message text";
+      this.lblMessageText.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+      // 
+      // ofd
+      // 
+      this.ofd.Filter = "HL7 files (*.hl7)|*.hl7|Text files (*.txt)|*.txt|All files (*.*)|*.*";
+      this.ofd.Title = "Select HL7 message file";
+      // 
+      // MessageView
+      // 
+      this.BackColor = System.Drawing.Color.White;
+      this.Controls.Add(this.spMain);
+      this.Controls.Add(this.pnlCaption);
+      this.Name = "MessageView";
+      this.Size = new System.Drawing.Size(455, 376);
+      this.Resize += new System.EventHandler(this.MessageView_Resize);
+      this.pnlCaption.ResumeLayout(false);
+      this.pnlResp.ResumeLayout(false);
+      this.pnlResp.PerformLayout();
+      this.spMain.Panel1.ResumeLayout(false);
+      this.spMain.Panel1.PerformLayout();
+      this.spMain.Panel2.ResumeLayout(false);
+      this.spMain.Panel2.PerformLayout();
+      ((System.ComponentModel.ISupportInitialize)(this.spMain)).EndInit();
+      this.spMain.ResumeLayout(false);
+      this.spMain.PerformLayout();
+      this.spMessage.Panel1.ResumeLayout(false);
+      this.spMessage.Panel1.PerformLayout();
+      this.spMessage.Panel2.ResumeLayout(false);
+      this.spMessage.Panel2.PerformLayout();
+      ((System.ComponentModel.ISupportInitialize)(this.spMessage)).EndInit();
+      this.spMessage.ResumeLayout(false);
+      this.spMessage.PerformLayout();
+      this.ResumeLayout(false);
+      this.PerformLayout();
+
+    }
+
+    #endregion
+
+    private void MessageView_Resize(object sender, EventArgs e)
+    {
+      LayoutCaption();
     }
 
     private void LayoutCaption()
@@ -335,6 +558,12 @@ namespace CommonControls
         _OnOpenMessageFile(ofd.FileName);
     }
 
+    private void btnTest_Click(object sender, EventArgs e)
+    {
+      if (_ExecuteInboundTest != null)
+        _ExecuteInboundTest(_mediator.TextView.CurrentText);
+    }
+
     public void ResetRules()
     {
       if (ClearRulesParent != null)
@@ -488,6 +717,12 @@ namespace CommonControls
     #endregion
 
     #region Response and layout
+
+    private void btnGoto_Click(object sender, EventArgs e)
+    {
+      if (_SwitchToOutboundResponse != null && lblResp.Tag != null)
+        _SwitchToOutboundResponse(lblResp.Tag.ToString());
+    }
 
     public void SetResponseInfo(string RespForEvent)
     {

@@ -17,8 +17,18 @@ namespace CommonControls
     {
       _Mediator = mediator;
       _TextBox = textBox;
-      _TextBox.MouseUp += delegate { _Mediator.ReceiveSelectionRequestFromTextView(); };
-      _TextBox.KeyUp += delegate { _Mediator.ReceiveSelectionRequestFromTextView(); };
+      _TextBox.MouseUp += new MouseEventHandler(this.TextBox_MouseUp);
+      _TextBox.KeyUp += new KeyEventHandler(this.TextBox_KeyUp);
+    }
+
+    private void TextBox_MouseUp(object sender, MouseEventArgs e)
+    {
+      _Mediator.ReceiveSelectionRequestFromTextView();
+    }
+
+    private void TextBox_KeyUp(object sender, KeyEventArgs e)
+    {
+      _Mediator.ReceiveSelectionRequestFromTextView();
     }
 
     /// <summary>
