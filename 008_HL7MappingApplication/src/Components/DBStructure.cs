@@ -17,11 +17,12 @@ namespace HL7MappingApplication.Components
     /// </summary>
     public class DBStructure : UserControl
     {
-        private Panel pnlTop;
-        private CheckBox chbEnabled;
-        private ComboBox cbTables;
-        private Panel pnlContainer;
-        private ToolTip ttColumns = new ToolTip();
+        private System.Windows.Forms.Panel pnlTop;
+        private System.Windows.Forms.CheckBox chbEnabled;
+        private System.Windows.Forms.Label lblAddTable;
+        private System.Windows.Forms.ComboBox cbTables;
+        private System.Windows.Forms.Panel pnlContainer;
+        private System.Windows.Forms.ToolTip ttColumns;
 
         private MainFrm _parForm;
         private AddRuleHandler _AddRule;
@@ -35,18 +36,91 @@ namespace HL7MappingApplication.Components
 
         public DBStructure()
         {
-            pnlTop = new Panel { Dock = DockStyle.Top, Height = 30, BackColor = Color.White };
-            chbEnabled = new CheckBox { Text = "Enabled", Location = new Point(10, 6), AutoSize = true };
-            cbTables = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(180, 4), Width = 200 };
-            pnlTop.Controls.AddRange(new Control[] { chbEnabled, new Label { Text = "Add table:", Location = new Point(110, 8), AutoSize = true }, cbTables });
-            pnlContainer = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
-            Controls.Add(pnlContainer);
-            Controls.Add(pnlTop);
-            chbEnabled.CheckedChanged += chbEnabled_CheckedChanged;
-            cbTables.SelectedIndexChanged += cbTables_SelectedIndexChanged;
-            pnlContainer.Paint += delegate(object sender, PaintEventArgs e) { _Renderer.Paint(e.Graphics); };
-            pnlContainer.Resize += delegate { _Renderer.ResetGraphicSize(pnlContainer); ResetAllDBConnectionsPositions(); };
-            pnlContainer.Scroll += delegate { ResetAllDBConnectionsPositions(); };
+            InitializeComponent();
+        }
+
+        #region Component Designer generated code
+
+        private void InitializeComponent()
+        {
+            this.pnlTop = new System.Windows.Forms.Panel();
+            this.chbEnabled = new System.Windows.Forms.CheckBox();
+            this.lblAddTable = new System.Windows.Forms.Label();
+            this.cbTables = new System.Windows.Forms.ComboBox();
+            this.pnlContainer = new System.Windows.Forms.Panel();
+            this.ttColumns = new System.Windows.Forms.ToolTip();
+            this.pnlTop.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // pnlTop
+            // 
+            this.pnlTop.BackColor = System.Drawing.Color.White;
+            this.pnlTop.Controls.Add(this.chbEnabled);
+            this.pnlTop.Controls.Add(this.lblAddTable);
+            this.pnlTop.Controls.Add(this.cbTables);
+            this.pnlTop.Dock = System.Windows.Forms.DockStyle.Top;
+            this.pnlTop.Height = 30;
+            this.pnlTop.Name = "pnlTop";
+            // 
+            // chbEnabled
+            // 
+            this.chbEnabled.AutoSize = true;
+            this.chbEnabled.Location = new System.Drawing.Point(10, 6);
+            this.chbEnabled.Name = "chbEnabled";
+            this.chbEnabled.Text = "Enabled";
+            this.chbEnabled.CheckedChanged += new System.EventHandler(this.chbEnabled_CheckedChanged);
+            // 
+            // lblAddTable
+            // 
+            this.lblAddTable.AutoSize = true;
+            this.lblAddTable.Location = new System.Drawing.Point(110, 8);
+            this.lblAddTable.Name = "lblAddTable";
+            this.lblAddTable.Text = "Add table:";
+            // 
+            // cbTables
+            // 
+            this.cbTables.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.cbTables.Location = new System.Drawing.Point(180, 4);
+            this.cbTables.Name = "cbTables";
+            this.cbTables.Width = 200;
+            this.cbTables.SelectedIndexChanged += new System.EventHandler(this.cbTables_SelectedIndexChanged);
+            // 
+            // pnlContainer
+            // 
+            this.pnlContainer.AutoScroll = true;
+            this.pnlContainer.BackColor = System.Drawing.Color.White;
+            this.pnlContainer.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.pnlContainer.Name = "pnlContainer";
+            this.pnlContainer.Paint += new System.Windows.Forms.PaintEventHandler(this.pnlContainer_Paint);
+            this.pnlContainer.Resize += new System.EventHandler(this.pnlContainer_Resize);
+            this.pnlContainer.Scroll += new System.Windows.Forms.ScrollEventHandler(this.pnlContainer_Scroll);
+            // 
+            // DBStructure
+            // 
+            this.Controls.Add(this.pnlContainer);
+            this.Controls.Add(this.pnlTop);
+            this.pnlTop.ResumeLayout(false);
+            this.pnlTop.PerformLayout();
+            this.ResumeLayout(false);
+
+        }
+
+        #endregion
+
+        private void pnlContainer_Paint(object sender, PaintEventArgs e)
+        {
+            _Renderer.Paint(e.Graphics);
+        }
+
+        private void pnlContainer_Resize(object sender, EventArgs e)
+        {
+            _Renderer.ResetGraphicSize(pnlContainer);
+            ResetAllDBConnectionsPositions();
+        }
+
+        private void pnlContainer_Scroll(object sender, ScrollEventArgs e)
+        {
+            ResetAllDBConnectionsPositions();
         }
 
         public void DBStructureInit(MainFrm parForm, AddRuleHandler pAddRule, SelectRulesInTheListHandler pSelectRules,
@@ -89,7 +163,13 @@ namespace HL7MappingApplication.Components
 
         private DBConnectionGraphicData GraphicData(DBTablePresentation tp)
         {
-            return new DBConnectionGraphicData { TblName = tp.TableName, Left = tp.Left, Top = tp.Top, Width = tp.Width, VerticalFieldShifts = tp.FieldPositions };
+            DBConnectionGraphicData data = new DBConnectionGraphicData();
+            data.TblName = tp.TableName;
+            data.Left = tp.Left;
+            data.Top = tp.Top;
+            data.Width = tp.Width;
+            data.VerticalFieldShifts = tp.FieldPositions;
+            return data;
         }
 
         #region Tables

@@ -20,7 +20,8 @@ namespace HL7MappingApplication.Components
 
         private TableEntry _Table;
         private DBStructure _Owner;
-        private Label lblCaption;
+        private System.Windows.Forms.Label lblCaption;
+        private System.Windows.Forms.Button btnRemove;
         private List<Label> _Rows = new List<Label>();
         private Dictionary<string, List<string>> _RuleLines = new Dictionary<string, List<string>>();
         private Dictionary<string, string> _Values = new Dictionary<string, string>();
@@ -53,27 +54,24 @@ namespace HL7MappingApplication.Components
 
         public DBTablePresentation(TableEntry Table, DBStructure Owner)
         {
+            InitializeComponent();
             _Table = Table;
             _Owner = Owner;
-            BorderStyle = BorderStyle.FixedSingle;
-            BackColor = Color.White;
-            lblCaption = new Label { Text = Table.TableName, Dock = DockStyle.Top, Height = CaptionHeight, BackColor = HL7UIDefinitions.CaptionBackground,
-                ForeColor = Color.White, Font = new Font("Arial", 9F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.SizeAll };
-            Button btnRemove = new Button { Text = "x", Dock = DockStyle.Right, Width = 20, FlatStyle = FlatStyle.Flat, ForeColor = Color.White };
-            btnRemove.FlatAppearance.BorderSize = 0;
-            btnRemove.Click += delegate { _Owner.RemoveTable(this); };
-            lblCaption.Controls.Add(btnRemove);
-            lblCaption.MouseDown += delegate(object sender, MouseEventArgs e) { _DragStart = e.Location; };
-            lblCaption.MouseMove += lblCaption_MouseMove;
+            lblCaption.Text = Table.TableName;
             for (int i = 0; i < Table.ColumnsList.Count; i++)
             {
-                Label row = new Label { Name = Table.ColumnsList[i].ColumnName, Location = new Point(0, CaptionHeight + i * RowHeight),
-                    Height = RowHeight, AllowDrop = true, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-                row.MouseDown += delegate(object sender, MouseEventArgs e) { _DragStart = e.Location; };
-                row.MouseMove += row_MouseMove;
-                row.MouseUp += delegate(object sender, MouseEventArgs e) { _Owner.ColumnClicked(this, ((Label)sender).Name); };
-                row.DragEnter += delegate(object sender, DragEventArgs e) { e.Effect = e.Data.GetDataPresent(typeof(TreeNode)) ? DragDropEffects.Move : DragDropEffects.None; };
-                row.DragDrop += delegate(object sender, DragEventArgs e) { _Owner.ColumnDrop(this, ((Label)sender).Name, e); };
+                Label row = new Label();
+                row.Name = Table.ColumnsList[i].ColumnName;
+                row.Location = new Point(0, CaptionHeight + i * RowHeight);
+                row.Height = RowHeight;
+                row.AllowDrop = true;
+                row.TextAlign = ContentAlignment.MiddleLeft;
+                row.AutoEllipsis = true;
+                row.MouseDown += new System.Windows.Forms.MouseEventHandler(this.row_MouseDown);
+                row.MouseMove += new System.Windows.Forms.MouseEventHandler(this.row_MouseMove);
+                row.MouseUp += new System.Windows.Forms.MouseEventHandler(this.row_MouseUp);
+                row.DragEnter += new System.Windows.Forms.DragEventHandler(this.row_DragEnter);
+                row.DragDrop += new System.Windows.Forms.DragEventHandler(this.row_DragDrop);
                 _Rows.Add(row);
                 Controls.Add(row);
             }
@@ -82,12 +80,72 @@ namespace HL7MappingApplication.Components
             ShowValues(false);
         }
 
+        #region Component Designer generated code
+
+        private void InitializeComponent()
+        {
+            this.lblCaption = new System.Windows.Forms.Label();
+            this.btnRemove = new System.Windows.Forms.Button();
+            this.lblCaption.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // lblCaption
+            // 
+            this.lblCaption.BackColor = HL7UIDefinitions.CaptionBackground;
+            this.lblCaption.Controls.Add(this.btnRemove);
+            this.lblCaption.Cursor = System.Windows.Forms.Cursors.SizeAll;
+            this.lblCaption.Dock = System.Windows.Forms.DockStyle.Top;
+            this.lblCaption.Font = new System.Drawing.Font("Arial", 9F, System.Drawing.FontStyle.Bold);
+            this.lblCaption.ForeColor = System.Drawing.Color.White;
+            this.lblCaption.Height = CaptionHeight;
+            this.lblCaption.Name = "lblCaption";
+            this.lblCaption.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.lblCaption.MouseDown += new System.Windows.Forms.MouseEventHandler(this.lblCaption_MouseDown);
+            this.lblCaption.MouseMove += new System.Windows.Forms.MouseEventHandler(this.lblCaption_MouseMove);
+            // 
+            // btnRemove
+            // 
+            this.btnRemove.Dock = System.Windows.Forms.DockStyle.Right;
+            this.btnRemove.FlatAppearance.BorderSize = 0;
+            this.btnRemove.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnRemove.ForeColor = System.Drawing.Color.White;
+            this.btnRemove.Name = "btnRemove";
+            this.btnRemove.Text = "x";
+            this.btnRemove.Width = 20;
+            this.btnRemove.Click += new System.EventHandler(this.btnRemove_Click);
+            // 
+            // DBTablePresentation
+            // 
+            this.BackColor = System.Drawing.Color.White;
+            this.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            this.lblCaption.ResumeLayout(false);
+            this.ResumeLayout(false);
+
+        }
+
+        #endregion
+
+        private void btnRemove_Click(object sender, EventArgs e)
+        {
+            _Owner.RemoveTable(this);
+        }
+
+        private void lblCaption_MouseDown(object sender, MouseEventArgs e)
+        {
+            _DragStart = e.Location;
+        }
+
         private void lblCaption_MouseMove(object sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left)
                 return;
             Location = new Point(Math.Max(0, Left + e.X - _DragStart.X), Math.Max(0, Top + e.Y - _DragStart.Y));
             _Owner.TableMoved(this);
+        }
+
+        private void row_MouseDown(object sender, MouseEventArgs e)
+        {
+            _DragStart = e.Location;
         }
 
         /// <summary>
@@ -100,6 +158,21 @@ namespace HL7MappingApplication.Components
                 return;
             DoDragDrop(new MessageNodeInfo(0, 0, 0, "", "", "", "", "", TableName, ((Label)sender).Name, "", 0, -1, -1, -1, "", ""),
                 DragDropEffects.Move);
+        }
+
+        private void row_MouseUp(object sender, MouseEventArgs e)
+        {
+            _Owner.ColumnClicked(this, ((Label)sender).Name);
+        }
+
+        private void row_DragEnter(object sender, DragEventArgs e)
+        {
+            e.Effect = e.Data.GetDataPresent(typeof(TreeNode)) ? DragDropEffects.Move : DragDropEffects.None;
+        }
+
+        private void row_DragDrop(object sender, DragEventArgs e)
+        {
+            _Owner.ColumnDrop(this, ((Label)sender).Name, e);
         }
 
         public bool HasColumn(string ColumnName)

@@ -24,9 +24,9 @@ namespace HL7MappingApplication.Components
         private MsgRule _Rule;
         private MessageRulesList _List;
         private bool _IsEven;
-        private CheckBox chbSelect;
+        private System.Windows.Forms.CheckBox chbSelect;
         private List<Control> _Cells = new List<Control>();
-        private Panel pnlBottomLine;
+        private System.Windows.Forms.Panel pnlBottomLine;
         private bool _DICOM;
 
         public bool DBValid { get; set; }
@@ -44,6 +44,7 @@ namespace HL7MappingApplication.Components
 
         public OneRulePresentation()
         {
+            InitializeComponent();
             Build(null);
             BackColor = HL7UIDefinitions.CaptionBackground;
             for (int i = 1; i < _Cells.Count; i++)
@@ -51,48 +52,109 @@ namespace HL7MappingApplication.Components
                 _Cells[i].ForeColor = Color.White;
                 _Cells[i].Font = new Font("Arial", 8.25F, FontStyle.Bold);
             }
-            chbSelect.CheckedChanged += delegate { if (_List != null) _List.SwitchAllSelectionForDeletingRules(chbSelect.Checked); };
+            chbSelect.CheckedChanged += new System.EventHandler(this.chbSelectAll_CheckedChanged);
         }
 
         public OneRulePresentation(MsgRule rule, MessageRulesList list, bool isEven)
         {
+            InitializeComponent();
             _Rule = rule ?? new MsgRule("", "", "", 0, -1, -1, -1, "", "", AppInfo.CurrentEventType, "");
             _List = list;
             _IsEven = isEven;
             Build(_Rule);
             ToggleSelection(false);
-            chbSelect.CheckedChanged += delegate { _List.SetDeleteButtonState(); };
+            chbSelect.CheckedChanged += new System.EventHandler(this.chbSelect_CheckedChanged);
             // Two inbound fields written to one column: the row is tinted as a warning.
             if (AppInfo.CurrentDirection == RulesDirection.Inbound && _Rule.TableName != "" && list.CheckTablesInList(this, _Rule) != null)
                 SetTextBoxesColor(Color.Khaki);
             RestructureMessageControls();
         }
 
+        #region Component Designer generated code
+
+        private void InitializeComponent()
+        {
+            this.chbSelect = new System.Windows.Forms.CheckBox();
+            this.pnlBottomLine = new System.Windows.Forms.Panel();
+            this.SuspendLayout();
+            // 
+            // chbSelect
+            // 
+            this.chbSelect.Location = new System.Drawing.Point(5, 4);
+            this.chbSelect.Name = "chbSelect";
+            this.chbSelect.Size = new System.Drawing.Size(16, 16);
+            // 
+            // pnlBottomLine
+            // 
+            this.pnlBottomLine.BackColor = System.Drawing.Color.Silver;
+            this.pnlBottomLine.Dock = System.Windows.Forms.DockStyle.Bottom;
+            this.pnlBottomLine.Height = 1;
+            this.pnlBottomLine.Name = "pnlBottomLine";
+            this.pnlBottomLine.Visible = false;
+            // 
+            // OneRulePresentation
+            // 
+            this.Controls.Add(this.chbSelect);
+            this.Margin = new System.Windows.Forms.Padding(0);
+            this.ResumeLayout(false);
+
+        }
+
+        #endregion
+
+        private void chbSelectAll_CheckedChanged(object sender, EventArgs e)
+        {
+            if (_List != null)
+                _List.SwitchAllSelectionForDeletingRules(chbSelect.Checked);
+        }
+
+        private void chbSelect_CheckedChanged(object sender, EventArgs e)
+        {
+            _List.SetDeleteButtonState();
+        }
+
         private void Build(MsgRule rule)
         {
             DBValid = MsgValid = true;
             Height = rule == null ? 30 : 24;
-            Margin = new Padding(0);
-            chbSelect = new CheckBox { Location = new Point(5, 4), Size = new Size(16, 16) };
             _Cells.Add(chbSelect);
             for (int i = 1; i < Captions.Length; i++)
             {
                 Control cell;
                 if (rule == null)
-                    cell = new Label { Text = Captions[i], TextAlign = ContentAlignment.MiddleLeft, Height = 30 };
+                {
+                    Label lbl = new Label();
+                    lbl.Text = Captions[i];
+                    lbl.TextAlign = ContentAlignment.MiddleLeft;
+                    lbl.Height = 30;
+                    cell = lbl;
+                }
                 else
                 {
-                    TextBox txt = new TextBox { BorderStyle = BorderStyle.FixedSingle, ReadOnly = !(i >= 5 && i <= 7 || i == 10), Top = 2 };
+                    TextBox txt = new TextBox();
+                    txt.BorderStyle = BorderStyle.FixedSingle;
+                    txt.ReadOnly = !(i >= 5 && i <= 7 || i == 10);
+                    txt.Top = 2;
                     txt.Text = CellText(rule, i);
-                    txt.Enter += delegate { if (_List != null) _List.RuleSelected(_Rule); };
-                    txt.Leave += delegate { HandleMaskedTextBoxes(); };
+                    txt.Enter += new System.EventHandler(this.txt_Enter);
+                    txt.Leave += new System.EventHandler(this.txt_Leave);
                     cell = txt;
                 }
                 _Cells.Add(cell);
+                Controls.Add(cell);
             }
-            pnlBottomLine = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Color.Silver, Visible = false };
-            Controls.AddRange(_Cells.ToArray());
             Controls.Add(pnlBottomLine);
+        }
+
+        private void txt_Enter(object sender, EventArgs e)
+        {
+            if (_List != null)
+                _List.RuleSelected(_Rule);
+        }
+
+        private void txt_Leave(object sender, EventArgs e)
+        {
+            HandleMaskedTextBoxes();
         }
 
         private static string CellText(MsgRule rule, int i)
