@@ -1,7 +1,5 @@
-using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using CommonControls;
 
 namespace HL7MappingApplication
 {

@@ -1,7 +1,5 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
-using CommonControls;
 using HL7MAPPING;
 
 namespace HL7MappingApplication

@@ -1,7 +1,5 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
-using CommonControls;
 using DAL;
 using HL7MappingApplication.BL;
 
