@@ -148,6 +148,18 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void AChildTypeThatTheTypesFileLacksKeepsTheTypesOfTheLaterComponents()
+        {
+            // CX's first component names a type that the file does not define
+            string types = Path.Combine(Programs.NewFolder("types"), "hl7types.xml");
+            File.WriteAllText(types, File.ReadAllText(Path.Combine(Programs.Bin, "hl7types.xml")).Replace("<CX><ST/>", "<CX><SNM/>"));
+            XmlDocument v2 = new XMessage(Programs.Bin, ".v25", types, "\r").HL7XMLV2(Parse(Adt));
+            Assert.Equal("12345", v2.SelectSingleNode("/ADT_A01/PID/PID.3/CX.1").InnerText);
+            Assert.Equal("HOSP", v2.SelectSingleNode("/ADT_A01/PID/PID.3/CX.4/HD.1").InnerText);
+            Assert.Equal("MR", v2.SelectSingleNode("/ADT_A01/PID/PID.3/CX.5").InnerXml);
+        }
+
+        [Fact]
         public void AcknowledgesWithAaAeAndAr()
         {
             IMessage incoming = Parse(Adt);

@@ -57,12 +57,12 @@ public class HL7Type
     {
         if (_IsComposite)
         {
-            //Resolve the child type descriptors by name.
+            //Resolve the child type descriptors by name; a name that is not found keeps its place as null.
             HL7Type childType = null;
             foreach (string childName in _ChildNames)
             {
                 childType = pHL7TypesParser.FindTypeByName(childName);
-                if (childType != null) _ChildTypes.Add( childType );
+                _ChildTypes.Add( childType );
             }
         }
     }
@@ -81,9 +81,9 @@ public class HL7Type
                 if (rpts[i].Trim() != String.Empty)
                 {
                     tNode = V2Xml.CreateNode(XmlNodeType.Element, TypeName + "." + j.ToString(), null);
-                    // Child types are matched by index, so a child name that was not found shifts
-                    // every later child one place to the left.
-                    if (ChildCount > i) //children data
+                    // Child types are matched by index; a child whose type was not found takes the
+                    // text as it is.
+                    if (ChildCount > i && _ChildTypes[i] != null) //children data
                     {
                         if (_ChildTypes[i].IsComposite) //composite
                         {

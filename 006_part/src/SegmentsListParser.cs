@@ -37,6 +37,10 @@ public class SegmentsListParser
             {
                 ReadSegments();
             }
+            else //A new path without a file leaves no list of the old one
+            {
+                _segList.Clear();
+            }
         }
     }
 
