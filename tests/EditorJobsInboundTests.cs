@@ -50,6 +50,29 @@ namespace HL7Engine.Tests
             Assert.Equal("Message is valid", validity);
         }
 
+        [Fact]
+        public void AClickInTheTextPastTheFieldsOfASegmentSelectsNoNode()
+        {
+            string folder = Folder(), file = Path.Combine(folder, "sample.hl7");
+            // EVN has seven fields; the text ends in an eighth, empty one
+            File.WriteAllText(file, File.ReadAllText(file).Replace("EVN|A01|20240101120000", "EVN|A01|20240101120000||||||"));
+            TreeNode selected = null;
+            List<string> shown = Run(folder, form =>
+            {
+                Find<HL7IconButton>(form, "Open message").PerformClick();
+                MessageView view = Descendants(form).OfType<MessageView>().First();
+                TreeView messageTree = Descendants(view).OfType<MessageStructureView>().First().Tree;
+                RichTextBox box = Descendants(view).OfType<RichTextBox>().First();
+                // the whole message was selected, then the caret goes to the end of the EVN line
+                messageTree.SelectedNode = messageTree.Nodes[0];
+                box.Select(box.GetFirstCharIndexFromLine(1) + box.Lines[1].Length, 0);
+                Raise(box, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                selected = messageTree.SelectedNode;
+            }, file);
+            Assert.Equal(new[] { "Select HL7 message file" }, shown);
+            Assert.Null(selected);
+        }
+
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]

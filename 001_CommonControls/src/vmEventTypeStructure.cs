@@ -130,7 +130,9 @@ namespace CommonControls
         catch (Exception)
         {
           // Any failure, including a malformed structure XML, is reported as false; nodes added
-          // before the failure stay in the view.
+          // before the failure stay in the view, and the type is forgotten so that the mapper
+          // loads it again when it is asked for next.
+          _CurrentEventType = "";
           OK = false;
         }
         finally

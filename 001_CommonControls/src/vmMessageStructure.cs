@@ -412,6 +412,8 @@ namespace CommonControls
         }
         else
         {
+          // A component past the segment's fields leaves no node selected.
+          _MyTreeView.SelectedNode = null;
           for (int j = 0; j < this._segNodes[SegmentNum].Nodes.Count; j++)
           {
             if (j == (ComponentNum - 1))
@@ -436,7 +438,7 @@ namespace CommonControls
 
           if (_MyTreeView.SelectedNode != null)
           {
-            // Assumes the selected node has a MessageNodeInfo tag; a string tag would throw here.
+            // The node selected above is a field, which has a MessageNodeInfo tag.
             _SelectedEvStructurePath = (_MyTreeView.SelectedNode.Tag as MessageNodeInfo).IndexPathInEventStructure;
           }
           else
