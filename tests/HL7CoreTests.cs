@@ -143,6 +143,16 @@ namespace HL7Engine.Tests
             Assert.Equal("PID", back.ReadNextSegment());
             Assert.Equal(new[] { "12345^^^HOSP^MR", "DOE^JOHN^A", "MAIN ST 1^^TOWN^^1000~PO BOX 2^^TOWN" }, new[] { 3, 5, 11 }.Select(back.ReadFieldValue));
 
+            // an escape element in the text of a field is its escape sequence
+            XmlElement sex = (XmlElement)v2.SelectSingleNode("/ADT_A01/PID/PID.8");
+            sex.AppendChild(v2.CreateElement("escape")).Attributes.Append(v2.CreateAttribute("V")).Value = "F";
+            sex.AppendChild(v2.CreateTextNode("X"));
+            back = xm.XMLV2HL7(v2.OuterXml, false);
+            back.ReadFirstSegm();
+            back.ReadNextSegment();
+            back.ReadNextSegment();
+            Assert.Equal("M\\F\\X", back.ReadFieldValue(8));
+
             Exception refused = Assert.Throws<Exception>(() => xm.XMLV2HL7("<XYZ_A99><MSH><MSH.1>|</MSH.1></MSH></XYZ_A99>", false));
             Assert.Contains("Invalid message type", refused.Message);
         }

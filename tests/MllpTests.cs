@@ -81,9 +81,12 @@ namespace HL7Engine.Tests
                 stream.Write(tooLong, 0, tooLong.Length);
                 Assert.Null(server.ReadRequest(config, Prefix, Suffix, out app, out facility, out xml, out text));
 
-                // and one that doesn't fit is sent as an empty envelope
-                sender.SendRequest(HL7CoreTests.Parse(HL7CoreTests.Adt), Prefix, Suffix, HL7CoreTests.Adt.Length + 2);
-                Assert.Null(server.ReadRequest(config, Prefix, Suffix, out app, out facility, out xml, out text));
+                // and one that doesn't fit is not sent: the sender gets the error
+                Thread.Sleep(200);
+                int waiting = server.Available;
+                Assert.Throws<ApplicationException>(() => sender.SendRequest(HL7CoreTests.Parse(HL7CoreTests.Adt), Prefix, Suffix, HL7CoreTests.Adt.Length + 2));
+                Thread.Sleep(200);
+                Assert.Equal(waiting, server.Available);
             }
             listener.Stop();
         }

@@ -100,10 +100,13 @@ namespace HL7MSG
             {
                 EventLog.WriteEntry(mAppName, msg, type, eventID);
             }
-            if (mLogEvent != null)
+            // The handlers are read once, so another thread that unsubscribes meanwhile can't leave
+            // a null to invoke.
+            LogEventHandler logEvent = mLogEvent;
+            if (logEvent != null)
             {
                 EventArgs e = new EventArgs();
-                mLogEvent(new LogEventArgs(type, msg));
+                logEvent(new LogEventArgs(type, msg));
             }
         }
 

@@ -85,9 +85,9 @@ namespace HL7MSG
         {
             try
             {
-                // Write readiness only shows that the socket can send, not that the peer is still
-                // there.
-                return _tcpClient.Client.Poll(1, SelectMode.SelectWrite);
+                // A readable socket with no bytes waiting means the peer closed the connection, so
+                // it reports not connected.
+                return !(_tcpClient.Client.Poll(1, SelectMode.SelectRead) && _tcpClient.Client.Available == 0);
             }
             catch (SocketException)
             {

@@ -101,13 +101,15 @@ namespace HL7MSG
                     {
                         fixed (byte* byte_seq = seqBuffer)
                         {
-                            // If writing throws, numBytesWritten stays 0 and only the two envelope
-                            // markers are sent.
+                            // If writing throws, nothing is sent and the caller gets the error.
                             numBytesWritten = msg.WriteHL7Message(byte_seq + _envelopStart.Length, MaxMessageLength - _envelopStart.Length - _envelopEnd.Length);
                         }
                     }
                 }
-                catch{}
+                catch (Exception ex)
+                {
+                    throw new ApplicationException("Failed to write the message: " + ex.Message, ex);
+                }
                 _envelopEnd.CopyTo(seqBuffer, _envelopStart.Length + numBytesWritten);
 
                 byte[] msgBytes = new byte[_envelopStart.Length + numBytesWritten + _envelopEnd.Length];
@@ -207,7 +209,7 @@ namespace HL7MSG
                 IHL7.IMessage msgIn = Wire2Message2(buffer, 0, SuffixIndex - 1, out XMLArrived, out msgStr);
                 if (msgIn == null)
                 {
-                    throw new System.ApplicationException("Failed to parse message: " + buffer);
+                    throw new System.ApplicationException("Failed to parse message: " + msgStr);
                 }
                 config.ParseSendingApplicationData(msgIn.ToString(), out SendAppName, out SendAppFacility);
                 return msgIn;

@@ -137,16 +137,22 @@ namespace HL7MSG
         #region IDisposable Members
 
         /// <summary>
-        /// Shuts down both directions before closing; clearing the socket makes a second Dispose do
-        /// nothing.
+        /// Shuts down both directions before closing; the socket is closed even when the shutdown
+        /// fails, and clearing it makes a second Dispose do nothing.
         /// </summary>
         void IDisposable.Dispose()
         {
             if (_socket != null)
             {
-                _socket.Shutdown(SocketShutdown.Both);
-                _socket.Close();
-                _socket = null;
+                try
+                {
+                    _socket.Shutdown(SocketShutdown.Both);
+                }
+                finally
+                {
+                    _socket.Close();
+                    _socket = null;
+                }
             }
         }
 

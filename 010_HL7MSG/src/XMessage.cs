@@ -258,6 +258,11 @@ namespace HL7MSG
                 {
                     FieldText += n.InnerText;
                 }
+                else if (n.Name == "escape")
+                {
+                    // An escape element stands for the escape sequence named by its V attribute.
+                    FieldText += EscapeSeparator + ((XmlElement)n).GetAttribute("V") + EscapeSeparator;
+                }
             }
             return FieldText;
         }
