@@ -29,8 +29,8 @@ namespace HL7Engine.Tests
                 "EVN|A01|20240101120000\rPID|1||P1||" + patient + "||19700101|M\rPV1|1|I\r";
         }
 
-        /// <summary>Sends one message in the MLLP envelope and returns MSA-1 of the answer.</summary>
-        static string Send(int port, string message)
+        /// <summary>Sends the messages one after another on one connection, each in the MLLP envelope, and returns MSA-1 of the answers, joined by commas.</summary>
+        static string Send(int port, params string[] messages)
         {
             TcpClient client = null;
             // the inbound thread listens a moment after the start
@@ -39,10 +39,13 @@ namespace HL7Engine.Tests
             {
                 client.ReceiveTimeout = 30000;
                 NetworkStream stream = client.GetStream();
-                byte[] bytes = Encoding.UTF8.GetBytes("\x0B" + message + "\x1C\x0D");
-                stream.Write(bytes, 0, bytes.Length);
-                string msa = ReadFrame(stream).Split('\r').FirstOrDefault(s => s.StartsWith("MSA|")) ?? "";
-                return msa.Split('|').ElementAtOrDefault(1);
+                return string.Join(",", messages.Select(message =>
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes("\x0B" + message + "\x1C\x0D");
+                    stream.Write(bytes, 0, bytes.Length);
+                    string msa = ReadFrame(stream).Split('\r').FirstOrDefault(s => s.StartsWith("MSA|")) ?? "";
+                    return msa.Split('|').ElementAtOrDefault(1);
+                }));
             }
         }
 
@@ -255,6 +258,8 @@ namespace HL7Engine.Tests
             {
                 Assert.Equal("AR", Send(service.Port, Adt("STRANGER")));
                 Assert.Equal("AA", Send(service.Port, Adt("HIS", "ADT^A08")));
+                // each message on a connection gets the answer of its own error
+                Assert.Equal("AR,AE", Send(service.Port, Adt("STRANGER"), "HELLO"));
                 Assert.Equal(0L, service.Scalar("SELECT COUNT(*) FROM PATIENT"));
             }
         }
@@ -276,6 +281,7 @@ namespace HL7Engine.Tests
                 Thread.Sleep(2500);
                 Assert.Equal(5, remote.Count);
                 Assert.Equal("4 1,6 2,6 2", service.Scalar("SELECT group_concat(que_status || ' ' || que_retry_count) FROM (SELECT * FROM HL7_QUEUE ORDER BY que_start_value)"));
+                Assert.Contains("No ACK was recieved", (string)service.Scalar("SELECT que_last_error_message FROM HL7_QUEUE ORDER BY que_start_value DESC LIMIT 1"));
                 string sent;
                 lock (remote.Received)
                     sent = remote.Received.Single(m => m.Contains("|5.5|"));
@@ -285,6 +291,49 @@ namespace HL7Engine.Tests
                 // the ACK is mapped into ACK_LOG by the ACKXXX rules; MSA-2 is the queue row's id
                 Assert.Equal("AA|" + service.Scalar("SELECT que_id FROM HL7_QUEUE WHERE que_status = 4"),
                     service.Scalar("SELECT ack_code || '|' || message_control_id FROM ACK_LOG WHERE ack_code = 'AA'"));
+            }
+        }
+
+        [Fact]
+        public void RowsForAnApplicationThatSendsNoAckAreSentOnce()
+        {
+            using (var remote = new Remote())
+            using (var service = new Service().Set("InboundEnabled", false))
+            {
+                // the application expects no ACK, while ReceiveAcknowledge of the service is on
+                service.Application(0).RemoteApplicationPort = remote.Port.ToString();
+                service.Application(0).ReceiveAcknowledge = false;
+                remote.AnswerCode = message => null;
+                service.InsertResult("5.5");
+                service.Start();
+                WaitFor(() => Convert.ToInt64(service.Scalar("SELECT que_status FROM HL7_QUEUE")) == 4, "Sent");
+                Thread.Sleep(2500);
+                Assert.Equal(1, remote.Count);
+                Assert.Equal("4 1", service.Scalar("SELECT que_status || ' ' || que_retry_count FROM HL7_QUEUE"));
+            }
+        }
+
+        [Fact]
+        public void AnUnreachableApplicationIsTriedOncePerPoll()
+        {
+            var log = new List<string>();
+            Logger.LogEventHandler handler = e => { lock (log) log.Add(e.Message); };
+            Logger.LogEvent += handler;
+            try
+            {
+                using (var service = new Service().Set("InboundEnabled", false).Set("LeaveConnectionOpened", true))
+                {
+                    service.Application(0).RemoteApplicationPort = Programs.FreePort().ToString();
+                    service.InsertResult("5.5");
+                    service.Start();
+                    Thread.Sleep(3000);
+                    lock (log)
+                        Assert.InRange(log.Count(m => m.Contains("An error occurred while connecting")), 1, 5);
+                }
+            }
+            finally
+            {
+                Logger.LogEvent -= handler;
             }
         }
 
@@ -321,6 +370,21 @@ namespace HL7Engine.Tests
                 WaitFor(() => Convert.ToInt64(service.Scalar("SELECT COUNT(*) FROM PATIENT")) == 1, "the patient");
                 Assert.Equal("ROE|ANN", service.Scalar("SELECT last_name || '|' || first_name FROM PATIENT"));
                 Assert.True(File.Exists(Path.Combine(folder, "b.txt"))); // not matched by IncomingHotFolderFilter
+            }
+        }
+
+        [Fact]
+        public void ADroppedFileThatIsNotHl7IsNotReadAsAMessage()
+        {
+            string folder = Programs.NewFolder("in");
+            File.WriteAllText(Path.Combine(folder, "a.hl7"), "HELLO\r\n");
+            FileServer server = new FileServer(folder, "*.hl7", ConfigurationHandler.flavourLocation, ".v25", "\r");
+            using (IServerConnection connection = server.WaitForConnection())
+            {
+                string app, facility, text;
+                bool xml;
+                Assert.Null(connection.ReadRequest(MllpTests.Config(400), null, null, out app, out facility, out xml, out text));
+                Assert.Equal("HELLO\r\n", text);
             }
         }
 

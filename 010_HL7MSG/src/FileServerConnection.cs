@@ -28,7 +28,7 @@ namespace HL7MSG
 
 		/// <summary>
 		/// Reads the whole dropped file as one message. The XML form is tried first, then plain HL7
-		/// text. On any failure it logs and returns null with msgStr still empty.
+		/// text. On any failure it logs and returns null with the file's text in msgStr.
 		/// </summary>
 		public IMessage ReadRequest(ConfigurationHandler config, byte[] envelopStart, byte[] envelopEnd, out string SendAppName, out string SendAppFacility, out bool XMLArrived,out string msgStr)
 		{
@@ -86,6 +86,8 @@ namespace HL7MSG
 				Logger.Error("Incoming hot-folder error: " + System.Environment.NewLine + exceptionMessage.Replace("|", "") + System.Environment.NewLine + System.Environment.NewLine +
 						"Source file name:" + System.Environment.NewLine + _filename + System.Environment.NewLine + System.Environment.NewLine +
 						"Source file content:" + System.Environment.NewLine + this._messtext, null, (int)EventIDs.IncomingHotFolderError);
+				// A message object that the text failed to fill is not handed on as a read message.
+				inMessage = null;
 			}
 			
 			msgStr = _messtext;

@@ -70,12 +70,18 @@ namespace HL7MSG
                     System.Threading.Thread.Sleep(200);
                     continue;
                 }
+                // Each message starts with no acknowledgement, the parse failure as its error kind
+                // and its text not yet logged or saved.
+                errSituation = AckBuilder.ErrorType.MessageParseFailed;
+                ack = null;
+                bool messageSaved = false;
                 try
                 {
                     try
                     {
                         inMsg = connection.ReadRequest(config, ackPref, ackSuff, out remoteAppName, out remoteAppFacility, out FormattedAck, out MessageString); 
                         LogAndSaveFullMessage(config, connection, MessageString);
+                        messageSaved = true;
                     }
                     catch (ReadMessageException mex)
                     {
@@ -130,17 +136,16 @@ namespace HL7MSG
                             }
                         }
                     }
-                    else
-                    {
-                        LogAndSaveFullMessage(config, connection, MessageString);
-                    }
                 }
                 catch (Exception ex)
                 {
                     string errDescription = ex.Message;
                     if (ex.InnerException != null)
                         errDescription += ", Inner exception: <<<" + ex.InnerException.Message + ">>>";
-                    LogAndSaveFullMessage(config, connection, MessageString);
+                    if (!messageSaved)
+                    {
+                        LogAndSaveFullMessage(config, connection, MessageString);
+                    }
                     Logger.Error(_ThreadName + ": ", ex, 34);
 
                     int i = -1;

@@ -63,6 +63,7 @@ namespace HL7MSG
             {
                 client = new System.Net.Sockets.TcpClient();
 
+                // A client whose connect fails is closed in each catch before the error is thrown.
                 try
                 {
                     client.Connect(remEl.RemoteApplicationHostName, System.Convert.ToInt32(remEl.RemoteApplicationPort));
@@ -71,18 +72,22 @@ namespace HL7MSG
                 {
                     // An ArgumentNullException from Connect means the host name was null; the
                     // message text is rethrown with the queue id attached.
+                    client.Close();
                     throw new ArgumentNullException(ex.ParamName, ex.ParamName + " is not between MinPort and MaxPort.: " + ex.Message.ToString() + queueInfoStr);
                 }
                 catch (ArgumentOutOfRangeException ex)
                 {
+                    client.Close();
                     throw new ArgumentOutOfRangeException(ex.ParamName, ex.ParamName + " is out of range: " + ex.Message.ToString() + queueInfoStr);
                 }
                 catch (ObjectDisposedException ex)
                 {
+                    client.Close();
                     throw new ObjectDisposedException(ex.ObjectName, ex.ObjectName + "  has been closed: " + ex.Message.ToString() + queueInfoStr);
                 }
                 catch (System.Exception ex)
                 {
+                    client.Close();
                     throw new System.Exception("An error occurred while connecting: " + ex.Message.ToString() + queueInfoStr);
                 }
             }
@@ -135,14 +140,15 @@ namespace HL7MSG
             }
             catch (Exception e)
             {
-                // On failure the per-message client is torn down here and again in finally, so
-                // InterconnectionPause is applied twice on this path.
+                // On failure the per-message client is torn down here and cleared, so finally does not
+                // close it again; InterconnectionPause is still applied twice on this path.
                 if (conn == null)
                 {
                     if (client != null)
                     {
                         client.Client.Disconnect(false);
                         client.Close();
+                        client = null;
                     }
                     if (config.InterconnectionPause > 0)
                     {
@@ -154,7 +160,7 @@ namespace HL7MSG
             finally
             {
                 // A shared connection is left open for the next row and closed by ProcessQueue.
-                if (conn == null)
+                if (conn == null && client != null)
                 {
                     client.Client.Disconnect(false);
                     client.Close();
@@ -339,6 +345,8 @@ namespace HL7MSG
                             throw new System.Exception("Remote application not found in config: " + row.Application_name + queueInfoStr);
                         }
 
+                        // A client whose connect fails is closed in each catch before the error is
+                        // thrown.
                         try
                         {
                             client = new System.Net.Sockets.TcpClient();
@@ -346,18 +354,22 @@ namespace HL7MSG
                         }
                         catch (ArgumentNullException ex)
                         {
+                            client.Close();
                             throw new ArgumentNullException(ex.ParamName, ex.ParamName + " is not between MinPort and MaxPort.: " + ex.Message.ToString() + queueInfoStr);
                         }
                         catch (ArgumentOutOfRangeException ex)
                         {
+                            client.Close();
                             throw new ArgumentOutOfRangeException(ex.ParamName, ex.ParamName + " is out of range: " + ex.Message.ToString() + queueInfoStr);
                         }
                         catch (ObjectDisposedException ex)
                         {
+                            client.Close();
                             throw new ObjectDisposedException(ex.ObjectName, ex.ObjectName + "  has been closed: " + ex.Message.ToString() + queueInfoStr);
                         }
                         catch (System.Exception ex)
                         {
+                            client.Close();
                             throw new System.Exception("An error occurred while connecting: " + ex.Message.ToString() + queueInfoStr);
                         }
 
@@ -407,12 +419,16 @@ namespace HL7MSG
                     else
                     {
                         string msgStr = "";
+                        // Each row is recorded and logged with its own remote application, also when
+                        // it reuses the open connection of the row before.
+                        int remAppIndEx = -1;
+                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
                         ack = SendMessage(msgIn, config, row, conn, out msgStr);
 
-                        if (clientData != null)
+                        if (clientData != null && ack != null)
                         {
                             // clientData lets the creator copy ack contents back for message types
-                            // that need it.
+                            // that need it; with no ack read there is nothing to copy.
                             _messageCreator.MapAckIfNeed(clientData, ack, msgStr);
                         }
 
@@ -543,6 +559,9 @@ namespace HL7MSG
                 catch (System.Exception e)
                 {
                     Logger.Error(_ThreadName + ": ", e, 33);
+                    // A failed pass waits the poll pause as well, so rows that stay queued are not
+                    // taken again at once.
+                    System.Threading.Thread.Sleep(config.OutPollSeconds * 1000);
                 }
 
             } while (!isStopped);
