@@ -251,10 +251,16 @@ namespace HL7Engine.Tests
         [Fact]
         public void BasicSecurityRejectsUnknownSendersAndUnmappedEventsAreAcknowledgedWhenConfigured()
         {
-            using (var service = new Service().Set("OutboundEnabled", false).Set("BasicSecurity", 1).Set("UnmappedMessagesACK", true).Start())
+            // LAB maps by rules of its own, in which ADT^A01 is disabled
+            using (var service = new Service("<add RemoteApplicationName=\"LAB\" RemoteApplicationFacility=\"HOSPITAL\" IsActive=\"true\" Receive=\"true\" SendAcknowledge=\"true\" UseSpecificXML=\"true\" AppMappingFile=\"lab.HL7KIT\" />")
+                .Set("OutboundEnabled", false).Set("BasicSecurity", 1).Set("UnmappedMessagesACK", true))
             {
+                File.WriteAllText(Path.Combine(service.Folder, "lab.HL7KIT"),
+                    File.ReadAllText(Path.Combine(service.Folder, "built_in_mapping.HL7KIT")).Replace("<ADTA01 Enabled=\"true\">", "<ADTA01 Enabled=\"false\">"));
+                service.Start();
                 Assert.Equal("AR", Send(service.Port, Adt("STRANGER")));
                 Assert.Equal("AA", Send(service.Port, Adt("HIS", "ADT^A08")));
+                Assert.Equal("AA", Send(service.Port, Adt("LAB")));
                 Assert.Equal(0L, service.Scalar("SELECT COUNT(*) FROM PATIENT"));
             }
         }

@@ -249,7 +249,8 @@ namespace HL7Service
 		}
 
 		/// <summary>
-		/// Command 128 stops the threads and 129 reruns OnStart from scratch with null arguments.
+		/// Command 128 stops the threads and 129 reruns OnStart from scratch with null arguments
+		/// when they are stopped.
 		/// Command 130 is accepted and ignored; any other code only logs the time.
 		/// </summary>
 		protected override void OnCustomCommand(int command)
@@ -261,7 +262,7 @@ namespace HL7Service
 			{
 				//user custom commands are usually 128 - 255... hence:
 				case (128): { OnStop(); break; } //Will stop service when command = 128
-				case (129): { OnStart(null); break; } //Will start service when command = 129
+				case (129): { if (!IsRunning) OnStart(null); break; } //Will start service when command = 129
 				case (130): { break; }
 				default:
 					{

@@ -73,12 +73,12 @@ namespace HL7Service
 			if (addRuleEntry != null)	//additional rule found
 			{
 				// A disabled per-application rule is tolerated when UnmappedMessagesACK is set,
-				// but it is still run.
+				// and then skipped, as a disabled default mapping is.
 				if (!addRuleEntry.AdditionalRule.Enabled && !_config.UnmappedMessagesACK)
 				{
 					throw new ApplicationException("Mapping defined but disabled for message type " + evType);
 				}
-				if (!addRuleEntry.AdditionalRule.ProceedMessage(inMessage.WriteXML(), false, msgStr, evType, _config.SegmentSeparator, false, ref errs))
+				if (addRuleEntry.AdditionalRule.Enabled && !addRuleEntry.AdditionalRule.ProceedMessage(inMessage.WriteXML(), false, msgStr, evType, _config.SegmentSeparator, false, ref errs))
 				{
 					throw new ApplicationException(errs);
 				}
