@@ -115,7 +115,7 @@ namespace HL7Engine.Tests
         [Fact]
         public void LogEventFormShowsWhatTheServiceLogged()
         {
-            string eventLog = Programs.NewFolder("eventlog"), output;
+            string eventLog = Programs.NewFolder("eventlog"), output, elsewhere;
             using (var display = new Display())
             {
                 // without a licence the service logs why it doesn't start
@@ -136,9 +136,16 @@ namespace HL7Engine.Tests
                     output = showLog.StandardOutput.ReadToEnd();
                     Assert.True(showLog.WaitForExit(20000));
                 }
+                // started from another folder, as through a shortcut
+                using (Process showLog = display.Start(Path.Combine(dir, "ShowLog.exe"), "", Programs.NewFolder("elsewhere"), eventLog))
+                {
+                    elsewhere = showLog.StandardOutput.ReadToEnd();
+                    Assert.True(showLog.WaitForExit(20000));
+                }
             }
             Assert.Contains("Listing the events in 'RZHL7Pro' log", output);
             Assert.Matches(@"\nError +1 +.*License doesn't exists or not valid", output);
+            Assert.Equal(output, elsewhere);
         }
 
         [Fact]

@@ -42,6 +42,9 @@ namespace HL7ServiceConfiguration
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     p.StartInfo.FileName = "cscript.exe";
+                    // The script is named without its folder, so it runs in the startup folder,
+                    // where it was found.
+                    p.StartInfo.WorkingDirectory = Application.StartupPath;
 
                     // The script gets the log name RZHL7Pro and a table output format.
                     p.StartInfo.Arguments = "eventquery.vbs /fo TABLE /r 100 /v /l RZHL7Pro";
@@ -49,6 +52,10 @@ namespace HL7ServiceConfiguration
 
                     string output = p.StandardOutput.ReadToEnd();
                     string error = p.StandardError.ReadToEnd();
+                    p.StandardInput.Close();
+                    p.StandardOutput.Close();
+                    p.StandardError.Close();
+                    p.Close();
                     // Standard error is shown only when the script writes nothing to standard
                     // output.
                     if (output != string.Empty)

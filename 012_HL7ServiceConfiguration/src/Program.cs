@@ -124,8 +124,8 @@ namespace HL7ServiceConfiguration
 
         /// <summary>
         /// Acts only on "-f". If the request file exists, the service is left as it is. A running
-        /// service gets 5 s after Stop before Start. Any exception in lookup, stop or start runs
-        /// the install batch, then tries one more Start.
+        /// service is waited for, at most 30 s after Stop, until it has stopped before Start. Any
+        /// exception in lookup, stop or start runs the install batch, then tries one more Start.
         /// </summary>
         private static void HandleDICOMServer(string[] opt)
         {
@@ -143,7 +143,7 @@ namespace HL7ServiceConfiguration
                         if (status == ServiceControllerStatus.Running)
                         {
                             sc.Stop();
-                            System.Threading.Thread.Sleep(5000);
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         }
                         sc.Start();
                     }
@@ -153,6 +153,11 @@ namespace HL7ServiceConfiguration
                     InstallDICOMServer();
                     try
                     {
+                        if (sc != null)
+                        {
+                            sc.Close();
+                            sc.Dispose();
+                        }
                         sc = new ServiceController("Storage DICOM Service");
                         sc.Start();
                     }
@@ -174,15 +179,15 @@ namespace HL7ServiceConfiguration
         public static void InstallDICOMServer()
         {
             string bat = Application.StartupPath + "\\installService.bat";
-            string text = File.ReadAllText(bat);
-            // Paths in the batch are made absolute only when the startup path is not already in
-            // the text, so repeated installs don't prefix it twice.
-            if (!text.Contains(Application.StartupPath))
-            {
-                text = text.Replace("DicomServer.exe", Application.StartupPath + "\\DicomServer.exe");
-            }
             try
             {
+                string text = File.ReadAllText(bat);
+                // Paths in the batch are made absolute only when the startup path is not already in
+                // the text, so repeated installs don't prefix it twice.
+                if (!text.Contains(Application.StartupPath))
+                {
+                    text = text.Replace("DicomServer.exe", Application.StartupPath + "\\DicomServer.exe");
+                }
                 File.WriteAllText(bat, text);
 
                 string opt = string.Format("/k \"{0}\"", bat);

@@ -66,6 +66,21 @@ namespace System.ServiceProcess
             kill(pid, 15);
         }
 
+        /// <summary>
+        /// Reads the status every 250 ms until it is the one asked for, as the service control
+        /// manager's ServiceController does; throws TimeoutException when the timeout passes first.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                System.Threading.Thread.Sleep(250);
+            }
+        }
+
         public void Close()
         {
         }
