@@ -2,7 +2,9 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Xml;
 using DICOMMapperLib;
+using HL7MAPPING;
 using Xunit;
 
 namespace HL7Engine.Tests
@@ -104,6 +106,29 @@ namespace HL7Engine.Tests
             }
         }
     
+        [Fact]
+        public void DefinitionsLoadedFromAnotherFolderAreSavedBackThere()
+        {
+            string dir = Programs.NewFolder("definitions"), cwd = Environment.CurrentDirectory;
+            File.WriteAllText(Path.Combine(dir, "DICOMDefinitions.xml"), Definitions);
+            var handler = new DICOMDefinitionsHandler();
+            handler.LoadData(dir);
+            handler.StartEdit("DICOMDefinition_1");
+            handler.SetDefinitionName("CT study");
+            Environment.CurrentDirectory = Programs.NewFolder("elsewhere");
+            try
+            {
+                handler.SaveToXML();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            var saved = new XmlDocument();
+            saved.Load(Path.Combine(dir, "DICOMDefinitions.xml"));
+            Assert.Equal("CT study", saved.SelectSingleNode("//Definition/Name").InnerText);
+        }
+
         [Fact]
         public void TheServiceWithRunDICOMMAppingMapsEachNewFileAndMarksIt()
         {

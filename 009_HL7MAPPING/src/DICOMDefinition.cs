@@ -221,6 +221,9 @@ namespace HL7MAPPING
 
         private int LastID = 0; 
 
+        // The file that LoadData read; SaveToXML writes the definitions back to it.
+        private string _PathToDefinitions = "DICOMDefinitions.xml";
+
         //-------
         public List<DICOMDefinitionForView> GetDefinitions()
         {
@@ -239,7 +242,8 @@ namespace HL7MAPPING
             DICOMDefinitions.Clear();
             Changed = false;
             XmlDocument doc = new XmlDocument();
-            doc.Load(System.IO.Path.Combine(pathToDefinitions, "DICOMDefinitions.xml"));
+            _PathToDefinitions = System.IO.Path.Combine(pathToDefinitions, "DICOMDefinitions.xml");
+            doc.Load(_PathToDefinitions);
             // get the root element
             XmlElement root = doc.DocumentElement;
             XmlNodeList classList = root.GetElementsByTagName("Definition");
@@ -273,7 +277,7 @@ namespace HL7MAPPING
             if (changed)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load("DICOMDefinitions.xml");
+                doc.Load(_PathToDefinitions);
                 XmlElement root = doc.DocumentElement;
                 root.RemoveAll();
                 List<string> definitionsForDeleting = new List<string>();
@@ -292,7 +296,7 @@ namespace HL7MAPPING
                         catch { }
                     }
                 }
-                doc.Save("DICOMDefinitions.xml");
+                doc.Save(_PathToDefinitions);
                 if (definitionsForDeleting.Count > 0)
                 {
                     foreach (string defID in definitionsForDeleting)
