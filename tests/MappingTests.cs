@@ -43,10 +43,10 @@ namespace HL7Engine.Tests
             return sb + "</" + name + ">";
         }
 
-        static HL7Rules LoadRules(TestDb db, RulesDirection dir, out string path)
+        static HL7Rules LoadRules(TestDb db, RulesDirection dir, out string path, string rulesText = Rules)
         {
             path = Path.Combine(Programs.NewFolder("rules"), "built_in_mapping.HL7KIT");
-            File.WriteAllText(path, Rules);
+            File.WriteAllText(path, rulesText);
             DBService.LoadCurrentDBService(db.ConnectionString, db.Provider);
             var rules = new HL7Rules(db.ConnectionString);
             string err = "";
@@ -65,6 +65,8 @@ namespace HL7Engine.Tests
                 HL7Rules rules = LoadRules(db, RulesDirection.Inbound, out path);
                 Assert.Equal(new[] { "Inbound ADTA01 True", "Inbound ADTA08 False", "Outbound ADTA01 True" },
                     rules.Events.Select(e => e.Direction + " " + e.EventType + " " + e.Enabled).ToArray());
+                rules.ReloadEvents();
+                Assert.Equal(3, rules.Events.Count);
                 Assert.Equal(new[] { "PV1.19 -1 VISIT.visit_number", "PID.5 1 PATIENT.last_name", "PID.5 2 PATIENT.first_name", "PID.7 -1 PATIENT.birth_date" },
                     rules.Rules.Select(r => r.MessageField + " " + r.Component + " " + r.TableName + "." + r.TableField).ToArray());
                 Assert.Equal("family name", rules.Rules[1].Comment);
@@ -134,6 +136,8 @@ namespace HL7Engine.Tests
         {
             using (var db = new TestDb(provider))
             {
+                // binary columns left null, in the start row and in the linked row
+                db.Execute("ALTER TABLE PATIENT ADD photo varbinary(100); ALTER TABLE VISIT ADD scan varbinary(100)");
                 db.Execute("INSERT INTO PATIENT (last_name, first_name, birth_date) VALUES ('Doe', 'John', '1980-01-02 13:05:00')");
                 long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
                 db.Execute("INSERT INTO VISIT (patient_id, visit_number) SELECT MAX(id), 'V42' FROM PATIENT");
@@ -151,6 +155,31 @@ namespace HL7Engine.Tests
                 err = "";
                 Assert.False(rules.BuildMessage(id + 1, skeleton, "\r", ref text, conf, ref err));
                 Assert.Contains("Output data was not found", err);
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void OutboundFieldComposedFromEachChildRowFillsASegmentOfItsAlias(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                db.Execute("INSERT INTO PATIENT (last_name) VALUES ('Doe')");
+                long id = Convert.ToInt64(db.Scalar("SELECT MAX(id) FROM PATIENT"));
+                db.Execute("INSERT INTO VISIT (patient_id, visit_number) VALUES (" + id + ", 'V1'), (" + id + ", 'V2')");
+                string path;
+                HL7Rules rules = LoadRules(db, RulesDirection.Outbound, out path, @"<RULES><Inbound /><Outbound><ADTA01 Enabled=""true"" StartTable=""PATIENT"" StartField=""id"">
+  <Rule MsgAlias="""" MsgSegment=""PID"" MsgField=""PID.5"" SeqNum=""5"" TblName=""PATIENT"" TblField=""last_name"" />
+  <Rule MsgAlias=""PROCEDURE"" MsgSegment=""PR1"" MsgField=""PR1.3"" SeqNum=""3"" Component=""1"" TblName=""VISIT"" TblField=""visit_number"" />
+  <Rule MsgAlias=""PROCEDURE"" MsgSegment=""PR1"" MsgField=""PR1.3"" SeqNum=""3"" Component=""2"" TblName=""VISIT"" TblField=""id"" />
+ </ADTA01></Outbound></RULES>");
+                string skeleton = "<HL7>" + Seg("MSH", 2, 14) + Seg("PID", 1, 5) + "<PROCEDURE>" + Seg("PR1", 1, 3) + "</PROCEDURE></HL7>";
+                var conf = new ExecuteConfiguration("^~\\&", "APP", "FAC", "RAPP", "RFAC", "", "ADTA01", "42", "P", "2.5", "", "");
+                string text = "", err = "";
+
+                Assert.True(rules.BuildMessage(id, skeleton, "\r", ref text, conf, ref err), err);
+                Assert.EndsWith("PID|||||Doe|\rPR1|||V1^1|\rPR1|||V2^2|\r", text);
             }
         }
 
@@ -191,8 +220,8 @@ namespace HL7Engine.Tests
 
             DBService.LoadCurrentDBService("Data Source=/nonexistent/x.db; Version=3;", "SQLite", false);
             var row = new ProceedTableRow(new[] { Column("d", "datetime"), Column("day", "date") }.ToList());
-            string[] inbound = { "19800102", "198001021305", "1980010213", "198001", "0", "" };
-            Assert.Equal(new[] { "'1980-01-02 00:00:00'", "'1980-01-02 13:05:00'", "'1980-01-02 13:00:00'", "'1980-01-01 00:00:00'", "", "" },
+            string[] inbound = { "19800102", "198001021305", "1980010213", "198001", "1980", "1980012", "0", "" };
+            Assert.Equal(new[] { "'1980-01-02 00:00:00'", "'1980-01-02 13:05:00'", "'1980-01-02 13:00:00'", "'1980-01-01 00:00:00'", "'1980-01-01 00:00:00'", "'1980-01-02 00:00:00'", "", "" },
                 inbound.Select(v => { row.SetFieldValue("d", v, RulesDirection.Inbound, false); return row.ProceededColumns[0].ColumnValue; }).ToArray());
 
             row.SetFieldValue("d", new DateTime(1980, 1, 2, 13, 5, 7).ToString(), RulesDirection.Outbound, false);

@@ -30,8 +30,7 @@ namespace HL7MAPPING
         private bool _Enabled = true;
 
         /// <summary>
-        /// Listing of every event type under both directions; it is filled from the loaded XML and
-        /// is not cleared by ReloadEvents.
+        /// Listing of every event type under both directions; it is filled from the loaded XML.
         /// </summary>
         private List<EventEntry> _Events = new List<EventEntry>();
         private string _CurrentEventType = "";
@@ -224,10 +223,9 @@ namespace HL7MAPPING
         /// </summary>
         public void ReloadEvents()
         {
-            // Events are appended without clearing, so calling this after a load lists each event
-            // twice.
             if (File.Exists(_pathToXMLs))
             {
+                _Events.Clear();
                 LoadEventsToInnerList(RulesDirection.Inbound);
                 LoadEventsToInnerList( RulesDirection.Outbound);
             }        

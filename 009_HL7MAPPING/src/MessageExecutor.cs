@@ -39,7 +39,7 @@ namespace HL7MAPPING
             // Set once from the thread culture at construction and passed to every date
             // conversion. Executors built under different cultures may read the same date text
             // differently.
-            _DayBeforeMonth = ci.DateTimeFormat.ShortDatePattern.ToUpper().Contains("DD/MM");
+            _DayBeforeMonth = ci.DateTimeFormat.ShortDatePattern.IndexOf('d') < ci.DateTimeFormat.ShortDatePattern.IndexOf('M');
             
             _connectionString = ConnectionString;
             _msgRules = Rules;
@@ -1013,7 +1013,7 @@ namespace HL7MAPPING
 
                 foreach (ProceedTableColumn c in r.ProceededColumns)
                 {
-                    if (c.ColumnInfo.ColumnType.Contains("binary"))
+                    if (c.ColumnInfo.ColumnType.Contains("binary") && !dr.IsNull(c.ColumnInfo.ColumnName))
                     {
                         r.SetFieldValue(c.ColumnInfo.ColumnName, (byte[])(dr[c.ColumnInfo.ColumnName]));
                     }
@@ -1085,7 +1085,8 @@ namespace HL7MAPPING
                             }
                         }
                         tmp = dr[c.ColumnInfo.ColumnName].ToString().Trim();
-                        if (c.ColumnInfo.ColumnType.Contains("binary"))
+                        // A null binary value stays the empty text.
+                        if (c.ColumnInfo.ColumnType.Contains("binary") && !dr.IsNull(c.ColumnInfo.ColumnName))
                         {
                             try
                             {
@@ -1285,7 +1286,7 @@ namespace HL7MAPPING
                                     }
                                     else
                                     {
-                                        LoadComposedFieldToMessageXML(root, rules2, pRow, tbl.TableInfo.TableName);
+                                        LoadComposedFieldToMessageXML(root, rules2, pRow, tbl.TableInfo.TableName, ParentKeys, tbl.TableInfo.FKList, segNames);
                                     }
                                 }
                             }
@@ -1296,7 +1297,8 @@ namespace HL7MAPPING
             return true;
         }
 
-        private void LoadComposedFieldToMessageXML(XmlElement root, List<MsgRule> rules, ProceedTableRow tr, string ProceededTableName)
+        private void LoadComposedFieldToMessageXML(XmlElement root, List<MsgRule> rules, ProceedTableRow tr, string ProceededTableName,
+            List<ForeignKey> ParentKeys, List<ForeignKey> FKKeys, List<string> segNames)
         {
             List<List<string>> FieldValues = new List<List<string>>();
             FieldValues.Add(new List<string>()); //Used to store non repeated fields
@@ -1435,7 +1437,7 @@ namespace HL7MAPPING
                     }
                 }
             }
-            LoadEntireFieldToMessageXML(root, rules[0], NewFieldValue, ProceededTableName);
+            LoadEntireFieldToMessageXML(root, rules[0], NewFieldValue, ProceededTableName, ParentKeys, FKKeys, tr, segNames);
         }
 
         private bool IsFKTheSame(XmlNode parNode, List<ForeignKey> ParentKeys, List<ForeignKey> FKKeys, ProceedTableRow tr = null)

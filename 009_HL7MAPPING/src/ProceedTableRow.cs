@@ -160,9 +160,19 @@ namespace HL7MAPPING
             MsgDate = MsgDate.Replace(":", "");
             if (MsgDate.Length <= 8)
             {
+                // A year alone gets its first month, a month its first day, and a single-digit day
+                // its zero.
+                if (MsgDate.Length == 4)
+                {
+                    MsgDate += "01";
+                }
                 if (MsgDate.Length == 6)
                 {
                     MsgDate += "01";
+                }
+                else if (MsgDate.Length == 7)
+                {
+                    MsgDate = MsgDate.Substring(0, 6) + "0" + MsgDate.Substring(6, 1);
                 }
                 MsgDate += "0000";
             }
