@@ -178,10 +178,9 @@ namespace HL7MAPPING
         }
         public void RefreshFKInUsedTables(List<string> usedTablesNames)
         {
-            // Only the table entries are cleared; the names are appended to the existing list, so
-            // calling this twice duplicates names and resolves their tables again.
+            // The names given replace the list, and their tables are resolved again.
             _UsedTables.Clear();
-            _UsedTablesNames.AddRange( usedTablesNames );
+            _UsedTablesNames = new List<string>( usedTablesNames );
             TableEntry tab;
 
             foreach (var tableName in _UsedTablesNames)
@@ -763,14 +762,15 @@ namespace HL7MAPPING
             {
                 return;
             }
-            // The name is recorded before the lookup, so if the lookup throws, the name stays in
-            // the list and a retry is skipped without a table entry.
+            // The name is recorded before the lookup and taken out again when the table is not
+            // found, so a later call looks it up once more.
             if (AddTableToTotalList(TblName)) // add only if it doesn't exist in the list
             {
                 TableEntry tbl = DBService.FindTable(TblName);
 
                 if (tbl == null)
                 {
+                    this._UsedTablesNames.Remove(TblName);
                     // The message includes the full connection string, so anything that shows or
                     // logs it also shows the connection string.
                     throw new ApplicationException(" Table " + TblName + " not found in the list of all DB tables.\r\n\r\n" +

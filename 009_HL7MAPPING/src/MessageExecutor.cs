@@ -719,10 +719,9 @@ namespace HL7MAPPING
                         if (Repetitions.Length >= 1) //If repetition count is valid
                         {
 
-                            // Without a repetition index, the components come from the whole
-                            // field, repetitions included. Example: "A^B~C^D" split by '^' gives
-                            // components "A", "B~C" and "D".
-                            Components = FieldContent.Split('^');
+                            // Without a repetition index, the components come from the first
+                            // repetition. Example: "A^B~C^D" gives components "A" and "B".
+                            Components = Repetitions[0].Split('^');
 
                             if (Components.Length >= rul.Component) //If component count is valid
                             {

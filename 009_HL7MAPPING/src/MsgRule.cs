@@ -130,12 +130,17 @@ namespace HL7MAPPING
             {
                 return 0;
             }
-            else if (x.SubComponent > y.SubComponent)
+            else if (x.SubComponent != y.SubComponent)
             {
-                return 1;
+                return x.SubComponent > y.SubComponent ? 1 : -1;
+            }
+            // Equal subcomponents are ordered by repetition, then by component.
+            else if (x.Repetition != y.Repetition)
+            {
+                return x.Repetition > y.Repetition ? 1 : -1;
             }
             else
-                return -1;
+                return x.Component > y.Component ? 1 : -1;
         }
 
         public void SendToString(List<string> rules)
