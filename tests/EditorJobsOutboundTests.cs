@@ -128,6 +128,22 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void DoubleClickOnTheFieldSeparatorMakesNoRule()
+        {
+            List<string> rules = null;
+            List<string> shown = Run(Outbound(), form =>
+            {
+                TreeView tree = Structure(form);
+                TreeNode separator = Node(tree, "1. Field Separator");
+                Raise(tree, "OnNodeMouseClick", new TreeNodeMouseClickEventArgs(separator, MouseButtons.Left, 1, 0, 0));
+                Raise(tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(separator, MouseButtons.Left, 2, 0, 0));
+                rules = Rules(form);
+            });
+            Assert.Equal(new[] { "PID-3.1 PATIENTS.patient_id", "PID-5.1 PATIENTS.last_name", "PID-5.2 PATIENTS.first_name" }, rules);
+            Assert.Empty(shown);
+        }
+
+        [Fact]
         public void DroppingAColumnOnTheStartPointMakesItTheStart()
         {
             string folder = Outbound();

@@ -1407,8 +1407,9 @@ namespace HL7MappingApplication.Components
                 return;
             }
             // _DoubleClicked is set by the click on a tagged node and cleared when a type loads. A
-            // double click on an untagged node, or one made across a reload, does nothing.
-            if (!_DoubleClicked || e.Node.Tag == null)
+            // double click on a node without field info (untagged, or the Field Separator, whose
+            // tag is a string), or one made across a reload, does nothing.
+            if (!_DoubleClicked || !(e.Node.Tag is MessageNodeInfo))
             {
                 return;
             }
