@@ -230,6 +230,18 @@ namespace HL7Engine.Tests
             Assert.Equal(new[] { "ACKMappingForm" }, shown);
         }
 
+        [Fact]
+        public void TheRuleListOfANewACKMappingIsValid()
+        {
+            bool valid = false;
+            Run(Outbound(), form =>
+            {
+                Named<CheckBox>(form, "chbMapACK").Checked = true;
+                Named<Button>(form, "btnOpenACKMapping").PerformClick();
+            }, (Action<Form>)(dialog => valid = Named<MessageRulesList>(dialog, "messageRulesList").AllIsValid()));
+            Assert.True(valid);
+        }
+
         static void MakeDicomFile(string file)
         {
             File.WriteAllText(file + ".dump", "(0008,0060) CS [CT]\n(0010,0010) PN [DOE^JOHN]\n(0010,0020) LO [12345]\n");

@@ -220,7 +220,12 @@ namespace HL7MappingApplication.Components
 
             if (GraphicManager != null)
             {
-                ManagedBackBuffer = GraphicManager.Allocate(fromControl.CreateGraphics(), fromControl.ClientRectangle);
+                // The buffer is drawn onto the surface that each paint passes to Render, so the
+                // control's graphics is needed only while the buffer is allocated.
+                using (Graphics target = fromControl.CreateGraphics())
+                {
+                    ManagedBackBuffer = GraphicManager.Allocate(target, fromControl.ClientRectangle);
+                }
                 // The clip bounds are saved so each paint clears the whole buffer.
                 _rectFiller = ManagedBackBuffer.Graphics.VisibleClipBounds;
             }

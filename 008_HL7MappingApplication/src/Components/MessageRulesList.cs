@@ -300,9 +300,12 @@ namespace HL7MappingApplication.Components
 
 		public void UpdateRulesFromTextBoxes()
 		{
-			foreach (OneRulePresentation rulePres in _rules)
+			if (_rules != null)
 			{
-				rulePres.HandleMaskedTextBoxes();
+				foreach (OneRulePresentation rulePres in _rules)
+				{
+					rulePres.HandleMaskedTextBoxes();
+				}
 			}
 			UpdateResponseInfoFromControl();
 		}
@@ -600,11 +603,14 @@ namespace HL7MappingApplication.Components
 		/// </summary>
 		public bool AllIsValid()
 		{
-			foreach (OneRulePresentation rulePres in _rules)
+			if (_rules != null)
 			{
-				if (!rulePres.DBValid || !rulePres.MsgValid)
+				foreach (OneRulePresentation rulePres in _rules)
 				{
-					return false;
+					if (!rulePres.DBValid || !rulePres.MsgValid)
+					{
+						return false;
+					}
 				}
 			}
 			if (AppInfo.CurrentDirection == RulesDirection.Outbound)
@@ -759,6 +765,7 @@ namespace HL7MappingApplication.Components
 					_parForm.SetEditedSavedValues(true);
 				}
 			}
+			frm.Dispose();
 		}
 
 		#endregion
