@@ -175,6 +175,25 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void AMappingThatCannotBeWrittenStaysUnsavedAndExitStillAsks()
+        {
+            string folder = Folder(), file = Path.Combine(folder, "sample.hl7kit");
+            string title = null;
+            List<string> shown = Run(folder, form =>
+            {
+                Find<CheckBox>(Descendants(form).OfType<DBStructure>().First(), "Enabled").Checked = false;
+                // a folder where the mapping file was cannot be written as a file
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                Menu(form, "File", "Save");
+                title = form.Text;
+            }, DialogResult.No, DialogResult.No);
+            Assert.EndsWith("*", title);
+            Assert.EndsWith("Do you want to save mapping as new file?", shown[0]);
+            Assert.Equal(new[] { "The mapping has changed. Do you want to save it?" }, shown.Skip(1));
+        }
+
+        [Fact]
         public void SwitchingTheDirectionShowsTheRulesAndPaneOfTheOtherDirection()
         {
             var seen = new List<string>();

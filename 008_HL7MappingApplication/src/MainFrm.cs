@@ -824,9 +824,11 @@ namespace HL7MappingApplication
 			}
 			catch (Exception ex)
 			{
-                // Failures here are not reported; the form still opens, possibly with partly
-                // initialised views.
+                // A failure here leaves the views partly initialised, so it is shown and the
+                // controls are disabled until a configuration reloads them.
                 string msg = ex.Message;
+				AppInfo.ShowMessageForm("Error: " + msg, "Error", MessageMode.Error, false, false);
+				SetAllControlsEnabledState(false);
 			}
 			return tmpPathToLoad;
 		}
@@ -1126,9 +1128,11 @@ namespace HL7MappingApplication
 
 				if (!AppInfo.Saved)
 				{
+					// Only a written file clears the edited marks; Save As clears them itself.
 					try
 					{
 						AppInfo.CurrentRules.SaveToFile();
+						SetEditedSavedValues(false);
 					}
 					catch (Exception e)
 					{						
@@ -1137,8 +1141,6 @@ namespace HL7MappingApplication
 							SaveAsExecute();							
 						}
 					}
-										
-					SetEditedSavedValues(false);
 				}
 			}
 			
@@ -1429,9 +1431,11 @@ namespace HL7MappingApplication
 											
                     AppInfo.DeleteOldTriggers();							
                     
+					// Only a written file clears the edited marks; Save As clears them itself.
 					try
 					{
 						AppInfo.CurrentRules.SaveToFile();
+						SetEditedSavedValues(false);
 					}
 					catch (Exception e)
 					{						
@@ -1441,7 +1445,6 @@ namespace HL7MappingApplication
 						}
 					}
 
-					SetEditedSavedValues(false);
 					AppInfo.CurrentRules.ReloadEvents();
 					messageStructure.UpdateEventTypesList(AppInfo.CurrentRules.Events);
 					fromMessageStructure.UpdateEventTypesList(AppInfo.CurrentRules.Events);
