@@ -288,6 +288,21 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void AConfigurationThatCannotBeWrittenSaysSo()
+        {
+            string folder = Folder(), config = Path.Combine(folder, "HL7Mapper.exe.config");
+            List<string> shown = Run(folder, form => Menu(form, "Configuration"), (Action<Form>)(f =>
+            {
+                // a folder where the configuration file was cannot be written as a file
+                File.Delete(config);
+                Directory.CreateDirectory(config);
+                ((Button)Named<Control>(f, "btnSave")).PerformClick();
+            }));
+            Assert.Equal(2, shown.Count);
+            Assert.Contains("HL7Mapper.exe.config", shown[1]);
+        }
+
+        [Fact]
         public void HelpShowsAboutAndRegisterWithTheLicenceMessage()
         {
             string message = null;

@@ -97,7 +97,7 @@ namespace HL7MappingApplication
             }
             catch (Exception ex)
             {
-   
+                AppInfo.ShowMessageForm(ex.Message, "HL7 Mapper error", MessageMode.Error, false, false);
             }
         }
         private void LoadConfiguration()
@@ -295,7 +295,9 @@ namespace HL7MappingApplication
                     }
                 }
                 catch (Exception ex)
-                { }
+                {
+                    AppInfo.ShowMessageForm(ex.Message, "HL7 Mapper error", MessageMode.Error, false, false);
+                }
                 finally
                 {
                     if (Reader != null)
@@ -365,19 +367,20 @@ namespace HL7MappingApplication
                     MessageBox.Show("Invalid server name", "HL7 Mapper error", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     return;
                 }
-                // The placeholders in the batch file are replaced and the file is written back to
-                // the same path.
+                // The placeholders in the batch file are replaced in a copy next to it, so the
+                // batch file keeps them for the next install.
                 String batfile = Application.StartupPath + "\\MSSQLScripts\\installDB.bat";
+                String runfile = Application.StartupPath + "\\MSSQLScripts\\installDB_run.bat";
                 String s = File.ReadAllText(batfile);
                 s = s.Replace("[ServerName]", SB.DataSource);
 
                 s = s.Replace("RZ_DICOM_HL7_CreateDB_Script.sql", Application.StartupPath + "\\MSSQLScripts\\RZ_DICOM_HL7_CreateDB_Script.sql" );
                 try
                 {
-                    File.WriteAllText(batfile, s);
+                    File.WriteAllText(runfile, s);
                     // "/k" keeps the console open, so WaitForExit returns only after the user
                     // closes that window.
-                    String args = string.Format("/k \"{0}\"", batfile);
+                    String args = string.Format("/k \"{0}\"", runfile);
                     Process prs = System.Diagnostics.Process.Start("cmd", args);
                     prs.WaitForExit();
                     prs.Close();
@@ -404,7 +407,6 @@ namespace HL7MappingApplication
         }
         private void LoadConnectionStringToView(String ProviderName)
         {
-            btnBuiltIn.Enabled = rbMSSQL.Checked && !txtConnectionString.Text.Contains("RZ_DICOM_HL7");
             btnWizard.Visible = rbMSSQL.Checked || rbSQLite.Checked;
 
             switch (ProviderName)
@@ -422,10 +424,12 @@ namespace HL7MappingApplication
                     break;
             }
             // Going back to the saved provider restores its saved connection. Other providers get
-            // a template with an empty catalog or database.
+            // a template with an empty catalog or database. The built-in button follows the new
+            // connection text.
             if (AppInfo.config.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ProviderName == ProviderName)
             {
                 txtConnectionString.Text = AppInfo.config.ConnectionStrings.ConnectionStrings["HL7ConnectionString"].ConnectionString;
+                btnBuiltIn.Enabled = rbMSSQL.Checked && !txtConnectionString.Text.Contains("RZ_DICOM_HL7");
                 return;
             }
             switch (ProviderName)
@@ -442,6 +446,7 @@ namespace HL7MappingApplication
                 default:
                     break;
             }        
+            btnBuiltIn.Enabled = rbMSSQL.Checked && !txtConnectionString.Text.Contains("RZ_DICOM_HL7");
         }
 
         private void rbSQLite_Click(object sender, EventArgs e)
