@@ -198,6 +198,25 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
+        public void AMappingThatCannotBeWrittenStaysUnsavedAndExitStillAsks()
+        {
+            string folder = Folder(), file = Path.Combine(folder, "sample.hl7kit");
+            string title = null;
+            List<string> shown = Run(folder, form =>
+            {
+                Find<CheckBox>(Descendants(form).OfType<DBStructure>().First(), "Enabled").Checked = false;
+                // a folder where the mapping file was cannot be written as a file
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                Menu(form, "File", "Save");
+                title = form.Text;
+            }, DialogResult.No, DialogResult.No);
+            Assert.EndsWith("*", title);
+            Assert.EndsWith("Do you want to save mapping as new file?", shown[0]);
+            Assert.Equal(new[] { "The mapping has changed. Do you want to save it?" }, shown.Skip(1));
+        }
+
+        [Fact]
         public void SwitchingTheDirectionShowsTheRulesAndPaneOfTheOtherDirection()
         {
             var seen = new List<string>();
@@ -289,6 +308,21 @@ namespace HL7Engine.Tests
                 Assert.Contains("providerName=\"" + provider + "\" connectionString=\"" + db.ConnectionString + "\"", config);
                 Assert.Equal(7, rules.Count);
             }
+        }
+
+        [Fact]
+        public void AConfigurationThatCannotBeWrittenSaysSo()
+        {
+            string folder = Folder(), config = Path.Combine(folder, "HL7Mapper.exe.config");
+            List<string> shown = Run(folder, form => Menu(form, "Configuration"), (Action<Form>)(f =>
+            {
+                // a folder where the configuration file was cannot be written as a file
+                File.Delete(config);
+                Directory.CreateDirectory(config);
+                ((Button)Named<Control>(f, "btnSave")).PerformClick();
+            }));
+            Assert.Equal(2, shown.Count);
+            Assert.Contains("HL7Mapper.exe.config", shown[1]);
         }
 
         [Fact]
