@@ -113,6 +113,26 @@ namespace HL7Engine.Tests
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]
+        public void DicomApplicationsAreInsertedWithTheirTransferSyntaxGroupAndUpdated(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                db.Execute("CREATE TABLE DICOM_APPLICATIONS (" + (provider == "SQLite" ? "id INTEGER PRIMARY KEY AUTOINCREMENT" : "id int NOT NULL AUTO_INCREMENT PRIMARY KEY") +
+                    ", alias varchar(64), ae_title varchar(16), host varchar(64), port int, dcm_profile varchar(64))");
+                DBService.LoadCurrentDBService(db.ConnectionString, provider, false);
+                DBService.InsertDICOMApplication("PACS", "PACS_AE", "pacs.local", "104", "JPEG");
+                DBService.InsertDICOMApplication("CT", "CT_AE", "ct.local", "11112", "None");
+                int ct = Convert.ToInt32(db.Scalar("SELECT id FROM DICOM_APPLICATIONS WHERE alias = 'CT'"));
+                DBService.UpdateDICOMApplication(ct, "CT2", "CT2_AE", "ct2.local", "4242", "None");
+
+                Assert.Equal(new[] { "PACS|PACS_AE|pacs.local|104|JPEG", "CT2|CT2_AE|ct2.local|4242|" }, DBService.GetDICOMApplications().Rows.Cast<DataRow>()
+                    .Select(a => string.Join("|", a["alias"], a["ae_title"], a["host"], a["port"], a["dcm_profile"])).ToArray());
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
         public void ConfigurationValuesAreInsertedReadUpdatedAndDeleted(string provider)
         {
             using (var db = new TestDb(provider))

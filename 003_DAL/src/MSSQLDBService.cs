@@ -382,6 +382,32 @@ namespace DAL
             }
         }
 
+        /// <summary>
+        /// Executes an SQL statement with new connection, with one parameter for a value
+        /// </summary>
+        /// <param name="SQLText">SQL statement text</param>
+        /// <param name="Parameter">The parameter that the statement names</param>
+        private void ExecuteQuery(string SQLText, SqlParameter Parameter)
+        {
+            SqlConnection conn = new SqlConnection(_ConnectionString);
+            conn.Open();
+
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = SQLText;
+                cmd.Parameters.Add(Parameter);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
+        }
+
         #endregion
 
         #region Insertion and Transaction Log functions
@@ -777,17 +803,17 @@ namespace DAL
          {
              if (TS_group != "None")
              {
-                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port],[dcm_profile]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "'," + port + ",'" + EscapeSqlText(TS_group) + "')", false);
+                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port],[dcm_profile]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "',@port,'" + EscapeSqlText(TS_group) + "')", new SqlParameter("@port", port));
              }
              else
              {
-                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "'," + port + ")", false);
+                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "',@port)", new SqlParameter("@port", port));
              }
          }
 
          public void UpdateDICOMApplication(int ApplicationId, string alias, string ae_title, string host, string port, string TS_group)
          {
-             ExecuteQuery("UPDATE [dbo].[DICOM_APPLICATIONS] SET [alias] = '" + EscapeSqlText(alias) + "',[ae_title] = '" + EscapeSqlText(ae_title) + "',[host] = '" + EscapeSqlText(host) + "',[port] = " + port + " WHERE id=" + ApplicationId.ToString(), false);
+             ExecuteQuery("UPDATE [dbo].[DICOM_APPLICATIONS] SET [alias] = '" + EscapeSqlText(alias) + "',[ae_title] = '" + EscapeSqlText(ae_title) + "',[host] = '" + EscapeSqlText(host) + "',[port] = @port WHERE id=" + ApplicationId.ToString(), new SqlParameter("@port", port));
          }
 
         #region Trigger Drop and Creation Methods

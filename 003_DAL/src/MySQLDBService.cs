@@ -716,7 +716,7 @@ namespace DAL
         {
             if (TS_group != "None")
             {
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeValue(alias) + "','" + EscapeValue(ae_title) + "','" + EscapeValue(host) + "','" + EscapeValue(port) + "','" + EscapeValue(TS_group) + "')", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port,dcm_profile) VALUES ('" + EscapeValue(alias) + "','" + EscapeValue(ae_title) + "','" + EscapeValue(host) + "','" + EscapeValue(port) + "','" + EscapeValue(TS_group) + "')", false);
             }
             else
             {

@@ -327,6 +327,31 @@ namespace DAL
             return command.ExecuteNonQuery();
         }
 
+        /**
+  * Execute SQL String With One Parameter, Without Data Return
+  * 
+  */
+
+        private void ExecuteQuery(string SQLText, SQLiteParameter Parameter)
+        {
+            var conn = new SQLiteConnection(_ConnectionString);
+            conn.Open();
+
+            try
+            {
+                SQLiteCommand command = conn.CreateCommand();
+                command.CommandText = SQLText;
+                command.Parameters.Add(Parameter);
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
+        }
+
         public DataTable GetTable(string TblName, string SQLText)
         {
             var SQLcmd = new SQLiteCommand(SQLText, _connection);
@@ -629,14 +654,14 @@ namespace DAL
         public void InsertDICOMApplication(string alias, string ae_title, string host, string port, string TS_group)
         {
             if (TS_group != "None")
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "'," + port + ",'" + EscapeText(TS_group) + "')", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port,dcm_profile) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "',@port,'" + EscapeText(TS_group) + "')", new SQLiteParameter("@port", port));
             else
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "'," + port + ")", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "',@port)", new SQLiteParameter("@port", port));
         }
 
         public void UpdateDICOMApplication(int ApplicationId, string alias, string ae_title, string host, string port, string TS_group)
         {
-            ExecuteQuery("UPDATE DICOM_APPLICATIONS SET alias = '" + EscapeText(alias) + "',ae_title = '" + EscapeText(ae_title) + "',host = '" + EscapeText(host) + "',port = " + port + " WHERE id=" + ApplicationId.ToString(), false);
+            ExecuteQuery("UPDATE DICOM_APPLICATIONS SET alias = '" + EscapeText(alias) + "',ae_title = '" + EscapeText(ae_title) + "',host = '" + EscapeText(host) + "',port = @port WHERE id=" + ApplicationId.ToString(), new SQLiteParameter("@port", port));
         }
 
         public void DropTrigger(string triggerName)
