@@ -130,6 +130,21 @@ namespace HL7Engine.Tests
             }
         }
 
+        [Fact]
+        public void MySqlBinaryColumnKeepsTheBytesOfABase64Value()
+        {
+            using (var db = new TestDb("mysql"))
+            {
+                db.Execute("CREATE TABLE IMAGE (id int NOT NULL AUTO_INCREMENT PRIMARY KEY, data varbinary(16))");
+                DBService.LoadCurrentDBService(db.ConnectionString, "mysql");
+                TableEntry image = DBService.FindTable("IMAGE");
+                string data = Convert.ToBase64String(new byte[] { 0x00, 0xFF, 0x80, 0x41 });
+                string sql = "";
+                object id = DBService.InsertRow("IMAGE", true, image.ColumnsList, image.ColumnsList.Select(c => c.ColumnName == "data" ? data : "").ToList(), ref sql);
+                Assert.Equal("00FF8041", db.Scalar("SELECT HEX(data) FROM IMAGE WHERE id = " + id));
+            }
+        }
+
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]

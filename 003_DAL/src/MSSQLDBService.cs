@@ -465,7 +465,7 @@ namespace DAL
                         {
                             // If we arrive here, we're treating a base64 string
                             byte[] buffer = Convert.FromBase64String(Tmp);
-                            Tmp = "CONVERT(" + colType + ", '" + EscapeSqlText(Encoding.Default.GetString(buffer)) + "')";
+                            Tmp = "CONVERT(" + colType + ", 0x" + BitConverter.ToString(buffer).Replace("-", "") + ")";
                         }
                         catch(Exception)
                         {

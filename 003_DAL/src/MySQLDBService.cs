@@ -419,24 +419,17 @@ namespace DAL
                 SQlText.Append("`" + tableField.ColumnName + "`");
                 if(tableField.ColumnType.Contains("binary"))
                 {
-                    string tableType = tableField.ColumnType;
-                    if (tableField.ColumnLength > 0)
-                    {
-                        tableType = tableType + "(" + tableField.ColumnLength.ToString() + ")";
-                    }
-                    else
-                    {
-                        tableType=tableType+"(max)";
-                    }
+                    // MySQL converts to BINARY with no length: a binary(n) column pads the bytes
+                    // itself, and a varbinary column keeps them as they are.
                     // check if it is base64
                     try
                     {
                         byte[] b = Convert.FromBase64String(FieldValue);
-                        FieldValue = "CONVERT(" + tableType + ", '" + EscapeValue(System.Text.Encoding.Default.GetString(b)) + "')";
+                        FieldValue = "CONVERT(X'" + BitConverter.ToString(b).Replace("-", "") + "', BINARY)";
                     }
                     catch (Exception)
                     {
-                        FieldValue = "CONVERT(" + tableType + ", '" + EscapeValue(FieldValue) + "')";
+                        FieldValue = "CONVERT('" + EscapeValue(FieldValue) + "', BINARY)";
                     }
                 }
                 SQlValues.Append(FieldValue);
