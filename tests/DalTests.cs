@@ -148,6 +148,30 @@ namespace HL7Engine.Tests
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]
+        public void ANewQueueRowIsTakenAtOnceAndAFailedOneAgainAfterTheRetryFrequencyInSeconds(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                DBService.RepairQueueTable(db.ConnectionString, provider, "HL7_QUEUE");
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                var row = new QueueRow { Status = MessageStatus.Waiting, Event_type = "ORUR01", Start_table = "RESULT", Start_field = "id",
+                    Start_value = 1, Data_type = "0", Last_error_message = "" };
+                DBService.InsertQueueRow("HL7_QUEUE", row, "HIS", "HOSPITAL");
+                DataRow r = Assert.Single(DBService.GetMessagesQueue("HL7_QUEUE", 3, 60).Rows.Cast<DataRow>());
+
+                row.Id = Convert.ToInt64(r["que_id"]);
+                row.Status = MessageStatus.SendingFailed;
+                row.Retry_count = 1;
+                DBService.UpdateQueueRow("HL7_QUEUE", row);
+                Thread.Sleep(2100); // the age test compares whole seconds
+                Assert.Empty(DBService.GetMessagesQueue("HL7_QUEUE", 3, 60).Rows);
+                Assert.Single(DBService.GetMessagesQueue("HL7_QUEUE", 3, 1).Rows);
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
         public void ConfigurationValuesAreInsertedReadUpdatedAndDeleted(string provider)
         {
             using (var db = new TestDb(provider))

@@ -599,9 +599,7 @@ namespace DAL
             sql.AppendLine("WHERE (que_status = " + ((int)QueueStatus.Initial).ToString() + ") OR (que_status = "
                 + ((int)QueueStatus.ErrorRetry).ToString() + ") AND ");
             sql.AppendLine("(que_retry_count < " + MaximumRetries + ") AND ");
-            float hoursInDay = (float)(RetryFrequency / 60f / 60f/24f);
-            sql.AppendLine("(que_update_date < -" + hoursInDay.ToString( 
-                new CultureInfo("en-US").NumberFormat) + " + NOW()) ");
+            sql.AppendLine("(que_update_date < INTERVAL -" + RetryFrequency.ToString() + " SECOND + NOW()) ");
             sql.AppendLine("ORDER BY que_id");
             return GetTable(QueueTableName,sql.ToString());
         }

@@ -589,10 +589,9 @@ namespace DAL
             var sb = new StringBuilder();
 
             sb.AppendLine("SELECT * FROM " + QueueTableName);
-            sb.AppendLine("WHERE ((que_status = 2) OR (que_status = 6)) AND ");
+            sb.AppendLine("WHERE (que_status = 2) OR (que_status = 6) AND ");
             sb.AppendLine("(que_retry_count < " + MaximumRetries + ") AND ");
-            float dayFrequency = (float)RetryFrequency / 60 / 60 / 24;
-            sb.AppendLine("(CAST(strftime('%s', que_update_date) AS INT) < -" + dayFrequency.ToString(new CultureInfo("en-US").NumberFormat) + " + CAST(strftime('%s', datetime('now','localtime')) AS INT)) ");
+            sb.AppendLine("(CAST(strftime('%s', que_update_date) AS INT) < -" + RetryFrequency.ToString() + " + CAST(strftime('%s', datetime('now','localtime')) AS INT)) ");
             sb.AppendLine("ORDER BY que_id");
 
             DataTable dtt = GetTable(QueueTableName, sb.ToString());
