@@ -169,6 +169,17 @@ namespace HL7Engine.Tests
             }
         }
 
+        [Fact]
+        public void CheckingAMissingQueueTableLeavesNoConnectionOpen()
+        {
+            using (var db = new TestDb("mysql"))
+            {
+                for (int i = 0; i < 3; i++)
+                    Assert.Null(DBService.IfQueueTableExists(db.ConnectionString, "mysql", "HL7_QUEUE"));
+                Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE DB = '" + db.Name + "' AND ID <> CONNECTION_ID()")));
+            }
+        }
+
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]

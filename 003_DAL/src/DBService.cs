@@ -315,8 +315,15 @@ namespace DAL
                 IDBService ids = GetServiceByProvider(ConnectionString, ProviderName);
                 if (ids != null)
                 {
-                    DataTable dt = ids.IfQueueTableExists(ConnectionString, QueueTableName);
-                    return dt;
+                    try
+                    {
+                        DataTable dt = ids.IfQueueTableExists(ConnectionString, QueueTableName);
+                        return dt;
+                    }
+                    finally
+                    {
+                        ids.CloseConnection();
+                    }
                 }
                 return GetServiceByProvider(ConnectionString, ProviderName).IfQueueTableExists(ConnectionString, QueueTableName);                
             }

@@ -201,6 +201,11 @@ namespace DAL
             }
             catch (Exception)
             {
+                conn.Close();
+
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+
                 return null;
             }
         }
@@ -316,18 +321,24 @@ namespace DAL
                 conn.Open();
             }
 
-            SqlCommand cmd = conn.CreateCommand();
-            if (UseTransaction && trans != null)
-                cmd.Transaction = trans;
-            cmd.CommandText = SQLText;
-            object val = cmd.ExecuteScalar();
-
-            if (!(UseTransaction && trans != null))
+            object val;
+            try
             {
-                conn.Close();
+                SqlCommand cmd = conn.CreateCommand();
+                if (UseTransaction && trans != null)
+                    cmd.Transaction = trans;
+                cmd.CommandText = SQLText;
+                val = cmd.ExecuteScalar();
+            }
+            finally
+            {
+                if (!(UseTransaction && trans != null))
+                {
+                    conn.Close();
 
-                SqlConnection.ClearPool(conn);
-                conn.Dispose();
+                    SqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
             
             return val;
@@ -371,14 +382,19 @@ namespace DAL
                 conn.Open();
             }
 
-            int ret = ExecuteQuery(conn, SQLText, UseTransaction);
-
-            if (!(UseTransaction && trans != null))
+            try
             {
-                conn.Close();
+                int ret = ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if (!(UseTransaction && trans != null))
+                {
+                    conn.Close();
 
-                SqlConnection.ClearPool(conn);
-                conn.Dispose();
+                    SqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
         }
 
@@ -642,16 +658,22 @@ namespace DAL
 
             DataTable tbl = new DataTable(TableName);
 
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT TOP(0) * FROM " + TableName;
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT TOP(0) * FROM " + TableName;
 
-            SqlDataReader rd = cmd.ExecuteReader();
-            tbl.Load(rd);
-            rd.Close();
-            conn.Close();
+                SqlDataReader rd = cmd.ExecuteReader();
+                tbl.Load(rd);
+                rd.Close();
+            }
+            finally
+            {
+                conn.Close();
 
-            SqlConnection.ClearPool(conn);
-            conn.Dispose();
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -792,9 +814,19 @@ namespace DAL
             SqlConnection conn = new SqlConnection(ConnectionString);
             conn.Open();
 
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = GetRepairQueueTableText(QueueTableName, true);
-            cmd.ExecuteNonQuery();
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = GetRepairQueueTableText(QueueTableName, true);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         #endregion

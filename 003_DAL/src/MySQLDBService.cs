@@ -170,12 +170,18 @@ namespace DAL
             conn.Open();
             DataTable tbl = new DataTable();
 
-            MySqlDataAdapter da = new MySqlDataAdapter(SQLText, conn);
-            da.Fill(tbl);
-            tbl.TableName = TblName;
-            conn.Close();
-            MySqlConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                MySqlDataAdapter da = new MySqlDataAdapter(SQLText, conn);
+                da.Fill(tbl);
+                tbl.TableName = TblName;
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -325,15 +331,19 @@ namespace DAL
 
 
 
-            int retVal = ExecuteQuery(conn, SQLText, UseTransaction);
-
-
-            if ((!UseTransaction) || (trans == null))
+            try
             {
-                conn.Close();
-                MySqlConnection.ClearPool(conn);
-                conn.Dispose();
+                int retVal = ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if ((!UseTransaction) || (trans == null))
+                {
+                    conn.Close();
+                    MySqlConnection.ClearPool(conn);
+                    conn.Dispose();
 
+                }
             }
             return;
 
@@ -359,19 +369,25 @@ namespace DAL
                 conn.Open();
             }
 
-            comm = conn.CreateCommand();
-
-            if ((UseTransaction) && (trans != null))
-                comm.Transaction = trans;
-
-            comm.CommandText = SQLText;
-            object RetVal = comm.ExecuteScalar();
-
-            if ((!UseTransaction) || (trans == null))
+            object RetVal;
+            try
             {
-                conn.Close();
-                MySqlConnection.ClearPool(conn);
-                conn.Dispose();
+                comm = conn.CreateCommand();
+
+                if ((UseTransaction) && (trans != null))
+                    comm.Transaction = trans;
+
+                comm.CommandText = SQLText;
+                RetVal = comm.ExecuteScalar();
+            }
+            finally
+            {
+                if ((!UseTransaction) || (trans == null))
+                {
+                    conn.Close();
+                    MySqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
             return RetVal;
         }
@@ -581,12 +597,18 @@ namespace DAL
             conn.Open();
             DataTable tbl = new DataTable();
 
-            MySqlDataAdapter da = new MySqlDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
-            da.Fill(tbl);
-            tbl.TableName = TableName;
-            conn.Close();
-            MySqlConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                MySqlDataAdapter da = new MySqlDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
+                da.Fill(tbl);
+                tbl.TableName = TableName;
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -689,9 +711,18 @@ namespace DAL
         {
             MySqlConnection conn = new MySqlConnection(ConnectionString);
             conn.Open();
-            MySqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = GetRepairQueueTableText(QueueTableName,true);
-            cmd.ExecuteNonQuery();
+            try
+            {
+                MySqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = GetRepairQueueTableText(QueueTableName,true);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         #endregion

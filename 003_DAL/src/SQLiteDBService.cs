@@ -277,13 +277,18 @@ namespace DAL
                 conn.Open();
             }
 
-            ExecuteQuery(conn, SQLText, UseTransaction);
-
-            if (!UseTransaction || trans == null)
+            try
             {
-                conn.Close();
-                SQLiteConnection.ClearPool(conn);
-                conn.Dispose();
+                ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if (!UseTransaction || trans == null)
+                {
+                    conn.Close();
+                    SQLiteConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
         }
 
@@ -300,18 +305,24 @@ namespace DAL
                 conn.Open();
             }
 
-            SQLiteCommand command = conn.CreateCommand();
-            if (UseTransaction && trans != null)
-                command.Transaction = trans;
-            command.CommandText = SQLText;
-
-            object result = command.ExecuteScalar();
-
-            if (!UseTransaction || trans == null)
+            object result;
+            try
             {
-                conn.Close();
-                SQLiteConnection.ClearPool(conn);
-                conn.Dispose();
+                SQLiteCommand command = conn.CreateCommand();
+                if (UseTransaction && trans != null)
+                    command.Transaction = trans;
+                command.CommandText = SQLText;
+
+                result = command.ExecuteScalar();
+            }
+            finally
+            {
+                if (!UseTransaction || trans == null)
+                {
+                    conn.Close();
+                    SQLiteConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
 
             return result;
@@ -520,13 +531,18 @@ namespace DAL
 
             var dt = new DataTable();
 
-            var oda = new SQLiteDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
-            oda.Fill(dt);
-            dt.TableName = TableName;
-
-            conn.Close();
-            SQLiteConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                var oda = new SQLiteDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
+                oda.Fill(dt);
+                dt.TableName = TableName;
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return dt;
         }
@@ -536,10 +552,19 @@ namespace DAL
             var conn = new SQLiteConnection(ConnectionString);
             conn.Open();
 
-            var command = conn.CreateCommand();
-            string createText = GetRepairQueueTableText(QueueTableName, true);
-            command.CommandText = createText;
-            command.ExecuteNonQuery();
+            try
+            {
+                var command = conn.CreateCommand();
+                string createText = GetRepairQueueTableText(QueueTableName, true);
+                command.CommandText = createText;
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         public static bool IfBuiltInDataBase(string ConnStr, string AppPath)
