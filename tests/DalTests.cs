@@ -113,6 +113,76 @@ namespace HL7Engine.Tests
         [Theory]
         [InlineData("SQLite")]
         [InlineData("mysql")]
+        public void DicomApplicationsAreInsertedWithTheirTransferSyntaxGroupAndUpdated(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                db.Execute("CREATE TABLE DICOM_APPLICATIONS (" + (provider == "SQLite" ? "id INTEGER PRIMARY KEY AUTOINCREMENT" : "id int NOT NULL AUTO_INCREMENT PRIMARY KEY") +
+                    ", alias varchar(64), ae_title varchar(16), host varchar(64), port int, dcm_profile varchar(64))");
+                DBService.LoadCurrentDBService(db.ConnectionString, provider, false);
+                DBService.InsertDICOMApplication("PACS", "PACS_AE", "pacs.local", "104", "JPEG");
+                DBService.InsertDICOMApplication("CT", "CT_AE", "ct.local", "11112", "None");
+                int ct = Convert.ToInt32(db.Scalar("SELECT id FROM DICOM_APPLICATIONS WHERE alias = 'CT'"));
+                DBService.UpdateDICOMApplication(ct, "CT2", "CT2_AE", "ct2.local", "4242", "None");
+
+                Assert.Equal(new[] { "PACS|PACS_AE|pacs.local|104|JPEG", "CT2|CT2_AE|ct2.local|4242|" }, DBService.GetDICOMApplications().Rows.Cast<DataRow>()
+                    .Select(a => string.Join("|", a["alias"], a["ae_title"], a["host"], a["port"], a["dcm_profile"])).ToArray());
+            }
+        }
+
+        [Fact]
+        public void MySqlBinaryColumnKeepsTheBytesOfABase64Value()
+        {
+            using (var db = new TestDb("mysql"))
+            {
+                db.Execute("CREATE TABLE IMAGE (id int NOT NULL AUTO_INCREMENT PRIMARY KEY, data varbinary(16))");
+                DBService.LoadCurrentDBService(db.ConnectionString, "mysql");
+                TableEntry image = DBService.FindTable("IMAGE");
+                string data = Convert.ToBase64String(new byte[] { 0x00, 0xFF, 0x80, 0x41 });
+                string sql = "";
+                object id = DBService.InsertRow("IMAGE", true, image.ColumnsList, image.ColumnsList.Select(c => c.ColumnName == "data" ? data : "").ToList(), ref sql);
+                Assert.Equal("00FF8041", db.Scalar("SELECT HEX(data) FROM IMAGE WHERE id = " + id));
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
+        public void ANewQueueRowIsTakenAtOnceAndAFailedOneAgainAfterTheRetryFrequencyInSeconds(string provider)
+        {
+            using (var db = new TestDb(provider))
+            {
+                DBService.RepairQueueTable(db.ConnectionString, provider, "HL7_QUEUE");
+                DBService.LoadCurrentDBService(db.ConnectionString, provider);
+                var row = new QueueRow { Status = MessageStatus.Waiting, Event_type = "ORUR01", Start_table = "RESULT", Start_field = "id",
+                    Start_value = 1, Data_type = "0", Last_error_message = "" };
+                DBService.InsertQueueRow("HL7_QUEUE", row, "HIS", "HOSPITAL");
+                DataRow r = Assert.Single(DBService.GetMessagesQueue("HL7_QUEUE", 3, 60).Rows.Cast<DataRow>());
+
+                row.Id = Convert.ToInt64(r["que_id"]);
+                row.Status = MessageStatus.SendingFailed;
+                row.Retry_count = 1;
+                DBService.UpdateQueueRow("HL7_QUEUE", row);
+                Thread.Sleep(2100); // the age test compares whole seconds
+                Assert.Empty(DBService.GetMessagesQueue("HL7_QUEUE", 3, 60).Rows);
+                Assert.Single(DBService.GetMessagesQueue("HL7_QUEUE", 3, 1).Rows);
+            }
+        }
+
+        [Fact]
+        public void CheckingAMissingQueueTableLeavesNoConnectionOpen()
+        {
+            using (var db = new TestDb("mysql"))
+            {
+                for (int i = 0; i < 3; i++)
+                    Assert.Null(DBService.IfQueueTableExists(db.ConnectionString, "mysql", "HL7_QUEUE"));
+                Assert.Equal(0L, Convert.ToInt64(db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE DB = '" + db.Name + "' AND ID <> CONNECTION_ID()")));
+            }
+        }
+
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("mysql")]
         public void ConfigurationValuesAreInsertedReadUpdatedAndDeleted(string provider)
         {
             using (var db = new TestDb(provider))

@@ -201,6 +201,11 @@ namespace DAL
             }
             catch (Exception)
             {
+                conn.Close();
+
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+
                 return null;
             }
         }
@@ -316,18 +321,24 @@ namespace DAL
                 conn.Open();
             }
 
-            SqlCommand cmd = conn.CreateCommand();
-            if (UseTransaction && trans != null)
-                cmd.Transaction = trans;
-            cmd.CommandText = SQLText;
-            object val = cmd.ExecuteScalar();
-
-            if (!(UseTransaction && trans != null))
+            object val;
+            try
             {
-                conn.Close();
+                SqlCommand cmd = conn.CreateCommand();
+                if (UseTransaction && trans != null)
+                    cmd.Transaction = trans;
+                cmd.CommandText = SQLText;
+                val = cmd.ExecuteScalar();
+            }
+            finally
+            {
+                if (!(UseTransaction && trans != null))
+                {
+                    conn.Close();
 
-                SqlConnection.ClearPool(conn);
-                conn.Dispose();
+                    SqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
             
             return val;
@@ -371,9 +382,40 @@ namespace DAL
                 conn.Open();
             }
 
-            int ret = ExecuteQuery(conn, SQLText, UseTransaction);
+            try
+            {
+                int ret = ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if (!(UseTransaction && trans != null))
+                {
+                    conn.Close();
 
-            if (!(UseTransaction && trans != null))
+                    SqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Executes an SQL statement with new connection, with one parameter for a value
+        /// </summary>
+        /// <param name="SQLText">SQL statement text</param>
+        /// <param name="Parameter">The parameter that the statement names</param>
+        private void ExecuteQuery(string SQLText, SqlParameter Parameter)
+        {
+            SqlConnection conn = new SqlConnection(_ConnectionString);
+            conn.Open();
+
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = SQLText;
+                cmd.Parameters.Add(Parameter);
+                cmd.ExecuteNonQuery();
+            }
+            finally
             {
                 conn.Close();
 
@@ -439,7 +481,7 @@ namespace DAL
                         {
                             // If we arrive here, we're treating a base64 string
                             byte[] buffer = Convert.FromBase64String(Tmp);
-                            Tmp = "CONVERT(" + colType + ", '" + EscapeSqlText(Encoding.Default.GetString(buffer)) + "')";
+                            Tmp = "CONVERT(" + colType + ", 0x" + BitConverter.ToString(buffer).Replace("-", "") + ")";
                         }
                         catch(Exception)
                         {
@@ -616,16 +658,22 @@ namespace DAL
 
             DataTable tbl = new DataTable(TableName);
 
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT TOP(0) * FROM " + TableName;
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT TOP(0) * FROM " + TableName;
 
-            SqlDataReader rd = cmd.ExecuteReader();
-            tbl.Load(rd);
-            rd.Close();
-            conn.Close();
+                SqlDataReader rd = cmd.ExecuteReader();
+                tbl.Load(rd);
+                rd.Close();
+            }
+            finally
+            {
+                conn.Close();
 
-            SqlConnection.ClearPool(conn);
-            conn.Dispose();
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -766,9 +814,19 @@ namespace DAL
             SqlConnection conn = new SqlConnection(ConnectionString);
             conn.Open();
 
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = GetRepairQueueTableText(QueueTableName, true);
-            cmd.ExecuteNonQuery();
+            try
+            {
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = GetRepairQueueTableText(QueueTableName, true);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+
+                SqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         #endregion
@@ -777,17 +835,17 @@ namespace DAL
          {
              if (TS_group != "None")
              {
-                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port],[dcm_profile]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "'," + port + ",'" + EscapeSqlText(TS_group) + "')", false);
+                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port],[dcm_profile]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "',@port,'" + EscapeSqlText(TS_group) + "')", new SqlParameter("@port", port));
              }
              else
              {
-                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "'," + port + ")", false);
+                 ExecuteQuery("INSERT INTO [dbo].[DICOM_APPLICATIONS]([alias],[ae_title],[host],[port]) VALUES ('" + EscapeSqlText(alias) + "','" + EscapeSqlText(ae_title) + "','" + EscapeSqlText(host) + "',@port)", new SqlParameter("@port", port));
              }
          }
 
          public void UpdateDICOMApplication(int ApplicationId, string alias, string ae_title, string host, string port, string TS_group)
          {
-             ExecuteQuery("UPDATE [dbo].[DICOM_APPLICATIONS] SET [alias] = '" + EscapeSqlText(alias) + "',[ae_title] = '" + EscapeSqlText(ae_title) + "',[host] = '" + EscapeSqlText(host) + "',[port] = " + port + " WHERE id=" + ApplicationId.ToString(), false);
+             ExecuteQuery("UPDATE [dbo].[DICOM_APPLICATIONS] SET [alias] = '" + EscapeSqlText(alias) + "',[ae_title] = '" + EscapeSqlText(ae_title) + "',[host] = '" + EscapeSqlText(host) + "',[port] = @port WHERE id=" + ApplicationId.ToString(), new SqlParameter("@port", port));
          }
 
         #region Trigger Drop and Creation Methods

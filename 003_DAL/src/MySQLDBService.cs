@@ -170,12 +170,18 @@ namespace DAL
             conn.Open();
             DataTable tbl = new DataTable();
 
-            MySqlDataAdapter da = new MySqlDataAdapter(SQLText, conn);
-            da.Fill(tbl);
-            tbl.TableName = TblName;
-            conn.Close();
-            MySqlConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                MySqlDataAdapter da = new MySqlDataAdapter(SQLText, conn);
+                da.Fill(tbl);
+                tbl.TableName = TblName;
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -325,15 +331,19 @@ namespace DAL
 
 
 
-            int retVal = ExecuteQuery(conn, SQLText, UseTransaction);
-
-
-            if ((!UseTransaction) || (trans == null))
+            try
             {
-                conn.Close();
-                MySqlConnection.ClearPool(conn);
-                conn.Dispose();
+                int retVal = ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if ((!UseTransaction) || (trans == null))
+                {
+                    conn.Close();
+                    MySqlConnection.ClearPool(conn);
+                    conn.Dispose();
 
+                }
             }
             return;
 
@@ -359,19 +369,25 @@ namespace DAL
                 conn.Open();
             }
 
-            comm = conn.CreateCommand();
-
-            if ((UseTransaction) && (trans != null))
-                comm.Transaction = trans;
-
-            comm.CommandText = SQLText;
-            object RetVal = comm.ExecuteScalar();
-
-            if ((!UseTransaction) || (trans == null))
+            object RetVal;
+            try
             {
-                conn.Close();
-                MySqlConnection.ClearPool(conn);
-                conn.Dispose();
+                comm = conn.CreateCommand();
+
+                if ((UseTransaction) && (trans != null))
+                    comm.Transaction = trans;
+
+                comm.CommandText = SQLText;
+                RetVal = comm.ExecuteScalar();
+            }
+            finally
+            {
+                if ((!UseTransaction) || (trans == null))
+                {
+                    conn.Close();
+                    MySqlConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
             return RetVal;
         }
@@ -419,24 +435,17 @@ namespace DAL
                 SQlText.Append("`" + tableField.ColumnName + "`");
                 if(tableField.ColumnType.Contains("binary"))
                 {
-                    string tableType = tableField.ColumnType;
-                    if (tableField.ColumnLength > 0)
-                    {
-                        tableType = tableType + "(" + tableField.ColumnLength.ToString() + ")";
-                    }
-                    else
-                    {
-                        tableType=tableType+"(max)";
-                    }
+                    // MySQL converts to BINARY with no length: a binary(n) column pads the bytes
+                    // itself, and a varbinary column keeps them as they are.
                     // check if it is base64
                     try
                     {
                         byte[] b = Convert.FromBase64String(FieldValue);
-                        FieldValue = "CONVERT(" + tableType + ", '" + EscapeValue(System.Text.Encoding.Default.GetString(b)) + "')";
+                        FieldValue = "CONVERT(X'" + BitConverter.ToString(b).Replace("-", "") + "', BINARY)";
                     }
                     catch (Exception)
                     {
-                        FieldValue = "CONVERT(" + tableType + ", '" + EscapeValue(FieldValue) + "')";
+                        FieldValue = "CONVERT('" + EscapeValue(FieldValue) + "', BINARY)";
                     }
                 }
                 SQlValues.Append(FieldValue);
@@ -588,12 +597,18 @@ namespace DAL
             conn.Open();
             DataTable tbl = new DataTable();
 
-            MySqlDataAdapter da = new MySqlDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
-            da.Fill(tbl);
-            tbl.TableName = TableName;
-            conn.Close();
-            MySqlConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                MySqlDataAdapter da = new MySqlDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
+                da.Fill(tbl);
+                tbl.TableName = TableName;
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return tbl;
         }
@@ -606,9 +621,7 @@ namespace DAL
             sql.AppendLine("WHERE (que_status = " + ((int)QueueStatus.Initial).ToString() + ") OR (que_status = "
                 + ((int)QueueStatus.ErrorRetry).ToString() + ") AND ");
             sql.AppendLine("(que_retry_count < " + MaximumRetries + ") AND ");
-            float hoursInDay = (float)(RetryFrequency / 60f / 60f/24f);
-            sql.AppendLine("(que_update_date < -" + hoursInDay.ToString( 
-                new CultureInfo("en-US").NumberFormat) + " + NOW()) ");
+            sql.AppendLine("(que_update_date < INTERVAL -" + RetryFrequency.ToString() + " SECOND + NOW()) ");
             sql.AppendLine("ORDER BY que_id");
             return GetTable(QueueTableName,sql.ToString());
         }
@@ -698,9 +711,18 @@ namespace DAL
         {
             MySqlConnection conn = new MySqlConnection(ConnectionString);
             conn.Open();
-            MySqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = GetRepairQueueTableText(QueueTableName,true);
-            cmd.ExecuteNonQuery();
+            try
+            {
+                MySqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = GetRepairQueueTableText(QueueTableName,true);
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                MySqlConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         #endregion
@@ -716,7 +738,7 @@ namespace DAL
         {
             if (TS_group != "None")
             {
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeValue(alias) + "','" + EscapeValue(ae_title) + "','" + EscapeValue(host) + "','" + EscapeValue(port) + "','" + EscapeValue(TS_group) + "')", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port,dcm_profile) VALUES ('" + EscapeValue(alias) + "','" + EscapeValue(ae_title) + "','" + EscapeValue(host) + "','" + EscapeValue(port) + "','" + EscapeValue(TS_group) + "')", false);
             }
             else
             {

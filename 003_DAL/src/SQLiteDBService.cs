@@ -277,13 +277,18 @@ namespace DAL
                 conn.Open();
             }
 
-            ExecuteQuery(conn, SQLText, UseTransaction);
-
-            if (!UseTransaction || trans == null)
+            try
             {
-                conn.Close();
-                SQLiteConnection.ClearPool(conn);
-                conn.Dispose();
+                ExecuteQuery(conn, SQLText, UseTransaction);
+            }
+            finally
+            {
+                if (!UseTransaction || trans == null)
+                {
+                    conn.Close();
+                    SQLiteConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
         }
 
@@ -300,18 +305,24 @@ namespace DAL
                 conn.Open();
             }
 
-            SQLiteCommand command = conn.CreateCommand();
-            if (UseTransaction && trans != null)
-                command.Transaction = trans;
-            command.CommandText = SQLText;
-
-            object result = command.ExecuteScalar();
-
-            if (!UseTransaction || trans == null)
+            object result;
+            try
             {
-                conn.Close();
-                SQLiteConnection.ClearPool(conn);
-                conn.Dispose();
+                SQLiteCommand command = conn.CreateCommand();
+                if (UseTransaction && trans != null)
+                    command.Transaction = trans;
+                command.CommandText = SQLText;
+
+                result = command.ExecuteScalar();
+            }
+            finally
+            {
+                if (!UseTransaction || trans == null)
+                {
+                    conn.Close();
+                    SQLiteConnection.ClearPool(conn);
+                    conn.Dispose();
+                }
             }
 
             return result;
@@ -325,6 +336,31 @@ namespace DAL
                 command.Transaction = trans;
             command.CommandText = SQLText;
             return command.ExecuteNonQuery();
+        }
+
+        /**
+  * Execute SQL String With One Parameter, Without Data Return
+  * 
+  */
+
+        private void ExecuteQuery(string SQLText, SQLiteParameter Parameter)
+        {
+            var conn = new SQLiteConnection(_ConnectionString);
+            conn.Open();
+
+            try
+            {
+                SQLiteCommand command = conn.CreateCommand();
+                command.CommandText = SQLText;
+                command.Parameters.Add(Parameter);
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         public DataTable GetTable(string TblName, string SQLText)
@@ -495,13 +531,18 @@ namespace DAL
 
             var dt = new DataTable();
 
-            var oda = new SQLiteDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
-            oda.Fill(dt);
-            dt.TableName = TableName;
-
-            conn.Close();
-            SQLiteConnection.ClearPool(conn);
-            conn.Dispose();
+            try
+            {
+                var oda = new SQLiteDataAdapter("SELECT * FROM " + TableName + " LIMIT 0", conn);
+                oda.Fill(dt);
+                dt.TableName = TableName;
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
 
             return dt;
         }
@@ -511,10 +552,19 @@ namespace DAL
             var conn = new SQLiteConnection(ConnectionString);
             conn.Open();
 
-            var command = conn.CreateCommand();
-            string createText = GetRepairQueueTableText(QueueTableName, true);
-            command.CommandText = createText;
-            command.ExecuteNonQuery();
+            try
+            {
+                var command = conn.CreateCommand();
+                string createText = GetRepairQueueTableText(QueueTableName, true);
+                command.CommandText = createText;
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+                SQLiteConnection.ClearPool(conn);
+                conn.Dispose();
+            }
         }
 
         public static bool IfBuiltInDataBase(string ConnStr, string AppPath)
@@ -564,10 +614,9 @@ namespace DAL
             var sb = new StringBuilder();
 
             sb.AppendLine("SELECT * FROM " + QueueTableName);
-            sb.AppendLine("WHERE ((que_status = 2) OR (que_status = 6)) AND ");
+            sb.AppendLine("WHERE (que_status = 2) OR (que_status = 6) AND ");
             sb.AppendLine("(que_retry_count < " + MaximumRetries + ") AND ");
-            float dayFrequency = (float)RetryFrequency / 60 / 60 / 24;
-            sb.AppendLine("(CAST(strftime('%s', que_update_date) AS INT) < -" + dayFrequency.ToString(new CultureInfo("en-US").NumberFormat) + " + CAST(strftime('%s', datetime('now','localtime')) AS INT)) ");
+            sb.AppendLine("(CAST(strftime('%s', que_update_date) AS INT) < -" + RetryFrequency.ToString() + " + CAST(strftime('%s', datetime('now','localtime')) AS INT)) ");
             sb.AppendLine("ORDER BY que_id");
 
             DataTable dtt = GetTable(QueueTableName, sb.ToString());
@@ -629,14 +678,14 @@ namespace DAL
         public void InsertDICOMApplication(string alias, string ae_title, string host, string port, string TS_group)
         {
             if (TS_group != "None")
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "'," + port + ",'" + EscapeText(TS_group) + "')", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port,dcm_profile) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "',@port,'" + EscapeText(TS_group) + "')", new SQLiteParameter("@port", port));
             else
-                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "'," + port + ")", false);
+                ExecuteQuery("INSERT INTO DICOM_APPLICATIONS(alias,ae_title,host,port) VALUES ('" + EscapeText(alias) + "','" + EscapeText(ae_title) + "','" + EscapeText(host) + "',@port)", new SQLiteParameter("@port", port));
         }
 
         public void UpdateDICOMApplication(int ApplicationId, string alias, string ae_title, string host, string port, string TS_group)
         {
-            ExecuteQuery("UPDATE DICOM_APPLICATIONS SET alias = '" + EscapeText(alias) + "',ae_title = '" + EscapeText(ae_title) + "',host = '" + EscapeText(host) + "',port = " + port + " WHERE id=" + ApplicationId.ToString(), false);
+            ExecuteQuery("UPDATE DICOM_APPLICATIONS SET alias = '" + EscapeText(alias) + "',ae_title = '" + EscapeText(ae_title) + "',host = '" + EscapeText(host) + "',port = @port WHERE id=" + ApplicationId.ToString(), new SQLiteParameter("@port", port));
         }
 
         public void DropTrigger(string triggerName)
