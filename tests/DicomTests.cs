@@ -62,12 +62,13 @@ namespace HL7Engine.Tests
         }
 
         [Fact]
-        public void StructureOnlyKeepsOneItemOfEachShapeAndMainLevelOnlyDropsSequences()
+        public void StructureOnlyKeepsOneItemOfEachShapeWithoutValuesAndMainLevelOnlyDropsSequences()
         {
             string file = MakeDicomFile();
             XmlDocument structure = DICOMStructure.LoadStructure(file, true, false, "7");
-            Assert.Equal(new[] { "1.2.3.1", "1.2.3.2" },
-                structure.SelectNodes("/DICOM/ReferencedStudySequence/ReferencedSOPInstanceUID").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(new[] { "ReferencedSOPClassUID ReferencedSOPInstanceUID", "ReferencedSOPInstanceUID" },
+                structure.SelectNodes("/DICOM/ReferencedStudySequence").Cast<XmlNode>().Select(n => string.Join(" ", n.ChildNodes.Cast<XmlNode>().Select(c => c.Name))));
+            Assert.Equal(new[] { "", "", "", "", "", "" }, structure.SelectNodes("/DICOM//*[@type != 'ID']").Cast<XmlNode>().Select(n => n.InnerText));
             XmlDocument main = DICOMStructure.LoadStructure(file, false, true, "7");
             Assert.Equal(new[] { "PrivateCreator", "Tag_593921", "PatientName" },
                 main.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Name));

@@ -15,7 +15,7 @@ namespace DICOMHandler
         /// </summary>
         /// <param name="PathToDICOM">Path to the DICOM file</param>
         /// <param name="StructureOnly">Build only the DICOM file structure. No data is returned</param>
-        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. No data is returned</param>
+        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. The elements keep their values unless StructureOnly is set</param>
         /// <param name="FileID">The ID of the file</param>
         /// <returns></returns>
         public static XmlDocument LoadStructure(string PathToDICOM, bool StructureOnly, bool MainLevelOnly, string FileID)
@@ -61,7 +61,7 @@ namespace DICOMHandler
         /// <param name="doc"> The XML document to load the structure to </param>
         /// <param name="Alias">The XmlNode to load the structuer under</param>
         /// <param name="StructureOnly">Return only the DICOM file structure. No data is returned</param>
-        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. No data is returned</param>
+        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. The elements keep their values unless StructureOnly is set</param>
         private static void LoadFromIterator(DCXELMIterator elIt, XmlDocument doc, XmlNode Alias, bool StructureOnly, bool MainLevelOnly)
         {            
             DCXELM el = null;  
@@ -118,7 +118,9 @@ namespace DICOMHandler
                     // The type attribute keeps only the VR code suffix of the enum name.
                     att.Value = el.ValueRepresentation.ToString().Replace("VR_CODE_", "");
                     node.Attributes.Append(att);
-                    node.InnerText = elValue;
+                    // A structure-only load lists each element with its tag and type but without
+                    // its value.
+                    if (!StructureOnly) node.InnerText = elValue;
                     if (BulkGroupIndex == -1) Alias.AppendChild(node);
                     else
                     {
