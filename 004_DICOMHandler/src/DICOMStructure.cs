@@ -44,14 +44,23 @@ namespace DICOMHandler
             }
             catch (Exception)
             {
+                if(System.Runtime.InteropServices.Marshal.IsComObject(obj)) System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
                 // Any failure to open is reported the same way, without the library's own message.
                 throw new Exception("Not valid DICOM file");
             }
             DCXELMIterator elIt = obj.iterator(); 
-            LoadFromIterator(elIt, root, DICOM, StructureOnly, MainLevelOnly);
-            // Releases the COM iterator at once instead of waiting for the finalizer; the DCXOBJ
-            // itself isn't released here.
-            if(elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+            try
+            {
+                LoadFromIterator(elIt, root, DICOM, StructureOnly, MainLevelOnly);
+            }
+            finally
+            {
+                // Releases the COM iterator and the DCXOBJ that holds the opened file at once, also
+                // when loading fails, instead of waiting for the finalizer. Objects that aren't COM
+                // objects are left to the garbage collector.
+                if(elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+                if(System.Runtime.InteropServices.Marshal.IsComObject(obj)) System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+            }
             return root;            
         }
         /// <summary>
