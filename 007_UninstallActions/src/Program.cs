@@ -115,8 +115,9 @@ namespace UninstallActions
         }
 
         /// <summary>
-        /// Asks the service to stop and returns without waiting for it to reach Stopped. A service
-        /// that is not installed or cannot be stopped is ignored.
+        /// Asks the service to stop and waits up to 30 seconds for it to reach Stopped, so that the
+        /// backup that follows copies files the service no longer holds. A service that is not
+        /// installed or cannot be stopped is ignored.
         /// </summary>
         private static void StopService(string ServiceName)
         {
@@ -133,6 +134,8 @@ namespace UninstallActions
                     catch (Exception)
                     {
                     }
+                    // The wait also covers a service that was already stopping, whose Stop throws.
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
             }
             catch (Exception)

@@ -66,6 +66,21 @@ namespace System.ServiceProcess
             kill(pid, 15);
         }
 
+        /// <summary>
+        /// Polls Status until the service reaches the status; throws TimeoutException when the
+        /// time runs out first.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.UtcNow + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.UtcNow >= end)
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                System.Threading.Thread.Sleep(250);
+            }
+        }
+
         public void Close()
         {
         }
