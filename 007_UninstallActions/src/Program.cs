@@ -121,9 +121,9 @@ namespace UninstallActions
         /// </summary>
         private static void StopService(string ServiceName)
         {
+            ServiceController sc = null;
             try
             {
-                ServiceController sc = null;
                 sc = new ServiceController(ServiceName);
                 if (!(sc == null) && (sc.Status != ServiceControllerStatus.Stopped))
                 {
@@ -140,6 +140,13 @@ namespace UninstallActions
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (sc != null)
+                {
+                    sc.Close();
+                }
             }
 
         }
