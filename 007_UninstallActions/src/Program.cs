@@ -163,7 +163,15 @@ namespace UninstallActions
                 {
                     for (int i = processes.Length - 1; i >= 0; i--)
                     {
-                        processes[i].Kill();
+                        // An instance that has already ended or can't be killed doesn't keep the
+                        // others from being killed.
+                        try
+                        {
+                            processes[i].Kill();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
             }
