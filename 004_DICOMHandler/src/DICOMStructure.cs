@@ -15,7 +15,7 @@ namespace DICOMHandler
         /// </summary>
         /// <param name="PathToDICOM">Path to the DICOM file</param>
         /// <param name="StructureOnly">Build only the DICOM file structure. No data is returned</param>
-        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. No data is returned</param>
+        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. The elements keep their values unless StructureOnly is set</param>
         /// <param name="FileID">The ID of the file</param>
         /// <returns></returns>
         public static XmlDocument LoadStructure(string PathToDICOM, bool StructureOnly, bool MainLevelOnly, string FileID)
@@ -44,14 +44,23 @@ namespace DICOMHandler
             }
             catch (Exception)
             {
+                if(System.Runtime.InteropServices.Marshal.IsComObject(obj)) System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
                 // Any failure to open is reported the same way, without the library's own message.
                 throw new Exception("Not valid DICOM file");
             }
             DCXELMIterator elIt = obj.iterator(); 
-            LoadFromIterator(elIt, root, DICOM, StructureOnly, MainLevelOnly);
-            // Releases the COM iterator at once instead of waiting for the finalizer; the DCXOBJ
-            // itself isn't released here.
-            if(elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+            try
+            {
+                LoadFromIterator(elIt, root, DICOM, StructureOnly, MainLevelOnly);
+            }
+            finally
+            {
+                // Releases the COM iterator and the DCXOBJ that holds the opened file at once, also
+                // when loading fails, instead of waiting for the finalizer. Objects that aren't COM
+                // objects are left to the garbage collector.
+                if(elIt != null && System.Runtime.InteropServices.Marshal.IsComObject(elIt)) System.Runtime.InteropServices.Marshal.ReleaseComObject(elIt);
+                if(System.Runtime.InteropServices.Marshal.IsComObject(obj)) System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+            }
             return root;            
         }
         /// <summary>
@@ -61,7 +70,7 @@ namespace DICOMHandler
         /// <param name="doc"> The XML document to load the structure to </param>
         /// <param name="Alias">The XmlNode to load the structuer under</param>
         /// <param name="StructureOnly">Return only the DICOM file structure. No data is returned</param>
-        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. No data is returned</param>
+        /// <param name="MainLevelOnly">Build only the main structure level. No sequnce levles are built. The elements keep their values unless StructureOnly is set</param>
         private static void LoadFromIterator(DCXELMIterator elIt, XmlDocument doc, XmlNode Alias, bool StructureOnly, bool MainLevelOnly)
         {            
             DCXELM el = null;  
@@ -118,7 +127,9 @@ namespace DICOMHandler
                     // The type attribute keeps only the VR code suffix of the enum name.
                     att.Value = el.ValueRepresentation.ToString().Replace("VR_CODE_", "");
                     node.Attributes.Append(att);
-                    node.InnerText = elValue;
+                    // A structure-only load lists each element with its tag and type but without
+                    // its value.
+                    if (!StructureOnly) node.InnerText = elValue;
                     if (BulkGroupIndex == -1) Alias.AppendChild(node);
                     else
                     {

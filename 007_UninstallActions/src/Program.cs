@@ -115,14 +115,15 @@ namespace UninstallActions
         }
 
         /// <summary>
-        /// Asks the service to stop and returns without waiting for it to reach Stopped. A service
-        /// that is not installed or cannot be stopped is ignored.
+        /// Asks the service to stop and waits up to 30 seconds for it to reach Stopped, so that the
+        /// backup that follows copies files the service no longer holds. A service that is not
+        /// installed or cannot be stopped is ignored.
         /// </summary>
         private static void StopService(string ServiceName)
         {
+            ServiceController sc = null;
             try
             {
-                ServiceController sc = null;
                 sc = new ServiceController(ServiceName);
                 if (!(sc == null) && (sc.Status != ServiceControllerStatus.Stopped))
                 {
@@ -133,10 +134,19 @@ namespace UninstallActions
                     catch (Exception)
                     {
                     }
+                    // The wait also covers a service that was already stopping, whose Stop throws.
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (sc != null)
+                {
+                    sc.Close();
+                }
             }
 
         }
@@ -153,7 +163,15 @@ namespace UninstallActions
                 {
                     for (int i = processes.Length - 1; i >= 0; i--)
                     {
-                        processes[i].Kill();
+                        // An instance that has already ended or can't be killed doesn't keep the
+                        // others from being killed.
+                        try
+                        {
+                            processes[i].Kill();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
             }

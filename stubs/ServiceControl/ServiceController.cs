@@ -67,15 +67,15 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Reads the status every 250 ms until it is the one asked for, as the service control
-        /// manager's ServiceController does; throws TimeoutException when the timeout passes first.
+        /// Polls Status until the service reaches the status; throws TimeoutException when the
+        /// time runs out first.
         /// </summary>
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            DateTime end = DateTime.Now + timeout;
+            DateTime end = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
-                if (DateTime.Now > end)
+                if (DateTime.UtcNow >= end)
                     throw new TimeoutException("Time out has expired and the operation has not been completed.");
                 System.Threading.Thread.Sleep(250);
             }
