@@ -154,7 +154,7 @@ namespace HL7Engine.Tests
             string dir = Programs.NewFolder("service"), output;
             File.WriteAllText(Path.Combine(dir, "HL7Service.cs"),
                 "class S : System.ServiceProcess.ServiceBase {" +
-                " protected override void OnStop() { System.IO.File.WriteAllText(\"stopped\", \"\"); }" +
+                " protected override void OnStop() { System.Threading.Thread.Sleep(3000); System.IO.File.WriteAllText(\"stopped\", \"\"); }" +
                 " static void Main() { System.ServiceProcess.ServiceBase.Run(new S { ServiceName = \"HL7Service\" }); } }");
             Assert.Equal(0, Programs.Run("/usr/lib/mono/4.5/mcs.exe", "-r:System.ServiceProcess HL7Service.cs", dir, out output));
             string lockFile = "/tmp/HL7Service.exe.lock";
@@ -171,10 +171,11 @@ namespace HL7Engine.Tests
             foreach (string f in new[] { "UninstallActions.exe", "ServiceControlStandIn.dll" })
                 File.Copy(Path.Combine(Programs.Bin, f), Path.Combine(uninstall, f));
             Assert.Equal(0, Programs.Run(Path.Combine(uninstall, "UninstallActions.exe"), "", uninstall, out output));
+            // it waits until the service has stopped (it takes 3 s) before the backup
+            Assert.True(File.Exists(Path.Combine(dir, "stopped")));
 
             for (int i = 0; i < 100 && File.Exists(lockFile); i++) Thread.Sleep(100);
             Assert.False(File.Exists(lockFile));
-            Assert.True(File.Exists(Path.Combine(dir, "stopped")));
         }
     }
 
