@@ -420,9 +420,11 @@ namespace HL7MSG
                     {
                         string msgStr = "";
                         // Each row is recorded and logged with its own remote application, also when
-                        // it reuses the open connection of the row before.
+                        // it reuses the open connection of the row before; a row that opened the
+                        // connection has found it already.
                         int remAppIndEx = -1;
-                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
+                        if (remEl == null)
+                            remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
                         ack = SendMessage(msgIn, config, row, conn, out msgStr);
 
                         if (clientData != null && ack != null)
