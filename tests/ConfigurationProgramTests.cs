@@ -13,7 +13,7 @@ using Xunit;
 namespace HL7Engine.Tests
 {
     /// <summary>
-    /// The service configuration program (012) as its users run it: from bin/, with cscript.exe of
+    /// The service configuration program as its users run it: from bin/, with cscript.exe of
     /// bin/ on the PATH, here on an X display of its own so that only its windows are found (by
     /// their names, with xdotool).
     /// </summary>

@@ -16,7 +16,7 @@ using Xunit;
 namespace HL7Engine.Tests
 {
     /// <summary>
-    /// The service (011): its start from bin/, which the licence check ends here, and its jobs behind
+    /// The service: its start from bin/, which the licence check ends here, and its jobs behind
     /// that check, started as Main starts them (RZHL7Service with StartAsService false → HL7Service)
     /// on a copy of the shipped configuration, rules and database.
     /// </summary>

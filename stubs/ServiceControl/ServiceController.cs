@@ -1,9 +1,9 @@
 // Stand-in for the service control manager (System.ServiceProcess.ServiceController), which Mono does
-// not implement: only the members that 012 and 007 call, answered from the services that mono-service
-// runs on this machine. mono-service runs the service of N.exe with a lock file that holds its process
-// id, /tmp/N.exe.lock by default (or /tmp/N.lock, as the README starts the service), so the service
-// named N is running while that process lives, stopped when N.exe is in the working directory (the
-// programs run from their folder) and not there otherwise.
+// not implement: only the members that HL7ServiceConfiguration and UninstallActions call, answered from
+// the services that mono-service runs on this machine. mono-service runs the service of N.exe with a
+// lock file that holds its process id, /tmp/N.exe.lock by default (or /tmp/N.lock, as the README starts
+// the service), so the service named N is running while that process lives, stopped when N.exe is in
+// the working directory (the programs run from their folder) and not there otherwise.
 using System;
 using System.IO;
 using System.Diagnostics;
