@@ -47,14 +47,14 @@ namespace CopyFromBackup
                     // The rule and segment files have variable extensions, so they are found by
                     // pattern. FileInfo.Name reduces each full path to a bare file name, because
                     // CopyFileToCleanDefinitions joins that name onto both folders.
-                    string[] arr = Directory.GetFiles(_CurrentFolder, "msgRules.*");
-                    foreach (string fName in arr)
+                    string[] files = Directory.GetFiles(_CurrentFolder, "msgRules.*");
+                    foreach (string fName in files)
                     {
                         CopyFileToCleanDefinitions((new FileInfo(fName)).Name);
                     }
 
-                    arr = Directory.GetFiles(_CurrentFolder, "segDefs.*");
-                    foreach (string fName in arr)
+                    files = Directory.GetFiles(_CurrentFolder, "segDefs.*");
+                    foreach (string fName in files)
                     {
                         CopyFileToCleanDefinitions((new FileInfo(fName)).Name);
                     }
