@@ -176,10 +176,10 @@ namespace DICOMHandler
                 {
                     //if the structure only is returned and the item we created is not different than another element under the same level
                     //we will not add it to the tree. otherwise the search will return all items as one                    
-                    bool ItemIsNotUnique = true;
+                    bool ItemIsUnique = true;
                     if (StructureOnly)
                     {
-                        ItemIsNotUnique = true;
+                        ItemIsUnique = true;
                         //loop thought the elements under the parent xml node. If an element with the same number of children exists and all of the new item's childnodes are found under it we will not add the new element
                         foreach (XmlNode tmpNode in Alias.ParentNode.ChildNodes)
                         {
@@ -206,14 +206,14 @@ namespace DICOMHandler
                                 }
                                 if (SameChildren)
                                 {
-                                    ItemIsNotUnique = false;
+                                    ItemIsUnique = false;
                                     break;                                    
                                 }
                             }                            
                         }
                     }
                     //if the structure should be created or a unique item found, create a bulk of data
-                    if (ItemIsNotUnique) Alias.ParentNode.AppendChild(node);
+                    if (ItemIsUnique) Alias.ParentNode.AppendChild(node);
                 }
                 first = false;
                 seqIt.Next();
