@@ -103,10 +103,10 @@ namespace UninstallActions
         {
             try
             {
-                string lf = System.IO.Path.Combine(_CurrentFolder, FileName);
-                if (System.IO.File.Exists(lf))
+                string sourceFile = System.IO.Path.Combine(_CurrentFolder, FileName);
+                if (System.IO.File.Exists(sourceFile))
                 {
-                    System.IO.File.Copy(lf, System.IO.Path.Combine(_BackupFolder, FileName), true);
+                    System.IO.File.Copy(sourceFile, System.IO.Path.Combine(_BackupFolder, FileName), true);
                 }
             }
             catch (Exception)
