@@ -61,15 +61,13 @@ namespace UninstallActions
                 string[] files = System.IO.Directory.GetFiles(_CurrentFolder, "msgRules.*");
                 foreach (string file in files)
                 {
-                    System.IO.FileInfo info = new System.IO.FileInfo(file);
-                    CopyFileToBackup(info.Name);
+                    CopyFileToBackup(new System.IO.FileInfo(file).Name);
                 }
 
                 files = System.IO.Directory.GetFiles(_CurrentFolder, "segDefs.*");
                 foreach (string file in files)
                 {
-                    System.IO.FileInfo info = new System.IO.FileInfo(file);
-                    CopyFileToBackup(info.Name);
+                    CopyFileToBackup(new System.IO.FileInfo(file).Name);
                 }
 
                 // From here on _CurrentFolder and _BackupFolder both point at the DICOMTemplates
@@ -87,8 +85,7 @@ namespace UninstallActions
                     files = System.IO.Directory.GetFiles(_CurrentFolder, "*.*");
                     foreach (string file in files)
                     {
-                        System.IO.FileInfo info = new System.IO.FileInfo(file);
-                        CopyFileToBackup(info.Name);
+                        CopyFileToBackup(new System.IO.FileInfo(file).Name);
                     }
                 }
             }
