@@ -1228,7 +1228,7 @@ namespace HL7MAPPING
             {
                 // For constant rules, TableField holds the literal value to write, not a column
                 // name.
-                if (rul.TableName == "**CONSTANT**")
+                if (rul.TableName == HL7Rules.ConstantName)
                 {
                     XmlNodeList xmlNL = root.SelectNodes("/" + root.Name + "/" + rul.Alias + "/" + rul.Segment + "/" + rul.MessageField);
                     if (xmlNL != null)
@@ -1580,7 +1580,7 @@ namespace HL7MAPPING
                                 // cleared so the new instance gets only this row's values.
                                 foreach (MsgRule rul in _msgRules.Rules)
                                 {
-                                    if (rul.TableName != "**CONSTANT**" && newSegment.Name == rul.Segment && structField.Name == rul.MessageField)
+                                    if (rul.TableName != HL7Rules.ConstantName && newSegment.Name == rul.Segment && structField.Name == rul.MessageField)
                                     {
                                         if (ProceededTableName != rul.TableName)
                                         {
