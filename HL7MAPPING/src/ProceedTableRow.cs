@@ -93,7 +93,7 @@ namespace HL7MAPPING
 
 
         //-------
-        public void SetFieldValue(string FieldName, string FieldValue, RulesDirection dir, bool MonthBeforeDay, bool ConvertXML = true)
+        public void SetFieldValue(string FieldName, string FieldValue, RulesDirection dir, bool DayBeforeMonth, bool ConvertXML = true)
         {
             foreach (ProceedTableColumn p in _proceededClmns)
                 if (p.ColumnInfo.ColumnName.ToUpper() == FieldName.ToUpper())
@@ -107,7 +107,7 @@ namespace HL7MAPPING
                         case "smalldatetime":
                         case "date":
                             if (dir == RulesDirection.Inbound) newStr = FormatInboundDate(newStr);
-                            else newStr = FormatOutboundDate(newStr, MonthBeforeDay, p.ColumnInfo.ColumnType.ToLower());
+                            else newStr = FormatOutboundDate(newStr, DayBeforeMonth, p.ColumnInfo.ColumnType.ToLower());
                             break;
                     }
                     if (dir == RulesDirection.Inbound) p.ColumnValueForInboundMessage = newStr;
@@ -197,7 +197,7 @@ namespace HL7MAPPING
         }
 
         //-------
-        private string FormatOutboundDate(string MsgDate, bool MonthBeforeDay, string fType)
+        private string FormatOutboundDate(string MsgDate, bool DayBeforeMonth, string fType)
         {
             if (MsgDate == "") return "";
             string res = "";
