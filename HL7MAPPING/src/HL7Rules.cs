@@ -950,8 +950,8 @@ namespace HL7MAPPING
             totalStr.Add( "-----------------------------------------------------------------------------------------");
             // Header widths 15,15,22,15,15 are meant to line up with the columns of
             // MsgRule.SendToString.
-            totalStr.Add(MsgRule.AddBlanksTo25("Msg Alias", 15) + "|" + MsgRule.AddBlanksTo25("Msg Segment", 15) + "|" + MsgRule.AddBlanksTo25("Msg Field", 22) +
-                "|" + MsgRule.AddBlanksTo25("Table name", 15) + "|" + MsgRule.AddBlanksTo25("Table field", 15));
+            totalStr.Add(MsgRule.FitToWidth("Msg Alias", 15) + "|" + MsgRule.FitToWidth("Msg Segment", 15) + "|" + MsgRule.FitToWidth("Msg Field", 22) +
+                "|" + MsgRule.FitToWidth("Table name", 15) + "|" + MsgRule.FitToWidth("Table field", 15));
             totalStr.Add( "-----------------------------------------------------------------------------------------");
             totalStr.Add("-----------------------------------------------------------------------------------------");
 

@@ -145,12 +145,12 @@ namespace HL7MAPPING
 
         public void SendToString(List<string> rules)
         {
-            rules.Add(AddBlanksTo25(_MsgAlias, 15) + "|" + AddBlanksTo25(_MsgSegment, 15) + "|" + AddBlanksTo25(_MsgField, 22) + "|" +
-                AddBlanksTo25(_TblName, 15) + "|" + AddBlanksTo25(_TblField, 15));
+            rules.Add(FitToWidth(_MsgAlias, 15) + "|" + FitToWidth(_MsgSegment, 15) + "|" + FitToWidth(_MsgField, 22) + "|" +
+                FitToWidth(_TblName, 15) + "|" + FitToWidth(_TblField, 15));
             rules.Add("-----------------------------------------------------------------------------------------");
         }
 
-        public static string AddBlanksTo25(string OrigStr, int CutTo)
+        public static string FitToWidth(string OrigStr, int CutTo)
         {
             if (OrigStr.Length > CutTo)
                 return OrigStr.Substring(0, CutTo);
