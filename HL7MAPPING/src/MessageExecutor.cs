@@ -120,8 +120,8 @@ namespace HL7MAPPING
                         // first row of their parent.
                         if (tbl.ToProceed && tbl.ProceededRows.Count == 0)
                         {
-                            TableEntry tableEntryl = _msgRules.FindTableByName(tbl.TableInfo.TableName);
-                            tbl.ProceededRows.Add(new ProceedTableRow(tableEntryl.ColumnsList));
+                            TableEntry tableEntry = _msgRules.FindTableByName(tbl.TableInfo.TableName);
+                            tbl.ProceededRows.Add(new ProceedTableRow(tableEntry.ColumnsList));
                             if (tbl.TableInfo.FKList.Count > 0)
                             {
                                 foreach (ForeignKey fk in tbl.TableInfo.FKList)
@@ -149,15 +149,15 @@ namespace HL7MAPPING
                                     // that row's key value, which is known only after the parent
                                     // has been inserted. Example: "*2" picks ProceededRows[2] of
                                     // the parent table.
-                                    string FKValue1 = row.GetFieldValue(fk.FK_field).Replace("*", "");
+                                    string ParentRowIndexText = row.GetFieldValue(fk.FK_field).Replace("*", "");
                                     // An empty marker makes Convert.ToInt32 throw before the check
                                     // below. The exception is caught by the outer handler, which
                                     // rolls back the whole message.
-                                    ParentRowIndex = Convert.ToInt32(FKValue1);
+                                    ParentRowIndex = Convert.ToInt32(ParentRowIndexText);
                                     // The parent row must already exist in memory. Because
                                     // _ProceedTables is ordered parents-first, its key value has
                                     // already been set by its own insert.
-                                    if (FKValue1 != "" && parTbl.ProceededRows.Count > ParentRowIndex)
+                                    if (ParentRowIndexText != "" && parTbl.ProceededRows.Count > ParentRowIndex)
                                     {
                                         ChildFKValue = parTbl.ProceededRows[ParentRowIndex].GetFieldValue(fk.PK_field);
                                         row.SetFieldValue(fk.FK_field, ChildFKValue);
@@ -1244,21 +1244,21 @@ namespace HL7MAPPING
 
         private bool LoadDBValuesToMessageXML(XmlDocument msgXML, List<string> segNames, ref string ErrMess)
         {
-            List<MsgRule> rules1 = null;
-            List<MsgRule> rules2 = null;
+            List<MsgRule> columnRules = null;
+            List<MsgRule> fieldRules = null;
             XmlElement root = msgXML.DocumentElement;
             List<ForeignKey> ParentKeys = new List<ForeignKey>();
 
             foreach (ProceedTable tbl in _ProceedTables)
             {
                 ParentKeys.Clear();
-                foreach (ProceedTable tbl1 in _ProceedTables)
+                foreach (ProceedTable childTbl in _ProceedTables)
                 {
-                    foreach (ForeignKey fkey1 in tbl1.TableInfo.FKList)
+                    foreach (ForeignKey childKey in childTbl.TableInfo.FKList)
                     {
-                        if (fkey1.ParentTableName.ToUpper() == tbl.TableInfo.TableName.ToUpper())
+                        if (childKey.ParentTableName.ToUpper() == tbl.TableInfo.TableName.ToUpper())
                         {
-                            ParentKeys.Add(fkey1);
+                            ParentKeys.Add(childKey);
                         }
                     }
                 }
@@ -1269,23 +1269,23 @@ namespace HL7MAPPING
                     {
                         if (!pCol.Handled)
                         {
-                            rules1 = _msgRules.FindAllRulesByTableField(tbl.TableInfo.TableName, pCol.ColumnInfo.ColumnName);
-                            if (rules1 != null && rules1.Count > 0)
+                            columnRules = _msgRules.FindAllRulesByTableField(tbl.TableInfo.TableName, pCol.ColumnInfo.ColumnName);
+                            if (columnRules != null && columnRules.Count > 0)
                             {
-                                foreach (MsgRule rul in rules1)
+                                foreach (MsgRule rul in columnRules)
                                 {
-                                    rules2 = _msgRules.FindAllRulesByMessageInfo(rul.Alias, rul.Segment, rul.SequenceNum);
+                                    fieldRules = _msgRules.FindAllRulesByMessageInfo(rul.Alias, rul.Segment, rul.SequenceNum);
                                     // A field mapped by a single rule takes the column value as it
                                     // is; fields with several rules are composed from repetitions,
                                     // components and subcomponents.
-                                    if (rules2.Count == 1)
+                                    if (fieldRules.Count == 1)
                                     {
-                                        LoadEntireFieldToMessageXML(root, rules2[0], pCol.ColumnValue, tbl.TableInfo.TableName, ParentKeys, tbl.TableInfo.FKList, pRow, segNames);
+                                        LoadEntireFieldToMessageXML(root, fieldRules[0], pCol.ColumnValue, tbl.TableInfo.TableName, ParentKeys, tbl.TableInfo.FKList, pRow, segNames);
                                         pCol.Handled = true;
                                     }
                                     else
                                     {
-                                        LoadComposedFieldToMessageXML(root, rules2, pRow, tbl.TableInfo.TableName, ParentKeys, tbl.TableInfo.FKList, segNames);
+                                        LoadComposedFieldToMessageXML(root, fieldRules, pRow, tbl.TableInfo.TableName, ParentKeys, tbl.TableInfo.FKList, segNames);
                                     }
                                 }
                             }
@@ -1714,9 +1714,9 @@ namespace HL7MAPPING
 
         private void AddFKAttributes(bool IsParent, List<ForeignKey> FKeys, XmlDocument doc, XmlNode toNode, ProceedTableRow tr, bool AddParentAsChild = false)
         {
-            // val1 is not reset between keys, so if a column is not found, the previous key's
+            // keyValue is not reset between keys, so if a column is not found, the previous key's
             // value is used.
-            string val1 = "";
+            string keyValue = "";
             foreach (ForeignKey fkey in FKeys)
             {
 
@@ -1725,14 +1725,14 @@ namespace HL7MAPPING
                     if ((IsParent && clmn.ColumnInfo.ColumnName == fkey.PK_field)
                         || (!IsParent && clmn.ColumnInfo.ColumnName == fkey.FK_field))
                     {
-                        val1 = clmn.ColumnValue;
+                        keyValue = clmn.ColumnValue;
                         break;
                     }
                 }
 
                 // With AddParentAsChild, an empty foreign-key value falls back to the row's
                 // primary-key value, so a parent node can still be matched as a child.
-                if (val1 == "" && !IsParent)
+                if (keyValue == "" && !IsParent)
                 {
                     if (AddParentAsChild)
                     {
@@ -1740,14 +1740,14 @@ namespace HL7MAPPING
                         {
                             if (clmn.ColumnInfo.ColumnName == fkey.PK_field)
                             {
-                                val1 = clmn.ColumnValue;
+                                keyValue = clmn.ColumnValue;
                                 break;
                             }
                         }
                     }
                 }
                 AddAttribute(doc, IsParent ? ("Parent_" + fkey.FK_TableName + "_" + fkey.PK_field) :
-                    ("Child_" + fkey.FK_TableName + "_" + fkey.FK_field), val1, toNode);
+                    ("Child_" + fkey.FK_TableName + "_" + fkey.FK_field), keyValue, toNode);
             }
         }
 
