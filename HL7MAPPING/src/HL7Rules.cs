@@ -679,7 +679,7 @@ namespace HL7MAPPING
         /// </summary>
         public NodeType WhatIsHL7NodeName(string AliasToCheck, string SegmentToCheck, string FieldToCheck, int FldIdx, ref MsgRule rulEntry)
         {
-            NodeType bOut = NodeType.None;
+            NodeType result = NodeType.None;
 
             foreach (MsgRule rul in this._Rules)
             {
@@ -687,10 +687,10 @@ namespace HL7MAPPING
                 // alias also counts as a match.
                 if (rul.Alias == "" || (AliasToCheck != "" && rul.Alias.IndexOf(AliasToCheck) >= 0))
                 {
-                    bOut = NodeType.Alias;
+                    result = NodeType.Alias;
                     if (rul.Segment == SegmentToCheck)
                     {
-                        bOut = NodeType.None;
+                        result = NodeType.None;
                         // A positive FldIdx means a numbered field; zero or less means a rule that
                         // takes the whole message, matched by field name.
                         if (FldIdx > 0)
@@ -730,13 +730,13 @@ namespace HL7MAPPING
                     return NodeType.Alias;
                 }
             }
-            return bOut;
+            return result;
         }
       
 
         public NodeType WhatIsDICOMNodeName(string AliasToCheck, string FieldToCheck, ref MsgRule rulEntry)
         {
-            NodeType bOut = NodeType.None;
+            NodeType result = NodeType.None;
 
             foreach (MsgRule rul in this._Rules)
             {
@@ -749,11 +749,11 @@ namespace HL7MAPPING
                 }
                 else if (rul.Alias.IndexOf(AliasToCheck) >= 0)
                 {
-                    bOut = NodeType.Alias;
+                    result = NodeType.Alias;
                 }
             }
 
-            return bOut;
+            return result;
         }
 
         public void AddTable(string TblName)
