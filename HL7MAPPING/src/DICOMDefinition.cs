@@ -246,10 +246,10 @@ namespace HL7MAPPING
             doc.Load(_PathToDefinitions);
             // get the root element
             XmlElement root = doc.DocumentElement;
-            XmlNodeList classList = root.GetElementsByTagName("Definition");
+            XmlNodeList definitionNodes = root.GetElementsByTagName("Definition");
             int num;
             DICOMDefinition item;
-            foreach (XmlNode def in classList)
+            foreach (XmlNode def in definitionNodes)
             {
                 item = new DICOMDefinition(def);
                 DICOMDefinitions.Add(item); 
