@@ -1602,8 +1602,7 @@ namespace HL7MAPPING
                             string par = FindParentAttribute(segToInsert);
                             if (par == "")
                             {
-                                Guid g = Guid.NewGuid();
-                                string GUIDStr = g.ToString();
+                                string GUIDStr = Guid.NewGuid().ToString();
                                 AddAttribute(root.OwnerDocument, "Parent", GUIDStr, segToInsert);
                                 AddAttribute(root.OwnerDocument, "Child", GUIDStr, newSegment);
                             }

@@ -29,11 +29,9 @@ namespace HL7MAPPING
         public ProceedTableRow(List<TableColumn> Clmns)
         {
             _proceededClmns = new List<ProceedTableColumn>();
-            ProceedTableColumn NewClmn = null;
             foreach (TableColumn C in Clmns)
             {
-                NewClmn = new ProceedTableColumn(C);
-                _proceededClmns.Add(NewClmn);
+                _proceededClmns.Add(new ProceedTableColumn(C));
             }
         }
 
