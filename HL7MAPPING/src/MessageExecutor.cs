@@ -275,13 +275,13 @@ namespace HL7MAPPING
             }
             for (int i = nod.ChildNodes.Count - 1; i >= 0; i--)
             {
-                XmlNode nod1 = nod.ChildNodes[i];
-                if (segNames.Contains(nod1.Name))
+                XmlNode child = nod.ChildNodes[i];
+                if (segNames.Contains(child.Name))
                 {
-                    root.AppendChild(nod1.Clone());
+                    root.AppendChild(child.Clone());
                     continue;
                 }
-                RemoveAliases(nod1, root, segNames);
+                RemoveAliases(child, root, segNames);
             }
         }
 
@@ -419,12 +419,12 @@ namespace HL7MAPPING
                     }
                     else
                     {
-                        XmlNodeList nds1 = root.SelectNodes(nd.Name);
+                        XmlNodeList aliasNodes = root.SelectNodes(nd.Name);
 
                         List<XmlNode> nds = new List<XmlNode>();
-                        for (int j = 0; j < nds1.Count; j++)
+                        for (int j = 0; j < aliasNodes.Count; j++)
                         {
-                            nds.Add(nds1[j]);
+                            nds.Add(aliasNodes[j]);
                         }
                         LoadNodesFromSource(hl7Node, nds, doc, nd, true, "", root, segNames);
                     }
