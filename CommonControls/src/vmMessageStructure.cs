@@ -112,8 +112,8 @@ namespace CommonControls
       string Status = "";
       OnLoadMessageStart();
 
-      IMessage msgCopy = null;
-      string StrMsg = string.Empty;
+      IMessage msg = null;
+      string MsgType = string.Empty;
       EvTypes = new List<string>();
 
       try
@@ -137,12 +137,12 @@ namespace CommonControls
         }
 
         string strMsg = string.Empty;
-        string OriginalMessage = String.Empty;
+        string MessageXML = String.Empty;
         foreach (string message in messages)
         {
           //message contains now the input message...
-          msgCopy = flavor.CreateMessage();
-          strMsg = ParseMessageIterationPass(ref msgCopy, message);
+          msg = flavor.CreateMessage();
+          strMsg = ParseMessageIterationPass(ref msg, message);
 
           // The parser asked for a reload, so the editor is cleared first and then refilled to
           // force a change, and parsing stops here.
@@ -158,23 +158,23 @@ namespace CommonControls
           // A tree is built only when the parse pass returns the message unchanged.
           if (strMsg == message)
           {
-            OriginalMessage = msgCopy.WriteXML();
+            MessageXML = msg.WriteXML();
 
             try
             {
-              xmlDoc.LoadXml(OriginalMessage);
+              xmlDoc.LoadXml(MessageXML);
             }
             catch (System.Exception ex)
             {
               Status = ex.Message;
             }
 
-            StrMsg = msgCopy.GetMessageType();
+            MsgType = msg.GetMessageType();
             // ACK types missing from the known message names collapse to the generic "ACK^XXX".
-            if (StrMsg.Contains("ACK") && !this._msgNames.Contains(StrMsg))
-              StrMsg = "ACK^XXX";
+            if (MsgType.Contains("ACK") && !this._msgNames.Contains(MsgType))
+              MsgType = "ACK^XXX";
 
-            TreeNode ParNode = new TreeNode(StrMsg.Replace("^", ""));
+            TreeNode ParNode = new TreeNode(MsgType.Replace("^", ""));
             if(MessageViewType == MessageViewType.Mapper)
               ParNode.Tag = new MessageNodeInfo(0, 0, 0, "", "Message", ParNode.Text, "", "", "", "", "", 0, -1, -1, -1, ParNode.Text, "");
             else
@@ -182,14 +182,14 @@ namespace CommonControls
 
             if (xmlDoc != null)
             {
-              LoadNodeToTreeView(ParNode, xmlDoc.DocumentElement, "", StrMsg);
+              LoadNodeToTreeView(ParNode, xmlDoc.DocumentElement, "", MsgType);
 
               MSH_Fields_Patch(ParNode);
               this._MyTreeView.Nodes.Add(ParNode);
-              StrMsg = StrMsg.Replace("^", "");
-              _CurrentEventType = StrMsg;
-              if (!EvTypes.Contains(StrMsg))
-                EvTypes.Add(StrMsg);
+              MsgType = MsgType.Replace("^", "");
+              _CurrentEventType = MsgType;
+              if (!EvTypes.Contains(MsgType))
+                EvTypes.Add(MsgType);
             }
           }
 
