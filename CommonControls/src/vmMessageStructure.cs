@@ -347,7 +347,7 @@ namespace CommonControls
     //===================================================================
     #region // UI - related methods.. //
     //-------------------------------------------
-    public void selectInMessageTree(bool UpdateInEventTreww)
+    public void selectInMessageTree(bool UpdateInEventTree)
     {
       if (_MyTreeView.SelectedNode != null)
       {
@@ -360,7 +360,7 @@ namespace CommonControls
             _SelectedSegmentNumber = FldInfo.SegmentIndex;
             _SelectedComponentNumber = FldInfo.FielldIndex;
             _SelectedEvStructurePath = FldInfo.IndexPathInEventStructure;
-            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Field, UpdateInEventTreww);
+            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Field, UpdateInEventTree);
           }
           else
           {
@@ -372,13 +372,13 @@ namespace CommonControls
             {
               //entire alias selected...
               _SelectedSegmentsInAlias = FldInfo.SegmentsInAlias;
-            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Alias, UpdateInEventTreww);
+            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Alias, UpdateInEventTree);
             }
             else
             {
               //segment or message selected...
             _SelectedSegmentsInAlias = FldInfo.SegmentIndex.ToString();
-            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Segment, UpdateInEventTreww);
+            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.Segment, UpdateInEventTree);
             }
           }
         }
@@ -388,14 +388,14 @@ namespace CommonControls
 
           if (_SelectedEvStructurePath == "FieldSeparator")
           {
-            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.FieldSeparator, UpdateInEventTreww);
+            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.FieldSeparator, UpdateInEventTree);
           }
           else
           if (_SelectedEvStructurePath.Contains(","))
           {
             _SelectedSegmentsInAlias = _SelectedEvStructurePath;
             _SelectedEvStructurePath = _MyTreeView.SelectedNode.Text;
-            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.EntireMessage, UpdateInEventTreww);
+            _Mediator.ReceiveSelectionRequestFromMessageStructureView(SelectionType.EntireMessage, UpdateInEventTree);
           }
         }//else...
       }//if (_MyTreeView.SelectedNode != null)...
