@@ -325,10 +325,10 @@ namespace CommonControls
     //-------------------------------------------------------------------
     private void LoadSegmentToAllHisAliases(TreeNode parTreeViewNode)
     {
-      MessageNodeInfo FldNode = parTreeViewNode.Tag as MessageNodeInfo;
-      if (FldNode != null)
+      MessageNodeInfo AliasInfo = parTreeViewNode.Tag as MessageNodeInfo;
+      if (AliasInfo != null)
       {
-        FldNode.SegmentsInAlias = FldNode.SegmentsInAlias + _CurSegNum + ",";
+        AliasInfo.SegmentsInAlias = AliasInfo.SegmentsInAlias + _CurSegNum + ",";
       }
       else
       {
