@@ -115,8 +115,7 @@ namespace CommonControls
             TempEvents.Add(EventType);
             // The returned flag is the event view's answer for this single event, so a caller can
             // tell whether it could be loaded.
-            bool IsAvailble = EventTypeStructureView.LoadEventStructure(TempEvents);
-            return IsAvailble;
+            return EventTypeStructureView.LoadEventStructure(TempEvents);
         }
 
         public void LoadTree()
