@@ -122,9 +122,9 @@ namespace CommonControls
         {
             // Rebuilds both trees from whatever the text view currently holds, which lets manual
             // edits show up in the trees.
-            string MessageValidty = MessageStructureView.LoadMessage(TextView.CurrentText);
+            string MessageValidity = MessageStructureView.LoadMessage(TextView.CurrentText);
             EventTypeStructureView.LoadEventStructure(MessageStructureView.EventTypes);
-            _EnvelopeView.ShowMessageValidity(MessageValidty, "", false);
+            _EnvelopeView.ShowMessageValidity(MessageValidity, "", false);
         }
 
         public void SelectRulesInTheList(HL7MAPPING.MsgRule rule)
