@@ -38,7 +38,7 @@ namespace HL7Service
 				bool proceded = false;
 				while (!isStopped)
 				{
-					Logger.Information("DICOM mapper thread started.", 23);
+					Logger.Information("DICOM mapper thread started.", (int)EventIDs.ThreadStarted);
 					while (!isStopped)
 					{
 						try
@@ -64,7 +64,7 @@ namespace HL7Service
 						}
 						catch (ThreadAbortException e)
 						{
-							Logger.Information(_ThreadName + ": Aborting. "+ e.Message, 22);
+							Logger.Information(_ThreadName + ": Aborting. "+ e.Message, (int)EventIDs.ThreadAborting);
 							_IsStarted = false;
 							_WorkerThread.Abort();
 							if (_DMap != null) _DMap.OnMapperStop();
@@ -74,7 +74,7 @@ namespace HL7Service
 						{
 							// Other errors are logged and the loop carries on, so one failed pass
 							// does not end the thread.
-							Logger.Error(_ThreadName + ": ", ex, 33);
+							Logger.Error(_ThreadName + ": ", ex, (int)EventIDs.ServiceWorkerMethodError);
 						}
 					}
 				}

@@ -113,7 +113,7 @@ namespace HL7Service
 		{
 			try
 			{
-				Logger.Information("Service getting started!", 25);
+				Logger.Information("Service getting started!", (int)EventIDs.ServiceStarting);
 
 				// Cutting after the last backslash keeps the trailing separator. For example,
 				// "C:\App\x.exe" gives "C:\App\", so console and service runs both open
@@ -192,14 +192,14 @@ namespace HL7Service
 			{
 				// Threads already started are stopped before rethrowing, so a partial start leaves
 				// no workers running, and the failure still reaches the caller.
-				Logger.Error("Service failed to start: ", ex, 24);
+				Logger.Error("Service failed to start: ", ex, (int)EventIDs.ServiceNotStarted);
 				if (inBoundThread != null) inBoundThread.Stop();
 				if (outBoundThread != null) outBoundThread.Stop();
 				if (dICOMMapperThread != null) dICOMMapperThread.Stop();
 				throw;
 			}
 
-			Logger.Information("Service started!", 27);
+			Logger.Information("Service started!", (int)EventIDs.ServiceStarted);
 
 		}
 
@@ -226,7 +226,7 @@ namespace HL7Service
 			if (outBoundThread != null) outBoundThread.Stop();
 			if (dICOMMapperThread != null) dICOMMapperThread.Stop();
 				
-			Logger.Information("Service stopped", 28);
+			Logger.Information("Service stopped", (int)EventIDs.ServiceStopped);
 
 		}
 
@@ -236,7 +236,7 @@ namespace HL7Service
 			if (outBoundThread != null) outBoundThread.Pause();
 			if (dICOMMapperThread != null) dICOMMapperThread.Pause();
 
-			Logger.Information("Service paused", 29);
+			Logger.Information("Service paused", (int)EventIDs.ServicePaused);
 		}
 
 		protected override void OnContinue()
@@ -245,7 +245,7 @@ namespace HL7Service
 			if (outBoundThread != null) outBoundThread.Resume();
 			if (dICOMMapperThread != null) dICOMMapperThread.Resume();
 
-			Logger.Information("Service resumed", 30);
+			Logger.Information("Service resumed", (int)EventIDs.ServiceResumed);
 		}
 
 		/// <summary>
@@ -257,7 +257,7 @@ namespace HL7Service
 		{
 			//Log some information
 			DateTime ct = DateTime.Now;
-			Logger.Information(ct.ToLongTimeString() + " - Custom command received: " + command, 31);
+			Logger.Information(ct.ToLongTimeString() + " - Custom command received: " + command, (int)EventIDs.ServiceCustomCommandReceived);
 			switch (command)
 			{
 				//user custom commands are usually 128 - 255... hence:
@@ -266,7 +266,7 @@ namespace HL7Service
 				case (130): { break; }
 				default:
 					{
-						Logger.Information(DateTime.Now.ToLongTimeString(), 32);
+						Logger.Information(DateTime.Now.ToLongTimeString(), (int)EventIDs.ServiceCustomCommandExecuted);
 						break;
 					}
 			}

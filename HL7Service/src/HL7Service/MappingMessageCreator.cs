@@ -363,7 +363,7 @@ namespace HL7Service
 			}
 			catch (Exception e)
 			{
-				Logger.Error("", e, 18);
+				Logger.Error("", e, (int)EventIDs.AlternativeResponseFailedToProcess);
                 return MessageStatus.ERROR;
 			}
             return MessageStatus.DONE;

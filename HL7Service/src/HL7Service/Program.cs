@@ -30,7 +30,7 @@ namespace HL7Service
             try
             {
                 CheckRegistry();
-            Logger.Information(DateTime.Now.ToLongTimeString() + " - Service main method starting...", 25);
+            Logger.Information(DateTime.Now.ToLongTimeString() + " - Service main method starting...", (int)EventIDs.ServiceStarting);
             }
             catch (Exception e)
             {
@@ -52,9 +52,9 @@ namespace HL7Service
             }
             catch (Exception e)
             {
-                Logger.Error("Application ended following this exception: ", e, 24);
+                Logger.Error("Application ended following this exception: ", e, (int)EventIDs.ServiceNotStarted);
             }
-           Logger.Information(DateTime.Now.ToLongTimeString() + " - Service main method exiting...", 26);
+           Logger.Information(DateTime.Now.ToLongTimeString() + " - Service main method exiting...", (int)EventIDs.ServiceStopping);
         }
 
         static void CheckRegistry()
