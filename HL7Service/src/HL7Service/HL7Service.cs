@@ -261,9 +261,9 @@ namespace HL7Service
 			switch (command)
 			{
 				//user custom commands are usually 128 - 255... hence:
-				case (128): { OnStop(); break; } //Will stop service when command = 128
-				case (129): { if (!IsRunning) OnStart(null); break; } //Will start service when command = 129
-				case (130): { break; }
+				case (int)SimpleServiceCustomCommands.StopWorker: { OnStop(); break; } //Will stop service when command = 128
+				case (int)SimpleServiceCustomCommands.RestartWorker: { if (!IsRunning) OnStart(null); break; } //Will start service when command = 129
+				case (int)SimpleServiceCustomCommands.CheckWorker: { break; }
 				default:
 					{
 						Logger.Information(DateTime.Now.ToLongTimeString(), (int)EventIDs.ServiceCustomCommandExecuted);
