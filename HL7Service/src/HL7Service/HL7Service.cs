@@ -57,7 +57,7 @@ namespace HL7Service
 
 		private HL7MSG.ThreadBase inBoundThread;
 		private HL7MSG.ThreadBase outBoundThread;
-		private HL7MSG.ThreadBase dICOMMapperThread;
+		private HL7MSG.ThreadBase dicomMapperThread;
 
 		private System.ComponentModel.IContainer components;
 
@@ -183,8 +183,8 @@ namespace HL7Service
 
 					Configuration configDM = ConfigurationManager.OpenExeConfiguration(currentDICOMMapperExe);
 
-					dICOMMapperThread = new DICOMMapperThread(configDM, currentAppNameWithPath);
-					dICOMMapperThread.Start();
+					dicomMapperThread = new DICOMMapperThread(configDM, currentAppNameWithPath);
+					dicomMapperThread.Start();
 				}
 
 			}
@@ -195,7 +195,7 @@ namespace HL7Service
 				Logger.Error("Service failed to start: ", ex, (int)EventIDs.ServiceNotStarted);
 				if (inBoundThread != null) inBoundThread.Stop();
 				if (outBoundThread != null) outBoundThread.Stop();
-				if (dICOMMapperThread != null) dICOMMapperThread.Stop();
+				if (dicomMapperThread != null) dicomMapperThread.Stop();
 				throw;
 			}
 
@@ -224,7 +224,7 @@ namespace HL7Service
 
 			if (inBoundThread != null) inBoundThread.Stop();
 			if (outBoundThread != null) outBoundThread.Stop();
-			if (dICOMMapperThread != null) dICOMMapperThread.Stop();
+			if (dicomMapperThread != null) dicomMapperThread.Stop();
 				
 			Logger.Information("Service stopped", (int)EventIDs.ServiceStopped);
 
@@ -234,7 +234,7 @@ namespace HL7Service
 		{
 			if (inBoundThread != null) inBoundThread.Pause();
 			if (outBoundThread != null) outBoundThread.Pause();
-			if (dICOMMapperThread != null) dICOMMapperThread.Pause();
+			if (dicomMapperThread != null) dicomMapperThread.Pause();
 
 			Logger.Information("Service paused", (int)EventIDs.ServicePaused);
 		}
@@ -243,7 +243,7 @@ namespace HL7Service
 		{
 			if (inBoundThread != null) inBoundThread.Resume();
 			if (outBoundThread != null) outBoundThread.Resume();
-			if (dICOMMapperThread != null) dICOMMapperThread.Resume();
+			if (dicomMapperThread != null) dicomMapperThread.Resume();
 
 			Logger.Information("Service resumed", (int)EventIDs.ServiceResumed);
 		}
