@@ -131,7 +131,7 @@ namespace HL7Service
 		/// </summary>
 		public IMessage Create(string EventType, string StartTable, string StartField, long StartValue, string MessageControlID, string RemoteAppName, string RemoteAppFacility, out object messRuls)
 		{
-			string eme = "";
+			string errs = "";
 			string output = "";
 			IMessage resp = null;
 			messRuls = null;
@@ -222,8 +222,8 @@ namespace HL7Service
 				}
 
 				///< proceed with mapping
-				if (!rul.BuildMessage(StartValue, structureXML, config.SegmentSeparator, ref output, ec, ref eme))
-					throw new ApplicationException(" Message building from DB failed: " + eme);
+				if (!rul.BuildMessage(StartValue, structureXML, config.SegmentSeparator, ref output, ec, ref errs))
+					throw new ApplicationException(" Message building from DB failed: " + errs);
 
 				// Overwritten by every Create, so WaitForAlternativeResponse reports the response
 				// type of the most recent message built.
