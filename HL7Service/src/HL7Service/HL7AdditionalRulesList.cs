@@ -115,18 +115,18 @@ namespace HL7Service
 
 		private HL7AdditionalRulesListEntry FindAdditionalRuleByConfigIndex(int IndexInConfig)
 		{
-			HL7AdditionalRulesListEntry findl = null;
+			HL7AdditionalRulesListEntry found = null;
 
 			foreach (HL7AdditionalRulesListEntry r in _AdditionalRules)
 			{
 				if (r.AdditionalRulesIndexInConfig == IndexInConfig)
 				{
-					findl = r;
+					found = r;
 					break;
 				}
 			}
 
-			return findl;
+			return found;
 		}
 
 
