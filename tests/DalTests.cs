@@ -188,7 +188,7 @@ namespace HL7Engine.Tests
             using (var db = new TestDb(provider))
             {
                 DBService.LoadCurrentDBService(db.ConnectionString, provider, false);
-                DBService.InsertFIGURATIONValue("root_dir", "/srv/O'Brien", "Root folder");
+                DBService.InsertCONFIGURATIONValue("root_dir", "/srv/O'Brien", "Root folder");
                 Assert.Equal("/srv/O'Brien", DBService.GetCONFIGURATIONValue("root_dir"));
 
                 DBService.UpdateCONFIGURATIONValue("root_dir", "/srv/b", "Images");

@@ -286,10 +286,10 @@ namespace DAL
             CurrentDBService.UpdateCONFIGURATIONValue(ConfigKey, ConfigValue, ConfigDesc);                                                                          
         }
 
-        public static void InsertFIGURATIONValue(String ConfigKey, String ConfigValue,
+        public static void InsertCONFIGURATIONValue(String ConfigKey, String ConfigValue,
     String ConfigDesc)
         {
-            CurrentDBService.InsertONFIGURATIONValue(ConfigKey, ConfigValue, ConfigDesc);                                                                          
+            CurrentDBService.InsertCONFIGURATIONValue(ConfigKey, ConfigValue, ConfigDesc);                                                                          
         }
 
         public static void UpdateCONFIGURATIONValue(Object Connection, String ConfigKey, String ConfigValue)
@@ -513,7 +513,7 @@ namespace DAL
             string ID = CurrentDBService.GetCONFIGURATIONValue(confKey, false);
             if (ID == "")
             {
-                CurrentDBService.InsertONFIGURATIONValue(confKey, "0", "Last ID processed by DICOM mapper");
+                CurrentDBService.InsertCONFIGURATIONValue(confKey, "0", "Last ID processed by DICOM mapper");
                 return 0;
             }
             else

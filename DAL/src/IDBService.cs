@@ -36,7 +36,7 @@ namespace DAL
         void UpdateCONFIGURATIONValue(string ConfigKey, string ConfigValue);
         void UpdateCONFIGURATIONValue(string ConfigKey, string ConfigValue, string ConfDesc);
         void UpdateCONFIGURATIONValue(object Connection, string ConfigKey, string ConfigValue);
-        void InsertONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description);
+        void InsertCONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description);
 
         DataTable IfQueueTableExists(string ConnectionString, string TableName);
         DataTable GetMessagesQueue(string QueueTableName, int MaximumRetries, int RetryFrequency);

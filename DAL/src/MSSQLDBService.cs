@@ -627,7 +627,7 @@ namespace DAL
         /// <param name="ConfigKey">Configuration key</param>
         /// <param name="ConfigValue">Configuration value</param>
         /// <param name="Description">Description</param>
-        public void InsertONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
+        public void InsertCONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
         {
             ExecuteQuery("INSERT INTO CONFIGURATION ([Key],[Value],[Description]) VALUES ('" + EscapeSqlText(ConfigKey) + "','" + EscapeSqlText(ConfigValue) + "','" + EscapeSqlText(Description) + "')", false);
         }

@@ -556,7 +556,7 @@ namespace DAL
 
             ExecuteQuery(c, "UPDATE CONFIGURATION set `Value`='" + EscapeValue(ConfigValue) + "' WHERE `Key`='" + EscapeValue(ConfigKey) + "'", false);
         }
-        public void InsertONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
+        public void InsertCONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
         {
             ExecuteQuery("INSERT INTO CONFIGURATION (`Key`,`Value`,`Description`) VALUES ('" + EscapeValue(ConfigKey) + "','" + EscapeValue(ConfigValue) + "','" + EscapeValue(Description) + "')", false);
         }

@@ -519,7 +519,7 @@ namespace DAL
             ExecuteQuery(conn, "UPDATE CONFIGURATION set Value='" + EscapeText(ConfigValue) + "' WHERE Key='" + EscapeText(ConfigKey) + "'", false);
         }
 
-        public void InsertONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
+        public void InsertCONFIGURATIONValue(string ConfigKey, string ConfigValue, string Description)
         {
             ExecuteQuery("INSERT INTO CONFIGURATION (Key,Value,Description) VALUES ('" + EscapeText(ConfigKey) + "','" + EscapeText(ConfigValue) + "','" + EscapeText(Description) + "')", false);
         }
