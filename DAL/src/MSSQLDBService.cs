@@ -446,14 +446,14 @@ namespace DAL
             StringBuilder vals = new StringBuilder();
 
             int colIndex = 1;
-            string Tmp;
+            string FieldValue;
             for (int i = 0; i < columns.Count; i++)
             {
                 tblColumn = columns[i];
-                Tmp = values[i];
+                FieldValue = values[i];
 
                 // Ignore Identities on Insert
-                if (!tblColumn.IsIdentity && ((Tmp != "" && Tmp != "''") || tblColumn.ColumnType.Contains("char")))
+                if (!tblColumn.IsIdentity && ((FieldValue != "" && FieldValue != "''") || tblColumn.ColumnType.Contains("char")))
                 {
                     if (colIndex > 1)
                     {
@@ -480,16 +480,16 @@ namespace DAL
                         try
                         {
                             // If we arrive here, we're treating a base64 string
-                            byte[] buffer = Convert.FromBase64String(Tmp);
-                            Tmp = "CONVERT(" + colType + ", 0x" + BitConverter.ToString(buffer).Replace("-", "") + ")";
+                            byte[] buffer = Convert.FromBase64String(FieldValue);
+                            FieldValue = "CONVERT(" + colType + ", 0x" + BitConverter.ToString(buffer).Replace("-", "") + ")";
                         }
                         catch(Exception)
                         {
-                            Tmp = "CONVERT(" + colType + ", '" + EscapeSqlText(Tmp) + "')";
+                            FieldValue = "CONVERT(" + colType + ", '" + EscapeSqlText(FieldValue) + "')";
                         }
                     }
 
-                    vals.Append(Tmp);
+                    vals.Append(FieldValue);
                     colIndex++;
                 }
             }

@@ -304,8 +304,8 @@ namespace DAL
         /// <returns>the number of affected rows</returns>
         public int ExecuteQuery(object connection,string SQLText, bool UseTransaction)
         {
-            MySqlConnection _conn = connection as MySqlConnection;
-            MySqlCommand comm = _conn.CreateCommand();
+            MySqlConnection conn = connection as MySqlConnection;
+            MySqlCommand comm = conn.CreateCommand();
             if ((UseTransaction) && (trans != null))
                 comm.Transaction = trans;
 
@@ -410,8 +410,8 @@ namespace DAL
 
             object newID = (int)-1;
             TableColumn tableField = null;
-            StringBuilder SQlText = new StringBuilder();
-            StringBuilder SQlValues = new StringBuilder();
+            StringBuilder SQLColumns = new StringBuilder();
+            StringBuilder SQLValues = new StringBuilder();
 
 
 
@@ -428,11 +428,11 @@ namespace DAL
 
                 if (j > 1)
                 {
-                    SQlText.AppendLine(",");
-                    SQlValues.AppendLine(",");
+                    SQLColumns.AppendLine(",");
+                    SQLValues.AppendLine(",");
                 }
 
-                SQlText.Append("`" + tableField.ColumnName + "`");
+                SQLColumns.Append("`" + tableField.ColumnName + "`");
                 if(tableField.ColumnType.Contains("binary"))
                 {
                     // MySQL converts to BINARY with no length: a binary(n) column pads the bytes
@@ -448,12 +448,12 @@ namespace DAL
                         FieldValue = "CONVERT('" + EscapeValue(FieldValue) + "', BINARY)";
                     }
                 }
-                SQlValues.Append(FieldValue);
+                SQLValues.Append(FieldValue);
                 j++;
 
 
             }
-            string SQLText = "INSERT INTO " + TableName + " (" + SQlText.ToString() + ") \r\nVALUES\r\n (" + SQlValues.ToString() + ");";
+            string SQLText = "INSERT INTO " + TableName + " (" + SQLColumns.ToString() + ") \r\nVALUES\r\n (" + SQLValues.ToString() + ");";
 
             SQLStr = SQLText;
 
