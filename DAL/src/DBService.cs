@@ -312,17 +312,17 @@ namespace DAL
         {
             try
             {
-                IDBService ids = GetServiceByProvider(ConnectionString, ProviderName);
-                if (ids != null)
+                IDBService idbService = GetServiceByProvider(ConnectionString, ProviderName);
+                if (idbService != null)
                 {
                     try
                     {
-                        DataTable dt = ids.IfQueueTableExists(ConnectionString, QueueTableName);
+                        DataTable dt = idbService.IfQueueTableExists(ConnectionString, QueueTableName);
                         return dt;
                     }
                     finally
                     {
-                        ids.CloseConnection();
+                        idbService.CloseConnection();
                     }
                 }
                 return GetServiceByProvider(ConnectionString, ProviderName).IfQueueTableExists(ConnectionString, QueueTableName);                
@@ -401,11 +401,11 @@ namespace DAL
         public static void RepairQueueTable(String ConnectionString, String ProviderName, 
             String QueueTableName)
         {
-            IDBService ids = GetServiceByProvider(ConnectionString, ProviderName);
-            if(ids!=null)
+            IDBService idbService = GetServiceByProvider(ConnectionString, ProviderName);
+            if(idbService!=null)
             {
-                ids.RepairQueueTable(ConnectionString, QueueTableName);
-                ids.CloseConnection();
+                idbService.RepairQueueTable(ConnectionString, QueueTableName);
+                idbService.CloseConnection();
             }
         }
 
