@@ -317,8 +317,7 @@ namespace DAL
                 {
                     try
                     {
-                        DataTable dt = idbService.IfQueueTableExists(ConnectionString, QueueTableName);
-                        return dt;
+                        return idbService.IfQueueTableExists(ConnectionString, QueueTableName);
                     }
                     finally
                     {

@@ -384,7 +384,7 @@ namespace DAL
 
             try
             {
-                int ret = ExecuteQuery(conn, SQLText, UseTransaction);
+                ExecuteQuery(conn, SQLText, UseTransaction);
             }
             finally
             {
@@ -705,10 +705,9 @@ namespace DAL
         public void UpdateQueueRow(string QueueTableName, QueueRow rowToUpdate)
         {
             StringBuilder sbUpdateQueue = new StringBuilder();
-            string QueueTable = QueueTableName;
 
             sbUpdateQueue.AppendLine("SET DATEFORMAT dmy ");
-            sbUpdateQueue.AppendLine("UPDATE " + QueueTable + " SET ");
+            sbUpdateQueue.AppendLine("UPDATE " + QueueTableName + " SET ");
             sbUpdateQueue.AppendLine("que_update_date = getdate(), ");
             sbUpdateQueue.AppendLine("que_status = " + ((int)rowToUpdate.Status).ToString() + ", ");
             sbUpdateQueue.AppendLine("que_last_error_code = " + rowToUpdate.Last_error_code.ToString() + ", ");

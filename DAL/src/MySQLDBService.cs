@@ -68,9 +68,7 @@ namespace DAL
             sql.AppendLine("SELECT TABLE_NAME AS `Name` FROM INFORMATION_SCHEMA.TABLES");
             sql.AppendLine(" WHERE TABLE_SCHEMA = '" + _DBName + "'");
             sql.AppendLine(" order by `Name`");
-            DataTable dt = GetTable("Tables", sql.ToString());
-
-            return dt;
+            return GetTable("Tables", sql.ToString());
         }
 
         public DataTable GetTriggersList()
@@ -115,9 +113,7 @@ namespace DAL
             sql.AppendLine(" WHERE TABLE_SCHEMA = '" + _DBName + "'");
             sql.AppendLine(" order by TABLE_NAME");
 
-            DataTable dt = GetTable("Columns", sql.ToString());
-
-            return dt;
+            return GetTable("Columns", sql.ToString());
         }
 
         public DataTable GetIdentitiesList(DataTable AllTables)
@@ -129,9 +125,7 @@ namespace DAL
             sql.AppendLine(" WHERE TABLE_SCHEMA = '" + _DBName + "'");
             sql.AppendLine("AND EXTRA like '%auto_increment%'");
 
-            DataTable dt = GetTable("Identities", sql.ToString());
-
-            return dt;
+            return GetTable("Identities", sql.ToString());
         }
 
         public DataTable GetAllForeignKeys()
@@ -333,7 +327,7 @@ namespace DAL
 
             try
             {
-                int retVal = ExecuteQuery(conn, SQLText, UseTransaction);
+                ExecuteQuery(conn, SQLText, UseTransaction);
             }
             finally
             {
@@ -630,8 +624,7 @@ namespace DAL
         public void UpdateQueueRow(string QueueTableName,QueueRow rowToUpdate)
         {
             StringBuilder sb = new StringBuilder();
-            String table=QueueTableName; 
-            sb.AppendLine("UPDATE " + table + " SET ");
+            sb.AppendLine("UPDATE " + QueueTableName + " SET ");
           sb.AppendLine( "que_update_date = NOW(), ");
             sb.AppendLine("que_status = " + ((int)rowToUpdate.Status).ToString() + ", ");
             sb.AppendLine("que_last_error_code = " + rowToUpdate.Last_error_code.ToString() + ", ");
@@ -762,8 +755,7 @@ namespace DAL
 
         public String GetDropTriggerText(string TriggerName)
         {
-            string t= "DROP TRIGGER IF EXISTS " + TriggerName + ";\r\n";
-            return t;
+            return "DROP TRIGGER IF EXISTS " + TriggerName + ";\r\n";
         }
 
         public String GetCreateTriggerText(string TriggerName,string EventType,string TableName,

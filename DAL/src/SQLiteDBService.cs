@@ -461,15 +461,13 @@ namespace DAL
 
         public string BuildDateToSQL(DateTime dt)
         {
-            string result = dt.ToString("yyyy-MM-dd HH:mm:ss");
-            return result;
+            return dt.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         public string BuildDateToSQLFromValues(string pDay, string pMonth, string pYear, string pHour, string pMinute, string pSecond)
         {
             DateTime dt1 = new DateTime(Convert.ToInt32(pYear), Convert.ToInt32(pMonth), Convert.ToInt32(pDay), Convert.ToInt32(pHour), Convert.ToInt32(pMinute), pSecond == "" ? 0 : Convert.ToInt32(pSecond));
-            string val = "'" + dt1.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-            return val;
+            return "'" + dt1.ToString("yyyy-MM-dd HH:mm:ss") + "'";
         }
 
         public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNorExist)
@@ -555,8 +553,7 @@ namespace DAL
             try
             {
                 var command = conn.CreateCommand();
-                string createText = GetRepairQueueTableText(QueueTableName, true);
-                command.CommandText = createText;
+                command.CommandText = GetRepairQueueTableText(QueueTableName, true);
                 command.ExecuteNonQuery();
             }
             finally
@@ -619,16 +616,13 @@ namespace DAL
             sb.AppendLine("(CAST(strftime('%s', que_update_date) AS INT) < -" + RetryFrequency.ToString() + " + CAST(strftime('%s', datetime('now','localtime')) AS INT)) ");
             sb.AppendLine("ORDER BY que_id");
 
-            DataTable dtt = GetTable(QueueTableName, sb.ToString());
-
-            return dtt;
+            return GetTable(QueueTableName, sb.ToString());
         }
 
         public void UpdateQueueRow(string QueueTableName, QueueRow rowToUpdate)
         {
             var sb = new StringBuilder();
-            string tableName = QueueTableName;
-            sb.AppendLine("UPDATE " + tableName + " SET ");
+            sb.AppendLine("UPDATE " + QueueTableName + " SET ");
             sb.AppendLine("que_update_date = datetime('now','localtime'), ");
             sb.AppendLine("que_status = " + (int)rowToUpdate.Status + ", ");
             sb.AppendLine("que_last_error_code = " + rowToUpdate.Last_error_code.ToString() + ", ");
