@@ -690,7 +690,7 @@ namespace DAL
                 sbGetQueue.AppendLine("(que_retry_count < " + MaximumRetries + ") AND ");
                 
                 float day = ((((float)RetryFrequency / 60f) / 60f) / 24f);
-                sbGetQueue.AppendLine("(que_update_date < -" + ((float) day).ToString(new System.Globalization.CultureInfo("en-US").NumberFormat) + " + GETDATE()) ");
+                sbGetQueue.AppendLine("(que_update_date < -" + day.ToString(new System.Globalization.CultureInfo("en-US").NumberFormat) + " + GETDATE()) ");
             }
             else
             {

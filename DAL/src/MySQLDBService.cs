@@ -402,7 +402,7 @@ namespace DAL
             List<string> values, ref string SQLStr)
         {
 
-            object newID = (int)-1;
+            object newID = -1;
             TableColumn tableField = null;
             StringBuilder SQLColumns = new StringBuilder();
             StringBuilder SQLValues = new StringBuilder();
