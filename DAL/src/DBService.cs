@@ -253,9 +253,9 @@ namespace DAL
             return CurrentDBService.BuildDateToSQLFromValues(pDay, pMonth, pYear, pHour, pMinute, pSecond);
         }
 
-        public static String GetCONFIGURATIONValue(String ConfigKey, bool CheckForNorExist = false)
+        public static String GetCONFIGURATIONValue(String ConfigKey, bool CheckForNotExist = false)
         {
-            return CurrentDBService.GetCONFIGURATIONValue(ConfigKey, CheckForNorExist);
+            return CurrentDBService.GetCONFIGURATIONValue(ConfigKey, CheckForNotExist);
         }
 
         public static void DeleteConfigurationKey(String ConfigKey)

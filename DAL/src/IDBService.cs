@@ -31,7 +31,7 @@ namespace DAL
         object InsertRow(string TableName, bool HasIdentity, List<TableColumn> columns, List<string> values, ref string SQLStr);
         string BuildDateToSQLFromValues(string pDay, string pMonth, string pYear, string pHour, string pMinute, string pSecond);
 
-        string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNorExist);
+        string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNotExist);
         void DeleteConfigurationKey(string ConfigKey);
         void UpdateCONFIGURATIONValue(string ConfigKey, string ConfigValue);
         void UpdateCONFIGURATIONValue(string ConfigKey, string ConfigValue, string ConfDesc);

@@ -557,9 +557,9 @@ namespace DAL
         /// Gets the CONFIGURATION value for a specific configuration key
         /// </summary>
         /// <param name="ConfigKey">Configuration key</param>
-        /// <param name="CheckForNorExist">Returns string "***NotExists***" if a configuration Key wasn't defined on the schema</param>
+        /// <param name="CheckForNotExist">Returns string "***NotExists***" if a configuration Key wasn't defined on the schema</param>
         /// <returns>The value for the specified key (empty or string "***NotExists***" if doesn't exist or if something bad happened...)</returns>
-        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNorExist)
+        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNotExist)
         {
              try
              {
@@ -570,12 +570,12 @@ namespace DAL
                  }
                  else
                  {
-                     return (CheckForNorExist ? "***NotExists***" : "");
+                     return (CheckForNotExist ? "***NotExists***" : "");
                  }
              }
              catch (Exception)
              {
-             return (CheckForNorExist ? "***NotExists***" : "");
+             return (CheckForNotExist ? "***NotExists***" : "");
              }
          }
 

@@ -495,7 +495,7 @@ namespace DAL
         #endregion
 
         #region Write methods for various operations
-        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNorExist)
+        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNotExist)
         {
             try
             {
@@ -504,7 +504,7 @@ namespace DAL
                 {
                     return dr["Value"].ToString();
                 }
-                if (CheckForNorExist)
+                if (CheckForNotExist)
                 {
                     return "***NotExists***";
                 }
@@ -518,7 +518,7 @@ namespace DAL
             }
             catch (Exception)
             {
-                if (CheckForNorExist)
+                if (CheckForNotExist)
                 {
                     return "***NotExists***";
                 }

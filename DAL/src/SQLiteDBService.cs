@@ -470,7 +470,7 @@ namespace DAL
             return "'" + dt1.ToString("yyyy-MM-dd HH:mm:ss") + "'";
         }
 
-        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNorExist)
+        public string GetCONFIGURATIONValue(string ConfigKey, bool CheckForNotExist)
         {
             try
             {
@@ -481,12 +481,12 @@ namespace DAL
                 }
                 else
                 {
-                    return (CheckForNorExist ? "***NotExists***" : "");
+                    return (CheckForNotExist ? "***NotExists***" : "");
                 }
             }
             catch (Exception)
             {
-                return (CheckForNorExist ? "***NotExists***" : "");
+                return (CheckForNotExist ? "***NotExists***" : "");
             }
         }
 
