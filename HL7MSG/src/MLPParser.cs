@@ -206,7 +206,7 @@ namespace HL7MSG
 
                 // SuffixIndex - 1 is passed as the end, so the byte before the end marker is
                 // treated as the last byte of the message.
-                IHL7.IMessage msgIn = Wire2Message2(buffer, 0, SuffixIndex - 1, out XMLArrived, out msgStr);
+                IHL7.IMessage msgIn = Wire2Message(buffer, 0, SuffixIndex - 1, out XMLArrived, out msgStr);
                 if (msgIn == null)
                 {
                     throw new System.ApplicationException("Failed to parse message: " + msgStr);

@@ -11,7 +11,7 @@ namespace HL7MSG
         /// included) to a message: XML v2 text through XMessage, else HL7 text through the flavor.
         /// A text that can't be parsed throws ReadMessageException, so an error ACK is sent.
         ///</summary>
-        private static IMessage Wire2Message2(byte[] buffer, int start, int end, out bool XMLArrived, out string msgStr)
+        private static IMessage Wire2Message(byte[] buffer, int start, int end, out bool XMLArrived, out string msgStr)
         {
             msgStr = Encoding.UTF8.GetString(buffer, start, end - start + 1);
             XMLArrived = false;
