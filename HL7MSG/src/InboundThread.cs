@@ -95,7 +95,7 @@ namespace HL7MSG
                         int basicSecurityLevel = config.BasicSecurity;
                         if (basicSecurityLevel > (int)BasicSecurityEnum.None && !ValidateSourceAndTarget(inMsg, config, basicSecurityLevel))
                         {
-                            Logger.Warning("Message failed basic security test. Message text is: " + inMsg, 7);
+                            Logger.Warning("Message failed basic security test. Message text is: " + inMsg, (int)EventIDs.BasicSecurityTestFailed);
                             errSituation = AckBuilder.ErrorType.BasicSecurityCheckFailed;
                             throw new ApplicationException("Message failed basic security test");
                         }
@@ -146,7 +146,7 @@ namespace HL7MSG
                     {
                         LogAndSaveFullMessage(config, connection, MessageString);
                     }
-                    Logger.Error(_ThreadName + ": ", ex, 34);
+                    Logger.Error(_ThreadName + ": ", ex, (int)EventIDs.ServiceRequestError);
 
                     int i = -1;
                     RemoteApplicationElement remoteApp = config.FindRemoteApplicationByNameAndFacility(remoteAppName, remoteAppFacility, out i);
@@ -207,7 +207,7 @@ namespace HL7MSG
             if (tmp.Length > 4000)
                 tmp = tmp.Substring(0, 4000);
             stb.Append(tmp);
-            Logger.Information(stb.ToString(), 5);
+            Logger.Information(stb.ToString(), (int)EventIDs.FullLogEntry);
         }
 
         private void LogACK(IMessage ack, IServerConnection connection)
@@ -217,11 +217,11 @@ namespace HL7MSG
             if (connection != null && connection.SocketInfo != null)
             {
                 Logger.Information("Ack sent to " + connection.SocketInfo.RemoteEndPoint.ToString() + Environment.NewLine +
-                    ack.ToString(), 43);
+                    ack.ToString(), (int)EventIDs.ACKSent);
             }
             else
             {
-                Logger.Information("Ack sent" + Environment.NewLine + ack.ToString(), 43);
+                Logger.Information("Ack sent" + Environment.NewLine + ack.ToString(), (int)EventIDs.ACKSent);
             }
         }
 
@@ -244,7 +244,7 @@ namespace HL7MSG
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error("Invalid input storage folder can not be created.", ex, 35);
+                    Logger.Error("Invalid input storage folder can not be created.", ex, (int)EventIDs.FolderCreationFailed);
                 }
             }
             _ReceivedCounter = 0; // reset counter of received messages
@@ -261,7 +261,7 @@ namespace HL7MSG
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error("Invalid folder '" + PathToSaveFiles + "' to save incoming messages.", ex, 35);
+                        Logger.Error("Invalid folder '" + PathToSaveFiles + "' to save incoming messages.", ex, (int)EventIDs.FolderCreationFailed);
                     }
                 }
             }
@@ -283,7 +283,7 @@ namespace HL7MSG
                         server = new NetworkServer("localhost", config.ListenerPort);
                     }
                     server.StartListening(config.SendTimeout, config.ReceiveTimeout);
-                    Logger.Information("Inbound thread started. " + strPortOrFolder, 23);
+                    Logger.Information("Inbound thread started. " + strPortOrFolder, (int)EventIDs.ThreadStarted);
 
                     while (!ThreadBase.isStopped)
                     {
@@ -301,7 +301,7 @@ namespace HL7MSG
                         }
                         catch (ThreadAbortException ex)
                         {
-                            Logger.Information(_ThreadName + ": Aborting. " + ex.Message, 22);
+                            Logger.Information(_ThreadName + ": Aborting. " + ex.Message, (int)EventIDs.ThreadAborting);
                             _IsStarted = false;
                             _WorkerThread.Abort();
                             Stop();
@@ -315,7 +315,7 @@ namespace HL7MSG
                         }
                         catch (Exception ex)
                         {
-                            Logger.Error(_ThreadName + ": ", ex, 33);
+                            Logger.Error(_ThreadName + ": ", ex, (int)EventIDs.ServiceWorkerMethodError);
                         }
                     }
                 }
@@ -328,7 +328,7 @@ namespace HL7MSG
             catch (Exception ex)
             {
                 _IsStarted = false;
-                Logger.Error("An error occured in InboundThread main loop: ", ex, 22);
+                Logger.Error("An error occured in InboundThread main loop: ", ex, (int)EventIDs.ThreadAborting);
                 Stop();
             }
             finally

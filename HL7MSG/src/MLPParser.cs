@@ -182,18 +182,18 @@ namespace HL7MSG
             if (PrefixIndex == -1)
             {
                 // Both error dumps log the whole buffer, zero padding included.
-                Logger.Error("Failed to find envelope start when reading from stream. Got this: " + System.BitConverter.ToString(buffer, 0, MaxMessageLength), null, 11);
+                Logger.Error("Failed to find envelope start when reading from stream. Got this: " + System.BitConverter.ToString(buffer, 0, MaxMessageLength), null, (int)EventIDs.FailedToFindEnvelopeStart);
                 return null;
             }
             else if (PrefixIndex > 0)
             {
-                Logger.Information("Got this on stream while searching for enevlope start: " + System.BitConverter.ToString(buffer, 0, PrefixIndex), 12);
+                Logger.Information("Got this on stream while searching for enevlope start: " + System.BitConverter.ToString(buffer, 0, PrefixIndex), (int)EventIDs.EnvelopStartIsNotZero);
             }
 
             int SuffixIndex = ReadTo(stream, buffer, MaxMessageLength, envelopEnd);
             if (SuffixIndex == -1)
             {
-                Logger.Error("Failed to find envelope end when reading from stream. Got this: " + System.BitConverter.ToString(buffer, 0, MaxMessageLength), null, 13);
+                Logger.Error("Failed to find envelope end when reading from stream. Got this: " + System.BitConverter.ToString(buffer, 0, MaxMessageLength), null, (int)EventIDs.FailedToFindEnvelopeEnd);
                 return null;
             }
             else if (SuffixIndex > 0)
@@ -216,7 +216,7 @@ namespace HL7MSG
             }
             else
             {
-                Logger.Error("Empty envelope", null, 14);
+                Logger.Error("Empty envelope", null, (int)EventIDs.EmptyEnvelope);
                 return null;
             }
         }

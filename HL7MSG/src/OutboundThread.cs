@@ -188,7 +188,7 @@ namespace HL7MSG
             {
                 if (RecieveAck)
                 {
-                    Logger.Warning("No ACK recieved for last outbound message while the configuration is set to recieve ACK; Queue id = " + row.Id.ToString(), 15);
+                    Logger.Warning("No ACK recieved for last outbound message while the configuration is set to recieve ACK; Queue id = " + row.Id.ToString(), (int)EventIDs.ACKNotReceived);
                     return IHL7.MessageStatus.SendingFailed;
                 }
                 else
@@ -205,7 +205,7 @@ namespace HL7MSG
             {
                 if (alternativeResponse != ackMessType.Replace("^", "")) //RDE^O11
                 {
-                    Logger.Error("Invalid response " + ackMessType + " message was received for outbound message " + row.Event_type + "; Queue id = " + row.Id.ToString(), null, 16);
+                    Logger.Error("Invalid response " + ackMessType + " message was received for outbound message " + row.Event_type + "; Queue id = " + row.Id.ToString(), null, (int)EventIDs.InvalidResponseType);
                     return IHL7.MessageStatus.SendingFailed;
                 }
             }
@@ -232,7 +232,7 @@ namespace HL7MSG
                     }
                 }
                 // An ack with no MSA segment is logged and falls through to SendingFailed.
-                Logger.Error("MSA segment not found in response; Queue id = " + row.Id.ToString(), null, 17); 
+                Logger.Error("MSA segment not found in response; Queue id = " + row.Id.ToString(), null, (int)EventIDs.MSASegmentNotFoundInACK); 
             }
             else
             {
@@ -509,7 +509,7 @@ namespace HL7MSG
                 {
                     msgStr = msgStr.Substring(0, 3000);
                 }
-                Logger.Information(msgStr, 5);
+                Logger.Information(msgStr, (int)EventIDs.FullLogEntry);
             }
             catch (System.Exception e)
             {
@@ -548,7 +548,7 @@ namespace HL7MSG
                 }
                 catch (System.Threading.ThreadAbortException ex)
                 {
-                    Logger.Information(_ThreadName + ": Aborting. " + ex.Message, 22);
+                    Logger.Information(_ThreadName + ": Aborting. " + ex.Message, (int)EventIDs.ThreadAborting);
                     _WorkerThread.Abort();
                     this.Stop();
                 }
@@ -560,7 +560,7 @@ namespace HL7MSG
                 }
                 catch (System.Exception e)
                 {
-                    Logger.Error(_ThreadName + ": ", e, 33);
+                    Logger.Error(_ThreadName + ": ", e, (int)EventIDs.ServiceWorkerMethodError);
                     // A failed pass waits the poll pause as well, so rows that stay queued are not
                     // taken again at once.
                     System.Threading.Thread.Sleep(config.OutPollSeconds * 1000);

@@ -75,7 +75,7 @@ namespace HL7MSG
                 catch (Exception)
                 {
                 }
-                Logger.Information(_ThreadName + " thread stopped.", 19);
+                Logger.Information(_ThreadName + " thread stopped.", (int)EventIDs.ThreadStopped);
 			}
 		}
 
@@ -84,7 +84,7 @@ namespace HL7MSG
 		/// </summary>
 		public void Pause()
 		{
-                Logger.Information(_ThreadName + " thread paused.", 20);
+                Logger.Information(_ThreadName + " thread paused.", (int)EventIDs.ThreadPaused);
 		}
 
 		/// <summary>
@@ -92,7 +92,7 @@ namespace HL7MSG
 		/// </summary>
 		public void Resume()
 		{
-                Logger.Information(_ThreadName + " thread resumed.", 21);
+                Logger.Information(_ThreadName + " thread resumed.", (int)EventIDs.ThreadResumed);
 		}
 		#endregion
         #region private
