@@ -401,7 +401,7 @@ namespace HL7MSG
 
                 switch (basicSecurity)
                 {
-                    case 1:
+                    case (int)BasicSecurityEnum.ValidateSending:
                         {
                             // validate sending
                             if (remote.RemoteApplicationName == remoteApplicationName && 
@@ -410,7 +410,7 @@ namespace HL7MSG
                         }
                         break;
 
-                    case 2:
+                    case (int)BasicSecurityEnum.ValidateRecieving:
                         {
                             // validate recieving
                             if (config.ApplicationName == appName && config.Facility == facility)
@@ -418,7 +418,7 @@ namespace HL7MSG
                         }
                         break;
 
-                    case 3:
+                    case (int)BasicSecurityEnum.ValidateBoth:
                         {
                             // validate both
                             if (remote.RemoteApplicationName == remoteApplicationName && 
