@@ -42,8 +42,7 @@ namespace HL7MSG
             if (config.SaveMessages && Directory.Exists(config.PathToSaveFiles))
             {
                 _ReceivedCounter++;
-                string strRecvCount = _ReceivedCounter.ToString();
-                string hl7FileName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + strRecvCount + ".hl7";
+                string hl7FileName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + _ReceivedCounter.ToString() + ".hl7";
                 File.WriteAllText(Path.Combine(config.PathToSaveFiles, hl7FileName), msgStr);
             }
        }

@@ -105,7 +105,6 @@ namespace HL7MSG
             LogEventHandler logEvent = mLogEvent;
             if (logEvent != null)
             {
-                EventArgs e = new EventArgs();
                 logEvent(new LogEventArgs(type, msg));
             }
         }

@@ -80,13 +80,11 @@ namespace HL7MSG
         ///</summary>
         public static byte[] Message2Wire(IHL7.IMessage msg, byte[] _envelopStart, byte[] _envelopEnd, int MaxMessageLength, bool SendAsXML)
         {
-            bool bHL7XML2 = SendAsXML;
-            if (bHL7XML2)
+            if (SendAsXML)
             {
                 // _xMess is set only when flv is first read; the XML path fails while it is still
                 // null.
-                XMessage xMsg = _xMess;
-                return XML2Wire(xMsg.HL7XMLV2(msg).OuterXml, _envelopStart, _envelopEnd, MaxMessageLength);
+                return XML2Wire(_xMess.HL7XMLV2(msg).OuterXml, _envelopStart, _envelopEnd, MaxMessageLength);
 
             }
             else

@@ -22,10 +22,9 @@ namespace HL7MSG
         {
             _messageCreator = messCreator;
             _config = config;
-            ConfigurationHandler _configHandler = new ConfigurationHandler(config);            
             // Created once per thread with the configured segment separator; used for XML v2
             // conversion in SendMessage.
-            _XMessage = new XMessage(ConfigurationHandler.flavourLocation, _messageCreator.GetMessageVersion(), System.IO.Path.Combine(_messageCreator.GetFlavourLocation(), "hl7types.xml"), _configHandler.SegmentSeparator);
+            _XMessage = new XMessage(ConfigurationHandler.flavourLocation, _messageCreator.GetMessageVersion(), System.IO.Path.Combine(_messageCreator.GetFlavourLocation(), "hl7types.xml"), new ConfigurationHandler(config).SegmentSeparator);
         }
 
         ///<summary>
