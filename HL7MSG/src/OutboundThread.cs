@@ -43,12 +43,12 @@ namespace HL7MSG
             byte[] _envelopEnd = null;
             CheckAndGetPrefixSuffix(ref _envelopEnd, config.MLPEnvelopeSuffix);
 
-            int remAppIndEx = -1;
+            int remAppIndex = -1;
             string queueInfoStr;
 
             // The remote application is matched by both name and facility; a name alone is not
             // enough.
-            RemoteApplicationElement remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
+            RemoteApplicationElement remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndex);
             queueInfoStr =  "; Queue id = " + row.Id.ToString();
             if (remEl == null)
             {
@@ -335,8 +335,8 @@ namespace HL7MSG
                             }
                         }
 
-                        int remAppIndEx = -1;
-                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
+                        int remAppIndex = -1;
+                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndex);
 
                         string queueInfoStr = "; Queue id = " + row.Id.ToString();
                         if (remEl == null)
@@ -398,10 +398,10 @@ namespace HL7MSG
                     if (config.IsOutgoingHotFolder)
                     {
                         string outFolder = "";
-                        int remAppIndEx = -1;
+                        int remAppIndex = -1;
                         // An empty output folder is passed when the application is not found or
                         // its OutputFolder is blank; SaveMessage then decides where to save.
-                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
+                        remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndex);
                         if (remEl != null)
                         {
                             if (remEl.OutputFolder.Trim() != "")
@@ -421,9 +421,9 @@ namespace HL7MSG
                         // Each row is recorded and logged with its own remote application, also when
                         // it reuses the open connection of the row before; a row that opened the
                         // connection has found it already.
-                        int remAppIndEx = -1;
+                        int remAppIndex = -1;
                         if (remEl == null)
-                            remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndEx);
+                            remEl = config.FindRemoteApplicationByNameAndFacility(row.Application_name, row.Application_facility, out remAppIndex);
                         ack = SendMessage(msgIn, config, row, conn, out msgStr);
 
                         if (clientData != null && ack != null)
