@@ -41,24 +41,24 @@ namespace HL7MSG
             // handler list between the read and the swap.
             add
             {
-                LogEventHandler LogEvent2;
-                LogEventHandler LogEvent1 = mLogEvent;
+                LogEventHandler expected;
+                LogEventHandler current = mLogEvent;
                 do
                 {
-                    LogEvent2 = LogEvent1;
-                    LogEvent1 = System.Threading.Interlocked.CompareExchange(ref mLogEvent, (LogEventHandler)System.Delegate.Combine(LogEvent2, value), LogEvent2);
-                } while ((object)LogEvent1 != (object)LogEvent2);
+                    expected = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref mLogEvent, (LogEventHandler)System.Delegate.Combine(expected, value), expected);
+                } while ((object)current != (object)expected);
             }
             // Same retry loop as add, with Remove instead of Combine.
             remove
             {
-                LogEventHandler LogEvent2;
-                LogEventHandler LogEvent1 = mLogEvent;
+                LogEventHandler expected;
+                LogEventHandler current = mLogEvent;
                 do
                 {
-                    LogEvent2 = LogEvent1;
-                    LogEvent1 = System.Threading.Interlocked.CompareExchange(ref mLogEvent, (LogEventHandler)System.Delegate.Remove(LogEvent2, value), LogEvent2);
-                } while ((object)LogEvent1 != (object)LogEvent2);
+                    expected = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref mLogEvent, (LogEventHandler)System.Delegate.Remove(expected, value), expected);
+                } while ((object)current != (object)expected);
             }
         }
         private static bool _started;
