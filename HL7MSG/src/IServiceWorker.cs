@@ -3,7 +3,7 @@ namespace HL7MSG
 	public interface IServiceWorker
 	{
 		/// <summary>
-		/// asValue tells whether the worker runs as a service or interactively.
+		/// asService tells whether the worker runs as a service or interactively.
 		/// </summary>
 		void start(bool asService);
 		void stop();
