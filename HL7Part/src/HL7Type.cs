@@ -71,14 +71,14 @@ public class HL7Type
     {
         if (IsComposite) //v2 composite type
         {
-            string[] rpts = HL7Text.Split(new string[] { ComponentSeparator }, StringSplitOptions.None);//split string to components (subNodes)
+            string[] components = HL7Text.Split(new string[] { ComponentSeparator }, StringSplitOptions.None);//split string to components (subNodes)
             XmlNode tNode;
             // j counts every component, including empty ones, so each element name keeps its
             // position: "A^^C" gives TYPE.1 and TYPE.3.
             int j = 1;
-            for (int i=0; i<rpts.Length; i++)
+            for (int i=0; i<components.Length; i++)
             {
-                if (rpts[i].Trim() != String.Empty)
+                if (components[i].Trim() != String.Empty)
                 {
                     tNode = V2Xml.CreateNode(XmlNodeType.Element, TypeName + "." + j.ToString(), null);
                     // Child types are matched by index; a child whose type was not found takes the
@@ -89,18 +89,18 @@ public class HL7Type
                         {
                             // A composite child is split again by the subcomponent separator, and
                             // "?" becomes the separator one level further down.
-                            _ChildTypes[i].ToXml(V2Xml, tNode, rpts[i].Trim(), SubComponentSeparator, "?");
+                            _ChildTypes[i].ToXml(V2Xml, tNode, components[i].Trim(), SubComponentSeparator, "?");
                         }
                         else //not composite - plain text
                         {
                             // Plain children keep the untrimmed text; only the emptiness test and
                             // the composite branch use the trimmed value.
-                            tNode.InnerText = rpts[i];
+                            tNode.InnerText = components[i];
                         }
                     }
                     else
                     {
-                        tNode.InnerText = rpts[i];
+                        tNode.InnerText = components[i];
                     }
                     fldNode.AppendChild(tNode);
                 }
