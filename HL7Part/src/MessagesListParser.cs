@@ -54,13 +54,13 @@ public class MessagesListParser
 
     public bool ParseMessagesList()
     {
-        bool b = true;
+        bool parsed = true;
         _msgNames.Clear();
         _ACKmsgNames.Clear();
         if (!File.Exists(_pathToList))
         {
             _msgNames.Add("File " + _pathToList + " doesn't exist!");
-            b = false;
+            parsed = false;
         }
         else
         {
@@ -89,14 +89,14 @@ public class MessagesListParser
             {
                 // The error goes first, ahead of any names already read before the failure.
                 _msgNames.Insert(0, ex.Message);
-                b = false;
+                parsed = false;
             }
             finally
             {
                 if (sr != null) sr.Close();
             }
         }
-        return b;
+        return parsed;
     }
 
     /// <summary>
