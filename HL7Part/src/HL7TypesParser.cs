@@ -55,11 +55,11 @@ public class HL7TypesParser
 
     public HL7Type FindTypeByName(string typeName)
     {
-        foreach (HL7Type iHL7 in _AllHL7Types)
+        foreach (HL7Type hl7Type in _AllHL7Types)
         {
             // The lookup is exact and case-sensitive, and the first match wins if a name appears
             // twice.
-            if (iHL7.TypeName == typeName) return iHL7;
+            if (hl7Type.TypeName == typeName) return hl7Type;
         }
         return null;
     }
