@@ -30,8 +30,7 @@ namespace HL7ServiceConfiguration
         {
             try
             {
-                bool ExistFile = File.Exists(Application.StartupPath + "\\eventquery.vbs");
-                if (ExistFile)
+                if (File.Exists(Application.StartupPath + "\\eventquery.vbs"))
                 {
                     Process p = new Process();
                     // Redirect the output stream of the child process.
