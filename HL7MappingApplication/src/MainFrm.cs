@@ -647,8 +647,7 @@ namespace HL7MappingApplication
 			LoadMainForm(true);
 			
 			// refresh gui since form preferences have been changed
-			int width = messageRulesList.Width;
-			messageRulesList.ResizeAll(width);
+			messageRulesList.ResizeAll(messageRulesList.Width);
 
 			messageStructure.Dock = DockStyle.Fill;
 			fromMessageStructure.Dock = DockStyle.Fill;
@@ -704,12 +703,12 @@ namespace HL7MappingApplication
 
 					AppInfo.CurrentRules = new HL7Rules(AppInfo.connStr);
 
-					string tmpValue = "";
-					DBService.CheckConnection(AppInfo.connStr, AppInfo.provName, ref tmpValue);
+					string initCatalog = "";
+					DBService.CheckConnection(AppInfo.connStr, AppInfo.provName, ref initCatalog);
 					
 					// A connection that reports no initial catalog is treated as a failed
 					// connection.
-					if (tmpValue == "")
+					if (initCatalog == "")
 						throw new Exception("Empty initial catalog");
 				}
 				catch (Exception  e)
@@ -826,8 +825,7 @@ namespace HL7MappingApplication
 			{
                 // A failure here leaves the views partly initialised, so it is shown and the
                 // controls are disabled until a configuration reloads them.
-                string msg = ex.Message;
-				AppInfo.ShowMessageForm("Error: " + msg, "Error", MessageMode.Error, false, false);
+				AppInfo.ShowMessageForm("Error: " + ex.Message, "Error", MessageMode.Error, false, false);
 				SetAllControlsEnabledState(false);
 			}
 			return tmpPathToLoad;
@@ -843,8 +841,7 @@ namespace HL7MappingApplication
 			}
 			catch (Exception ex)
 			{
-				MessageForm mec = new MessageForm("Error on reading rules from XML", ex.Message, MessageMode.Error, false, false);
-				mec.ShowDialog();
+				new MessageForm("Error on reading rules from XML", ex.Message, MessageMode.Error, false, false).ShowDialog();
 				return;
 
 			}
@@ -1059,10 +1056,7 @@ namespace HL7MappingApplication
 			DeleteRule(OldRule, ReloadList, false);
 
 			SetEditedSavedValues(true);
-			bool ret = AddRule(NewRule, ReloadList,true,false, true);
-            
-
-			return ret;
+			return AddRule(NewRule, ReloadList,true,false, true);
 		}
 
 		public void SynchronizeOutputStartData(String OldStart, string NewStart)
@@ -1223,8 +1217,7 @@ namespace HL7MappingApplication
 			}
 			catch (Exception e)
 			{
-				MessageForm tmp = new MessageForm("Open file", e.Message, MessageMode.Error, false, false);
-				tmp.ShowDialog();
+				new MessageForm("Open file", e.Message, MessageMode.Error, false, false).ShowDialog();
 			}
 			finally
 			{
@@ -1255,8 +1248,7 @@ namespace HL7MappingApplication
 				}
 				catch (Exception ex)
 				{
-					MessageForm mec = new MessageForm("Selected DB is not compatible with the mapping rules", ex.Message, MessageMode.Error, false, false);
-					mec.ShowDialog();
+					new MessageForm("Selected DB is not compatible with the mapping rules", ex.Message, MessageMode.Error, false, false).ShowDialog();
 				}
 			}
 			else 
@@ -1310,14 +1302,12 @@ namespace HL7MappingApplication
 
             messageRulesList.LoadStartPoint();
 
-			int width = messageRulesList.Width;
-			
 			// Resize controls, check size and show correct controls set (with or without tables i.e. segments controls)
 			
 			if (FromSourceSwitch)
 				messageRulesList.RestructureMessageControls();
 			else
-				messageRulesList.ResizeAll(width);
+				messageRulesList.ResizeAll(messageRulesList.Width);
 			
 			
 			
@@ -1991,8 +1981,7 @@ namespace HL7MappingApplication
 
 		private void MainFrm_Resize(object sender, System.EventArgs e)
 		{
-			int width = messageRulesList.Width;
-			messageRulesList.ResizeAll(width);
+			messageRulesList.ResizeAll(messageRulesList.Width);
 		}
 
 		private void createTriggerToolStripMenuItem_Click(object sender, System.EventArgs e)
@@ -2130,7 +2119,7 @@ namespace HL7MappingApplication
 				}
 				messageStructure.Visible = true;
 				fromMessageStructure.Visible = false;
-				_CurrentStructureView = messageStructure as IStructureView;
+				_CurrentStructureView = messageStructure;
 				if (messageStructureSpitterPosition != -1)
                 {
 					messageStructure.SetSpitterPosition(messageStructureSpitterPosition);
@@ -2146,7 +2135,7 @@ namespace HL7MappingApplication
 				}
 				messageStructure.Visible = false;
 				fromMessageStructure.Visible = true;
-				_CurrentStructureView = fromMessageStructure as IStructureView;
+				_CurrentStructureView = fromMessageStructure;
 				if (fromMessageStructureSpitterPosition != -1)
                 {
 					fromMessageStructure.SetSpitterPosition(fromMessageStructureSpitterPosition);
@@ -2204,8 +2193,7 @@ namespace HL7MappingApplication
             if (MessageHandling.CurrentSource == StructureSource.DICOM && AppInfo.CurrentEventType == "")
             {
                 messageRulesList.RestructureMessageControls();
-				int width = messageRulesList.Width;
-				messageRulesList.ResizeAll(width);
+				messageRulesList.ResizeAll(messageRulesList.Width);
 			}
 
 			_CurrentStructureView.SetCaptionLayout();
