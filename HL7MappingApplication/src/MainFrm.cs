@@ -944,7 +944,7 @@ namespace HL7MappingApplication
 			{
 				// Add the rule to the DB monitoring in the bottom tab
 
-                if (rule.TableName != "**CONSTANT**")
+                if (rule.TableName != HL7Rules.ConstantName)
                 {
                     if (!DBStructure.AddRule(node))
                         ret = false;
@@ -1281,7 +1281,7 @@ namespace HL7MappingApplication
 
             foreach (MsgRule rule in AppInfo.CurrentRules.Rules)
 			{
-			    if (rule.TableName != "**CONSTANT**")
+			    if (rule.TableName != HL7Rules.ConstantName)
                 {
                     // Each table is added to the DB pane at most once. A table that cannot be
                     // added marks the DB load invalid, but the loop continues.

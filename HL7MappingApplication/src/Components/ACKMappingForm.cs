@@ -41,7 +41,7 @@ namespace HL7MappingApplication.Components
             else
             {
                 // Constant rules have no table, so only the message structure is checked for them.
-                if ((rule.TableName != "**CONSTANT**") && (!DBStructure.AddRule(Node)))
+                if ((rule.TableName != HL7Rules.ConstantName) && (!DBStructure.AddRule(Node)))
                     DBValid = false;
             }
 
@@ -116,7 +116,7 @@ namespace HL7MappingApplication.Components
             {
                 foreach (MsgRule rule in _OriginalRules)
                 {
-                    if (rule.TableName != "**CONSTANT**" && !DBStructure.TableExists(rule.TableName))
+                    if (rule.TableName != HL7Rules.ConstantName && !DBStructure.TableExists(rule.TableName))
                     {
                         if (!DBStructure.AddTableToContainer(rule.TableName))
                             DBValid = false;
