@@ -98,8 +98,7 @@ namespace HL7MappingApplication.Components
             // The old rule is removed first, then the new one is added to the stored rules without
             // being selected; the result is AddRule's validity.
             DeleteRule(OldRule, ReloadList);
-            bool DBValid = AddRule(NewRule, ReloadList, true, false);
-            return DBValid;
+            return AddRule(NewRule, ReloadList, true, false);
         }
 
         public List<OpenedMessageFile> LoadRulesForEventType(List<MsgRule> rules, bool FromSourceSwitch, bool RebuildOutputMessage = false)
@@ -143,7 +142,7 @@ namespace HL7MappingApplication.Components
             return null;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnCancel_Click(object sender, EventArgs e)
         {
             AppInfo.CurrentRules.ACKMappingEvent = _OriginalEventType;
             // Copied again so that the restored list and the snapshot stay separate lists.
@@ -167,8 +166,7 @@ namespace HL7MappingApplication.Components
             messageRulesList.Init(null, false, new SelectRulesInTheListHandler(SelectRulesInTheList), new DeleteRuleHandler(DeleteRule), new UpdateRuleHandler(UpdateRule));
             messageStructure.LoadACKMapping();
             messageRulesList.HideUpperControls();
-            int RulesWidth = messageRulesList.Width;
-            messageRulesList.ResizeAll(RulesWidth);
+            messageRulesList.ResizeAll(messageRulesList.Width);
         }
 
         private void btnSave_Click(object sender, EventArgs e)
