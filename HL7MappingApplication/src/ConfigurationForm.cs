@@ -80,8 +80,7 @@ namespace HL7MappingApplication
                     AppInfo.ResetOneSettingValue("MsgConfigVersion", cbMessageConfiguratuionVersions.SelectedItem.ToString());
                 else
                     AppInfo.ResetOneSettingValue("MsgConfigVersion", "");
-                string rulepath = txtRulePath.Text;
-                AppInfo.ResetOneSettingValue("RulesPath", rulepath);
+                AppInfo.ResetOneSettingValue("RulesPath", txtRulePath.Text);
                 AppInfo.ResetOneSettingValue("UseLast", chbUseLast.Checked ? "true" : "false");
                 AppInfo.ResetOneSettingValue("RollbackInboundTest", chbInboundRollback.Checked ? "true" : "false");
                 AppInfo.ResetOneSettingValue("SegmentSeparator", txtSegmentSeparator.Text);
@@ -190,13 +189,12 @@ namespace HL7MappingApplication
             try
             {
                 
-                String PName = GetProviderName();
                 try
                 {
-                    String Message = "";
-                    DBService.CheckConnection(txtConnectionString.Text, GetProviderName(), ref Message);
-                    // An empty message after the check is reported as an empty initial catalog.
-                    if (Message == "")
+                    String InitCatalog = "";
+                    DBService.CheckConnection(txtConnectionString.Text, GetProviderName(), ref InitCatalog);
+                    // An empty catalog name after the check is reported as an empty initial catalog.
+                    if (InitCatalog == "")
                     {
                         AppInfo.ShowMessageForm(Properties.Resources.EmptyInitCatalogError, "Error", MessageMode.Error, false, false);
                         return;
@@ -228,10 +226,9 @@ namespace HL7MappingApplication
             {
                 String[] files = Directory.GetFiles(txtRulePath.Text, "msgRules.*");
                 
-                foreach (String ss in files)
+                foreach (String file in files)
                 {
-                    var FInfo = new FileInfo(ss);
-                    cbMessageConfiguratuionVersions.Items.Add(FInfo.Extension);
+                    cbMessageConfiguratuionVersions.Items.Add(new FileInfo(file).Extension);
                 }
             }
         }
