@@ -59,14 +59,14 @@ namespace HL7MappingApplication
         /// </summary>
         private void CreateTriggerForm_Load(object sender, EventArgs e)
         {
-            TableEntry itm = DBService.FindTable(_TblName);
-            cmbColumns.DataSource = itm.ColumnsList;
+            TableEntry table = DBService.FindTable(_TblName);
+            cmbColumns.DataSource = table.ColumnsList;
             cmbColumns.DisplayMember = "ColumnName";
             cmbColumns.ValueMember = "ColumnName";
 
             // "message_type" is preselected only for the MESSAGES table and only if that column
             // exists. Otherwise the first bound column stays selected.
-            if (_TblName == "MESSAGES" && itm.FindColumnByName("message_type") != null)
+            if (_TblName == "MESSAGES" && table.FindColumnByName("message_type") != null)
                 cmbColumns.SelectedValue = "message_type";
             CreateTriggerText();
 
@@ -74,14 +74,14 @@ namespace HL7MappingApplication
             // and preselecting a column do not rebuild the script again.
             cmbColumns.SelectedIndexChanged += new EventHandler(cmbColumns_SelectedIndexChanged);
 
-            cmbColumns.GetItemValuesHandler = new CommonControls.GetItemValues(cbTablesGetItemValues);
+            cmbColumns.GetItemValuesHandler = new CommonControls.GetItemValues(cmbColumnsGetItemValues);
         }
 
         /// <summary>
         /// This callback is used by the owner-drawn combo box. Every column is drawn enabled and
         /// never marked as in use.
         /// </summary>
-        private string cbTablesGetItemValues(int Idx, out bool IsInUse, out bool IsEnabled)
+        private string cmbColumnsGetItemValues(int Idx, out bool IsInUse, out bool IsEnabled)
         {
             IsInUse = false;
             IsEnabled = true;
