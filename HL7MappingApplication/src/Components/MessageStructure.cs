@@ -756,11 +756,10 @@ namespace HL7MappingApplication.Components
                 string structName = MessageHandling.CurrentSource == StructureSource.EventsStructure ? 
                                         EventType : "DICOM";
                 TreeNode tnMainElement = new TreeNode(structName);
-                MessageNodeInfo tn = new MessageNodeInfo(
+                tnMainElement.Tag = new MessageNodeInfo(
                     0, 0, 0, "", "Message", structName, 
                     "", "", "", "", "", 0,
                     -1, -1, -1, EventType, "");
-                tnMainElement.Tag = tn;
                 tvStruct.Nodes.Add(tnMainElement);
                 LoadNodeToTreeView(tnMainElement, XMLMessageStructure.DocumentElement,
                     "", EventType); // load nodes to tree
@@ -1420,8 +1419,8 @@ namespace HL7MappingApplication.Components
                     "Warning", MessageMode.Warning, false, false);
                 return;
             }
-            MessageNodeInfo Result = e.Node.Tag as MessageNodeInfo;
-            ConstantForm frm = new ConstantForm(Result.RuleInfo, _parForm);
+            MessageNodeInfo nodeInfo = e.Node.Tag as MessageNodeInfo;
+            ConstantForm frm = new ConstantForm(nodeInfo.RuleInfo, _parForm);
             frm.ShowDialog();
             _DoubleClicked = false;
         }
@@ -1708,8 +1707,7 @@ namespace HL7MappingApplication.Components
             string OutputMsg = "";
             try
             {
-                long RetValue = Convert.ToInt64(txtxStartPoint.Text);
-                MessageHandling.TestOutboundRules(RetValue, ref OutputMsg);
+                MessageHandling.TestOutboundRules(Convert.ToInt64(txtxStartPoint.Text), ref OutputMsg);
                 // Lime marks a successful build. AddRule and DeleteRule check this colour before
                 // rebuilding.
                 lblStartValue.ForeColor = Color.Lime;
