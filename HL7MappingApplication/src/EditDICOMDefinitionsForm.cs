@@ -15,7 +15,7 @@ namespace HL7MappingApplication
 	/// </summary>
 	public class EditDICOMDefinitionsForm : Form
 	{
-		private DICOMDefinitionsHandler _Handler = AppInfo.dICOMDefinitionsHandler;
+		private DICOMDefinitionsHandler _Handler = AppInfo.dicomDefinitionsHandler;
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.ListBox lbDefinitions;
 		private CommonControls.HL7IconButton btnNew;

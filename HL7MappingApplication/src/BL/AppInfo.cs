@@ -36,7 +36,7 @@ namespace HL7MappingApplication.BL
 
 		public static MessagesListParser eveTypesParser = new MessagesListParser();
 		public static SegmentsListParser segParser = new SegmentsListParser();
-		public static DICOMDefinitionsHandler dICOMDefinitionsHandler = new DICOMDefinitionsHandler();
+		public static DICOMDefinitionsHandler dicomDefinitionsHandler = new DICOMDefinitionsHandler();
 
 		/// <summary>
 		/// Triggers of start points that were replaced; dropped from the database on the next save.
@@ -75,10 +75,10 @@ namespace HL7MappingApplication.BL
 			eveTypesParser = new MessagesListParser(Path.Combine(MessageHandling.PathToFlavor, "msgRules" + MsgVersion));
 			eveTypesParser.ParseMessagesList();
 			segParser = new SegmentsListParser(Path.Combine(MessageHandling.PathToFlavor, "segDefs" + MsgVersion));
-			dICOMDefinitionsHandler = new DICOMDefinitionsHandler();
+			dicomDefinitionsHandler = new DICOMDefinitionsHandler();
 			try
 			{
-				dICOMDefinitionsHandler.LoadData(MessageHandling.PathToFlavor);
+				dicomDefinitionsHandler.LoadData(MessageHandling.PathToFlavor);
 			}
 			catch (Exception)
 			{

@@ -141,7 +141,7 @@ namespace HL7MappingApplication.BL
 		{
 			if (CurrentSource == StructureSource.DICOM)
 			{
-				DICOMDefinition def = AppInfo.dICOMDefinitionsHandler.FindByID(EventType);
+				DICOMDefinition def = AppInfo.dicomDefinitionsHandler.FindByID(EventType);
 				return DICOMStructure.LoadStructure(def.PathToSource, true, MainLevelOnly, "");
 			}
 			XmlDocument doc = new XmlDocument();

@@ -1005,7 +1005,7 @@ namespace HL7MappingApplication.Components
             cbMsgList.SelectedIndexChanged += new EventHandler(LoadEventTypeStructure);
 
             cmbDICOMDefinitions.SelectedIndexChanged -= new EventHandler(LoadEventTypeStructure);
-            cmbDICOMDefinitions.DataSource = AppInfo.dICOMDefinitionsHandler.DICOMDefinitions;
+            cmbDICOMDefinitions.DataSource = AppInfo.dicomDefinitionsHandler.DICOMDefinitions;
             cmbDICOMDefinitions.ValueMember = "ID";
             cmbDICOMDefinitions.DisplayMember = "Name";
             cmbDICOMDefinitions.SelectedIndexChanged += new EventHandler(LoadEventTypeStructure);
@@ -1545,7 +1545,7 @@ namespace HL7MappingApplication.Components
             cmbDICOMDefinitions.DataSource = null;
             EditDICOMDefinitionsForm dicomDefinitionsForm = new EditDICOMDefinitionsForm();
             dicomDefinitionsForm.ShowDialog();
-            if (AppInfo.dICOMDefinitionsHandler.DICOMDefinitions.Count == 0)
+            if (AppInfo.dicomDefinitionsHandler.DICOMDefinitions.Count == 0)
             {
                 if (_parForm != null)
                 {
@@ -1554,7 +1554,7 @@ namespace HL7MappingApplication.Components
             }
             else
             {
-                cmbDICOMDefinitions.DataSource = AppInfo.dICOMDefinitionsHandler.DICOMDefinitions;
+                cmbDICOMDefinitions.DataSource = AppInfo.dicomDefinitionsHandler.DICOMDefinitions;
                 cmbDICOMDefinitions.ValueMember = "ID";
                 cmbDICOMDefinitions.DisplayMember = "Name";
                 cmbDICOMDefinitions.SelectedIndex = 0;
