@@ -304,7 +304,7 @@ namespace HL7MappingApplication.Components
 			{
 				foreach (OneRulePresentation rulePres in _rules)
 				{
-					rulePres.HandleMaskedTextBoxes();
+					rulePres.UpdateRuleFromTextBoxes();
 				}
 			}
 			UpdateResponseInfoFromControl();

@@ -154,7 +154,7 @@ namespace HL7MappingApplication.Components
 
         private void txt_Leave(object sender, EventArgs e)
         {
-            HandleMaskedTextBoxes();
+            UpdateRuleFromTextBoxes();
         }
 
         private static string CellText(MsgRule rule, int i)
@@ -178,7 +178,7 @@ namespace HL7MappingApplication.Components
         /// Copies the component, repetition, sub-component (empty for none) and comment boxes into
         /// the rule; a change marks the mapping edited.
         /// </summary>
-        public void HandleMaskedTextBoxes()
+        public void UpdateRuleFromTextBoxes()
         {
             if (_Rule == null || _List == null)
                 return;
