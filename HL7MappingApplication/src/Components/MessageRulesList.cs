@@ -629,11 +629,11 @@ namespace HL7MappingApplication.Components
 		/// </summary>
 		public MsgRule CheckTablesInList(OneRulePresentation rulePres, MsgRule ToCheck)
 		{
-			foreach (OneRulePresentation rule in _rules)
+			foreach (OneRulePresentation other in _rules)
 			{
-				if (rule != rulePres && rule.Rule.TableName == ToCheck.TableName && rule.Rule.TableField == ToCheck.TableField)
+				if (other != rulePres && other.Rule.TableName == ToCheck.TableName && other.Rule.TableField == ToCheck.TableField)
 				{
-					return rule.Rule;
+					return other.Rule;
 				}
 			}
 			return null;
