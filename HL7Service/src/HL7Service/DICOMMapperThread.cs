@@ -88,7 +88,7 @@ namespace HL7Service
 			catch (Exception ex)
 			{
 				_IsStarted = false;
-				Logger.Error("An error occured in DICOM Mapper Thread main loop: ", ex, 22);
+				Logger.Error("An error occured in DICOM Mapper Thread main loop: ", ex, (int)EventIDs.ThreadAborting);
 				if (_DMap != null) _DMap.OnMapperStop();
 				Stop();
 			}
